@@ -60,7 +60,7 @@ public static class ArenaServerStatus
 
     /// <summary>
     /// A null result records the error gate. A verified result always reports cause None. An
-    /// unverified result that carries None is reported as InvalidManifest, so every refusal names a
+    /// unverified result that carries None is reported as ManifestInvalid, so every refusal names a
     /// cause. A negative mismatch count is clamped to 0.
     /// </summary>
     public static void RecordGate(ArenaInstallationResult result, string overrideFile)
@@ -71,7 +71,7 @@ public static class ArenaServerStatus
             var verified = result.Verified;
             var code = verified
                 ? ArenaInstallCause.None
-                : (result.Cause == ArenaInstallCause.None ? ArenaInstallCause.InvalidManifest : result.Cause);
+                : (result.Cause == ArenaInstallCause.None ? ArenaInstallCause.ManifestInvalid : result.Cause);
             Write(new ArenaGateStatus(
                 State: verified ? "verified" : "not_verified",
                 Cause: ArenaMapPort.Shared.ArenaStatusContract.CauseCode(code),
