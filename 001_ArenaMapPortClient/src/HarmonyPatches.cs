@@ -288,7 +288,7 @@ namespace ArenaMapPort.Client
                 typeof(BundlesManager), nameof(BundlesManager.LoadBundleAsync), new[] { typeof(string), typeof(bool) }, null);
             if (!Verify(target, typeof(BundlesManager), "LoadBundleAsync"))
                 return;
-            var pre = AccessTools.Method(typeof(BundleHostPrefix), nameof(BundleHostPrefix.Prefix));
+            var pre = AccessTools.Method(typeof(BundleHostPrefix), "Prefix");
             harmony.Patch(target, prefix: new HarmonyMethod(pre));
             Plugin.Log.LogDebug("[Harmony] patched BundlesManager.LoadBundleAsync (§F.1)");
         }
@@ -299,7 +299,7 @@ namespace ArenaMapPort.Client
                 typeof(BotsController), nameof(BotsController.Init), null, null);
             if (!Verify(target, typeof(BotsController), "Init"))
                 return;
-            var pre = AccessTools.Method(typeof(NavMeshInstallerPrefix), nameof(NavMeshInstallerPrefix.Prefix));
+            var pre = AccessTools.Method(typeof(NavMeshInstallerPrefix), "Prefix");
             harmony.Patch(target, prefix: new HarmonyMethod(pre));
             Plugin.Log.LogDebug("[Harmony] patched BotsController.Init (§F.2)");
         }

@@ -756,12 +756,12 @@ internal static class IndoorFloorSmoothnessRepairs
             for (int p = 0; p < discovered.Count; p++)
             {
                 // Clone-only write: see the note above — the map's shared source material is never edited.
-                float baseline = LightingLab.GetGroundBaseline(src, discovered[p].PropId, discovered[p].Original);
+                float baseline = LightingLab.GetGroundBaseline(src, discovered[p].Id, discovered[p].Original);
                 // The baseline is stored per slot and property so a reapply computes baseline *
                 // multiplier. With baseline 0.4, a multiplier of 1.5 writes 0.6. Changing the
                 // multiplier to 0.5 then writes 0.2, not 0.3.
-                props.Add((i, discovered[p].PropId, baseline));
-                mat.SetFloat(discovered[p].PropId, baseline * multiplier);
+                props.Add((i, discovered[p].Id, baseline));
+                mat.SetFloat(discovered[p].Id, baseline * multiplier);
             }
 
             if (HasColorProperty(mat.shader, ReflectColorName))

@@ -235,7 +235,7 @@ namespace ArenaMapPort.Client
                 why = NoticeWhy.ServerCheckFailed; action = NoticeAction.CheckFailed;
                 return;
             }
-            if (cause == ArenaInstallCause.NotLocated || cause == ArenaInstallCause.NotRegistered)
+            if (cause == ArenaInstallCause.RegistryUnavailable || cause == ArenaInstallCause.NotRegistered)
             {
                 // An ignored override outranks the specific location cause, and the action points
                 // at that override.
@@ -243,7 +243,7 @@ namespace ArenaMapPort.Client
                 else
                 {
                     why = cause == ArenaInstallCause.NotRegistered
-                        ? NoticeWhy.ServerNotRegistered : NoticeWhy.ServerNotLocated;
+                        ? NoticeWhy.ServerNotRegistered : NoticeWhy.ServerRegistryUnreadable;
                     action = NoticeAction.CreateOverride;
                 }
                 return;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using ArenaMapPort.Shared;
+using EFT;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;

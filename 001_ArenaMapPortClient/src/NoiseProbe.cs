@@ -679,7 +679,7 @@ internal static class NoiseProbe
 
         // unexplained CLICK / saturation PEAK: the automatic capture path
         if (_active == NoiseProbeMode.Capture && _pcm != null && unexplained
-            && (hit.Kind == NoiseKind.Click || (hit.Kind == NoiseKind.Peak && hit.Level == NoiseLevel.Saturated)))
+            && (hit.Kind == NoiseKind.Click || (hit.Kind == NoiseKind.Peak && hit.Level == NoiseLevel.Loud)))
         {
             RequestCapture(now, automatic: true, text: line + "\n" + string.Join("\n", BuildDump(now, spectators0)), suffix: null);
         }
@@ -983,7 +983,7 @@ internal static class NoiseProbe
     {
         if (_captureDisabled || _pcm == null) { return null; }
         var directory = ExportDirectory();
-        var decision = _policy.Request(now, automatic, pendingPresent: _pending != null,
+        var decision = _policy.Request(now, automatic, pending: _pending != null,
             FreeBytes(directory), out var reason);
         // Extend is only decided while _pending is set. The new text is appended, and the write
         // moves two seconds past this request.

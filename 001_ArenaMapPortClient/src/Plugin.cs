@@ -144,7 +144,7 @@ namespace ArenaMapPort.Client
             // settings in place.
             try
             {
-                int removedRetired = RetiredConfiguration.RemoveSavedEntries(Settings, developerMode: false);
+                int removedRetired = RetiredConfiguration.RemoveSavedEntries(Settings, persist: false);
                 Log.LogDebug("[Config] Removed " + removedRetired + " retired saved options; active settings preserved.");
             }
             catch (Exception error)

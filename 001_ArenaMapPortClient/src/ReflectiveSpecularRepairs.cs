@@ -7,6 +7,7 @@ using EFT;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
 
 namespace ArenaMapPort.Client;
 

@@ -5,6 +5,7 @@ using HarmonyLib;
 using System.Reflection.Emit;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
 
 namespace ArenaMapPort.Client
 {

@@ -1,6 +1,7 @@
 using BepInEx.Configuration;
 using UnityEngine;
 using UnityEngine.SceneManagement;
+using Object = UnityEngine.Object;
 
 namespace ArenaMapPort.Client;
 

@@ -35,27 +35,6 @@ namespace ArenaMapPort.Client
         TimerRow,
     }
 
-    /// <summary>Artwork asset names and native dimensions.</summary>
-    internal readonly struct ScoreMonitorSprite
-    {
-        /// <summary>
-        /// BorderTop is nonzero only for the vignette, and the vignette is the only element
-        /// authored as sliced.
-        /// </summary>
-        public ScoreMonitorSprite(string name, int width, int height, int borderTop)
-        {
-            Name = name;
-            Width = width;
-            Height = height;
-            BorderTop = borderTop;
-        }
-
-        public string Name { get; }
-        public int Width { get; }
-        public int Height { get; }
-        public int BorderTop { get; }
-    }
-
     internal enum ScoreMonitorTeam
     {
         None = 0,
@@ -77,67 +56,6 @@ namespace ArenaMapPort.Client
         Sprite,
         Text,
         Toggles
-    }
-
-    /// <summary>Scene-independent authoring element.</summary>
-    internal readonly struct ScoreMonitorElement
-    {
-        /// <summary>
-        /// MinX..MaxY are fractions of the parent's rect, and Parent None means the whole canvas.
-        /// TryResolve turns them into absolute rects, so 0,0,1,1 always fills the parent.
-        /// </summary>
-        public ScoreMonitorElement(
-            ScoreMonitorRole role,
-            ScoreMonitorRole parent,
-            ScoreMonitorElementKind kind,
-            float minX,
-            float minY,
-            float maxX,
-            float maxY,
-            string sprite,
-            bool preserveAspect,
-            bool sliced,
-            ScoreMonitorColor tint,
-            ScoreMonitorTeam team,
-            ScoreMonitorAlign align,
-            float characterSpacing,
-            float lineSpacing,
-            bool ellipsis)
-        {
-            Role = role;
-            Parent = parent;
-            Kind = kind;
-            MinX = minX;
-            MinY = minY;
-            MaxX = maxX;
-            MaxY = maxY;
-            Sprite = sprite;
-            PreserveAspect = preserveAspect;
-            Sliced = sliced;
-            Tint = tint;
-            Team = team;
-            Align = align;
-            CharacterSpacing = characterSpacing;
-            LineSpacing = lineSpacing;
-            Ellipsis = ellipsis;
-        }
-
-        public ScoreMonitorRole Role { get; }
-        public ScoreMonitorRole Parent { get; }
-        public ScoreMonitorElementKind Kind { get; }
-        public float MinX { get; }
-        public float MinY { get; }
-        public float MaxX { get; }
-        public float MaxY { get; }
-        public string Sprite { get; }
-        public bool PreserveAspect { get; }
-        public bool Sliced { get; }
-        public ScoreMonitorColor Tint { get; }
-        public ScoreMonitorTeam Team { get; }
-        public ScoreMonitorAlign Align { get; }
-        public float CharacterSpacing { get; }
-        public float LineSpacing { get; }
-        public bool Ellipsis { get; }
     }
 
     /// <summary>Authored artwork slots for each face.</summary>

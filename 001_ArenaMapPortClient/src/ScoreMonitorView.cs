@@ -613,7 +613,7 @@ namespace ArenaMapPort.Client
                 var built = new RectTransform[Enum.GetValues(typeof(ScoreMonitorRole)).Length];
                 foreach (var el in ScoreMonitorLayout.ElementsOf(face))
                 {
-                    var parent = el.Parent == ScoreMonitorRole.Root ? rt : built[(int)el.Parent];
+                    var parent = el.Parent == ScoreMonitorRole.None ? rt : built[(int)el.Parent];
                     if (parent == null) continue;
                     var made = CreateElement(m, el, parent);
                     if (made != null) built[(int)el.Role] = made;

@@ -435,7 +435,7 @@ namespace ArenaMapPort.Client
                 source.Play();
                 if (NoiseProbe.Armed)
                 {
-                    NoiseProbe.NoteAt (NoiseEv.Bed, go.transform.position, _stands[i].Label, stand: 1, shape: i, amplitude: volume);
+                    NoiseProbe.NoteAt (NoiseEv.Bed, go.transform.position, _stands[i].Label, a: 1, b: i, v2: volume);
                 }
             }
             // Records what was applied, so the next Update does not set the same volume again.
@@ -571,7 +571,7 @@ namespace ArenaMapPort.Client
                 source.Play();
                 if (NoiseProbe.Armed)
                 {
-                    NoiseProbe.NoteAt (NoiseEv.Bed, _stands[i].Go.transform.position, _stands[i].Label, stand: 1, shape: i, amplitude: source.volume);
+                    NoiseProbe.NoteAt (NoiseEv.Bed, _stands[i].Go.transform.position, _stands[i].Label, a: 1, b: i, v2: source.volume);
                 }
                 if (DeveloperOptions.Enabled)
                 {
@@ -597,7 +597,7 @@ namespace ArenaMapPort.Client
                     }
                     if (NoiseProbe.Armed && s.Go != null)
                     {
-                        NoiseProbe.NoteAt (NoiseEv.BedEnd, s.Go.transform.position, s.Label, stand: 0, shape: i, amplitude: s.Source != null ? s.Source.volume : 0f);
+                        NoiseProbe.NoteAt (NoiseEv.BedEnd, s.Go.transform.position, s.Label, a: 0, b: i, v2: s.Source != null ? s.Source.volume : 0f);
                     }
                     if (s.Source != null)
                     {

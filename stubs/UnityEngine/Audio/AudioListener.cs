@@ -1,0 +1,139 @@
+// Stand-in for the Unity engine (audio half): AudioListener, AudioSettings and the audio filter
+// components (settings as data). There is no sound device: the output is silence and dspTime is
+// the process's own clock.
+using System;
+using System.Diagnostics;
+
+namespace UnityEngine
+{
+    public sealed partial class AudioListener : AudioBehaviour
+    {
+        private static float _volume = 1f;
+
+        public static float volume { get => _volume; set => _volume = Math.Max(0f, value); }
+
+        public static bool pause { get; set; }
+
+        /// <summary>No mixer runs: the output is silence. Checks the arguments as the engine does.</summary>
+        public static void GetOutputData(float[] samples, int channel)
+        {
+            CheckOutputRequest(samples, channel);
+            Array.Clear(samples, 0, samples.Length);
+        }
+
+        internal static void CheckOutputRequest(float[] samples, int channel)
+        {
+            if (samples == null) throw new ArgumentNullException(nameof(samples));
+            int n = samples.Length;
+            if (n < 64 || n > 8192 || (n & (n - 1)) != 0)
+                throw new ArgumentException("Length of samples must be a power of two between 64 and 8192.", nameof(samples));
+            if (channel < 0 || channel >= AudioSettings.ChannelCount(AudioSettings.GetConfiguration().speakerMode))
+                throw new ArgumentException("AudioListener.GetOutputData failed; invalid channel", nameof(channel));
+        }
+    }
+
+    public sealed partial class AudioSettings
+    {
+        private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        private static AudioConfiguration _config = new AudioConfiguration
+        {
+            speakerMode = AudioSpeakerMode.Stereo,
+            dspBufferSize = 1024,
+            sampleRate = 48000,
+            numRealVoices = 32,
+            numVirtualVoices = 512,
+        };
+
+        public delegate void AudioConfigurationChangeHandler(bool deviceWasChanged);
+
+        public static event AudioConfigurationChangeHandler OnAudioConfigurationChanged;
+
+        /// <summary>Seconds of audio processed since start: the process clock (no device to pace it).</summary>
+        public static double dspTime => Clock.Elapsed.TotalSeconds;
+
+        public static int outputSampleRate => _config.sampleRate;
+
+        public static AudioSpeakerMode speakerMode
+        {
+            get => _config.speakerMode;
+            set { var c = _config; c.speakerMode = value; Reset(c); }
+        }
+
+        public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Mode7point1;
+
+        public static AudioConfiguration GetConfiguration() => _config;
+
+        /// <summary>Applies a new configuration and raises OnAudioConfigurationChanged(false).</summary>
+        public static bool Reset(AudioConfiguration config)
+        {
+            if (config.sampleRate < 0 || config.dspBufferSize < 0) return false;
+            _config = config;
+            OnAudioConfigurationChanged?.Invoke(false);
+            return true;
+        }
+
+        internal static int ChannelCount(AudioSpeakerMode mode)
+        {
+            switch (mode)
+            {
+                case AudioSpeakerMode.Mono: return 1;
+                case AudioSpeakerMode.Quad: return 4;
+                case AudioSpeakerMode.Surround: return 5;
+                case AudioSpeakerMode.Mode5point1: return 6;
+                case AudioSpeakerMode.Mode7point1: return 8;
+                default: return 2;
+            }
+        }
+    }
+
+    public partial struct AudioConfiguration
+    {
+        public AudioSpeakerMode speakerMode;
+        public int dspBufferSize;
+        public int sampleRate;
+        public int numRealVoices;
+        public int numVirtualVoices;
+    }
+
+    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
+
+    public sealed partial class AudioLowPassFilter : AudioBehaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+        public float lowpassResonanceQ { get; set; } = 1f;
+        public AnimationCurve customCutoffCurve { get; set; }
+    }
+
+    public sealed partial class AudioHighPassFilter : AudioBehaviour
+    {
+        public float cutoffFrequency { get; set; } = 5000f;
+        public float highpassResonanceQ { get; set; } = 1f;
+    }
+
+    public sealed partial class AudioReverbFilter : AudioBehaviour
+    {
+        public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.User;
+        public float dryLevel { get; set; }
+        public float room { get; set; }
+        public float roomHF { get; set; }
+        public float decayTime { get; set; } = 1f;
+        public float reverbLevel { get; set; }
+    }
+
+    public sealed partial class AudioReverbZone : Behaviour
+    {
+        public float minDistance { get; set; } = 10f;
+        public float maxDistance { get; set; } = 15f;
+        public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.Generic;
+        public int room { get; set; } = -1000;
+        public float decayTime { get; set; } = 1.49f;
+        public int reverb { get; set; } = 200;
+    }
+
+    public enum AudioReverbPreset
+    {
+        Off = 0, Generic, PaddedCell, Room, Bathroom, Livingroom, Stoneroom, Auditorium, Concerthall, Cave, Arena, Hangar,
+        CarpetedHallway, Hallway, StoneCorridor, Alley, Forest, City, Mountains, Quarry, Plain, ParkingLot, SewerPipe,
+        Underwater, Drugged, Dizzy, Psychotic, User
+    }
+}

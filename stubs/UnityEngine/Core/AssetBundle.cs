@@ -1,0 +1,241 @@
+// Stand-in for the Unity engine's AssetBundle. Any file or stream loads into a bundle object; a
+// bundle written in the stand-in's own text container (below) also lists scenes and assets:
+//
+//   UnityStandInBundle 1
+//   name <bundle name>
+//   scene <scene path, e.g. Assets/Scenes/Arena_X_Scripts.unity>
+//   asset <type name, e.g. NavMeshData> <asset name>
+//   field <member> <value>          (sets a field/property of the asset above; see ParseValue)
+//
+// Other bytes (an engine-built bundle, random data) make a bundle with no assets and no scenes.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Text;
+
+namespace UnityEngine
+{
+    public partial class AssetBundle : Object
+    {
+        public const string ContainerMagic = "UnityStandInBundle";
+
+        private static readonly List<AssetBundle> s_Loaded = new List<AssetBundle>();
+
+        private readonly List<(string name, Object asset)> m_Assets = new List<(string, Object)>();
+        private readonly List<string> m_Scenes = new List<string>();
+        private string m_Key;
+
+        private AssetBundle() { }
+
+        public bool isStreamedSceneAssetBundle => m_Scenes.Count > 0;
+
+        public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
+
+        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
+
+        public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
+        {
+            byte[] bytes;
+            try
+            {
+                bytes = File.ReadAllBytes(path);
+            }
+            catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
+            {
+                Debug.LogError("Unable to open archive file: " + path);
+                return null;
+            }
+            if (offset > 0 && offset < (ulong)bytes.Length) bytes = bytes.Skip((int)offset).ToArray();
+            return FromBytes(bytes, Path.GetFileName(path), Path.GetFullPath(path));
+        }
+
+        public static AssetBundle LoadFromStream(Stream stream) => LoadFromStream(stream, 0u, 0u);
+
+        public static AssetBundle LoadFromStream(Stream stream, uint crc) => LoadFromStream(stream, crc, 0u);
+
+        public static AssetBundle LoadFromStream(Stream stream, uint crc, uint managedReadBufferSize)
+        {
+            if (stream == null) throw new ArgumentNullException(nameof(stream));
+            if (!stream.CanRead) throw new ArgumentException("Stream has to be readable", nameof(stream));
+            if (!stream.CanSeek) throw new ArgumentException("Stream has to be seekable", nameof(stream));
+            var ms = new MemoryStream();
+            stream.CopyTo(ms); // exceptions from the stream (a refused decryptor) reach the caller
+            return FromBytes(ms.ToArray(), "stream", null);
+        }
+
+        public static AssetBundle LoadFromMemory(byte[] binary) => FromBytes(binary ?? Array.Empty<byte>(), "memory", null);
+
+        public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_Loaded.Where(b => b != null).ToList();
+
+        private static AssetBundle FromBytes(byte[] bytes, string fallbackName, string key)
+        {
+            var bundle = new AssetBundle { name = fallbackName };
+            try
+            {
+                bundle.Parse(bytes);
+            }
+            catch (Exception ex)
+            {
+                Debug.LogError("AssetBundle '" + fallbackName + "': container could not be read: " + ex.Message);
+                bundle.m_Assets.Clear();
+                bundle.m_Scenes.Clear();
+            }
+            bundle.m_Key = bundle.name != fallbackName ? "name:" + bundle.name : key;
+            if (bundle.m_Key != null && s_Loaded.Any(b => b != null && b.m_Key == bundle.m_Key))
+            {
+                Debug.LogError("The AssetBundle '" + fallbackName + "' can't be loaded because another AssetBundle with the same files is already loaded.");
+                bundle.MarkDestroyed();
+                return null;
+            }
+            s_Loaded.RemoveAll(b => b == null);
+            s_Loaded.Add(bundle);
+            return bundle;
+        }
+
+        private void Parse(byte[] bytes)
+        {
+            byte[] magic = Encoding.ASCII.GetBytes(ContainerMagic);
+            if (bytes.Length < magic.Length || !bytes.Take(magic.Length).SequenceEqual(magic)) return;
+            string text = Encoding.UTF8.GetString(bytes);
+            Object current = null;
+            foreach (string raw in text.Split('\n'))
+            {
+                string line = raw.TrimEnd('\r');
+                if (line.Length == 0 || line.StartsWith("#") || line.StartsWith(ContainerMagic)) continue;
+                string[] parts = line.Split(new[] { ' ' }, 3);
+                switch (parts[0])
+                {
+                    case "name":
+                        name = parts.Length > 1 ? line.Substring(5).Trim() : name;
+                        break;
+                    case "scene":
+                        m_Scenes.Add(line.Substring(6).Trim());
+                        break;
+                    case "asset":
+                        if (parts.Length < 3) throw new FormatException("asset needs a type and a name: " + line);
+                        current = CreateAsset(parts[1]);
+                        current.name = parts[2].Trim();
+                        m_Assets.Add((current.name, current));
+                        break;
+                    case "field":
+                        if (current == null || parts.Length < 3) throw new FormatException("field without asset: " + line);
+                        SetMember(current, parts[1], parts[2]);
+                        break;
+                    default:
+                        throw new FormatException("unknown line: " + line);
+                }
+            }
+        }
+
+        private static Object CreateAsset(string typeName)
+        {
+            Type type = AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+                .FirstOrDefault(t => typeof(Object).IsAssignableFrom(t) && !typeof(Component).IsAssignableFrom(t) && t != typeof(GameObject)
+                                     && (t.FullName == typeName || t.Name == typeName));
+            if (type == null || type.IsAbstract) throw new FormatException("unknown asset type '" + typeName + "'");
+            return (Object)Activator.CreateInstance(type, true);
+        }
+
+        private static void SetMember(object target, string member, string value)
+        {
+            const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+            for (Type t = target.GetType(); t != null; t = t.BaseType)
+            {
+                FieldInfo f = t.GetField(member, flags | BindingFlags.DeclaredOnly);
+                if (f != null) { f.SetValue(target, ParseValue(f.FieldType, value)); return; }
+                PropertyInfo p = t.GetProperty(member, flags | BindingFlags.DeclaredOnly);
+                if (p != null && p.CanWrite) { p.SetValue(target, ParseValue(p.PropertyType, value)); return; }
+            }
+            throw new FormatException("no member '" + member + "' on " + target.GetType().Name);
+        }
+
+        /// <summary>Numbers use '.', vectors are "x y z", arrays of vectors are separated by ';', int/float arrays by spaces.</summary>
+        internal static object ParseValue(Type type, string value)
+        {
+            CultureInfo ci = CultureInfo.InvariantCulture;
+            value = value.Trim();
+            if (type == typeof(string)) return value;
+            if (type == typeof(int)) return int.Parse(value, ci);
+            if (type == typeof(float)) return float.Parse(value, ci);
+            if (type == typeof(bool)) return bool.Parse(value);
+            if (type.IsEnum) return Enum.Parse(type, value);
+            if (type == typeof(Vector3)) return ParseVector(value);
+            if (type == typeof(Quaternion))
+            {
+                float[] q = value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, ci)).ToArray();
+                return new Quaternion(q[0], q[1], q[2], q[3]);
+            }
+            if (type == typeof(Vector3[]))
+                return value.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Select(ParseVector).ToArray();
+            if (type == typeof(int[]))
+                return value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => int.Parse(s, ci)).ToArray();
+            if (type == typeof(float[]))
+                return value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => float.Parse(s, ci)).ToArray();
+            throw new FormatException("unsupported member type " + type.Name);
+        }
+
+        private static Vector3 ParseVector(string s)
+        {
+            float[] v = s.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(x => float.Parse(x, CultureInfo.InvariantCulture)).ToArray();
+            return new Vector3(v[0], v[1], v[2]);
+        }
+
+        /// <summary>Path of a scene with this name in a loaded bundle, or null.</summary>
+        internal static string ScenePathFor(string sceneName)
+        {
+            foreach (AssetBundle b in s_Loaded)
+            {
+                if (b == null) continue;
+                foreach (string p in b.m_Scenes)
+                    if (string.Equals(Path.GetFileNameWithoutExtension(p), sceneName, StringComparison.OrdinalIgnoreCase)) return p;
+            }
+            return null;
+        }
+
+        public string[] GetAllScenePaths() => m_Scenes.ToArray();
+
+        public string[] GetAllAssetNames() => m_Assets.Select(a => a.name.ToLowerInvariant()).ToArray();
+
+        public bool Contains(string name) => m_Assets.Any(a => Matches(a.name, name));
+
+        private static bool Matches(string assetName, string asked)
+            => string.Equals(assetName, asked, StringComparison.OrdinalIgnoreCase)
+               || string.Equals(Path.GetFileNameWithoutExtension(assetName), asked, StringComparison.OrdinalIgnoreCase);
+
+        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
+
+        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
+
+        public Object LoadAsset(string name, Type type)
+        {
+            if (name == null) throw new NullReferenceException("The input asset name cannot be null.");
+            return m_Assets.Where(a => Matches(a.name, name) && type.IsInstanceOfType(a.asset) && a.asset != null).Select(a => a.asset).FirstOrDefault();
+        }
+
+        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
+
+        public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
+
+        public Object[] LoadAllAssets(Type type)
+            => m_Assets.Where(a => a.asset != null && type.IsInstanceOfType(a.asset)).Select(a => a.asset).ToArray();
+
+        public void Unload(bool unloadAllLoadedObjects)
+        {
+            if (unloadAllLoadedObjects)
+                foreach (var a in m_Assets) if (a.asset != null) DestroyImmediate(a.asset);
+            DestroyImmediate(this);
+        }
+
+        public static void UnloadAllAssetBundles(bool unloadAllObjects)
+        {
+            foreach (AssetBundle b in s_Loaded.ToList()) if (b != null) b.Unload(unloadAllObjects);
+        }
+
+        protected internal override void OnStandInDestroyed() => s_Loaded.Remove(this);
+    }
+
+}

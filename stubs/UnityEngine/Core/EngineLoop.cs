@@ -1,0 +1,166 @@
+// Stand-in for the Unity engine's player loop and input: the host-facing API in
+// UnityEngine.StandIn (EngineLoop.RunFrame, HostInput) plus Time and Input.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+
+namespace UnityEngine.StandIn
+{
+    /// <summary>The host drives the engine with one RunFrame call per frame.</summary>
+    public static partial class EngineLoop
+    {
+        /// <summary>Number of coroutines still running (handy for hosts and tests).</summary>
+        public static int RunningCoroutines => Coroutines.RunningCount;
+
+        /// <summary>Raised at the end of each frame, after destruction (hosts hook checks here).</summary>
+        public static event Action FrameEnded;
+
+        /// <summary>
+        /// Runs one frame: advances Time, processes queued async scene loads/unloads, runs pending
+        /// Start, Update, coroutines, Invoke, LateUpdate, OnGUI, end-of-frame coroutines, and the
+        /// destructions queued by Object.Destroy.
+        /// </summary>
+        public static void RunFrame(float deltaTime)
+        {
+            if (deltaTime < 0f) throw new ArgumentOutOfRangeException(nameof(deltaTime));
+            Time.Advance(deltaTime);
+            HostInput.BeginFrame();
+
+            SceneRegistry.ProcessQueue();
+            Lifecycle.RunStarts();
+            Lifecycle.RunMessage("FixedUpdate");
+            Lifecycle.RunMessage("Update");
+            Coroutines.Run(endOfFrame: false);
+            Invokes.Run();
+            Lifecycle.RunMessage("LateUpdate");
+            Lifecycle.RunMessage("OnGUI");
+            Coroutines.Run(endOfFrame: true);
+            Lifecycle.FlushDestroyQueue();
+
+            HostInput.EndFrame();
+            Action ended = FrameEnded;
+            if (ended != null)
+            {
+                try { ended(); }
+                catch (Exception ex) { Debug.LogException(ex); }
+            }
+        }
+
+        /// <summary>Runs frames until the predicate holds or maxFrames ran; returns whether it holds.</summary>
+        public static bool RunUntil(Func<bool> predicate, float deltaTime, int maxFrames)
+        {
+            for (int i = 0; i < maxFrames; i++)
+            {
+                if (predicate()) return true;
+                RunFrame(deltaTime);
+            }
+            return predicate();
+        }
+    }
+
+    /// <summary>Keys the host presses and releases; Input reads them per frame.</summary>
+    public static partial class HostInput
+    {
+        private static readonly HashSet<KeyCode> s_Held = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> s_PendingDown = new HashSet<KeyCode>();
+        private static readonly HashSet<KeyCode> s_PendingUp = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> Down = new HashSet<KeyCode>();
+        internal static readonly HashSet<KeyCode> Up = new HashSet<KeyCode>();
+
+        public static void Press(KeyCode key)
+        {
+            lock (s_Held)
+            {
+                if (s_Held.Add(key)) s_PendingDown.Add(key);
+            }
+        }
+
+        public static void Release(KeyCode key)
+        {
+            lock (s_Held)
+            {
+                if (s_Held.Remove(key)) s_PendingUp.Add(key);
+            }
+        }
+
+        internal static bool IsHeld(KeyCode key)
+        {
+            lock (s_Held) return s_Held.Contains(key) || Up.Contains(key) && Down.Contains(key);
+        }
+
+        internal static void BeginFrame()
+        {
+            lock (s_Held)
+            {
+                Down.Clear(); Up.Clear();
+                Down.UnionWith(s_PendingDown); Up.UnionWith(s_PendingUp);
+                s_PendingDown.Clear(); s_PendingUp.Clear();
+            }
+        }
+
+        internal static void EndFrame()
+        {
+            lock (s_Held) { Down.Clear(); Up.Clear(); }
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public static partial class Time
+    {
+        private static readonly Stopwatch s_Clock = Stopwatch.StartNew();
+        private static double s_Time;
+        private static double s_Unscaled;
+        private static float s_TimeScale = 1f;
+
+        internal static void Advance(float dt)
+        {
+            frameCount++;
+            unscaledDeltaTime = dt;
+            deltaTime = dt * s_TimeScale;
+            smoothDeltaTime = deltaTime;
+            s_Time += deltaTime;
+            s_Unscaled += dt;
+        }
+
+        public static float time => (float)s_Time;
+        public static double timeAsDouble => s_Time;
+        public static float unscaledTime => (float)s_Unscaled;
+        public static double unscaledTimeAsDouble => s_Unscaled;
+        public static float deltaTime { get; private set; }
+        public static float unscaledDeltaTime { get; private set; }
+        public static float smoothDeltaTime { get; private set; }
+        public static float fixedDeltaTime { get; set; } = 0.02f;
+        public static float fixedTime => (float)s_Time;
+        public static float timeSinceLevelLoad => (float)s_Time;
+        public static float maximumDeltaTime { get; set; } = 0.3333333f;
+        public static int frameCount { get; private set; }
+        public static bool inFixedTimeStep => false;
+
+        public static float timeScale
+        {
+            get => s_TimeScale;
+            set => s_TimeScale = value < 0f ? 0f : value;
+        }
+
+        /// <summary>Real time since start: the host's frame clock or the wall clock, whichever is further.</summary>
+        public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
+
+        public static double realtimeSinceStartupAsDouble => Math.Max(s_Clock.Elapsed.TotalSeconds, s_Unscaled);
+    }
+
+    public static partial class Input
+    {
+        public static bool GetKeyDown(KeyCode key) => StandIn.HostInput.Down.Contains(key);
+        public static bool GetKeyUp(KeyCode key) => StandIn.HostInput.Up.Contains(key);
+        public static bool GetKey(KeyCode key) => StandIn.HostInput.IsHeld(key);
+        public static bool anyKey => false;
+        public static bool anyKeyDown => StandIn.HostInput.Down.Count > 0;
+        public static Vector3 mousePosition => Vector3.zero;
+        public static bool GetMouseButton(int button) => false;
+        public static bool GetMouseButtonDown(int button) => false;
+        public static bool GetMouseButtonUp(int button) => false;
+        public static float GetAxis(string axisName) => 0f;
+    }
+}
