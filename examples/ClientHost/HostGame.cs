@@ -1,0 +1,91 @@
+// The game's part of the client host: frames, the main menu, a raid on one map (its scenes, a game
+// world, a player with a camera, the raid-start calls the game makes), and the way back to the
+// menu. examples/ClientHost runs it; the client tests drive the same sequence.
+using System;
+using System.Threading.Tasks;
+using ArenaMapPort.Shared;
+using Comfort.Common;
+using EFT;
+using EFT.CameraControl;
+using EFT.Game.Spawning;
+using EFT.UI;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+
+namespace ArenaMapPort.Hosting;
+
+public sealed class HostGame
+{
+    public const float Frame = 1f / 30f;
+
+    public TarkovApplication App { get; }
+    public MenuScreen Menu { get; }
+    public Profile Profile { get; } = new Profile();
+    public BaseLocalGame<EftGamePlayerOwner> Game { get; private set; }
+    public Player Player { get; private set; }
+    public Camera Camera { get; private set; }
+    public ArenaMapDescriptor Map { get; private set; }
+
+    public HostGame()
+    {
+        App = new GameObject("Application").AddComponent<TarkovApplication>();
+        Singleton<ClientApplication<IEftSession>>.Create(App);
+        Profile.Info.Nickname = "Host";
+        Menu = new GameObject("MenuScreen").AddComponent<MenuScreen>();
+    }
+
+    public static void RunFor(float seconds)
+    {
+        for (float t = 0f; t < seconds; t += Frame) EngineLoop.RunFrame(Frame);
+    }
+
+    public void ShowMenu()
+    {
+        Menu.Show(Profile, null, ESessionMode.Regular);
+        RunFor(1f);
+    }
+
+    /// <summary>Loads the map's data and scenes; <paramref name="fill"/> authors the scenes' objects
+    /// before the raid-start calls, as the map's bundles would.</summary>
+    public void StartRaid(ArenaMapDescriptor map, Action<ArenaMapDescriptor> fill = null)
+    {
+        Map = map;
+        App.CurrentRaidSettings = new RaidSettings { LocationId = map.Key };
+        Task<ClientGameWorld> loading = App.LoadMapAndData();
+        while (!loading.IsCompleted) EngineLoop.RunFrame(Frame);
+        ClientGameWorld world = loading.Result;
+        // The Scripts scene loads last, once the geometry it repairs is in place.
+        foreach (string scene in map.AllSceneNames)
+            if (scene != map.ScriptsSceneName) SceneManager.LoadScene(scene, LoadSceneMode.Additive);
+        fill?.Invoke(map);
+        SceneManager.LoadScene(map.ScriptsSceneName, LoadSceneMode.Additive);
+        RunFor(0.2f);
+
+        Game = new GameObject("LocalGame").AddComponent<BaseLocalGame<EftGamePlayerOwner>>();
+        Game.InitWeather(new TimeAndWeatherSettings());
+        Player = new GameObject("Player").AddComponent<Player>();
+        Player.Init(Quaternion.identity, "Player", Profile);
+        Player.IsYourPlayer = true;
+        world.MainPlayer = Player;
+        Camera = new GameObject("FPS Camera").AddComponent<Camera>();
+        Camera.transform.SetParent(Player.transform, false);
+        CameraManager.Instance.SetCamera(Camera);
+        SpawnPointsCollection.CreateFromScene();
+        new BotsController().Init(null, new BotSpawner(), UnityEngine.Object.FindObjectsOfType<BotZone>());
+        new ExfiltrationController().InitAllExfiltrationPoints(Array.Empty<EFT.Interactive.BackendExitTriggerSettings>());
+        Game.Status = GameStatus.Started;
+    }
+
+    /// <summary>Ends the raid: the world goes, the map's scenes unload, the menu shows again.</summary>
+    public void EndRaid()
+    {
+        Game.Status = GameStatus.Stopped;
+        App.ComebackToMainMenu();
+        UnityEngine.Object.Destroy(Game.gameObject);
+        UnityEngine.Object.Destroy(Player.gameObject);
+        foreach (string scene in Map.AllSceneNames) SceneManager.UnloadSceneAsync(scene);
+        RunFor(0.5f);
+        ShowMenu();
+    }
+}
