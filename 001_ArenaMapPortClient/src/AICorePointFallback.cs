@@ -191,6 +191,9 @@ namespace ArenaMapPort.Client
                 if (holder == null)
                 {
                     holder = new GameObject(type.Name + "(ArenaFallback)").AddComponent(type);
+                    // Into the map's Scripts scene, so the holder goes with the raid and the next raid authors its own.
+                    var scripts = UnityEngine.SceneManagement.SceneManager.GetSceneByName(ArenaMapRaid.CurrentMap.ScriptsSceneName);
+                    if (scripts.isLoaded) UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(holder.gameObject, scripts);
                     created.Add(type.Name);
                 }
                 // Each holder gets its own try, so one holder that fails reflection does not stop

@@ -7,8 +7,11 @@ using ArenaMapPort.Shared;
 using Comfort.Common;
 using EFT;
 using EFT.CameraControl;
+using EFT.Communications;
 using EFT.Game.Spawning;
 using EFT.UI;
+using JsonType;
+using TMPro;
 using UnityEngine;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
@@ -26,13 +29,37 @@ public sealed class HostGame
     public Player Player { get; private set; }
     public Camera Camera { get; private set; }
     public ArenaMapDescriptor Map { get; private set; }
+    public MessageWindow MessageWindow { get; }
 
     public HostGame()
     {
+        // This thread is the engine's main thread: the game's awaits continue in its frames.
+        EngineLoop.EnterMainThread();
         App = new GameObject("Application").AddComponent<TarkovApplication>();
         Singleton<ClientApplication<IEftSession>>.Create(App);
         Profile.Info.Nickname = "Host";
         Menu = new GameObject("MenuScreen").AddComponent<MenuScreen>();
+
+        // The game's UI that messages and toasts go through.
+        EftScreenManager._instance = new EftScreenManager();
+        var ui = new GameObject("CommonUI");
+        UnityEngine.Object.DontDestroyOnLoad(ui);
+        ItemUiContext context = ui.AddComponent<ItemUiContext>();
+        context._messageWindow = MessageWindow = NewWindow(ui, "MessageWindow");
+        context._scrolledMessageWindow = NewWindow(ui, "ScrolledMessageWindow");
+        ItemUiContext.Instance = context;
+        ui.AddComponent<PreloaderUI>();
+        Singleton<NotificationManager>.Create(new NotificationManager());
+    }
+
+    private static MessageWindow NewWindow(GameObject parent, string name)
+    {
+        var go = new GameObject(name);
+        go.transform.SetParent(parent.transform, false);
+        MessageWindow window = go.AddComponent<MessageWindow>();
+        window._message = go.AddComponent<TextMeshProUGUI>();
+        go.SetActive(false);
+        return window;
     }
 
     public static void RunFor(float seconds)
@@ -48,10 +75,12 @@ public sealed class HostGame
 
     /// <summary>Loads the map's data and scenes; <paramref name="fill"/> authors the scenes' objects
     /// before the raid-start calls, as the map's bundles would.</summary>
-    public void StartRaid(ArenaMapDescriptor map, Action<ArenaMapDescriptor> fill = null)
+    public void StartRaid(ArenaMapDescriptor map, Action<ArenaMapDescriptor> fill = null, EDateTime time = EDateTime.CURR)
     {
+        EngineLoop.EnterMainThread();
         Map = map;
-        App.CurrentRaidSettings = new RaidSettings { LocationId = map.Key };
+        var location = new LocationSettings.Location { Id = map.Key };
+        App.CurrentRaidSettings = new RaidSettings { LocationId = map.Key, SelectedLocation = location, SelectedDateTime = time };
         Task<ClientGameWorld> loading = App.LoadMapAndData();
         while (!loading.IsCompleted) EngineLoop.RunFrame(Frame);
         ClientGameWorld world = loading.Result;
@@ -63,11 +92,14 @@ public sealed class HostGame
         RunFor(0.2f);
 
         Game = new GameObject("LocalGame").AddComponent<BaseLocalGame<EftGamePlayerOwner>>();
+        Game.Location = location;
+        Game.SetSelectedDateTime(time);
         Game.InitWeather(new TimeAndWeatherSettings());
         Player = new GameObject("Player").AddComponent<Player>();
         Player.Init(Quaternion.identity, "Player", Profile);
         Player.IsYourPlayer = true;
         world.MainPlayer = Player;
+        GamePlayerOwner.MyPlayer = Player;
         Camera = new GameObject("FPS Camera").AddComponent<Camera>();
         Camera.transform.SetParent(Player.transform, false);
         CameraManager.Instance.SetCamera(Camera);
@@ -81,6 +113,7 @@ public sealed class HostGame
     public void EndRaid()
     {
         Game.Status = GameStatus.Stopped;
+        GamePlayerOwner.MyPlayer = null;
         App.ComebackToMainMenu();
         UnityEngine.Object.Destroy(Game.gameObject);
         UnityEngine.Object.Destroy(Player.gameObject);

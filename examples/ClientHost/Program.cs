@@ -7,6 +7,7 @@ using ArenaMapPort.Hosting;
 using ArenaMapPort.Shared;
 using BepInEx;
 using BepInEx.Bootstrap;
+using EFT.Communications;
 using UnityEngine;
 
 string mapKey = args.FirstOrDefault(a => !a.StartsWith("--")) ?? "arena_equator";
@@ -20,9 +21,24 @@ Chainloader.Start();
 HostGame.RunFor(0.5f);
 
 var host = new HostGame();
+int toasts = 0;
+// What the player sees of the plugin's notices: new toasts, and an open message window (then OK).
+void ShowNotices()
+{
+    foreach (string toast in NotificationManager.Shown.Skip(toasts)) Console.WriteLine("[ClientHost] toast: " + toast);
+    toasts = NotificationManager.Shown.Count;
+    if (!host.MessageWindow.gameObject.activeSelf) return;
+    Console.WriteLine("[ClientHost] message: " + host.MessageWindow.Caption + "\n" + host.MessageWindow._message.text);
+    host.MessageWindow.AcceptAction?.Invoke();
+    host.MessageWindow.gameObject.SetActive(false);
+}
+
 host.ShowMenu();
+ShowNotices();
 Console.WriteLine("[ClientHost] raid on " + map.Key);
 host.StartRaid(map);
 HostGame.RunFor(raidSeconds);
+ShowNotices();
 host.EndRaid();
+ShowNotices();
 Console.WriteLine("[ClientHost] back in the menu after " + Time.frameCount + " frames");

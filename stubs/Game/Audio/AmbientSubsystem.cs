@@ -56,6 +56,15 @@ namespace Audio.AmbientSubsystem
         public AudioSource Source => GetComponent<AudioSource>();
         public bool IsPlaying { get; private set; }
 
+        // A player prepares itself when it first becomes active: its fader and the silent clip it
+        // schedules between sounds. A player that never becomes active has neither.
+        protected virtual void Awake()
+        {
+            if (Source == null) return;
+            if (Fader == null) Fader = new AmbientVolumeFader(Source);
+            if (EmptyClip == null) EmptyClip = AudioClip.Create(name + " empty", 1, 1, 44100, false);
+        }
+
         public float GetBaseVolume() => Mathf.Clamp01(_volume);
 
         public virtual void Play()

@@ -14,7 +14,8 @@ public enum EOcclusionTest { None, Raycast, LineOfSight, ContinuousPropagation }
 
 public partial class BetterAudio : MonoBehaviourSingleton<BetterAudio>
 {
-    public enum AudioSourceGroupType { Character, Environment, Gunshots, Collisions, Nonspatial, InteractiveObjects, Weather }
+    // The plugin reads the Environment group at index 4 (SpectatorCrowdBed, NoiseProbe).
+    public enum AudioSourceGroupType { Character, Gunshots, Collisions, Nonspatial, Environment, InteractiveObjects, Weather }
 
     public partial interface ISourceGroup
     {

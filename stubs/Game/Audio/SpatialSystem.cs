@@ -50,6 +50,25 @@ namespace Audio.SpatialSystem
         public Task Initialize(CancellationToken token, IProgress<float> progress)
         {
             token.ThrowIfCancellationRequested();
+            // Registers the rooms and portals of the loaded cross-scene groups and loads the bake
+            // named by the location info into the process-wide data container. The stand-in's bake
+            // is JSON: {"room_pairs": [{"id": n, "routes": [portal ids...]}, ...]}.
+            var data = EFT.DataProviding.DataProvider.GetData<SpatialAudioDataContainer>();
+            if (data == null) EFT.DataProviding.DataProvider.SetData(data = new SpatialAudioDataContainer());
+            data.RoomsByID.Clear(); data.PortalsByID.Clear(); data.RoomPairsByID.Clear(); data.RoutesDataCount = 0;
+            foreach (var group in SpatialAudioCrossSceneGroup.AllCrossGroups)
+            {
+                foreach (var room in group.AudioRooms) if (room != null && room.IsValid) data.RoomsByID[room.ID] = room;
+                foreach (var portal in group.AudioPortals) if (portal != null) data.PortalsByID[portal.ID] = portal;
+            }
+            string bake = _locationInfo != null ? _locationInfo.relativeBakeDataPath : null;
+            if (!string.IsNullOrEmpty(bake))
+            {
+                var root = Newtonsoft.Json.Linq.JObject.Parse(System.IO.File.ReadAllText(bake));
+                foreach (var pair in root["room_pairs"])
+                    data.RoomPairsByID.Add((int)pair["id"], new RoomPairData { Routes = pair["routes"].ToObject<int[]>() });
+                data.RoutesDataCount = data.RoomPairsByID.Count;
+            }
             progress?.Report(1f);
             Initialized = true;
             return Task.CompletedTask;

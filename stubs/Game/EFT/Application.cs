@@ -16,6 +16,11 @@ namespace EFT
     public partial class AbstractGame : MonoBehaviour
     {
         public GameStatus Status { get; set; } = GameStatus.Created;
+
+        // The running raid is the game's Singleton<AbstractGame> while it exists.
+        private void Awake() => Singleton<AbstractGame>.Create(this);
+
+        private void OnDestroy() => Singleton<AbstractGame>.Release(this);
     }
 
     public partial class EftGamePlayerOwner { }

@@ -155,6 +155,8 @@ public partial class ObservedCullingManager : MonoBehaviour
     {
         if (!Comfort.Common.Singleton<ObservedCullingManager>.Instantiated) Comfort.Common.Singleton<ObservedCullingManager>.Create(this);
     }
+
+    private void OnDestroy() => Comfort.Common.Singleton<ObservedCullingManager>.Release(this);
 }
 
 public partial class EnvironmentManagerBase : MonoBehaviour
@@ -269,7 +271,9 @@ public partial class DistantShadow : MonoBehaviour
     }
 }
 
-// Photographs the scene from above into a depth texture (the rain cover mask).
+// Photographs the scene from above into a depth texture (the rain cover mask): the orthographic
+// camera looks down over the level's RainBounds, its near plane at their top, its far plane at their
+// bottom. Rendering is a no-op: the texture holds what the host writes into it.
 public partial class DepthPhotograper : MonoBehaviour
 {
     public Camera DepthCamera;
@@ -290,6 +294,12 @@ public partial class DepthPhotograper : MonoBehaviour
         DepthCamera.renderingPath = RenderingPath.Forward;
         DepthCamera.targetTexture = _depthRT;
         DepthCamera.transform.rotation = Quaternion.Euler(90f, 0f, 0f);
+        if (!Comfort.Common.Singleton<LevelSettings>.Instantiated) return;
+        Bounds bounds = Comfort.Common.Singleton<LevelSettings>.Instance.RainBounds;
+        DepthCamera.transform.position = new Vector3(bounds.center.x, bounds.max.y + 1f, bounds.center.z);
+        DepthCamera.orthographicSize = Mathf.Max(bounds.extents.x, bounds.extents.z);
+        DepthCamera.nearClipPlane = 1f;
+        DepthCamera.farClipPlane = bounds.size.y + 1f;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine (audio half): AudioListener, AudioSettings and the audio filter
-// components (settings as data). There is no sound device: the output is silence and dspTime is
-// the process's own clock.
+// components (settings as data). There is no sound device: the output is silence (also as the
+// listener's filter callbacks receive it, once per engine frame) and dspTime is the process's own clock.
 using System;
 using System.Diagnostics;
 
@@ -19,6 +19,36 @@ namespace UnityEngine
         {
             CheckOutputRequest(samples, channel);
             Array.Clear(samples, 0, samples.Length);
+        }
+
+        private static double _unfiltered;
+
+        /// <summary>The audio thread's filter pass, run once per engine frame: each dspBufferSize
+        /// frames of the mix (silence) go through OnAudioFilterRead(data, channels) of the
+        /// behaviours on the active listener's object, as the engine delivers them.</summary>
+        internal static void RunFilterReads(float deltaTime)
+        {
+            AudioConfiguration config = AudioSettings.GetConfiguration();
+            int block = config.dspBufferSize > 0 ? config.dspBufferSize : 1024;
+            int channels = AudioSettings.ChannelCount(config.speakerMode);
+            _unfiltered += deltaTime * (double)AudioSettings.outputSampleRate;
+            AudioListener listener = null;
+            foreach (AudioListener l in Object.FindObjectsOfType<AudioListener>()) if (l.isActiveAndEnabled) { listener = l; break; }
+            var targets = new System.Collections.Generic.List<(MonoBehaviour, System.Reflection.MethodInfo)>();
+            if (listener != null)
+                foreach (MonoBehaviour b in listener.GetComponents<MonoBehaviour>())
+                {
+                    System.Reflection.MethodInfo m = b != null && b.isActiveAndEnabled ? b.GetType().GetMethod("OnAudioFilterRead",
+                        System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic,
+                        null, new[] { typeof(float[]), typeof(int) }, null) : null;
+                    if (m != null) targets.Add((b, m));
+                }
+            for (; _unfiltered >= block; _unfiltered -= block)
+                foreach (var (b, m) in targets)
+                {
+                    try { m.Invoke(b, new object[] { new float[block * channels], channels }); }
+                    catch (System.Reflection.TargetInvocationException ex) { Debug.LogException(ex.InnerException ?? ex); }
+                }
         }
 
         internal static void CheckOutputRequest(float[] samples, int channel)

@@ -1,8 +1,12 @@
 // Stand-in for the Unity engine's player loop and input: the host-facing API in
-// UnityEngine.StandIn (EngineLoop.RunFrame, HostInput) plus Time and Input.
+// UnityEngine.StandIn (EngineLoop.RunFrame, HostInput) plus Time and Input, and the main
+// thread's synchronization context: an await on the main thread continues in a later frame on
+// the main thread, as in the engine.
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Threading;
 
 namespace UnityEngine.StandIn
 {
@@ -15,6 +19,31 @@ namespace UnityEngine.StandIn
         /// <summary>Raised at the end of each frame, after destruction (hosts hook checks here).</summary>
         public static event Action FrameEnded;
 
+        private static readonly MainThreadContext Context = new MainThreadContext();
+
+        /// <summary>Makes the calling thread the engine's main thread: awaits on it continue in the frame loop.</summary>
+        public static void EnterMainThread()
+        {
+            if (SynchronizationContext.Current != Context) SynchronizationContext.SetSynchronizationContext(Context);
+        }
+
+        private sealed class MainThreadContext : SynchronizationContext
+        {
+            private readonly ConcurrentQueue<(SendOrPostCallback Callback, object State)> _posted = new ConcurrentQueue<(SendOrPostCallback, object)>();
+
+            public override void Post(SendOrPostCallback d, object state) => _posted.Enqueue((d, state));
+
+            /// <summary>Runs what was posted before this frame's turn; later posts wait for the next frame.</summary>
+            public void Run()
+            {
+                for (int count = _posted.Count; count > 0 && _posted.TryDequeue(out var work); count--)
+                {
+                    try { work.Callback(work.State); }
+                    catch (Exception ex) { Debug.LogException(ex); }
+                }
+            }
+        }
+
         /// <summary>
         /// Runs one frame: advances Time, processes queued async scene loads/unloads, runs pending
         /// Start, Update, coroutines, Invoke, LateUpdate, OnGUI, end-of-frame coroutines, and the
@@ -23,16 +52,19 @@ namespace UnityEngine.StandIn
         public static void RunFrame(float deltaTime)
         {
             if (deltaTime < 0f) throw new ArgumentOutOfRangeException(nameof(deltaTime));
+            EnterMainThread();
             Time.Advance(deltaTime);
             HostInput.BeginFrame();
 
             SceneRegistry.ProcessQueue();
+            Context.Run();
             Lifecycle.RunStarts();
             Lifecycle.RunMessage("FixedUpdate");
             Lifecycle.RunMessage("Update");
             Coroutines.Run(endOfFrame: false);
             Invokes.Run();
             Lifecycle.RunMessage("LateUpdate");
+            AudioListener.RunFilterReads(deltaTime);
             Lifecycle.RunMessage("OnGUI");
             Coroutines.Run(endOfFrame: true);
             Lifecycle.FlushDestroyQueue();

@@ -45,6 +45,9 @@ namespace UnityEngine.StandIn
         {
             if (type.IsAbstract || !typeof(Component).IsAssignableFrom(type))
                 throw new ArgumentException("AddComponent asking for invalid type '" + type.FullName + "'");
+            // [RequireComponent] brings its components along first (a ParticleSystem its renderer).
+            foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
+                if (req.m_Type0 != null && go.GetComponent(req.m_Type0) == null) AddComponent(go, req.m_Type0);
             Component c = Construct(type, go);
             go.m_Components.Add(c);
             if (c is MonoBehaviour mb) Behaviours.Add(mb);

@@ -1,0 +1,780 @@
+using System.Security.Cryptography;
+using System.Text;
+using ArenaMapPort.Hosting;
+using ArenaMapPort.Shared;
+using Audio.AmbientSubsystem;
+using Audio.AmbientSubsystem.AmbientSplineEmitter;
+using Audio.SpatialSystem;
+using BepInEx.Configuration;
+using Comfort.Common;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using UnityEngine.Audio;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace ArenaMapPort.Client.Tests;
+
+/// <summary>Audio jobs A1–A8: the map ambience, spatial acoustics, reverb, rain, gate, spectator and
+/// puddle sounds, and the noise probe, each driven as the game and the host drive them.</summary>
+[Collection("client")]
+public class AudioTests
+{
+    private static HostGame Host => Client.Host;
+
+    // ---- the game's audio services for a raid (content the game ships) ----
+
+    private static readonly string[] Groups =
+    {
+        "Master/AmbientIn/CommonAmbInEffects", "Master/AmbientOut/CommonAmbOutEffects", "Master/CommonAmbOutBypass",
+        "Master/AmbientOut/PrecipitationAmbientOut", "Master/CommonAmbientEffects", "Master/ArenaGates", "Master/World",
+    };
+
+    internal static readonly string[] ReverbParameters = ("AmbientReverbVolume AmbientReverbDryLevel AmbientReverbMix AmbientReverbDelay AmbientReverbReflectDelay AmbientReverbReflectMix AmbientReverbRoomSize AmbientReverbDecayTime AmbientReverbDecayHFRatio AmbientReverbRoomLowFreqGain AmbientReverbLFReference AmbientReverbRoomHighFreqGain AmbientReverbHFReference DelayVolume DelayTime DelayDecayTime DelayWetmix DelayLowpassFilterFreq AmbientOutDelaySend AmbientOutReverbSend AmbCommonEffectsSend AmbientOutDayEffectsSend AmbientOutNightEffectsSend CommonAmbOutEffectsSend CommonAmbInEffectsSend DelayToReverbSendLevel").Split(' ');
+
+    /// <summary>BetterAudio with its master mixer (ambient parents muted, as the game keeps them
+    /// until an owner opens them), the season controller and the listener on the raid camera.</summary>
+    private sealed class GameAudio : IDisposable
+    {
+        public readonly BetterAudio Audio;
+        public readonly AudioMixer Master;
+        private readonly GameObject _seasons;
+
+        public GameAudio()
+        {
+            Master = AudioMixer.HostCreate("Master", Groups);
+            Master.HostExposeParameter("AmbientInVolume", -80f);
+            Master.HostExposeParameter("AmbientOutVolume", -80f);
+            foreach (string p in ReverbParameters) Master.HostExposeParameter(p, 0f);
+            Audio = new GameObject("BetterAudio").AddComponent<BetterAudio>();
+            Audio.Master = Master;
+            Audio.AmbientInMixer = Master.FindMatchingGroups("AmbientIn")[0];
+            Audio.CommonAmbientEffectsMixer = Master.FindMatchingGroups("CommonAmbientEffects")[0];
+            foreach (BetterAudio.SourceGroup pool in Audio.SourceGroups) pool.MixerGroup = Master.FindMatchingGroups("World")[0];
+            _seasons = new GameObject("Seasons");
+            _seasons.AddComponent<Seasons>();
+        }
+
+        /// <summary>The player's listener, on the raid's camera.</summary>
+        public void Listen(Vector3 at)
+        {
+            Host.Player.transform.position = at;
+            if (Host.Camera.GetComponent<AudioListener>() == null) Host.Camera.gameObject.AddComponent<AudioListener>();
+            if (Host.Camera.GetComponent<AudioListenerConsistencyManager>() == null) Host.Camera.gameObject.AddComponent<AudioListenerConsistencyManager>();
+        }
+
+        public void Dispose()
+        {
+            UnityEngine.Object.Destroy(Audio.gameObject);
+            UnityEngine.Object.Destroy(_seasons);
+            HostGame.RunFor(0.1f);
+        }
+    }
+
+    /// <summary>Runs a raid on the map with the game's audio; the raid always ends.</summary>
+    private static void Raid(ArenaMapDescriptor map, Action<ArenaMapDescriptor>? fill, Action<GameAudio> body, Action<Scene>? scripts = null)
+    {
+        if (scripts != null) SceneContent.Register(map.ScriptsSceneName, scripts);
+        var audio = new GameAudio();
+        try
+        {
+            Host.StartRaid(map, fill);
+            audio.Listen(new Vector3(0f, 1f, 0f));
+            body(audio);
+        }
+        finally
+        {
+            SceneContent.Unregister(map.ScriptsSceneName);
+            try { Host.EndRaid(); } finally { audio.Dispose(); }
+        }
+    }
+
+    private static void RunUntil(Func<bool> done, float seconds = 5f)
+    {
+        for (float t = 0f; t < seconds && !done(); t += HostGame.Frame) EngineLoop.RunFrame(HostGame.Frame);
+    }
+
+    private static ConfigEntry<T> Setting<T>(string section, string key)
+    {
+        Assert.True(Plugin.Instance.Settings.TryGetEntry(new ConfigDefinition(section, key), out ConfigEntry<T> entry), section + "/" + key);
+        return entry;
+    }
+
+    internal static string Hex(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
+
+    /// <summary>A 16-bit PCM WAV file of a tone.</summary>
+    internal static byte[] Wav(int channels, int rate, int frames, float amplitude = 0.3f)
+    {
+        var data = new byte[frames * channels * 2];
+        for (int i = 0; i < frames; i++)
+            for (int c = 0; c < channels; c++)
+            {
+                short s = (short)(Math.Sin(i * 2 * Math.PI * 220 / rate) * amplitude * 32767);
+                data[(i * channels + c) * 2] = (byte)s; data[(i * channels + c) * 2 + 1] = (byte)(s >> 8);
+            }
+        using var ms = new MemoryStream();
+        using var w = new BinaryWriter(ms);
+        w.Write(Encoding.ASCII.GetBytes("RIFF")); w.Write(36 + data.Length); w.Write(Encoding.ASCII.GetBytes("WAVEfmt "));
+        w.Write(16); w.Write((short)1); w.Write((short)channels); w.Write(rate); w.Write(rate * channels * 2);
+        w.Write((short)(channels * 2)); w.Write((short)16); w.Write(Encoding.ASCII.GetBytes("data")); w.Write(data.Length); w.Write(data);
+        w.Flush();
+        return ms.ToArray();
+    }
+
+    private static string DataDir(string relative)
+    {
+        string dir = Path.Combine(Client.PluginDir, relative);
+        if (Directory.Exists(dir)) Directory.Delete(dir, true);
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    // ---- A1 native ambience ----
+
+    /// <summary>The map's imported ambient graph as its bundle ships it: an inactive owned root,
+    /// one group per route with its players, the inactive and looping players the profile names.</summary>
+    private static GameObject AuthorAmbience(string mapKey, Scene scene)
+    {
+        AmbientAudioProfile profile = AmbientAudioProfiles.Get(mapKey);
+        var root = new GameObject(profile.RootName);
+        root.SetActive(false);
+        var inactive = new Queue<string>(profile.InactivePlayers);
+        var loops = new Queue<string>(profile.LoopPlayers);
+        int n = 0;
+        BaseAmbientSoundPlayer Player(Transform parent, bool active)
+        {
+            string name = active ? (loops.Count > 0 ? loops.Dequeue() : "amb" + n++) : inactive.Dequeue();
+            var go = new GameObject(name);
+            go.transform.SetParent(parent, false);
+            go.transform.localPosition = new Vector3(n, 0f, 0f);
+            go.SetActive(active);
+            var source = go.AddComponent<AudioSource>();
+            source.playOnAwake = false;
+            source.loop = profile.LoopPlayers.Contains(name);
+            source.clip = AudioClip.Create(name, 44100, 1, 44100, false);
+            var player = go.AddComponent<AmbientSoundPlayer>();
+            player._volume = 0.5f;
+            player._maxDistance = 20f;
+            return player;
+        }
+        foreach (AmbientGroupRoute route in profile.Routes)
+        {
+            var g = new GameObject(route.GroupName);
+            g.transform.SetParent(root.transform, false);
+            var group = g.AddComponent<AmbientSoundPlayerGroup>();
+            int actives = route.Members;
+            if (profile.GroupsListInactivePlayers && route == profile.Routes[profile.Routes.Count - 1])
+                actives -= profile.InactivePlayers.Count;
+            for (int i = 0; i < route.Members; i++) group._soundPlayers.Add(Player(g.transform, i < actives));
+        }
+        while (inactive.Count > 0) Player(root.transform, false);
+        if (profile.HasShoreline)
+        {
+            var controller = new GameObject("Shoreline").AddComponent<AmbientSplineEmitterController>();
+            controller.transform.SetParent(root.transform, false);
+            var emitter = new GameObject("WaterEmitter").AddComponent<AmbientPlayerSplineMappedEmitter>();
+            emitter.transform.SetParent(controller.transform, false);
+            var zoneObject = new GameObject("Zone");
+            zoneObject.transform.SetParent(controller.transform, false);
+            var zone = zoneObject.AddComponent<SoundAmbientZoneCalculator>();
+            zone._spline = controller.transform;
+            zone._splineEmitter = emitter;
+        }
+        return root;
+    }
+
+    [Theory]
+    [InlineData("arena_equator", 23, "AmbientInVolume")]
+    [InlineData("arena_bay5", 24, "AmbientOutVolume")]
+    [InlineData("arena_airpit", 26, "AmbientInVolume")]
+    [InlineData("arena_bowl", 29, "AmbientOutVolume")]
+    public void A1_NativeAmbienceStartsOnceTheRaidStartsAndStopsOnUnload(string mapKey, int started, string bus)
+    {
+        _ = Host;
+        ArenaMapDescriptor map = ArenaMapRegistry.All.Single(m => m.Key == mapKey);
+        int mark = Client.Mark;
+        AudioMixer? master = null;
+        Raid(map, null, audio =>
+        {
+            master = audio.Master;
+            RunUntil(() => Client.Logged(mark, "[NativeAudio] ready"));
+            Assert.Contains(Client.Since(mark), l => l.StartsWith($"[NativeAudio] ready players=") && l.Contains($" started={started} ") && l.Contains("map=" + mapKey));
+            // The lease opened the muted parent bus; the players play on their native lanes.
+            Assert.True(audio.Master.GetFloat(bus, out float db) && db == 0f);
+            var playing = UnityEngine.Object.FindObjectsOfType<AmbientSoundPlayer>().Where(p => p.IsPlaying).ToArray();
+            Assert.Equal(started, playing.Length);
+            Assert.All(playing, p => Assert.NotNull(p.Source.outputAudioMixerGroup));
+            // Live settings reach the running players.
+            var range = Setting<float>("Audio (" + mapKey + ")", "AmbientRangeMultiplier");
+            float before = range.Value;
+            try
+            {
+                range.Value = 8f;
+                Assert.All(playing, p => Assert.Equal(160f, p.Source.maxDistance, 3));
+            }
+            finally { range.Value = before; }
+        }, scene => { AuthorAmbience(mapKey, scene); });
+        Assert.True(Client.Logged(mark, "[NativeAudio] stopped ownedPlayers="));
+        Assert.True(master!.GetFloat(bus, out float after));
+        Assert.Equal(-80f, after);
+    }
+
+    [Fact]
+    public void A1_AGraphThatDiffersFromTheProfileIsRefused()
+    {
+        _ = Host;
+        int mark = Client.Mark;
+        Raid(ArenaMapRegistry.AirPit, null, audio => RunUntil(() => false, 1f), scene =>
+        {
+            GameObject root = AuthorAmbience("arena_airpit", scene);
+            // One player more than the census.
+            var extra = new GameObject("stray");
+            extra.transform.SetParent(root.transform.Find("CommonAmbientOutGroup"), false);
+            extra.AddComponent<AudioSource>();
+            extra.AddComponent<AmbientSoundPlayer>();
+        });
+        Assert.True(Client.Logged(mark, "[NativeAudio] invalid imported graph map=arena_airpit; refusing playback: native graph census mismatch"));
+        Assert.False(Client.Logged(mark, "[NativeAudio] ready"));
+    }
+
+    // ---- A2 native spatial acoustics, A3 room reverb ----
+
+    private static JObject FileEntry(string dir, string file, byte[] bytes)
+    {
+        File.WriteAllBytes(Path.Combine(dir, file), bytes);
+        return new JObject { ["file"] = file, ["bytes"] = bytes.Length, ["sha256"] = Hex(bytes) };
+    }
+
+    private static JArray V(float x, float y, float z) => new JArray(x, y, z);
+
+    /// <summary>A small acoustics package for the map: an outdoor yard (room 0) and a hall (room 1,
+    /// with a room tone) joined by one open door, its bake, and the 26-parameter mixer table.</summary>
+    internal static string AcousticsPackage(string mapKey, Action<JObject>? mutate = null)
+    {
+        string dir = DataDir(Path.Combine("acoustics", mapKey));
+        JObject tone = FileEntry(dir, "hall_tone.wav", Wav(1, 22050, 2205));
+        tone["channels"] = 1; tone["sampleRate"] = 22050; tone["frames"] = 2205;
+        JObject bake = FileEntry(dir, "bake.json", Encoding.UTF8.GetBytes("{\"room_pairs\":[{\"id\":1,\"routes\":[0]}]}"));
+        JObject Node(int id, string name, int? parent, JArray pos) => new JObject
+        {
+            ["id"] = id, ["name"] = name, ["parent_id"] = parent.HasValue ? new JValue(parent.Value) : JValue.CreateNull(), ["position"] = pos,
+            ["rotation"] = new JObject { ["x"] = 0, ["y"] = 0, ["z"] = 0, ["w"] = 1 }, ["scale"] = V(1, 1, 1), ["layer"] = 0, ["active_self"] = true,
+        };
+        JObject Ambient(string? roomTone) => new JObject
+        {
+            ["fade_in_seconds"] = 1, ["fade_out_seconds"] = 1, ["room_tone_volume"] = 0.6, ["room_tone"] = roomTone,
+            ["outdoor_ambient_volume"] = 1, ["outdoor_ambient_high_cut_freq"] = 22000, ["use_volume_range"] = false,
+            ["precipitation_volume"] = 0.5, ["precipitation_volume_range"] = new JArray(0, 1), ["reverb_preset"] = "Hall", ["reverb_send_volume"] = 0.5,
+        };
+        JObject Room(int id, int type, bool outdoor, float cx, string? roomTone, int other) => new JObject
+        {
+            ["id"] = id, ["node_id"] = 1 + id, ["room_id"] = id, ["priority"] = outdoor ? 0 : 1, ["wall_occlusion"] = 0.5, ["outdoor"] = outdoor,
+            ["isolated"] = false, ["type"] = type, ["fit_to_geometry"] = false, ["only_wired"] = false, ["room_size"] = 10,
+            ["bounds"] = new JObject { ["center"] = V(cx, 2, 0), ["extents"] = V(outdoor ? 50 : 5, 5, outdoor ? 50 : 5) },
+            ["area_ids"] = new JArray(id), ["ambient_data"] = Ambient(roomTone), ["path"] = outdoor ? "Yard" : "Hall", ["enabled"] = true,
+            ["connections"] = new JArray(new JObject { ["room_id"] = other, ["portal_ids"] = new JArray(0) }),
+        };
+        JObject Curve() => new JObject { ["keys"] = new JArray(new JObject { ["time"] = 0, ["value"] = 1, ["inSlope"] = 0, ["outSlope"] = 0, ["inWeight"] = 0, ["outWeight"] = 0, ["weightedMode"] = 0 }) };
+        JArray Values(float outdoor, float open, float closed) => new JArray(
+            new JObject { ["room_type"] = 4, ["value"] = outdoor }, new JObject { ["room_type"] = 1, ["value"] = open }, new JObject { ["room_type"] = 2, ["value"] = closed });
+        var handlers = new JObject();
+        string[] handlerNames = { "effects_sends", "delay", "reverb", "effects_volumes" };
+        for (int h = 0; h < 4; h++)
+            handlers[handlerNames[h]] = new JObject { ["parameters"] = new JArray(ReverbParameters.Where((_, i) => i % 4 == h)
+                .Select(p => new JObject { ["param_name"] = p, ["values"] = Values(-10f, -3f, -1f) })) };
+        var data = new JObject
+        {
+            ["schema_version"] = 1, ["map_key"] = mapKey, ["bake"] = bake,
+            ["systems"] = new JArray(new JObject
+            {
+                ["location_info"] = new JObject
+                {
+                    ["name"] = mapKey, ["rooms_count"] = 2, ["portals_count"] = 1, ["routes_count"] = 1, ["room_pairs_count"] = 1,
+                    ["max_routes_count"] = 1, ["max_route_portals_count"] = 1,
+                    ["bake_settings"] = new JObject { ["max_depth_indoor_to_indoor"] = 2, ["max_depth_indoor_to_outdoor"] = 2, ["max_depth_outdoor_to_outdoor"] = 2,
+                        ["max_distance_outdoor_to_outdoor"] = 100, ["max_distance_indoor_to_outdoor"] = 100, ["max_distance_indoor_to_indoor"] = 100 },
+                },
+                ["pools_config"] = new JObject { ["parallel_propagation_calculators_pre_cache_count"] = 1, ["combined_calculators_pre_cache_count"] = 1,
+                    ["transmission_calculators_pool_count"] = 1, ["pending_complete_calculators_count"] = 1 },
+            }),
+            ["groups"] = new JArray(new JObject { ["node_id"] = 0, ["room_ids"] = new JArray(0, 1), ["portal_ids"] = new JArray(0) }),
+            ["clips"] = new JArray(new JObject { ["id"] = "hall", ["name"] = "hall_tone", ["decoded"] = tone }),
+            ["nodes"] = new JArray(Node(0, "Group", null, V(0, 0, 0)), Node(1, "Yard", 0, V(0, 0, 0)), Node(2, "Hall", 0, V(60, 0, 0)), Node(3, "Door", 0, V(55, 1, 0))),
+            ["colliders"] = new JArray(
+                new JObject { ["id"] = 0, ["node_id"] = 1, ["center"] = V(0, 2, 0), ["size"] = V(100, 10, 100), ["is_trigger"] = true, ["enabled"] = true },
+                new JObject { ["id"] = 1, ["node_id"] = 2, ["center"] = V(0, 2, 0), ["size"] = V(10, 10, 10), ["is_trigger"] = true, ["enabled"] = true },
+                new JObject { ["id"] = 2, ["node_id"] = 3, ["center"] = V(0, 0, 0), ["size"] = V(1, 2, 0), ["is_trigger"] = true, ["enabled"] = true }),
+            ["areas"] = new JArray(
+                new JObject { ["id"] = 0, ["node_id"] = 1, ["collider_id"] = 0, ["validate_player_center_inside"] = false, ["enabled"] = true },
+                new JObject { ["id"] = 1, ["node_id"] = 2, ["collider_id"] = 1, ["validate_player_center_inside"] = false, ["enabled"] = true }),
+            ["rooms"] = new JArray(Room(0, 4, true, 0, null, 1), Room(1, 1, false, 60, "hall", 0)),
+            ["portals"] = new JArray(new JObject
+            {
+                ["id"] = 0, ["node_id"] = 3, ["portal_id"] = 0, ["transmission"] = 1, ["depth"] = 0.2, ["portal_name"] = "Door", ["fit_to_geometry"] = false,
+                ["auto_rotate"] = false, ["portal_type"] = 0, ["state"] = 0, ["collider_id"] = 2, ["traversal_max_cost"] = 10, ["to_outdoor"] = true,
+                ["open_envelope"] = Curve(), ["close_envelope"] = Curve(), ["open_fade_time"] = 0.2, ["close_fade_time"] = 0.2,
+                ["connected_room_ids"] = new JArray(0, 1), ["door_id"] = "", ["enabled"] = true, ["active_in_hierarchy"] = true,
+            }),
+            ["mixer_effects"] = new JObject { ["schema_version"] = 1, ["map_key"] = mapKey, ["handlers"] = handlers },
+        };
+        mutate?.Invoke(data);
+        File.WriteAllText(Path.Combine(dir, "spatial-audio.json"), data.ToString());
+        return dir;
+    }
+
+    /// <summary>The game's raid-start calls on its spatial audio system.</summary>
+    private static SpatialAudioSystem InitializeSpatialAudio()
+    {
+        SpatialAudioSystem system = SpatialAudioSystem.CreateSpatialAudioSystem();
+        System.Threading.Tasks.Task init = system.Initialize(CancellationToken.None, null);
+        RunUntil(() => init.IsCompleted);
+        Assert.True(init.IsCompletedSuccessfully);
+        return system;
+    }
+
+    [Fact]
+    public void A2_NativeSpatialAudioBuildsThePackageGraphPlaysRoomTonesAndReleases()
+    {
+        _ = Host;
+        int mark = Client.Mark;
+        string dir = AcousticsPackage("arena_bay5");
+        try
+        {
+            Raid(ArenaMapRegistry.Bay5, null, audio =>
+            {
+                SpatialAudioSystem system = InitializeSpatialAudio();
+                Assert.True(Client.Logged(mark, "[Acoustics] arena_bay5: prepared rooms=2, portals=1, bake pairs=1, routes=1"));
+                Assert.True(Client.Logged(mark, "[Acoustics] arena_bay5: native initialized; valid rooms=2"));
+                Assert.True(SpatialAudioSystem.Initialized);
+                // The listener walks into the hall: its tone plays on the opened indoor bus.
+                audio.Listen(new Vector3(60f, 1f, 0f));
+                RunUntil(() => UnityEngine.Object.FindObjectsOfType<BetterSource>().Any(s => s.source1.isPlaying && s.source1.clip?.name == "hall_tone"));
+                Assert.Equal("Hall", system.ListenerCurrentRoom.Name);
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<BetterSource>(), s => s.source1.isPlaying && s.source1.clip?.name == "hall_tone");
+                Assert.True(audio.Master.GetFloat("AmbientInVolume", out float db) && db == 0f);
+            });
+            Assert.True(Client.Logged(mark, "[Acoustics] arena_bay5: owned acoustic graph released (initialized=True)"));
+            Assert.False(SpatialAudioSystem.Initialized);
+            Assert.Null(NativeSpatialAudio.Current);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Theory]
+    [InlineData("hash", "package hash: ")]
+    [InlineData("identity", "package identity")]
+    [InlineData("trigger", "acoustic collider must be a trigger")]
+    [InlineData("portal", "active portal requires two source rooms")]
+    public void A2_ABadPackageIsRefusedAndTheRaidPlaysUnoccluded(string fault, string message)
+    {
+        _ = Host;
+        int mark = Client.Mark;
+        string dir = AcousticsPackage("arena_bay5", data =>
+        {
+            if (fault == "hash") data["bake"]!["sha256"] = new string('0', 64);
+            if (fault == "identity") data["map_key"] = "arena_bowl";
+            if (fault == "trigger") data["colliders"]![1]!["is_trigger"] = false;
+            if (fault == "portal") data["portals"]![0]!["connected_room_ids"] = new JArray(0);
+        });
+        try
+        {
+            Raid(ArenaMapRegistry.Bay5, null, audio =>
+            {
+                SpatialAudioSystem system = InitializeSpatialAudio();
+                Assert.Contains(Client.Since(mark), l => l.StartsWith("[Acoustics] Preparation rejected; using unoccluded fallback") && l.Contains(message));
+                Assert.True(Client.Logged(mark, "[RaidFix] skipped SpatialAudioSystem.Initialize"));
+                Assert.False(SpatialAudioSystem.Initialized);
+                Assert.Null(NativeSpatialAudio.Current);
+                Assert.Empty(UnityEngine.Object.FindObjectsOfType<SpatialAudioRoom>());
+                // The raid-start guards: the system has its defaults, occlusion asks answer "not registered"
+                // and an interactive object's occlusion is skipped instead of throwing.
+                Assert.NotNull(system.OcclusionSettings);
+                Assert.NotNull(system.poolsConfig);
+                var source = audio.Audio.GetSource(BetterAudio.AudioSourceGroupType.Environment, true, true);
+                Assert.Equal(-1, system.ProcessSourceOcclusion(source.gameObject, source, EOcclusionTest.ContinuousPropagation, 50f, Vector3.zero, false));
+                system.ProcessInteractiveObjectOcclusion(source.gameObject, source);
+            });
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    // ---- A5 gate sounds, A4 precipitation layers ----
+
+    /// <summary>The transform at a '/' path of a loaded scene, made where missing.</summary>
+    private static Transform Node(string scene, string path, Vector3 local, Vector3 euler)
+    {
+        Scene s = SceneManager.GetSceneByName(scene);
+        string[] names = path.Split('/');
+        Transform cur = s.GetRootGameObjects().FirstOrDefault(g => g.name == names[0])?.transform!;
+        if (cur == null) { cur = new GameObject(names[0]).transform; SceneManager.MoveGameObjectToScene(cur.gameObject, s); }
+        foreach (string name in names.Skip(1))
+        {
+            Transform? next = Enumerable.Range(0, cur.childCount).Select(cur.GetChild).FirstOrDefault(c => c.name == name);
+            if (next == null) { next = new GameObject(name).transform; next.SetParent(cur, false); }
+            cur = next;
+        }
+        cur.localPosition = local;
+        cur.localEulerAngles = euler;
+        return cur;
+    }
+
+    [Fact]
+    public void A5_ReleasedSpawnGatesPlayTheirPackagedSounds()
+    {
+        _ = Host;
+        string dir = DataDir(Path.Combine("gate-sounds", "arena_airpit"));
+        byte[] wav = Wav(1, 22050, 4410);
+        File.WriteAllBytes(Path.Combine(dir, "booth.wav"), wav);
+        File.WriteAllText(Path.Combine(dir, "gate-sounds.json"), new JObject
+        {
+            ["schema_version"] = 1, ["map_key"] = "arena_airpit",
+            ["clips"] = new JArray(new JObject { ["id"] = "booth", ["file"] = "booth.wav", ["channels"] = 1, ["sampleRate"] = 22050,
+                ["frames"] = 4410, ["bytes"] = wav.Length, ["fit"] = new JObject { ["mode"] = "as_is" } }),
+            ["rows"] = new JArray(new JObject { ["barrier"] = "PASSPORT_CONTROL_DOORS", ["part"] = null, ["clip"] = "booth", ["origin"] = "booth door",
+                ["emitter"] = V(0, 1, 2), ["source_volume"] = 1, ["player_volume"] = 1, ["min_distance"] = 1, ["max_distance"] = 40, ["mixer_db"] = -15, ["pitch"] = 1 }),
+        }.ToString());
+        try
+        {
+            Raid(ArenaMapRegistry.AirPit, _ =>
+            {
+                // The booth door as its descriptor row poses it, closed.
+                Transform door = Node("Arena_AirPit_ShootOut", "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)", new Vector3(-0.481f, -3.23f, 3.099f), new Vector3(-90f, 0f, 0f));
+                door.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.1f);
+            }, audio =>
+            {
+                int mark = Client.Mark;
+                SpawnGates.Release();
+                HostGame.RunFor(0.2f);
+                Assert.True(Client.Logged(mark, "[GateSounds] released 1 part(s): 1 sound row(s), 1 playing"), string.Join("\n", Client.Since(mark)));
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<BetterSource>(), s => s.source1.isPlaying && s.source1.clip?.name == "ArenaMapPort gate booth");
+            });
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void A4_PrecipitationPlaysTheBanksRainLayerWhileItRains()
+    {
+        _ = Host;
+        var bank = ScriptableObject.CreateInstance<Audio.AmbientSubsystem.Data.PrecipitationSoundStorageSO>();
+        foreach (ESeasonStatus season in Enum.GetValues<ESeasonStatus>())
+            foreach (RainController.ERainIntensity intensity in new[] { RainController.ERainIntensity.Light, RainController.ERainIntensity.Moderate, RainController.ERainIntensity.Heavy })
+                foreach (Audio.ClientAudioSettings.EnvironmentType environment in Enum.GetValues<Audio.ClientAudioSettings.EnvironmentType>())
+                    bank.Entries.Add(new() { Season = season, Intensity = intensity, Environment = environment,
+                        Clip = AudioClip.Create($"rain {intensity} {environment}", 44100, 1, 44100, false) });
+        int mark = Client.Mark;
+        try
+        {
+            Raid(ArenaMapRegistry.Bowl, null, audio =>
+            {
+                RainController.IntensityType = RainController.ERainIntensity.Heavy;
+                RainController.Intensity = 1f;
+                RunUntil(() => UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.isPlaying && s.clip?.name.StartsWith("rain Heavy") == true && s.volume > 0.5f));
+                Assert.True(Client.Logged(mark, "[RainAudio] arena_bowl: ready"), string.Join("\n", Client.Since(mark)));
+                Assert.Contains(UnityEngine.Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying && s.clip?.name.StartsWith("rain Heavy") == true && s.volume > 0.5f);
+                // The rain stops: both layers fade to silence.
+                RainController.IntensityType = RainController.ERainIntensity.Undefined;
+                RunUntil(() => !UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.isPlaying && s.clip?.name.StartsWith("rain") == true));
+                Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying && s.clip?.name.StartsWith("rain") == true);
+            });
+            Assert.True(Client.Logged(mark, "[RainAudio] arena_bowl: released four sources and ambient bus leases"));
+        }
+        finally
+        {
+            RainController.IntensityType = RainController.ERainIntensity.Undefined;
+            RainController.Intensity = 0f;
+            UnityEngine.Object.DestroyImmediate(bank);
+        }
+    }
+
+    // ---- A6 spectator calls and crowd bed ----
+
+    private static JObject SpectatorClip(string dir, string name, int frames)
+    {
+        byte[] wav = Wav(1, 44100, frames, 0.1f);
+        File.WriteAllBytes(Path.Combine(dir, name + ".wav"), wav);
+        return new JObject { ["name"] = name, ["file"] = name + ".wav", ["sha256"] = Hex(wav), ["channels"] = 1, ["sample_rate"] = 44100, ["frames"] = frames, ["bytes"] = wav.Length };
+    }
+
+    [Fact]
+    public void A6_SpectatorCallsAndCrowdBedPlayAroundTheStands()
+    {
+        _ = Host;
+        string acoustics = AcousticsPackage("arena_bay5");
+        string dir = DataDir("spectator-audio");
+        var clips = new JArray(Enumerable.Range(0, 13).Select(i => SpectatorClip(dir, $"arena_fan{7 + i % 7}_participating_{i / 7 + 1:00}", 22050)));
+        JObject bed = SpectatorClip(dir, "arena_fans_ambient_postmatch", 441000);
+        bed["seam_crossfade_ms"] = 200;
+        File.WriteAllText(Path.Combine(dir, "spectator-audio.json"),
+            new JObject { ["schema"] = 1, ["trigger"] = 1123, ["bank"] = "Participating", ["clips"] = clips, ["bed"] = bed }.ToString());
+        int mark = Client.Mark;
+        try
+        {
+            Raid(ArenaMapRegistry.Bay5, null, audio =>
+            {
+                InitializeSpatialAudio();
+                // The crowd as ArenaSpectators hands it over: its fans' head positions.
+                var crowd = new GameObject("crowd").AddComponent<ArenaSpectators>();
+                crowd.MapKey = "arena_bay5";
+                EFT.GamePlayerOwner.MyPlayer = Host.Player; // the game's owner of the local player
+                try
+                {
+                    var fans = new[] { new Vector3(8f, 2f, 0f), new Vector3(-8f, 2f, 0f), new Vector3(0f, 2f, 8f), new Vector3(0f, 2f, -8f) };
+                    SpectatorAudio.Create(crowd, fans);
+                    SpectatorCrowdBed.Create(crowd, fans);
+                    Assert.False(Client.Logged(mark, "unavailable"), string.Join("\n", Client.Since(mark)));
+                    Assert.True(SpectatorCrowd.IsAvailable);
+                    RunUntil(() => SpectatorAudio.Current!.PlaybackCount > 0, 12f);
+                        Assert.Contains(UnityEngine.Object.FindObjectsOfType<BetterSource>(), s => s.source1.isPlaying && s.source1.clip?.name.StartsWith("ArenaMapPort spectator arena_fan") == true);
+                    AudioSource stand = UnityEngine.Object.FindObjectsOfType<AudioSource>().First(s => s.isPlaying && s.clip?.name == "ArenaMapPort crowd bed");
+                    // A mode plugin excites the crowd: the murmur swells.
+                    float calm = stand.volume;
+                    SpectatorCrowd.SetExcitement(1f);
+                    HostGame.RunFor(3f);
+                    Assert.True(stand.volume > calm, $"{calm} -> {stand.volume}");
+                }
+                finally { SpectatorCrowd.SetExcitement(0f); UnityEngine.Object.Destroy(crowd.gameObject); EFT.GamePlayerOwner.MyPlayer = null; HostGame.RunFor(0.1f); }
+                Assert.False(SpectatorCrowd.IsAvailable);
+            });
+        }
+        finally { Directory.Delete(dir, true); Directory.Delete(acoustics, true); }
+    }
+
+    // ---- A8 the noise probe in developer mode ----
+
+    private static void DeveloperMode(bool on)
+    {
+        var config = new ConfigFile(Path.Combine(Client.Root, "a48-dev-" + on + ".cfg"), false);
+        config.Bind("General", "DeveloperMode", false).Value = on;
+        DeveloperOptions.Install(config);
+        Assert.Equal(on, DeveloperOptions.Enabled);
+    }
+
+    [Fact]
+    public void A8_NoiseProbeArmsMarksCapturesAWavAndRunsItsSelfTest()
+    {
+        _ = Host;
+        DeveloperMode(true);
+        var mode = Setting<NoiseProbeMode>("Audio diagnostics", "NoiseProbe");
+        var selfTest = Setting<bool>("Audio diagnostics", "NoiseProbeSelfTest");
+        int mark = Client.Mark;
+        try
+        {
+            NoiseProbe.Install(); // as Plugin.Awake does with DeveloperMode on
+            Raid(ArenaMapRegistry.Equator, null, audio =>
+            {
+                mode.Value = NoiseProbeMode.Capture;
+                selfTest.Value = true;
+                RunUntil(() => Client.Logged(mark, "[NoiseProbe] armed mode=Capture map=arena_equator"));
+                Assert.True(NoiseProbe.Armed, string.Join("\n", Client.Since(mark)));
+                // The self-test plays its four bursts and reports what the detector saw.
+                RunUntil(() => Client.Since(mark).Count(l => l.StartsWith("[NoiseProbe] selftest -")) == 4, 12f);
+                Assert.Equal(4, Client.Since(mark).Count(l => l.StartsWith("[NoiseProbe] selftest -")));
+                Assert.True(Client.Logged(mark, "[NoiseProbe] selftest done "));
+                Assert.False(selfTest.Value);
+                // "I just heard it": the mark dumps the window and exports the mix.
+                HostInput.Press(KeyCode.Pause);
+                HostGame.RunFor(HostGame.Frame * 2);
+                HostInput.Release(KeyCode.Pause);
+                Assert.True(Client.Logged(mark, "[NoiseProbe] MARK #1"));
+                RunUntil(() => Client.Logged(mark, "[NoiseProbe] capture wav="), 5f);
+                Assert.True(Client.Logged(mark, "[NoiseProbe] capture wav="), string.Join("\n", Client.Since(mark).Where(l => l.Contains("Noise"))));
+                string line = Client.Since(mark).First(l => l.StartsWith("[NoiseProbe] capture wav="));
+                string wav = line.Substring("[NoiseProbe] capture wav=".Length).Split(".wav ")[0] + ".wav";
+                byte[] bytes = File.ReadAllBytes(wav);
+                Assert.Equal("RIFF", Encoding.ASCII.GetString(bytes, 0, 4));
+                Assert.True(bytes.Length > 44);
+                Assert.Contains("MARK #1", File.ReadAllText(Path.ChangeExtension(wav, ".txt")));
+                File.Delete(wav); File.Delete(Path.ChangeExtension(wav, ".txt"));
+            });
+            Assert.True(Client.Logged(mark, "[NoiseProbe] disarmed (raid ended)"));
+        }
+        finally
+        {
+            mode.Value = NoiseProbeMode.Off;
+            selfTest.Value = false;
+            HostGame.RunFor(0.1f);
+            DeveloperMode(false);
+        }
+    }
+
+    // ---- A8 rules: the noise detector and the capture policy ----
+
+    [Theory]
+    [InlineData("quiet", null)]
+    [InlineData("burst", "Peak")]
+    [InlineData("clip", "Clip")]
+    [InlineData("zeros", "Dropout")]
+    public void A8_NoiseDetectorReportsWhatStandsOutOfTheBackground(string event_, string? expected)
+    {
+        var detector = new NoiseDetector();
+        var random = new System.Random(7);
+        var kinds = new List<NoiseKind>();
+        double now = 0;
+        void Feed(Func<int, float> sample)
+        {
+            var block = new NoiseBlock();
+            block.Reset();
+            var buffer = Enumerable.Range(0, 1024).Select(sample).ToArray();
+            block.AddChannel(0, buffer, 0, 1, buffer.Length);
+            block.Finish();
+            int n = detector.Process(block, now += detector.BlockSeconds);
+            for (int i = 0; i < n; i++) kinds.Add(detector.Hits[i].Kind);
+        }
+        Func<int, float> background = _ => (float)(random.NextDouble() * 2 - 1) * 0.01f;
+        while (now < 4.0) Feed(background); // past the settling time, background learnt
+        Assert.Empty(kinds);
+        for (int b = 0; b < 3; b++)
+            Feed(event_ switch
+            {
+                "burst" => _ => (float)(random.NextDouble() * 2 - 1) * 0.5f,
+                "clip" => i => i % 2 == 0 ? 1f : -1f,
+                "zeros" => _ => 0f,
+                _ => background,
+            });
+        for (int b = 0; b < 30; b++) Feed(background);
+        int flushed = detector.Flush(now);
+        for (int i = 0; i < flushed; i++) kinds.Add(detector.Hits[i].Kind);
+        if (expected == null) Assert.Empty(kinds);
+        else Assert.Contains(expected, kinds.Select(k => k.ToString()));
+    }
+
+    [Fact]
+    public void A8_CapturePolicySpacesCapsAndExtendsCaptures()
+    {
+        var policy = new NoiseCapturePolicy();
+        policy.BeginRaid();
+        const long Free = 1L << 40;
+        Assert.Equal(NoiseCaptureDecision.Refuse, policy.Request(0, false, false, 100L << 20, out string reason));
+        Assert.Equal("disk", reason);
+        Assert.Equal(NoiseCaptureDecision.Start, policy.Request(0, true, false, -1, out _)); // unknown free space: no disk check
+        policy.Started(0, true);
+        Assert.Equal(NoiseCaptureDecision.Extend, policy.Request(2, false, true, Free, out _));
+        Assert.Equal(NoiseCaptureDecision.Refuse, policy.Request(2, true, true, Free, out reason));
+        Assert.Equal("busy", reason);
+        Assert.Equal(NoiseCaptureDecision.Refuse, policy.Request(4, false, false, Free, out reason));
+        Assert.Equal("spacing", reason);
+        double t = 0;
+        for (int i = 1; i < 3; i++) { t += 10; Assert.Equal(NoiseCaptureDecision.Start, policy.Request(t, true, false, Free, out _)); policy.Started(t, true); }
+        t += 10;
+        Assert.Equal(NoiseCaptureDecision.Refuse, policy.Request(t, true, false, Free, out reason));
+        Assert.Equal("autocap", reason);
+        for (int i = 3; i < NoiseCapturePolicy.MaxPerRaid; i++) { t += 10; Assert.Equal(NoiseCaptureDecision.Start, policy.Request(t, false, false, Free, out _)); policy.Started(t, false); }
+        Assert.Equal(NoiseCaptureDecision.Refuse, policy.Request(t + 10, false, false, Free, out reason));
+        Assert.Equal("raidcap", reason);
+        policy.BeginRaid();
+        Assert.Equal(NoiseCaptureDecision.Start, policy.Request(t + 10, false, false, Free, out _));
+        // Oldest files go until the captures fit the cap with the incoming one.
+        Assert.Equal(1, NoiseCapturePolicy.PlanDeletions(new[] { 30L << 20, 20L << 20, 10L << 20 }, 20L << 20));
+        Assert.Equal(0, NoiseCapturePolicy.PlanDeletions(new[] { 10L << 20 }, 20L << 20));
+        Assert.Equal(2, NoiseCapturePolicy.PlanDeletions(new[] { 1L, 2L }, 100L << 20));
+    }
+
+    // ---- A5 / A6 rules: the gate sound model and the crowd bed model ----
+
+    [Theory]
+    [InlineData(0.6f, 1)]   // budget 0.8 s: the 0.7 s seam
+    [InlineData(0.3f, 1)]   // budget 1.4 s: the 0.9 s seam failed its check, so 0.7 s
+    [InlineData(0.8f, -1)]  // budget 0.4 s: nothing fits
+    [InlineData(0.95f, -1)] // fitting is off from 0.95 up
+    [InlineData(float.NaN, 1)] // NaN counts as 0.5: budget 1.0 s, so 0.7 s
+    public void A5_GateSoundSeamIsTheLargestPassedCutWithinTheShortenedMotion(float scale, int seam)
+    {
+        var fit = new GateSoundModel.Fit
+        {
+            Mode = GateSoundModel.FitBodyCut, EventS = 2.0,
+            Seams = new[]
+            {
+                new GateSoundModel.Seam { RemoveS = 0.5, Ok = true },
+                new GateSoundModel.Seam { RemoveS = 0.7, Ok = true },
+                new GateSoundModel.Seam { RemoveS = 0.9, Ok = false },
+            },
+        };
+        Assert.Equal(seam, GateSoundModel.PickSeam(fit, scale));
+        Assert.Equal(-1, GateSoundModel.PickSeam(new GateSoundModel.Fit { Mode = GateSoundModel.FitAsIs, EventS = 2.0, Seams = fit.Seams }, 0.2f));
+    }
+
+    [Theory]
+    [InlineData(5f, 8f, 68f, 1f)]
+    [InlineData(float.NaN, 8f, 68f, 1f)]
+    [InlineData(44f, 8f, 68f, 0.181818f)]
+    [InlineData(56f, 8f, 68f, 0.0714286f)]
+    [InlineData(68f, 8f, 68f, 0f)]
+    public void A6_CrowdBedRolloffIsInverseDistanceTaperedToSilence(float distance, float min, float max, float gain)
+    {
+        Assert.Equal(gain, SpectatorCrowdBedModel.RolloffGain(distance, min, max), 4);
+        SpectatorCrowdBedModel.RolloffKeys(min, max, out float[] times, out float[] gains);
+        Assert.Equal(1f, times[^1]);
+        Assert.Equal(0f, gains[^1]);
+        Assert.True(gains.Zip(gains.Skip(1)).All(p => p.Second <= p.First));
+    }
+
+    [Theory]
+    [InlineData(0.4f, 0.4f)]
+    [InlineData(2f, 1f)]
+    [InlineData(-1f, 0f)]
+    [InlineData(float.NaN, 0f)]
+    public void A6_SetExcitementPublishesASaneLevel(float level, float published)
+    {
+        try
+        {
+            SpectatorCrowd.SetExcitement(level);
+            Assert.Equal(published, SpectatorCrowd.Excitement);
+        }
+        finally { SpectatorCrowd.SetExcitement(0f); }
+    }
+
+    [Theory]
+    [InlineData(null, null)]
+    [InlineData("missing", "incomplete mixer parameters")]
+    [InlineData("unknown", "unknown/duplicate/unavailable mixer parameter: Nope")]
+    public void A3_RoomReverbAppliesTheListenerRoomsMixerTable(string? fault, string? message)
+    {
+        _ = Host;
+        int mark = Client.Mark;
+        string dir = AcousticsPackage("arena_equator", data =>
+        {
+            var sends = (JArray)data["mixer_effects"]!["handlers"]!["effects_sends"]!["parameters"]!;
+            if (fault == "missing") sends.RemoveAt(0);
+            if (fault == "unknown") sends[0]!["param_name"] = "Nope";
+        });
+        try
+        {
+            Raid(ArenaMapRegistry.Equator, null, audio =>
+            {
+                InitializeSpatialAudio();
+                RunUntil(() => Client.Logged(mark, "[RoomReverb] "));
+                if (message != null)
+                {
+                    Assert.Contains(Client.Since(mark), l => l.StartsWith("[RoomReverb] Startup rejected; existing audio retained") && l.Contains(message));
+                    Assert.True(audio.Master.GetFloat("AmbientReverbVolume", out float untouched) && untouched == 0f);
+                    return;
+                }
+                // Outdoors in the yard, then into the hall: the table follows the listener's room.
+                RunUntil(() => audio.Master.GetFloat("AmbientReverbVolume", out float v) && v == -10f);
+                Assert.True(audio.Master.GetFloat("DelayToReverbSendLevel", out float yard) && yard == -10f);
+                audio.Listen(new Vector3(60f, 1f, 0f));
+                RunUntil(() => audio.Master.GetFloat("AmbientReverbVolume", out float v) && v == -3f);
+                Assert.True(audio.Master.GetFloat("DelayToReverbSendLevel", out float hall) && hall == -3f);
+                Assert.True(RoomReverb.IsActive("arena_equator"));
+            });
+            // The overrides go back to the snapshot's control with the raid.
+            Assert.False(RoomReverb.IsActive("arena_equator"));
+            if (message == null) Assert.True(Client.Logged(mark, "[RoomReverb] released overrides=26"));
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    [Fact]
+    public void A8_WritersEventNamesReadUnderTheReadersNames()
+    {
+        // Writers note Onset, Step, RainSwap and BedEnd; the timeline reader knows the kinds by its own names.
+        Assert.Equal("bed+", NoiseText.Token(new NoiseEvent { Kind = NoiseEv.Bed, A = 1 }));
+        Assert.Equal("bed-", NoiseText.Token(new NoiseEvent { Kind = NoiseEv.BedEnd, A = 0 }));
+        Assert.Equal(NoiseText.Token(NoiseEv.SpecOnset), NoiseText.Token(NoiseEv.Onset));
+        Assert.Equal(NoiseText.Token(NoiseEv.Puddle), NoiseText.Token(NoiseEv.Step));
+        Assert.Equal(NoiseText.Token(NoiseEv.Rain), NoiseText.Token(NoiseEv.RainSwap));
+        Assert.NotEqual("none", NoiseText.Token(NoiseEv.Step));
+    }
+}

@@ -1,0 +1,537 @@
+using ArenaMapPort.Hosting;
+using ArenaMapPort.Shared;
+using BepInEx.Logging;
+using EFT;
+using EFT.CameraControl;
+using EFT.Game.Spawning;
+using JsonType;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using UnityEngine.StandIn;
+using Xunit;
+
+namespace ArenaMapPort.Client.Tests;
+
+/// <summary>Equator night, weather and materials: jobs E1–E4 and E7–E9.</summary>
+[Collection("client")]
+public class NightWeatherMaterialTests
+{
+    /// <summary>
+    /// A raid as the host starts it (HostGame.StartRaid), with the menu's time choice in the raid
+    /// settings and the location on the local game, as the game hands them to InitWeather.
+    /// </summary>
+    private sealed class Raid : IDisposable
+    {
+        public readonly ArenaMapDescriptor Map;
+        public readonly BaseLocalGame<EftGamePlayerOwner> Game;
+        public readonly Player Player;
+        public readonly Camera Camera;
+
+        public Raid(ArenaMapDescriptor map, EDateTime when, Action<ArenaMapDescriptor>? fill = null)
+        {
+            HostGame host = Client.Host;
+            Map = map;
+            host.App.CurrentRaidSettings = new RaidSettings { LocationId = map.Key, SelectedDateTime = when };
+            Task<ClientGameWorld> loading = host.App.LoadMapAndData();
+            while (!loading.IsCompleted) EngineLoop.RunFrame(HostGame.Frame);
+            ClientGameWorld world = loading.Result;
+            foreach (string scene in map.AllSceneNames)
+                if (scene != map.ScriptsSceneName) SceneManager.LoadScene(scene, LoadSceneMode.Additive);
+            try { fill?.Invoke(map); }
+            catch
+            {
+                host.App.ComebackToMainMenu();
+                foreach (string scene in map.AllSceneNames) if (SceneManager.GetSceneByName(scene).isLoaded) SceneManager.UnloadSceneAsync(scene);
+                HostGame.RunFor(0.2f);
+                throw;
+            }
+            SceneManager.LoadScene(map.ScriptsSceneName, LoadSceneMode.Additive);
+            HostGame.RunFor(0.2f);
+            Game = new GameObject("LocalGame").AddComponent<BaseLocalGame<EftGamePlayerOwner>>();
+            Game.Location = new LocationSettings.Location { Id = map.Key };
+            Game.SetSelectedDateTime(when);
+            Game.InitWeather(new TimeAndWeatherSettings());
+            Player = new GameObject("Player").AddComponent<Player>();
+            Player.Init(Quaternion.identity, "Player", host.Profile);
+            Player.IsYourPlayer = true;
+            world.MainPlayer = Player;
+            Camera = new GameObject("FPS Camera").AddComponent<Camera>();
+            Camera.transform.SetParent(Player.transform, false);
+            CameraManager.Instance.SetCamera(Camera);
+            SpawnPointsCollection.CreateFromScene();
+            new BotsController().Init(null, new BotSpawner(), UnityEngine.Object.FindObjectsOfType<BotZone>());
+            new ExfiltrationController().InitAllExfiltrationPoints(Array.Empty<EFT.Interactive.BackendExitTriggerSettings>());
+            Game.Status = GameStatus.Started;
+        }
+
+        public void Dispose()
+        {
+            Game.Status = GameStatus.Stopped;
+            Client.Host.App.ComebackToMainMenu();
+            UnityEngine.Object.Destroy(Game.gameObject);
+            UnityEngine.Object.Destroy(Player.gameObject);
+            foreach (string scene in Map.AllSceneNames) SceneManager.UnloadSceneAsync(scene);
+            HostGame.RunFor(0.5f);
+            Client.Host.ShowMenu();
+        }
+    }
+
+    private static GameObject? Find(string name) => GameObject.Find(name);
+
+    /// <summary>Authors objects into one of the map's loaded scenes (the fill runs before Scripts loads).</summary>
+    private static void AuthorIn(string scene, Action author)
+    {
+        Scene previous = SceneManager.GetActiveScene();
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(scene));
+        try { author(); }
+        finally { SceneManager.SetActiveScene(previous); }
+    }
+
+    private static string Geometry(ArenaMapDescriptor map) => map.AllSceneNames.First(n => n != map.ScriptsSceneName);
+
+    private const string Standin = "Hidden/ArenaMapPort/";
+    private const string BowlSidecarMaterial = "e19_bowl_twosided";
+
+    /// <summary>
+    /// The Bowl shader sidecar is read once per map and process, at the map's first raid: it is
+    /// written beside the plugin before the plugin starts (E7 deletes it).
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void WriteBowlSidecar()
+        => File.WriteAllText(System.IO.Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location)!, "material-shaders.arena_bowl.json"),
+            "{\"" + BowlSidecarMaterial + "\": {\"shader\": \"p0/Reflective/Bumped Specular_TwoSided\", \"renderQueue\": 2450, \"keywords\": [\"_E19\"]}, \"skipped\": 3}");
+
+    // ── E1 ──
+
+    [Fact]
+    public void E1_EquatorMidnightBuildsTheNeonFamilyAndUnloadTearsItDown()
+    {
+        _ = Client.Host;
+        Shader.HostDeclare("Hidden/GlobalFog", 2000, new[] { "FORWARD" });
+        using (new Raid(ArenaMapRegistry.Equator, EDateTime.PAST, AuthorChemlight))
+        {
+            HostGame.RunFor(0.5f);
+            Assert.True(EquatorNightNeon.IsActive);
+            Assert.NotNull(Find("ArenaMapPort_NightNeon"));
+            Light light = Find("south-sign-left_light")!.GetComponent<Light>();
+            Assert.Equal(LightType.Spot, light.type);
+            Assert.True(light.intensity > 0f);
+            Material strip = Find("south-sign-left_strip")!.GetComponent<MeshRenderer>().sharedMaterial;
+            Assert.True(strip.GetColor("_EmissionColor").r > 1f);
+            Assert.NotNull(Find("ArenaMapPort_NightAccents"));
+            Assert.Equal(ArenaMapRegistry.Equator.NightAccents.Length, Find("ArenaMapPort_NightAccents")!.transform.childCount / 2);
+            Assert.NotNull(Client.Host.App.LoadedWorld);
+        }
+        Assert.Null(Find("ArenaMapPort_NightNeon"));
+        Assert.False(EquatorNightNeon.IsActive);
+    }
+
+    private static void AuthorChemlight(ArenaMapDescriptor map) => AuthorIn("Arena_Equator_Lighting", () =>
+    {
+        var root = new GameObject("SBG_Arena_Equator_Light");
+        var chem = new GameObject("chemlight_LOD0");
+        chem.transform.SetParent(Nest(root, "OO/LIGHT/glowstick_yellow"), false);
+        chem.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "chemlight", vertices = new[] { Vector3.zero, Vector3.up, Vector3.right } };
+        chem.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "chemlight_yellow" };
+    });
+
+    private static Transform Nest(GameObject root, string path)
+    {
+        Transform at = root.transform;
+        foreach (string part in path.Split('/'))
+        {
+            var child = new GameObject(part);
+            child.transform.SetParent(at, false);
+            at = child.transform;
+        }
+        return at;
+    }
+
+    [Fact]
+    public void E1_NoonAndOtherMapsLeaveTheNeonOff()
+    {
+        _ = Client.Host;
+        using (new Raid(ArenaMapRegistry.Equator, EDateTime.CURR))
+        {
+            HostGame.RunFor(0.3f);
+            Assert.Equal(12, TimeOfDayRepairs.ActiveFixedHour);
+            Assert.False(EquatorNightNeon.IsActive);
+            Assert.Null(Find("ArenaMapPort_NightNeon"));
+        }
+    }
+
+    [Theory]
+    [InlineData(true, "arena_equator", 0, true)]
+    [InlineData(false, "arena_equator", 0, false)]
+    [InlineData(true, "arena_equator", 12, false)]
+    [InlineData(true, "arena_equator", null, false)]
+    [InlineData(true, "arena_bay5", 0, false)]
+    public void ArenaNeonPolicy_ActiveOnlyForEnabledEquatorAtTheNightHour(bool enabled, string map, int? hour, bool active)
+    {
+        Assert.Equal(active, ArenaNeonPolicy.IsActive(enabled, map, hour));
+        Assert.Equal(active, ArenaNeonPolicy.RequestsRain(enabled, true, map, hour));
+        Assert.False(ArenaNeonPolicy.RequestsRain(enabled, false, map, hour));
+        // The wet floor only ever raises gloss toward 2.2, and only while active.
+        Assert.Equal(active ? 1.6f : 1f, ArenaNeonPolicy.WetFloorSmoothness(enabled, map, hour, 1f, 0.5f), 3);
+        Assert.Equal(3f, ArenaNeonPolicy.WetFloorSmoothness(enabled, map, hour, 3f, 1f));
+    }
+
+    [Theory]
+    [InlineData(10f, 1f, 1f)]
+    [InlineData(42.5f, 0.5f, 0f)]
+    [InlineData(25f, 1f, 0.5f)]
+    [InlineData(60f, 0f, 0f)]
+    [InlineData(float.NaN, 0f, 0f)]
+    [InlineData(float.PositiveInfinity, 0f, 0f)]
+    public void ArenaNeonPolicy_DistanceFades(float distance, float fade, float accentFade)
+    {
+        Assert.Equal(fade, ArenaNeonPolicy.DistanceFade(distance), 4);
+        Assert.Equal(accentFade, ArenaNeonPolicy.AccentDistanceFade(distance), 4);
+    }
+
+    [Theory]
+    [InlineData("equator_floor_01", true)]
+    [InlineData("Parking_ASPHALT", true)]
+    [InlineData("wall_03", false)]
+    [InlineData(null, false)]
+    public void ArenaNeonPolicy_FloorRendererNames(string? name, bool floor)
+        => Assert.Equal(floor, ArenaNeonPolicy.IsFloorRenderer(name!));
+
+    [Fact]
+    public void NeonFlicker_SteadyWithoutSeedOrEarlyAndBoundedByStrength()
+    {
+        Assert.Equal(1f, ArenaNeonFlicker.Evaluate(100, 0, 1f, 1f));
+        Assert.Equal(1f, ArenaNeonFlicker.Evaluate(3.9, 47, 1f, 1f));
+        Assert.Equal(1f, ArenaNeonFlicker.Evaluate(double.NaN, 47, 1f, 1f));
+        Assert.Equal(1f, ArenaNeonFlicker.Evaluate(100, 47, 0f, 1f));
+        Assert.Equal(1f, ArenaNeonFlicker.Evaluate(100, 47, 1f, 0f));
+        float min = 1f, minHalf = 1f;
+        for (double t = 4; t < 200; t += 0.005)
+        {
+            float full = ArenaNeonFlicker.Evaluate(t, 47, 1f, 1f);
+            Assert.Equal(full, ArenaNeonFlicker.Evaluate(t, 47, 1f, 1f));
+            Assert.InRange(full, 0f, 1f);
+            min = Math.Min(min, full);
+            minHalf = Math.Min(minHalf, ArenaNeonFlicker.Evaluate(t, 47, 0.4f, 1f));
+        }
+        Assert.True(min < 0.05f, "a full-strength fault reaches a blackout");
+        Assert.InRange(minHalf, 0.6f - 1e-4f, 0.7f);
+    }
+
+    // ── E2 ──
+
+    [Fact]
+    public void E2_LoadMapAndDataPicksTheProfileAndValuesReadThroughIt()
+    {
+        _ = Client.Host;
+        using (new Raid(ArenaMapRegistry.Equator, EDateTime.PAST))
+        {
+            var ambient = WeatherRig.AmbientIntensityEntry(ArenaMapRegistry.Equator)!;
+            Assert.Equal(EquatorProfile.Night, EquatorProfiles.Current);
+            Assert.Equal("Lighting (arena_equator Night)", ambient.Definition.Section);
+            Assert.Equal(4f, EquatorProfiles.Value(ambient));
+        }
+        Assert.Equal(EquatorProfile.None, EquatorProfiles.Current);
+        using (new Raid(ArenaMapRegistry.Equator, EDateTime.CURR))
+        {
+            Assert.Equal(EquatorProfile.Day, EquatorProfiles.Current);
+            Assert.Equal("Lighting (arena_equator Day)", WeatherRig.AmbientIntensityEntry(ArenaMapRegistry.Equator)!.Definition.Section);
+        }
+        using (new Raid(ArenaMapRegistry.Bay5, EDateTime.PAST))
+            Assert.Equal(EquatorProfile.None, EquatorProfiles.Current);
+    }
+
+    [Fact]
+    public void EquatorProfileDefaults_StoredTextWinsAndConvertsToTheEntryType()
+    {
+        Assert.Equal(0.8f, EquatorProfileDefaults.NightEffect("FlickerStrength", 0.1f));
+        Assert.Equal(3f, EquatorProfileDefaults.NightEffect("FlickerFrequency", 1f));
+        Assert.Equal(new Color(1f, 0.023529412f, 0.29803923f, 1f), EquatorProfileDefaults.NightEffect("MagentaColor", Color.black));
+        Assert.Equal(7, EquatorProfileDefaults.NightEffect("NotAKey", 7));
+        // Every appearance key converts to the type its bound entry has.
+        foreach (var pair in Plugin.Instance.Settings)
+            if (EquatorProfileDefaults.Appearance.TryGetValue(pair.Key.Section + "/" + pair.Key.Key, out string? text))
+                Assert.IsType(pair.Value.SettingType, BepInEx.Configuration.TomlTypeConverter.ConvertToValue(text, pair.Value.SettingType));
+    }
+
+    // ── E3 ──
+
+    private const string Donor = "E19Donor_Scripts";
+
+    /// <summary>
+    /// A built-in scene with a full "Weather" rig (sky, controller with wind, rain and clouds, the
+    /// time-of-day ambient script). Equator's Donor setting points at it until disposed, as a player
+    /// may set it, so other tests keep the rig state they find. The harvest runs in the menu while no
+    /// raid singleton exists (WeatherRig's preflight); the host leaves the fallback singletons
+    /// EnsureEnvironmentPrefix made on Player.Init in its persistent scene after a raid, so those
+    /// ended-raid leftovers are cleared first.
+    /// </summary>
+    private static IDisposable UseDonor(out WeatherRig.HarvestedRig rig)
+    {
+        SceneContent.Register(Donor, _ =>
+        {
+            var weather = new GameObject("Weather");
+            new GameObject("Sky").AddComponent<TOD_Sky>().transform.SetParent(weather.transform, false);
+            var controller = weather.AddComponent<EFT.Weather.WeatherController>();
+            controller.WindController = weather.AddComponent<EFT.Weather.WindController>();
+            controller.RainController = weather.AddComponent<RainController>();
+            controller.RainController.PuddleWaterLevel = new Vector2(0f, 0.9f);
+            controller.CloudController = weather.AddComponent<EFT.Rendering.Clouds.CloudController>();
+            controller.TimeOfDayController.AmbientLightScript = weather.AddComponent<AmbientLight>();
+        });
+        var donor = (BepInEx.Configuration.ConfigEntry<string>)Plugin.Instance.Settings["Lighting (arena_equator)", "Donor"];
+        string before = donor.Value;
+        donor.Value = Donor;
+        foreach (var leftover in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()
+            .Where(b => b.gameObject.name.Contains("ArenaFallback") || b.gameObject.name.Contains("ArenaMapPort fallback")))
+            UnityEngine.Object.DestroyImmediate(leftover.gameObject);
+        for (int i = 0; i < 600 && WeatherRig.LastHarvestResult(Donor) == null; i++) EngineLoop.RunFrame(HostGame.Frame);
+        rig = WeatherRig.LastHarvestResult(Donor) ?? throw new Xunit.Sdk.XunitException("the donor rig was not harvested in the menu: "
+            + string.Join(" | ", Client.Since(0).Where(l => l.Contains("[WeatherRig] '" + Donor))));
+        return new Undo(() => { donor.Value = before; SceneContent.Unregister(Donor); });
+    }
+
+    private sealed class Undo(Action undo) : IDisposable
+    {
+        public void Dispose() => undo();
+    }
+
+    [Fact]
+    public void E3_DonorRigHarvestedActivatedOnScriptsLoadWithLevelSettingsAndAmbientScaling()
+    {
+        _ = Client.Host;
+        using IDisposable donor = UseDonor(out WeatherRig.HarvestedRig rig);
+        Assert.Equal(WeatherRig.RigKind.Full, rig.Kind);
+        Assert.False(rig.Root.activeSelf);
+        SceneContent.Register(ArenaMapRegistry.Equator.ScriptsSceneName, _ => new GameObject("LevelSettings").AddComponent<LevelSettings>());
+        try
+        {
+            using (new Raid(ArenaMapRegistry.Equator, EDateTime.CURR))
+            {
+                Assert.True(WeatherRig.IsActiveForCurrentMap());
+                Assert.True(rig.Root.activeSelf);
+                Assert.Same(rig.Controller, EFT.Weather.WeatherController.Instance);
+                LevelSettings settings = Comfort.Common.Singleton<LevelSettings>.Instance;
+                WeatherRig.GetDonorAmbient(out Color sky, out _, out float intensity);
+                Assert.Equal(sky, settings.SkyColor);
+                Assert.Equal(intensity, settings.AmbientIntensity);
+                // The ambient harmonics reach the map's AmbientLight scaled by the map's setting.
+                var ambient = new GameObject("ambient").AddComponent<AmbientLight>();
+                var sh = new UnityEngine.Rendering.SphericalHarmonicsL2();
+                sh[0, 0] = 1f;
+                ambient.SetSH(sh);
+                var stored = (UnityEngine.Rendering.SphericalHarmonicsL2)HarmonyLib.AccessTools.Field(typeof(AmbientLight), "_sh").GetValue(ambient)!;
+                Assert.Equal(WeatherRig.AmbientIntensityForCurrentMap(), stored[0, 0], 4);
+                Assert.NotEqual(1f, stored[0, 0]);
+                UnityEngine.Object.Destroy(ambient.gameObject);
+            }
+        }
+        finally { SceneContent.Unregister(ArenaMapRegistry.Equator.ScriptsSceneName); }
+        Assert.False(rig.Root.activeSelf);
+        Assert.False(WeatherRig.IsActiveForCurrentMap());
+    }
+
+    // ── E4 ──
+
+    [Fact]
+    public void E4_FixedHoursThroughInitWeatherAndTheRaidStartWeatherGuards()
+    {
+        _ = Client.Host;
+        using IDisposable donor = UseDonor(out WeatherRig.HarvestedRig rig);
+        int mark = Client.Mark;
+        using (var raid = new Raid(ArenaMapRegistry.Equator, EDateTime.PAST))
+        {
+            Assert.Equal(0, TimeOfDayRepairs.ActiveFixedHour);
+            Assert.Equal(0, raid.Game.CurrentDateTime.Hour);
+            Assert.False(raid.Game.AppliedTimeAndWeather.IsRandomTime);
+            // EnsureEnvironmentPrefix on Player.Init: the environment singletons exist.
+            Assert.NotNull(EnvironmentManagerBase.Instance);
+            Assert.NotNull(CullingManager.Instance);
+            // The rig's puddle level is put back to its authored value; the camera without screen
+            // drops keeps the rain on its own camera (RainControllerCameraGuard).
+            Assert.Equal(0.9f, rig.Controller.RainController.PuddleWaterLevel.y);
+            rig.Controller.RainController.CameraChanged();
+            Assert.Same(raid.Camera.transform, HarmonyLib.AccessTools.Field(typeof(RainController), "_camera").GetValue(rig.Controller.RainController));
+            Assert.True(Client.Logged(0, "camera has no RainScreenDrops")); // logged once per session
+            // RainWetnessRepairs: with RainOff the wet renderer is dried on every SetWetting.
+            var wet = rig.Root.AddComponent<EFT.Weather.WetRenderer>();
+            rig.Controller.RainController._wetRenderer = wet;
+            var state = (RainController.AbstractStateSummer)HarmonyLib.AccessTools.Field(typeof(RainController), "_state").GetValue(rig.Controller.RainController)!;
+            var rainOff = (BepInEx.Configuration.ConfigEntry<bool>)Plugin.Instance.Settings[new BepInEx.Configuration.ConfigDefinition("LightingLab (arena_equator Night)", "RainOff")];
+            state.SetWetting(1f, 1f, new Vector2(0f, 0.9f), 1f);
+            Assert.True(wet.Intensity > 0f);
+            rainOff.Value = true;
+            try
+            {
+                state.SetWetting(1f, 1f, new Vector2(0f, 0.9f), 1f);
+                Assert.Equal(0f, wet.Intensity);
+            }
+            finally { rainOff.Value = false; rig.Controller.RainController._wetRenderer = null; UnityEngine.Object.Destroy(wet); }
+        }
+        using (new Raid(ArenaMapRegistry.Bay5, EDateTime.PAST))
+            Assert.Null(TimeOfDayRepairs.ActiveFixedHour);
+    }
+
+    // ── E7 ──
+
+    [Fact]
+    public void E7_ShaderRebindRestoresSidecarQueueKeywordsAndUsesTheBowlStandin()
+    {
+        _ = Client.Host;
+        Shader target = Shader.HostDeclare(ShaderStandinPolicy.TwoSidedClothShader, 2450, new[] { "FORWARD" });
+        Shader exact = Shader.HostDeclare("Custom/E19Exact", 2000, new[] { "FORWARD" });
+        Material twoSided = new(Shader.HostDeclare(Standin + ShaderStandinPolicy.TwoSidedReflectiveShader, 2000, new[] { "FORWARD" })) { name = BowlSidecarMaterial };
+        Material plain = new(Shader.HostDeclare(Standin + "Custom/E19Exact", 2000, new[] { "FORWARD" })) { name = "e19_plain" };
+        Material missing = new(Shader.HostDeclare(Standin + "Custom/E19Missing", 2000, new[] { "FORWARD" })) { name = "e19_missing" };
+        try
+        {
+            using (new Raid(ArenaMapRegistry.Bowl, EDateTime.CURR, map => AuthorIn(Geometry(map),
+                () => new GameObject("e19_props").AddComponent<MeshRenderer>().sharedMaterials = new[] { twoSided, plain, missing })))
+            {
+                int mark = Client.Mark;
+                HostGame.RunFor(3.5f);
+                Assert.Same(target, twoSided.shader);
+                Assert.Equal(2450, twoSided.renderQueue);
+                Assert.Equal(new[] { "_E19" }, twoSided.shaderKeywords);
+                Assert.Same(exact, plain.shader);
+                Assert.Equal(Standin + "Custom/E19Missing", missing.shader.name);
+                Assert.True(Client.Logged(mark, "unresolved: 'Custom/E19Missing'", LogLevel.Error));
+            }
+        }
+        finally { File.Delete(Path.Combine(Client.PluginDir, "material-shaders.arena_bowl.json")); }
+    }
+
+    [Theory]
+    [InlineData("arena_bowl", "p0/Reflective/Bumped Specular_TwoSided", "Legacy Shaders/Transparent/Cutout/Bumped Diffuse 2 side")]
+    [InlineData("arena_airpit", "Cloth/ClothShader_backface", "Legacy Shaders/Transparent/Cutout/Bumped Diffuse 2 side")]
+    [InlineData("arena_bay5", "Cloth/ClothShader_backface", "p0/Cutout/Bumped Diffuse")]
+    [InlineData("arena_bay5", "p0/Reflective/Bumped Specular SMap Baked", "p0/Reflective/Bumped Specular SMap")]
+    [InlineData("arena_bowl", "Cloth/ClothShader", null)]
+    [InlineData("arena_equator", "Cloth/ClothShader", null)]
+    [InlineData("arena_bay5", "", null)]
+    public void ShaderStandinPolicy_FallbackOnlyThroughTheMapsAllowlist(string map, string original, string? fallback)
+    {
+        Assert.Equal(fallback != null, ShaderStandinPolicy.TryGetFallback(map, original, out string name));
+        Assert.Equal(fallback ?? "", name);
+    }
+
+    [Theory]
+    [InlineData("arena_airpit", 2000, 3000, -1)]
+    [InlineData("arena_airpit", 2000, 2000, 2000)]
+    [InlineData("arena_airpit", 2450, 3000, 2450)]
+    [InlineData("arena_bay5", 2000, 3000, 2000)]
+    public void ShaderStandinPolicy_GeometryQueueDefersToTheShaderOnlyOnAirPit(string map, int recorded, int shaderDefault, int queue)
+        => Assert.Equal(queue, ShaderStandinPolicy.EffectiveRenderQueue(map, recorded, shaderDefault));
+
+    [Theory]
+    [InlineData("arena_bay5", true, false, false, true)]
+    [InlineData("arena_bay5", false, true, true, false)]
+    [InlineData("arena_airpit", false, true, false, true)]
+    [InlineData("arena_bowl", false, false, true, true)]
+    [InlineData("arena_equator", true, true, true, false)]
+    public void ShaderStandinPolicy_EachMapReadsOnlyItsOwnSwitch(string map, bool bay5, bool airPit, bool bowl, bool active)
+        => Assert.Equal(active, ShaderStandinPolicy.FallbacksActive(map, bay5, airPit, bowl));
+
+    [Theory]
+    [InlineData(1f, 0.5f, 0.2f, 4f, 2f, 0.5f)]
+    [InlineData(0.2f, 0.2f, 0.2f, 1f, 1f, 1f)]
+    [InlineData(1f, 1f, 1f, 10f, 0f, 0f)]
+    [InlineData(1f, 1f, 1f, 10f, float.NaN, 1f)]
+    [InlineData(0f, 0f, 0f, 10f, 1f, 1f)]
+    public void SpecularCapPolicy_ScalesOnlyColorsAboveTheCap(float r, float g, float b, float strength, float cap, float scale)
+        => Assert.Equal(scale, SpecularCapPolicy.ColorScale(r, g, b, strength, cap), 4);
+
+    [Theory]
+    [InlineData("p0/Reflective/Bumped Specular SMap", true)]
+    [InlineData("p0/Cutout/Bumped Diffuse", false)]
+    [InlineData(null, false)]
+    public void SpecularCapPolicy_MatchesTheReflectiveFamily(string? shader, bool matches)
+        => Assert.Equal(matches, SpecularCapPolicy.MatchesShader(shader));
+
+    // ── E8 ──
+
+    [Fact]
+    public void E8_NativeWaterFromThePackageAndTheSeaPlaceholder()
+    {
+        _ = Client.Host;
+        Shader.HostDeclare("Hidden/WaterForSSR", 2000, new[] { "FORWARD" });
+        string dir = WriteWaterPackage(out _);
+        MeshRenderer? sea = null, harbor = null;
+        try
+        {
+            using (new Raid(ArenaMapRegistry.Bay5, EDateTime.CURR, map => AuthorIn(Geometry(map), () =>
+            {
+                var root = new GameObject("E19_Water");
+                var water = new GameObject("Harbor") { layer = 4 };
+                water.transform.SetParent(root.transform, false);
+                water.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "harbor", vertices = new[] { Vector3.zero, Vector3.forward, Vector3.right } };
+                harbor = water.AddComponent<MeshRenderer>();
+                harbor.sharedMaterial = new Material(Shader.Find("Standard")) { name = "harbor_placeholder" };
+                sea = new GameObject("E19_Sea") { layer = 4 }.AddComponent<MeshRenderer>();
+                sea.sharedMaterials = Array.Empty<Material>();
+            })))
+            {
+                HostGame.RunFor(5f);
+                Assert.NotNull(UnityEngine.Object.FindObjectOfType<WaterSSR.WaterRendererv3>());
+                Assert.True(harbor!.forceRenderingOff);
+                Assert.True(sea!.sharedMaterials.Length == 1 || !sea.enabled);
+            }
+            Assert.Null(UnityEngine.Object.FindObjectOfType<WaterSSR.WaterRendererv3>());
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    private static string WriteWaterPackage(out string json)
+    {
+        string dir = System.IO.Path.Combine(Client.PluginDir, "water", "arena_bay5");
+        Directory.CreateDirectory(System.IO.Path.Combine(dir, "textures"));
+        var textures = new System.Text.StringBuilder();
+        foreach (string field in new[] { "Normals", "NormalsDetails", "Foam", "RippleTexture" })
+        {
+            byte[] bytes = Enumerable.Range(0, 16).Select(i => (byte)(i * 7 + field.Length)).ToArray();
+            File.WriteAllBytes(System.IO.Path.Combine(dir, "textures", field + ".bin"), bytes);
+            string hash = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes));
+            textures.Append(textures.Length == 0 ? "" : ",").Append($"\"{field}\": {{\"file\": \"textures/{field}.bin\", \"sha256\": \"{hash}\", " +
+                "\"width\": 2, \"height\": 2, \"mip_count\": 1, \"format\": 4, \"linear\": true, \"filter_mode\": 1, \"wrap_u\": 0, " +
+                "\"wrap_v\": 0, \"wrap_w\": 0, \"aniso_level\": 1, \"mip_map_bias\": 0}");
+        }
+        json = "{\"schema_version\": 1, \"map_key\": \"arena_bay5\", \"target\": {\"scene\": \"" + Geometry(ArenaMapRegistry.Bay5)
+            + "\", \"hierarchy_path\": \"E19_Water/Harbor\"}, \"settings\": {}, \"textures\": {" + textures + "}}";
+        File.WriteAllText(System.IO.Path.Combine(dir, "water.json"), json);
+        return dir;
+    }
+
+    // ── E9 ──
+
+    [Fact]
+    public void E9_AuthoredWallsRaisedAndTeamFightBordersSwitchedOff()
+    {
+        _ = Client.Host;
+        ArenaMapDescriptor airPit = ArenaMapRegistry.AirPit;
+        BoxCollider? border = null;
+        MeshRenderer? borderRenderer = null;
+        SceneContent.Register(airPit.ScriptsSceneName, _ =>
+        {
+            var go = new GameObject("LevelBorder_E19");
+            border = go.AddComponent<BoxCollider>();
+            borderRenderer = go.AddComponent<MeshRenderer>();
+        });
+        try
+        {
+            using (new Raid(airPit, EDateTime.CURR))
+            {
+                foreach (ArenaBorderDescriptor wall in airPit.AuthoredBorders)
+                {
+                    GameObject go = Find(AuthoredBorderRepairs.ObjectPrefix + wall.Name)!;
+                    Assert.NotNull(go);
+                    Assert.Equal(new Vector3(0.4f, wall.MaxY - wall.MinY,
+                        Vector2.Distance(new Vector2(wall.X0, wall.Z0), new Vector2(wall.X1, wall.Z1))), go.GetComponent<BoxCollider>().size);
+                }
+                Assert.False(border!.enabled);
+                Assert.False(borderRenderer!.enabled);
+            }
+            Assert.Null(Find(AuthoredBorderRepairs.ObjectPrefix + airPit.AuthoredBorders[0].Name));
+        }
+        finally { SceneContent.Unregister(airPit.ScriptsSceneName); }
+    }
+}

@@ -1,0 +1,417 @@
+using System.Reflection;
+using ArenaMapPort.Shared;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using EFT;
+using EFT.Game.Spawning;
+using EFT.Interactive;
+using HarmonyLib;
+using UnityEngine;
+using UnityEngine.AI;
+using UnityEngine.SceneManagement;
+using ArenaMapPort.Hosting;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace ArenaMapPort.Client.Tests;
+
+/// <summary>Raid start (jobs R1-R8): the scene objects a map's bundles would bring are authored in
+/// the fill callback of HostGame.StartRaid; the repairs run from the host's raid-start calls.</summary>
+[Collection("client")]
+public class RaidStartTests
+{
+    private static readonly ArenaMapDescriptor AirPit = ArenaMapRegistry.AirPit, Equator = ArenaMapRegistry.Equator;
+
+    // ---- helpers ----
+
+    /// <summary>Runs a raid on the map with the filled objects; the raid always ends.</summary>
+    private static void Raid(ArenaMapDescriptor map, Action fill, Action body)
+    {
+        _ = Client.Host;
+        Client.Host.StartRaid(map, _ => fill());
+        try { body(); }
+        finally { Client.Host.EndRaid(); }
+    }
+
+    /// <summary>The transform at a '/' path of a loaded scene, made where missing.</summary>
+    private static Transform Node(string scene, string path, Vector3? local = null, Vector3? euler = null)
+    {
+        string[] names = path.Split('/');
+        Scene s = SceneManager.GetSceneByName(scene);
+        Transform cur = s.GetRootGameObjects().FirstOrDefault(g => g.name == names[0])?.transform;
+        if (cur == null)
+        {
+            cur = new GameObject(names[0]).transform;
+            SceneManager.MoveGameObjectToScene(cur.gameObject, s);
+        }
+        for (int i = 1; i < names.Length; i++)
+        {
+            Transform next = null;
+            for (int c = 0; c < cur.childCount; c++) if (cur.GetChild(c).name == names[i]) next = cur.GetChild(c);
+            if (next == null) { next = new GameObject(names[i]).transform; next.SetParent(cur, false); }
+            cur = next;
+        }
+        if (local.HasValue) cur.localPosition = local.Value;
+        if (euler.HasValue) cur.localEulerAngles = euler.Value;
+        return cur;
+    }
+
+    private static ConfigEntry<T> Setting<T>(string section, string key)
+    {
+        Assert.True(Plugin.Instance.Settings.TryGetEntry(new ConfigDefinition(section, key), out ConfigEntry<T> entry));
+        return entry;
+    }
+
+    private static string Log(int mark) => string.Join("\n", Client.Since(mark));
+
+    private static void Near(Vector3 want, Vector3 got, float tol = 0.01f)
+        => Assert.True(Vector3.Distance(want, got) < tol, $"want {want}, got {got}");
+
+    private static void Box(Transform t, Vector3 size)
+    {
+        var box = t.gameObject.AddComponent<BoxCollider>();
+        box.size = size;
+    }
+
+    // ---- R1 ----
+
+    [Fact]
+    public void R1_SpawnFix_NamesInfiltration_MakesTriggers_MovesBlockedSpawns_InOrder()
+    {
+        const string scene = "Arena_Equator_DesignStuff";
+        SpawnPoint free = null, own = null, bound = null, blocked = null;
+        SpawnPointMarker ownMarker = null;
+        Raid(Equator, () =>
+        {
+            Box(Node(scene, "R1/Floor", new Vector3(0f, -0.5f, 0f)), new Vector3(60f, 1f, 60f));
+            SpawnPoint Marker(string name, Vector3 at, string infil, bool solid)
+            {
+                Transform t = Node(scene, "R1/" + name, at);
+                var m = t.gameObject.AddComponent<SpawnPointMarker>();
+                m.SpawnPoint = new SpawnPoint { Name = name, Categories = ESpawnCategoryMask.Player, Infiltration = infil };
+                if (solid) { Box(t, new Vector3(1f, 2f, 1f)); ((BoxCollider)t.GetComponent<Collider>()).center = Vector3.up; }
+                if (name == "own") ownMarker = m;
+                return m.SpawnPoint;
+            }
+            free = Marker("free", new Vector3(0f, 0f, 0f), null, false);
+            // Its own solid collider would block it if the triggers were not made first.
+            own = Marker("own", new Vector3(10f, 0f, 0f), "Authored", true);
+            // Inside a SPAWN_BOUND wall: kept once the barriers are off.
+            Box(Node(scene, "R1/SPAWN_BOUND_A", new Vector3(-10f, 1f, 0f)), new Vector3(2f, 2f, 2f));
+            bound = Marker("bound", new Vector3(-10f, 0f, 0f), null, false);
+            // Inside a crate: moved to the nearest free floor.
+            Box(Node(scene, "R1/Crate", new Vector3(0f, 1f, 10f)), new Vector3(1.5f, 2f, 1.5f));
+            blocked = Marker("blocked", new Vector3(0f, 0f, 10f), null, false);
+        }, () =>
+        {
+            Assert.Equal(Equator.InfiltrationName, free.Infiltration);
+            Assert.Equal("Authored", own.Infiltration);
+            Assert.True(ownMarker._collider.isTrigger);
+            Near(new Vector3(10f, 0f, 0f), own.Position);
+            Near(new Vector3(-10f, 0f, 0f), bound.Position);
+            Assert.False(Node(scene, "R1/SPAWN_BOUND_A").GetComponent<Collider>().enabled);
+            Assert.True(Vector3.Distance(blocked.Position, new Vector3(0f, 0f, 10f)) >= 1.4f, blocked.Position.ToString());
+            Assert.Equal(blocked.Position, Node(scene, "R1/blocked").position);
+        });
+    }
+
+    // ---- R2 / R3 ----
+
+    private const string Shoot = "Arena_AirPit_ShootOut";
+    private static readonly Vector3 PassportClosed = new(-0.481f, -3.23f, 3.099f);
+
+    private static void FillAirPitDoors()
+    {
+        Node(Shoot, "BUS_DOORS/Apron_bus_MAZ_doors/Apron_bus_MAZ_door_L_01_part_01", new Vector3(-0.129f, 0.729f, 2.152f), Vector3.zero);
+        Node(Shoot, "SBG_Arena_AirPit_ShootOut/SOO/Prison_Metal_Fence_01 (2)");
+        Transform door = Node(Shoot, "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)", PassportClosed, new Vector3(-90f, 0f, 0f));
+        Box(door, new Vector3(1f, 2f, 0.1f));
+        Node(Shoot, "PASSPORT_CONTROL_DOORS/RED/RedFog");
+        Node(Shoot, "PASSPORT_CONTROL_EMISSIVE");
+        Node(Shoot, "BUS_LIGHT/emergency_exit_light_emissive/emergency_exit_light 1/Point light").gameObject.SetActive(false);
+        // A respawn gate no descriptor row covers: its leaves slide 1.38 m.
+        Node(Shoot, "SBG_Arena_AirPit_ShootOut/SOO/Door_Sliding_Respawn (9)/Door_Sliding_Respawn_L", new Vector3(0.7f, 0f, 0f));
+        Node(Shoot, "SBG_Arena_AirPit_ShootOut/SOO/Door_Sliding_Respawn (9)/Door_Sliding_Respawn_R", new Vector3(-0.7f, 0f, 0f));
+    }
+
+    [Fact]
+    public void R2_BoothDoors_OpenToTheirPoses_AndBlockersGoOff()
+    {
+        Raid(AirPit, FillAirPitDoors, () =>
+        {
+            Transform bus = Node(Shoot, "BUS_DOORS/Apron_bus_MAZ_doors/Apron_bus_MAZ_door_L_01_part_01");
+            Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 0f, 127f), bus.localRotation) < 0.5f, bus.localEulerAngles.ToString());
+            Assert.False(Node(Shoot, "SBG_Arena_AirPit_ShootOut/SOO/Prison_Metal_Fence_01 (2)").gameObject.activeSelf);
+            // The leaf gate of a plain path opens with the booth doors.
+            Near(new Vector3(0.7f + 1.38f, 0f, 0f), Node(Shoot, "SBG_Arena_AirPit_ShootOut/SOO/Door_Sliding_Respawn (9)/Door_Sliding_Respawn_L").localPosition);
+            Near(new Vector3(-0.7f - 1.38f, 0f, 0f), Node(Shoot, "SBG_Arena_AirPit_ShootOut/SOO/Door_Sliding_Respawn (9)/Door_Sliding_Respawn_R").localPosition);
+        });
+    }
+
+    [Fact]
+    public void R3_SpawnGates_HeldClosedAndCarved_ThenReleasedWithSounds()
+    {
+        Raid(AirPit, FillAirPitDoors, () =>
+        {
+            Transform door = Node(Shoot, "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)");
+            Transform light = Node(Shoot, "BUS_LIGHT/emergency_exit_light_emissive/emergency_exit_light 1/Point light");
+            Assert.True(Quaternion.Angle(Quaternion.Euler(-90f, 0f, 0f), door.localRotation) < 0.5f);
+            Assert.True(Node(Shoot, "PASSPORT_CONTROL_DOORS/RED/RedFog").gameObject.activeSelf);
+            Assert.True(Node(Shoot, "PASSPORT_CONTROL_EMISSIVE").gameObject.activeSelf);
+            Assert.False(light.gameObject.activeSelf);
+            Assert.Contains(Object.FindObjectsOfType<NavMeshObstacle>(), o => o.carving && o.name.Contains("PASSPORT_CONTROL_DOORS"));
+
+            int mark = Client.Mark;
+            SpawnGates.Release();
+            HostGame.RunFor(0.2f);
+            Assert.True(Client.Logged(mark, "[GateSounds]"), Log(mark));
+            HostGame.RunFor(2f);
+            Assert.True(Quaternion.Angle(Quaternion.Euler(-90f, 90f, 0f), door.localRotation) < 0.5f, door.localEulerAngles.ToString());
+            Assert.False(Node(Shoot, "PASSPORT_CONTROL_DOORS/RED/RedFog").gameObject.activeSelf);
+            Assert.False(Node(Shoot, "PASSPORT_CONTROL_EMISSIVE").gameObject.activeSelf);
+            Assert.True(light.gameObject.activeSelf);
+            Assert.DoesNotContain(Object.FindObjectsOfType<NavMeshObstacle>(), o => o.name.Contains("PASSPORT_CONTROL_DOORS"));
+        });
+    }
+
+    [Fact]
+    public void R3_AutoRelease_OpensTheHeldGatesAfterTheHoldTime()
+    {
+        ConfigEntry<float> hold = Setting<float>("Spawns", "SpawnGateAutoReleaseSeconds");
+        hold.Value = 1f;
+        try
+        {
+            Raid(AirPit, FillAirPitDoors, () =>
+            {
+                Transform door = Node(Shoot, "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)");
+                HostGame.RunFor(0.5f);
+                Assert.True(Quaternion.Angle(Quaternion.Euler(-90f, 0f, 0f), door.localRotation) < 0.5f);
+                HostGame.RunFor(3f);
+                Assert.True(Quaternion.Angle(Quaternion.Euler(-90f, 90f, 0f), door.localRotation) < 0.5f, door.localEulerAngles.ToString());
+            });
+        }
+        finally { hold.Value = 0f; }
+    }
+
+    // ---- R4 ----
+
+    [Fact]
+    public void R4_PhysicsProps_RestAtRaidStart_AndTheirSoundsNeedBetterAudio()
+    {
+        Rigidbody body = null;
+        SmallPhysicsObject prop = null;
+        Raid(AirPit, () =>
+        {
+            Transform t = Node(Shoot, "R4/Bottle");
+            prop = t.gameObject.AddComponent<SmallPhysicsObject>();
+            body = t.gameObject.AddComponent<Rigidbody>();
+            body.velocity = new Vector3(0f, -3f, 0f);
+            body.angularVelocity = Vector3.one;
+        }, () =>
+        {
+            Assert.Equal(Vector3.zero, body.velocity);
+            Assert.True(body.IsSleeping());
+            MethodInfo hit = AccessTools.Method(typeof(SmallPhysicsObject), "OnCollisionEnter");
+            var collision = new Collision { relativeVelocity = Vector3.one };
+            hit.Invoke(prop, new object[] { collision });
+            Assert.Equal(0, prop.Impacts);
+        });
+    }
+
+    // ---- R5 ----
+
+    [Fact]
+    public void R5_Exits_AuthoredAndRegistered_WithSmokeSignals()
+    {
+        Raid(AirPit, () => Node(Shoot, "R5/LocationScene").gameObject.AddComponent<LocationScene>(), () =>
+        {
+            foreach (ArenaExitDescriptor exit in AirPit.Exits)
+            {
+                GameObject go = GameObject.Find(exit.Name);
+                Assert.NotNull(go);
+                Assert.NotNull(go.GetComponent<ExfiltrationPoint>());
+                Assert.True(go.GetComponent<BoxCollider>().isTrigger);
+                Assert.NotNull(go.transform.Find(exit.Name + ExfilSignals.SignalSuffix));
+            }
+        });
+    }
+
+    // ---- R6 ----
+
+    [Fact]
+    public void R6_ScoreMonitors_ClaimScoreClock_OnTheTvProps()
+    {
+        const string design = "Arena_Airpit_DesignStuff";
+        Raid(AirPit, () =>
+        {
+            foreach (ArenaScoreMonitor row in AirPit.ScoreMonitors)
+            {
+                Transform tv = Node(design, row.Path);
+                // The mount point sits at the row's position.
+                tv.position = new Vector3(row.At[0], row.At[1], row.At[2] - 0.369285f);
+                if (!row.ActiveInScene) tv.gameObject.SetActive(false);
+            }
+        }, () =>
+        {
+            int mark = Client.Mark;
+            Assert.True(ScoreMonitors.IsAvailable);
+            int claim = ScoreMonitors.Claim("r18-test");
+            Assert.NotEqual(0, claim);
+            Assert.True(ScoreMonitors.SetScore(claim, 3, 1, 2, 4));
+            Assert.True(ScoreMonitors.SetClock(claim, 2, 90f));
+            HostGame.RunFor(1f);
+            Assert.Equal(6, ScoreMonitors.Count);
+            Assert.True(ScoreMonitors.Release(claim));
+            HostGame.RunFor(0.2f);
+            Assert.False(ScoreMonitors.IsClaimed);
+        });
+    }
+
+    // ---- R8 ----
+
+    [Fact]
+    public void R8_CorePoints_FromAiAnchors_AndPatrolWays()
+    {
+        string dir = Path.Combine(Client.PluginDir, "ai");
+        Directory.CreateDirectory(dir);
+        string file = Path.Combine(dir, AirPit.Key + ".ai.json");
+        File.WriteAllText(file, "{\"schema_version\":1,\"map_key\":\"arena_airpit\",\"core_points\":["
+            + "{\"id\":1,\"connection_group_id\":0,\"position\":[1,0,1]},{\"id\":2,\"connection_group_id\":0,\"position\":[5,0,5]}]}");
+        BotZone zone = null;
+        try
+        {
+            Raid(AirPit, () =>
+            {
+                zone = Node(Shoot, "R8/BotZone").gameObject.AddComponent<BotZone>();
+            }, () =>
+            {
+                var holder = Object.FindObjectOfType<AICorePointHolder>();
+                Assert.Equal(new[] { 1, 2, 0 }, holder.CorePoints.Select(p => p.Id).ToArray());
+                Assert.Single(zone.PatrolWays);
+                Assert.Equal(new[] { 1, 2 }, zone.PatrolWays[0].Points.Select(p => p.CorePointId).ToArray());
+            });
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Theory]
+    [InlineData(null, "no ai/arena_airpit.ai.json")]
+    [InlineData("{", "is not valid JSON")]
+    [InlineData("{\"schema_version\":2,\"map_key\":\"arena_airpit\"}", "schema is not 1")]
+    [InlineData("{\"schema_version\":1,\"map_key\":\"arena_bowl\"}", "is for map arena_bowl, not arena_airpit")]
+    [InlineData("{\"schema_version\":1,\"map_key\":\"arena_airpit\",\"core_points\":[{\"id\":1,\"position\":[1,0]}]}", "no position of three numbers")]
+    [InlineData("{\"schema_version\":1,\"map_key\":\"arena_airpit\",\"core_points\":[{\"id\":1,\"position\":[0,0,0]},{\"id\":1,\"position\":[1,0,1]}]}", "listed twice")]
+    public void R8_MissingOrBadAiFile_LeavesTheSyntheticCorePoint(string json, string message)
+    {
+        string file = Path.Combine(Client.PluginDir, "ai", AirPit.Key + ".ai.json");
+        Directory.CreateDirectory(Path.GetDirectoryName(file)!);
+        if (json != null) File.WriteAllText(file, json);
+        // The file is reported once per map and session: reset so each case reports.
+        ((HashSet<string>)typeof(AiAnchors).GetField("_warned", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!).Clear();
+        int mark = Client.Mark;
+        BotZone zone = null;
+        try
+        {
+            Raid(AirPit, () => zone = Node(Shoot, "R8/BotZone").gameObject.AddComponent<BotZone>(), () =>
+            {
+                Assert.True(Client.Logged(mark, message), Log(mark));
+                Assert.Equal(new[] { 0 }, Object.FindObjectOfType<AICorePointHolder>().CorePoints.Select(p => p.Id).ToArray());
+                Assert.Equal(AICorePointFallback.FallbackId, zone.PatrolWays[0].Points[0].CorePointId);
+            });
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public void R8_Prefixes_ActOnAPortedMap_AndLeaveOtherMapsAlone()
+    {
+        var sampler = new Koenigz.PerfectCulling.EFT.PerfectCullingCrossSceneSampler();
+        var voxels = new GameObject("r18 voxels").AddComponent<AIVoxelesData>();
+        try
+        {
+            // In the menu no map is loaded: the native code runs.
+            sampler.InitializeAutoCulling();
+            Assert.True(sampler.AutoCullingInitialized);
+            Assert.Throws<NullReferenceException>(() => voxels.RestoreData(null, null));
+            Raid(AirPit, () => { }, () =>
+            {
+                var ported = new Koenigz.PerfectCulling.EFT.PerfectCullingCrossSceneSampler();
+                ported.InitializeAutoCulling();
+                Assert.False(ported.AutoCullingInitialized);
+                voxels.VoxelsList = null;
+                voxels.RestoreData(null, null);
+                Assert.NotNull(voxels.VoxelsList);
+                Assert.Contains(Object.FindObjectsOfType<AIStationaryController>(), c => c.name == AIStationaryControllerEnsurePrefix.ObjectName);
+            });
+        }
+        finally { Object.Destroy(voxels.gameObject); }
+    }
+
+    // ---- rules through their owners ----
+
+    [Theory]
+    [InlineData("SpawnGateCarve", false)]   // no carve: nothing is held, the passport gates open
+    [InlineData("SpawnGates", false)]       // gates off: every gate opens at raid start
+    [InlineData("BoothDoors", false)]       // doors off: every door stays as the scene ships it
+    public void R3_GateSwitches_DecideWhatIsHeldAndOpened(string key, bool value)
+    {
+        ConfigEntry<bool> entry = Setting<bool>("Spawns", key);
+        bool was = entry.Value;
+        entry.Value = value;
+        try
+        {
+            Raid(AirPit, FillAirPitDoors, () =>
+            {
+                Transform door = Node(Shoot, "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)");
+                Transform bus = Node(Shoot, "BUS_DOORS/Apron_bus_MAZ_doors/Apron_bus_MAZ_door_L_01_part_01");
+                bool doorsOn = key != "BoothDoors";
+                Assert.Equal(doorsOn, Quaternion.Angle(Quaternion.Euler(-90f, 90f, 0f), door.localRotation) < 0.5f);
+                Assert.Equal(doorsOn, Quaternion.Angle(Quaternion.Euler(0f, 0f, 127f), bus.localRotation) < 0.5f);
+                Assert.DoesNotContain(Object.FindObjectsOfType<NavMeshObstacle>(), o => o.name.Contains("PASSPORT_CONTROL_DOORS"));
+            });
+        }
+        finally { entry.Value = was; }
+    }
+
+    [Theory]
+    // mode, seconds, now -> shown text; scores clamp to 0..9999, alive dots to the team size
+    [InlineData(1, 2.1f, 0f, "00:03")]
+    [InlineData(2, 100f, 58.3f, "00:42")]
+    [InlineData(2, 10f, 58.3f, "00:00")]
+    [InlineData(3, 0f, 12.9f, "00:12")]
+    [InlineData(1, 1e9f, 0f, "99:59")]
+    [InlineData(1, float.NaN, 0f, "00:00")]
+    [InlineData(0, 30f, 0f, "00:00")]
+    public void R6_ScoreMonitorFrames_ClockAndClamps(int mode, float seconds, float now, string text)
+    {
+        var snap = new ScoreMonitorSnapshot { ScoreA = 12345, ScoreB = -4, AliveA = 7, AliveB = -3, TeamSize = 5, ColorA = 0x1000000, ColorB = 0x00FF00 };
+        int second = ScoreMonitorModel.ClockSecond(mode, seconds, now);
+        ScoreMonitorFrame frame = ScoreMonitorFrames.Build(snap, second);
+        Assert.Equal(text, frame.Minutes + frame.Colon + frame.Seconds);
+        Assert.Equal(mode == 0 ? -1 : second, second);
+        Assert.Equal(("9999", "0"), (frame.ScoreA, frame.ScoreB));
+        Assert.Equal((5, 0, -1, 0x00FF00), (frame.LitA, frame.LitB, frame.ColorA, frame.ColorB));
+    }
+
+    // ---- R7 ----
+
+    [Fact]
+    public void R7_SpectatorCrowd_BadPackageRefused_RaidGoesOn()
+    {
+        string dir = Path.Combine(Client.PluginDir, "spectators", AirPit.Key);
+        Directory.CreateDirectory(dir);
+        string file = Path.Combine(dir, "spectator.json.gz");
+        using (var gz = new System.IO.Compression.GZipStream(File.Create(file), System.IO.Compression.CompressionLevel.Fastest))
+            gz.Write(System.Text.Encoding.UTF8.GetBytes("{\"schema\":3,\"map\":\"arena_airpit\"}"));
+        int mark = Client.Mark;
+        try
+        {
+            Raid(AirPit, () => { }, () =>
+            {
+                Assert.True(Client.Logged(mark, "crowd could not be restored", LogLevel.Warning), Log(mark));
+                Assert.True(Client.Logged(mark, "unsupported spectator package"), Log(mark));
+            });
+        }
+        finally { File.Delete(file); }
+    }
+}
