@@ -766,6 +766,137 @@ public class AudioTests
         finally { Directory.Delete(dir, true); }
     }
 
+    // ---- A7 puddle footsteps on Bay5, A3 room shot acoustics ----
+
+    /// <summary>The player's feet at a spot; the patched surface query the footstep path makes.</summary>
+    private static BaseBallistic.ESurfaceSound StepAt(Vector3 feet)
+    {
+        Host.Player.transform.position = feet;
+        (bool found, BaseBallistic.ESurfaceSound surface) = Host.Player.CalculateMovementSurface();
+        Assert.True(found);
+        return surface;
+    }
+
+    [Fact]
+    public void A7_PuddleFootstepsOnBay5SoundWaterOnTheWaterDecalOnly()
+    {
+        _ = Host;
+        const string DecalShader = "Decal/Water Deferred Decal";
+        Shader shader = Shader.Find(DecalShader) ?? Shader.HostDeclare(DecalShader, 2000, new[] { "DEFERRED" }, ("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture));
+        var toggle = Setting<bool>("Water (arena_bay5)", "PuddleFootsteps");
+        Raid(ArenaMapRegistry.Bay5, _ =>
+        {
+            Scene main = SceneManager.GetSceneByName("Arena_Bay5_Main");
+            // The yard's concrete ground with its ballistic surface, and Bay5's water decal on it.
+            var ground = new GameObject("Ground");
+            SceneManager.MoveGameObjectToScene(ground, main);
+            ground.transform.position = new Vector3(0f, -0.1f, 0f);
+            ground.AddComponent<BoxCollider>().size = new Vector3(40f, 0.2f, 40f);
+            ground.AddComponent<BaseBallistic>().SurfaceSound = BaseBallistic.ESurfaceSound.HMGConcrete;
+            var puddle = new GameObject("Puddle_Decal");
+            SceneManager.MoveGameObjectToScene(puddle, main);
+            var mesh = new Mesh
+            {
+                vertices = new[] { new Vector3(-2f, 0.01f, -2f), new Vector3(2f, 0.01f, -2f), new Vector3(2f, 0.01f, 2f), new Vector3(-2f, 0.01f, 2f) },
+                uv = new[] { new Vector2(0f, 0f), new Vector2(1f, 0f), new Vector2(1f, 1f), new Vector2(0f, 1f) },
+                triangles = new[] { 0, 2, 1, 0, 3, 2 },
+            };
+            puddle.AddComponent<MeshFilter>().sharedMesh = mesh;
+            var mask = new Texture2D(4, 4);
+            mask.SetPixels(Enumerable.Repeat(new Color(1f, 0f, 0f, 1f), 16).ToArray());
+            mask.Apply();
+            var water = new Material(shader) { name = "70f045bb011600e7" };
+            water.SetTexture("_MainTex", mask);
+            water.SetFloat("_EditorWaterLevel", 0.5f);
+            water.SetFloat("_FadeStrength", 2f);
+            puddle.AddComponent<MeshRenderer>().sharedMaterial = water;
+        }, audio =>
+        {
+            Assert.Equal(BaseBallistic.ESurfaceSound.WaterPuddle, StepAt(new Vector3(0.5f, 0f, 0.5f)));
+            Assert.Equal(BaseBallistic.ESurfaceSound.HMGConcrete, StepAt(new Vector3(10f, 0f, 10f)));
+            // The per-map toggle is live: off keeps the native ground on the decal too.
+            toggle.Value = false;
+            try { Assert.Equal(BaseBallistic.ESurfaceSound.HMGConcrete, StepAt(new Vector3(0.5f, 0f, 0.5f))); }
+            finally { toggle.Value = true; }
+        });
+    }
+
+    [Fact]
+    public void A3_RoomShotAcousticsPutsTheListenersRoomIntoTheShoeboxModel()
+    {
+        _ = Host;
+        int mark = Client.Mark;
+        // The hall as a steel body (IndoorMetalThin): the Metal class.
+        string dir = AcousticsPackage("arena_equator", data => data["rooms"]![1]!["type"] = 0x200);
+        var settings = MetaXRAcousticSettings.Instance;
+        Meta.XR.Acoustics.AcousticModel shipped = settings.AcousticModel;
+        try
+        {
+            Raid(ArenaMapRegistry.Equator, null, audio =>
+            {
+                InitializeSpatialAudio();
+                audio.Listen(new Vector3(60f, 1f, 0f));
+                RunUntil(() => Client.Logged(mark, "[ShotAcoustics] arena_equator: room=1/"));
+                Assert.Contains(Client.Since(mark), l => l.StartsWith("[ShotAcoustics] arena_equator: room=1/") && l.Contains(" class=Metal dims=10.0x10.0x10.0 materials=Steel,Steel,Steel,Carpet,Steel,Steel") && l.Contains(" model=ShoeboxRoom"));
+                var room = UnityEngine.Object.FindObjectsOfType<MetaXRAudioRoomAcousticProperties>().Single(r => r.name == "ArenaMapPort Shot Acoustics Room");
+                Assert.True(room.enabled && room.lockPositionToListener);
+                Assert.Equal(MetaXRAudioRoomAcousticProperties.MaterialPreset.Steel, room.rightMaterial);
+                // Back outdoors in the yard: the shipped model returns.
+                audio.Listen(new Vector3(0f, 1f, 0f));
+                RunUntil(() => Client.Logged(mark, "[ShotAcoustics] arena_equator: room=0/"));
+                Assert.Equal(shipped, settings.AcousticModel);
+                Assert.False(room.enabled);
+            });
+            Assert.Equal(shipped, settings.AcousticModel);
+            Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<MetaXRAudioRoomAcousticProperties>(), r => r.name == "ArenaMapPort Shot Acoustics Room");
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
+    // ---- A6 the spectator texture package ----
+
+    [Theory]
+    [InlineData(null, null)]
+    [InlineData("manifest", "spectator map/shared manifest mismatch")]
+    [InlineData("name", "invalid shared spectator texture entry")]
+    [InlineData("unlisted", "unlisted spectator texture")]
+    [InlineData("damaged", "damaged spectator texture: 0123456789abcdef.png")]
+    [InlineData("order", "background texture order differs: expected 0123456789abcdef.png, asked 0123456789abcdef-1.png")]
+    public void A6_SpectatorTexturesAreServedOnlyAsTheSealedManifestListsThem(string? fault, string? message)
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "ag-spectator-textures-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            string a = "0123456789abcdef.png", b = "0123456789abcdef-1.png";
+            byte[] bytesA = Wav(1, 8000, 64), bytesB = Wav(1, 8000, 96);
+            File.WriteAllBytes(Path.Combine(dir, a), bytesA);
+            File.WriteAllBytes(Path.Combine(dir, b), bytesB);
+            byte[] manifest = Encoding.UTF8.GetBytes(new JObject
+            {
+                ["schema"] = 1,
+                ["files"] = new JArray(new JObject { ["file"] = fault == "name" ? a.ToUpperInvariant() : a, ["sha256"] = Hex(bytesA), ["bytes"] = bytesA.Length },
+                    new JObject { ["file"] = b, ["sha256"] = Hex(bytesB), ["bytes"] = bytesB.Length }),
+            }.ToString());
+            if (fault == "damaged") { bytesA[^1] ^= 1; File.WriteAllBytes(Path.Combine(dir, a), bytesA); }
+            Exception? error = Record.Exception(() =>
+            {
+                // The seal is the lowercase hex digest the package computes.
+                var package = new SpectatorTexturePackage(manifest, fault == "manifest" ? Hex(manifest).ToUpperInvariant() : Hex(manifest));
+                if (fault == "unlisted") package.Read(dir, "fedcba9876543210.png");
+                using var prefetch = new SpectatorTexturePrefetch(package, dir, new[] { a, b }, 0);
+                prefetch.Start();
+                string[] asks = fault == "order" ? new[] { b, a } : new[] { a, b };
+                Assert.Equal(bytesA, prefetch.Take(asks[0], 5000));
+                Assert.Equal(bytesB, prefetch.Take(asks[1], 5000));
+                Assert.Contains("no further texture was scheduled", Assert.Throws<InvalidOperationException>(() => prefetch.Take(a, 1000)).Message);
+            });
+            if (message == null) Assert.Null(error);
+            else Assert.Contains(message, Assert.IsAssignableFrom<Exception>(error).Message);
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+
     [Fact]
     public void A8_WritersEventNamesReadUnderTheReadersNames()
     {

@@ -157,6 +157,25 @@ public class LightingCameraTests
         Assert.Equal(0.8f, floor.GetFloat("_Smoothness"), 4);
     }
 
+    [Fact]
+    public void L2_RigCandidatesReflectionCubeWaterLevelAndSunIntensityOnTheDonorRig()
+    {
+        const string lab = "LightingLab (arena_equator)";
+        using IDisposable donor = NightWeatherMaterialTests.UseDonor(out WeatherRig.HarvestedRig rig);
+        float day = rig.Sky.Day.LightIntensity;
+        With(Setting<LightingLab.ReflectionPreset>(lab, "GlobalReflection"), LightingLab.ReflectionPreset.Black, () =>
+            With(Setting<bool>(lab, "WaterLevelOverrideEnabled"), true, () => With(Setting<float>(lab, "WaterLevelOverrideValue"), 0.3f, () =>
+                With(Setting<float>(lab, "SunIntensityMultiplier"), 0.5f, () => Raid(Equator, () =>
+                {
+                    HostGame.RunFor(1.5f); // the rig's AmbientLight renders once per RenderDelay, its rain state every frame
+                    Assert.StartsWith("ArenaMapPort_LightingLab_", Shader.GetGlobalTexture("_MyGlobalReflectionProbe").name); // B
+                    Assert.Equal(0.3f, Shader.GetGlobalFloat("_WaterLevel"), 4); // D
+                    Assert.Equal(day * 0.5f, rig.Sky.Day.LightIntensity, 4); // F
+                })))));
+        Assert.Equal(day, rig.Sky.Day.LightIntensity);
+        Assert.Equal(0f, Shader.GetGlobalFloat("_WaterLevel"));
+    }
+
     // ── L3 HdrImageTuning ──
 
     private static void Render(MonoBehaviour effect)
@@ -447,6 +466,32 @@ public class LightingCameraTests
             cache = new GameObject("DistantShadow").AddComponent<DistantShadow>();
             cache.MasterCamera = new GameObject("Shadow Cam").AddComponent<Camera>();
         }));
+    }
+
+    [Fact]
+    public void L9_HandsHighlightOfTheDonorRigScaledLiveAndRestoredOnUnload()
+    {
+        using IDisposable donor = NightWeatherMaterialTests.UseDonor(out WeatherRig.HarvestedRig rig);
+        var tod = rig.Controller.TimeOfDayController;
+        AmbientHighlight before = tod.AmbientHighlightScript;
+        var highlight = tod.AmbientHighlightScript = rig.Root.AddComponent<AmbientHighlight>();
+        var hands = new AmbientHighlight.HighlightSettings { StencilTypeToUse = AmbientHighlight.StencilType.Hands, HighlightMinMultiplier = 2f, HighlightMaxMultiplier = 4f };
+        var world = new AmbientHighlight.HighlightSettings { HighlightMinMultiplier = 2f, HighlightMaxMultiplier = 4f };
+        highlight._highlightSettings.AddRange(new[] { hands, world });
+        var scale = Lighting<float>("HandsAmbientHighlightMultiplier");
+        try
+        {
+            With(scale, 0.5f, () => Raid(Equator, () =>
+            {
+                HostGame.RunFor(1.5f);
+                Assert.Equal((1f, 2f), (hands.HighlightMinMultiplier, hands.HighlightMaxMultiplier));
+                Assert.Equal((2f, 4f), (world.HighlightMinMultiplier, world.HighlightMaxMultiplier)); // only the hands stencil
+                scale.Value = 0.25f;
+                Assert.Equal(0.5f, hands.HighlightMinMultiplier);
+            }));
+            Assert.Equal((2f, 4f), (hands.HighlightMinMultiplier, hands.HighlightMaxMultiplier));
+        }
+        finally { tod.AmbientHighlightScript = before; UnityEngine.Object.Destroy(highlight); }
     }
 
     [Fact]

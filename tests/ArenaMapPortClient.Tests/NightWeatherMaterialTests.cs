@@ -31,49 +31,13 @@ public class NightWeatherMaterialTests
         {
             HostGame host = Client.Host;
             Map = map;
-            host.App.CurrentRaidSettings = new RaidSettings { LocationId = map.Key, SelectedDateTime = when };
-            Task<ClientGameWorld> loading = host.App.LoadMapAndData();
-            while (!loading.IsCompleted) EngineLoop.RunFrame(HostGame.Frame);
-            ClientGameWorld world = loading.Result;
-            foreach (string scene in map.AllSceneNames)
-                if (scene != map.ScriptsSceneName) SceneManager.LoadScene(scene, LoadSceneMode.Additive);
-            try { fill?.Invoke(map); }
-            catch
-            {
-                host.App.ComebackToMainMenu();
-                foreach (string scene in map.AllSceneNames) if (SceneManager.GetSceneByName(scene).isLoaded) SceneManager.UnloadSceneAsync(scene);
-                HostGame.RunFor(0.2f);
-                throw;
-            }
-            SceneManager.LoadScene(map.ScriptsSceneName, LoadSceneMode.Additive);
-            HostGame.RunFor(0.2f);
-            Game = new GameObject("LocalGame").AddComponent<BaseLocalGame<EftGamePlayerOwner>>();
-            Game.Location = new LocationSettings.Location { Id = map.Key };
-            Game.SetSelectedDateTime(when);
-            Game.InitWeather(new TimeAndWeatherSettings());
-            Player = new GameObject("Player").AddComponent<Player>();
-            Player.Init(Quaternion.identity, "Player", host.Profile);
-            Player.IsYourPlayer = true;
-            world.MainPlayer = Player;
-            Camera = new GameObject("FPS Camera").AddComponent<Camera>();
-            Camera.transform.SetParent(Player.transform, false);
-            CameraManager.Instance.SetCamera(Camera);
-            SpawnPointsCollection.CreateFromScene();
-            new BotsController().Init(null, new BotSpawner(), UnityEngine.Object.FindObjectsOfType<BotZone>());
-            new ExfiltrationController().InitAllExfiltrationPoints(Array.Empty<EFT.Interactive.BackendExitTriggerSettings>());
-            Game.Status = GameStatus.Started;
+            host.StartRaid(map, fill, when);
+            Game = host.Game;
+            Player = host.Player;
+            Camera = host.Camera;
         }
 
-        public void Dispose()
-        {
-            Game.Status = GameStatus.Stopped;
-            Client.Host.App.ComebackToMainMenu();
-            UnityEngine.Object.Destroy(Game.gameObject);
-            UnityEngine.Object.Destroy(Player.gameObject);
-            foreach (string scene in Map.AllSceneNames) SceneManager.UnloadSceneAsync(scene);
-            HostGame.RunFor(0.5f);
-            Client.Host.ShowMenu();
-        }
+        public void Dispose() => Client.Host.EndRaid();
     }
 
     private static GameObject? Find(string name) => GameObject.Find(name);
@@ -108,22 +72,74 @@ public class NightWeatherMaterialTests
     {
         _ = Client.Host;
         Shader.HostDeclare("Hidden/GlobalFog", 2000, new[] { "FORWARD" });
-        using (new Raid(ArenaMapRegistry.Equator, EDateTime.PAST, AuthorChemlight))
+        Shader.HostDeclare("Sandbox/VolumetricLight", 3000, new[] { "FORWARD" });
+        // The game's settings (volumetric light on, the saved PostFX) and its object factory with the airdrop crate.
+        var settings = new EFT.Settings.SettingsManager();
+        var crate = CratePrefab();
+        var factory = new Diz.Resources.ObjectsFactory { EasyAssets = new CrateAssets(crate) };
+        Comfort.Common.Singleton<EFT.Settings.SettingsManager>.Create(settings);
+        Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Create(factory);
+        var postFx = (BepInEx.Configuration.ConfigEntry<bool>)Plugin.Instance.Settings["Night neon (arena_equator)", "PostFx"];
+        try
         {
-            HostGame.RunFor(0.5f);
-            Assert.True(EquatorNightNeon.IsActive);
-            Assert.NotNull(Find("ArenaMapPort_NightNeon"));
-            Light light = Find("south-sign-left_light")!.GetComponent<Light>();
-            Assert.Equal(LightType.Spot, light.type);
-            Assert.True(light.intensity > 0f);
-            Material strip = Find("south-sign-left_strip")!.GetComponent<MeshRenderer>().sharedMaterial;
-            Assert.True(strip.GetColor("_EmissionColor").r > 1f);
-            Assert.NotNull(Find("ArenaMapPort_NightAccents"));
-            Assert.Equal(ArenaMapRegistry.Equator.NightAccents.Length, Find("ArenaMapPort_NightAccents")!.transform.childCount / 2);
-            Assert.NotNull(Client.Host.App.LoadedWorld);
+            using (var raid = new Raid(ArenaMapRegistry.Equator, EDateTime.PAST, AuthorChemlight))
+            {
+                var grading = raid.Camera.gameObject.AddComponent<EFT.Settings.PostFx.GradingPostFX>();
+                CameraManager.Instance.SetCamera(raid.Camera);
+                HostGame.RunFor(0.5f);
+                Assert.True(EquatorNightNeon.IsActive);
+                var fixtures = ArenaMapRegistry.Equator.NeonFixtures;
+                Assert.Equal(fixtures.Length, UnityEngine.Object.FindObjectsOfType<VolumetricLight>().Length); // haze volumes
+                var banks = Find("ArenaMapPort_NightNeon")!.GetComponentsInChildren<ParticleSystem>().Where(p => p.name.EndsWith("_mist")).ToArray();
+                Assert.Equal(fixtures.Count(f => f.Bottom <= 1f), banks.Length); // smoke banks from the crate's Flare_Smoke
+                Assert.All(banks, b => Assert.True(b.isPlaying));
+                Assert.Equal(EFT.Settings.PostFx.CC_Vintage.Filter.Chillwave, grading.Applied.ColorFilterType.Value);
+                postFx.Value = false;
+                HostGame.RunFor(0.2f);
+                Assert.Equal(EFT.Settings.PostFx.CC_Vintage.Filter.None, grading.Applied.ColorFilterType.Value); // the saved look again
+                postFx.Value = true;
+                Assert.NotNull(Find("ArenaMapPort_NightNeon"));
+                Light light = Find("south-sign-left_light")!.GetComponent<Light>();
+                Assert.Equal(LightType.Spot, light.type);
+                Assert.True(light.intensity > 0f);
+                Material strip = Find("south-sign-left_strip")!.GetComponent<MeshRenderer>().sharedMaterial;
+                Assert.True(strip.GetColor("_EmissionColor").r > 1f);
+                Assert.NotNull(Find("ArenaMapPort_NightAccents"));
+                Assert.Equal(ArenaMapRegistry.Equator.NightAccents.Length, Find("ArenaMapPort_NightAccents")!.transform.childCount / 2);
+                Assert.NotNull(Client.Host.App.LoadedWorld);
+            }
+            Assert.Null(Find("ArenaMapPort_NightNeon"));
+            Assert.False(EquatorNightNeon.IsActive);
         }
-        Assert.Null(Find("ArenaMapPort_NightNeon"));
-        Assert.False(EquatorNightNeon.IsActive);
+        finally
+        {
+            postFx.Value = true;
+            Comfort.Common.Singleton<EFT.Settings.SettingsManager>.Release(settings);
+            Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Release(factory);
+            UnityEngine.Object.Destroy(crate);
+        }
+    }
+
+    /// <summary>The airdrop crate prefab as its bundle carries it: the flare's smoke particle system.</summary>
+    private static GameObject CratePrefab()
+    {
+        var crate = new GameObject("scontainer_crate");
+        UnityEngine.Object.DontDestroyOnLoad(crate);
+        var smoke = new GameObject("Flare_Smoke");
+        smoke.transform.SetParent(crate.transform, false);
+        smoke.AddComponent<ParticleSystem>();
+        smoke.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Flare_Smoke" };
+        crate.SetActive(false);
+        return crate;
+    }
+
+    /// <summary>The game's asset loader with the crate bundle loaded.</summary>
+    private sealed class CrateAssets(GameObject crate) : Diz.Resources.IEasyAssets
+    {
+        public Diz.Resources.BundleRetain Retain(string key) => new(null!, key, key == ExfilSignals.CrateBundle
+            ? Task.CompletedTask : Task.FromException(new InvalidOperationException("bundle '" + key + "' could not be loaded")));
+
+        public T GetAsset<T>(string key) where T : UnityEngine.Object => key == ExfilSignals.CrateBundle ? crate as T : null!;
     }
 
     private static void AuthorChemlight(ArenaMapDescriptor map) => AuthorIn("Arena_Equator_Lighting", () =>
@@ -266,7 +282,7 @@ public class NightWeatherMaterialTests
     /// EnsureEnvironmentPrefix made on Player.Init in its persistent scene after a raid, so those
     /// ended-raid leftovers are cleared first.
     /// </summary>
-    private static IDisposable UseDonor(out WeatherRig.HarvestedRig rig)
+    internal static IDisposable UseDonor(out WeatherRig.HarvestedRig rig)
     {
         SceneContent.Register(Donor, _ =>
         {
@@ -383,13 +399,32 @@ public class NightWeatherMaterialTests
         Material twoSided = new(Shader.HostDeclare(Standin + ShaderStandinPolicy.TwoSidedReflectiveShader, 2000, new[] { "FORWARD" })) { name = BowlSidecarMaterial };
         Material plain = new(Shader.HostDeclare(Standin + "Custom/E19Exact", 2000, new[] { "FORWARD" })) { name = "e19_plain" };
         Material missing = new(Shader.HostDeclare(Standin + "Custom/E19Missing", 2000, new[] { "FORWARD" })) { name = "e19_missing" };
+        // A layered ground material (VertexGroundDiffuseRepairs) and a deferred-decal projector (DecalRepairs).
+        (string, UnityEngine.Rendering.ShaderPropertyType)[] layers = { ("_Color0", UnityEngine.Rendering.ShaderPropertyType.Color),
+            ("_Color1", UnityEngine.Rendering.ShaderPropertyType.Color), ("_Color2", UnityEngine.Rendering.ShaderPropertyType.Color) };
+        Shader.HostDeclare("Custom/Vert Paint Shader Solid", 2000, new[] { "FORWARD" }, layers);
+        Material ground = new(Shader.HostDeclare(Standin + "Custom/Vert Paint Shader Solid", 2000, new[] { "FORWARD" }, layers)) { name = "e19_ground" };
+        Color tint = new(0.2f, 0.3f, 0.1f, 0.5f);
+        foreach (var (layer, _) in layers) ground.SetColor(layer, tint);
+        var decal = new Material(Shader.HostDeclare("Decal/Water Deferred Decal", 2000, new[] { "DEFERRED" }));
+        MeshRenderer? projector = null;
+        var diffuse = (BepInEx.Configuration.ConfigEntry<float>)Plugin.Instance.Settings["Lighting (arena_bowl)", "VertexGroundDiffuseMultiplier"];
+        var hideDecals = (BepInEx.Configuration.ConfigEntry<bool>)Plugin.Instance.Settings["Decals", "HideProjectorDecals"];
+        diffuse.Value = 2f;
+        hideDecals.Value = true;
         try
         {
-            using (new Raid(ArenaMapRegistry.Bowl, EDateTime.CURR, map => AuthorIn(Geometry(map),
-                () => new GameObject("e19_props").AddComponent<MeshRenderer>().sharedMaterials = new[] { twoSided, plain, missing })))
+            using (new Raid(ArenaMapRegistry.Bowl, EDateTime.CURR, map => AuthorIn(Geometry(map), () =>
+            {
+                new GameObject("e19_props").AddComponent<MeshRenderer>().sharedMaterials = new[] { twoSided, plain, missing, ground };
+                projector = new GameObject("e19_decal").AddComponent<MeshRenderer>();
+                projector.sharedMaterial = decal;
+            })))
             {
                 int mark = Client.Mark;
-                HostGame.RunFor(3.5f);
+                HostGame.RunFor(4.5f);
+                Assert.Equal(new Color(0.4f, 0.6f, 0.2f, 0.5f), ground.GetColor("_Color2")); // RGB × 2, alpha kept
+                Assert.False(projector!.enabled);
                 Assert.Same(target, twoSided.shader);
                 Assert.Equal(2450, twoSided.renderQueue);
                 Assert.Equal(new[] { "_E19" }, twoSided.shaderKeywords);
@@ -398,7 +433,13 @@ public class NightWeatherMaterialTests
                 Assert.True(Client.Logged(mark, "unresolved: 'Custom/E19Missing'", LogLevel.Error));
             }
         }
-        finally { File.Delete(Path.Combine(Client.PluginDir, "material-shaders.arena_bowl.json")); }
+        finally
+        {
+            diffuse.Value = 1f;
+            hideDecals.Value = false;
+            File.Delete(Path.Combine(Client.PluginDir, "material-shaders.arena_bowl.json"));
+        }
+        Assert.Equal(tint, ground.GetColor("_Color0")); // restored on unload
     }
 
     [Theory]
@@ -481,6 +522,42 @@ public class NightWeatherMaterialTests
         finally { Directory.Delete(dir, true); }
     }
 
+    [Fact]
+    public void E8_NativeDustOnBay5DrawnFromAnOwnedCopyWithTheDescriptorsAnimatorAndBounds()
+    {
+        _ = Client.Host;
+        ArenaMapDescriptor bay5 = ArenaMapRegistry.Bay5;
+        ArenaDustDescriptor dust = bay5.Dust;
+        var source = new Material(Shader.HostDeclare("Custom/LocalDustParticlesLighted", 3000, new[] { "FORWARD" },
+            ("_ParticleTex", UnityEngine.Rendering.ShaderPropertyType.Texture))) { name = "dust" };
+        source.SetTexture("_ParticleTex", new Texture3D(4, 4, 4, TextureFormat.RGBA32, false));
+        MeshRenderer? renderer = null;
+        SceneContent.Register(dust.Scene, _ =>
+        {
+            var go = new GameObject(dust.Path);
+            go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "dust", vertices = new[] { Vector3.zero, Vector3.up, Vector3.right } };
+            renderer = go.AddComponent<MeshRenderer>();
+            renderer.sharedMaterial = source;
+        });
+        int mark = Client.Mark;
+        try
+        {
+            using (new Raid(bay5, EDateTime.CURR))
+            {
+                // The dust scene loads while the Scripts scene is loaded, as the map's scene list orders them.
+                UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(dust.Scene);
+                HostGame.RunFor(0.1f);
+                UnityEngine.SceneManagement.SceneManager.LoadScene(dust.Scene, UnityEngine.SceneManagement.LoadSceneMode.Additive);
+                HostGame.RunFor(0.1f);
+                Assert.Equal("dust (ArenaMapPort dust)", renderer!.sharedMaterial.name);
+                Assert.Equal(dust.TimeSpeed, renderer.GetComponent<LocalDustParticlesParent>().TimeSpeed);
+                Assert.Equal(new Bounds(new Vector3(dust.CenterX, dust.CenterY, dust.CenterZ), new Vector3(dust.ExtentX, dust.ExtentY, dust.ExtentZ) * 2f), renderer.localBounds);
+            }
+            Assert.True(Client.Logged(mark, "[Dust] map=arena_bay5 cleanup reason=scene unload ownedMaterials=1"));
+        }
+        finally { SceneContent.Unregister(dust.Scene); }
+    }
+
     private static string WriteWaterPackage(out string json)
     {
         string dir = System.IO.Path.Combine(Client.PluginDir, "water", "arena_bay5");
@@ -533,5 +610,33 @@ public class NightWeatherMaterialTests
             Assert.Null(Find(AuthoredBorderRepairs.ObjectPrefix + airPit.AuthoredBorders[0].Name));
         }
         finally { SceneContent.Unregister(airPit.ScriptsSceneName); }
+    }
+
+    [Fact]
+    public void E9_LowPolyOnlyCollidersGetBallisticTwinsAndHelixTriggersBarbedWire()
+    {
+        _ = Client.Host;
+        // The game's collision layers.
+        Layers.Set(18, "LowPolyCollider");
+        Layers.Set(12, "HighPolyCollider");
+        BoxCollider? lone = null, paired = null, wire = null;
+        using (new Raid(ArenaMapRegistry.Bay5, EDateTime.CURR, map => AuthorIn(Geometry(map), () =>
+        {
+            lone = new GameObject("e19_crate") { layer = 18 }.AddComponent<BoxCollider>();
+            lone.size = new Vector3(2f, 3f, 4f);
+            var prop = new GameObject("e19_prop");
+            paired = new GameObject("e19_prop_low") { layer = 18 }.AddComponent<BoxCollider>();
+            paired.transform.SetParent(prop.transform, false);
+            new GameObject("e19_prop_high") { layer = 12 }.AddComponent<BoxCollider>().transform.SetParent(prop.transform, false);
+            wire = new GameObject("bruno_helix_e19").AddComponent<BoxCollider>();
+            wire.isTrigger = true;
+        })))
+        {
+            Transform twin = lone!.transform.Find("e19_crate_BALLISTIC_twin");
+            Assert.Equal(12, twin.gameObject.layer);
+            Assert.Equal(lone.size, twin.GetComponent<BoxCollider>().size);
+            Assert.Null(paired!.transform.Find("e19_prop_low_BALLISTIC_twin"));
+            Assert.NotNull(wire!.GetComponent<ArenaBarbedWire>());
+        }
     }
 }

@@ -218,22 +218,159 @@ public class RaidStartTests
         });
     }
 
+    /// <summary>Developer mode on or off, as Plugin.Awake reads it (DeveloperOptions.Install).</summary>
+    private static void DeveloperMode(bool on)
+    {
+        var config = new ConfigFile(Path.Combine(Client.Root, "rg-dev-" + on + ".cfg"), false);
+        config.Bind("General", "DeveloperMode", false).Value = on;
+        DeveloperOptions.Install(config);
+        Assert.Equal(on, DeveloperOptions.Enabled);
+    }
+
+    /// <summary>The game's BetterAudio with a master mixer, and the listener on the raid camera.</summary>
+    private static GameObject GameAudio()
+    {
+        var master = UnityEngine.Audio.AudioMixer.HostCreate("Master", new[] { "Master/World" });
+        var audio = new GameObject("BetterAudio").AddComponent<BetterAudio>();
+        audio.Master = master;
+        foreach (BetterAudio.SourceGroup pool in audio.SourceGroups) pool.MixerGroup = master.FindMatchingGroups("World")[0];
+        if (Client.Host.Camera.GetComponent<AudioListener>() == null) Client.Host.Camera.gameObject.AddComponent<AudioListener>();
+        if (Client.Host.Camera.GetComponent<AudioListenerConsistencyManager>() == null) Client.Host.Camera.gameObject.AddComponent<AudioListenerConsistencyManager>();
+        return audio.gameObject;
+    }
+
+    [Fact]
+    public void R4_PropSounds_NotedInTheNoiseProbe_AndMutedByItsSwitch()
+    {
+        _ = Client.Host;
+        DeveloperMode(true);
+        ConfigEntry<NoiseProbeMode> mode = Setting<NoiseProbeMode>("Audio diagnostics", "NoiseProbe");
+        ConfigEntry<bool> mute = Setting<bool>("Audio diagnostics", "NoiseProbeMuteProps");
+        int drivers = Plugin.Instance.GetComponents<NoiseProbe.Driver>().Length;
+        SmallPhysicsObject prop = null;
+        GameObject audio = null;
+        int mark = Client.Mark;
+        try
+        {
+            NoiseProbe.Install(); // as Plugin.Awake does with DeveloperMode on
+            Raid(AirPit, () => prop = Node(Shoot, "R4/Bottle").gameObject.AddComponent<SmallPhysicsObject>(), () =>
+            {
+                audio = GameAudio();
+                mode.Value = NoiseProbeMode.Detect;
+                for (float t = 0f; t < 5f && !NoiseProbe.Armed; t += HostGame.Frame) HostGame.RunFor(HostGame.Frame);
+                Assert.True(NoiseProbe.Armed, Log(mark));
+                MethodInfo hit = AccessTools.Method(typeof(SmallPhysicsObject), "OnCollisionEnter");
+                hit.Invoke(prop, new object[] { new Collision { relativeVelocity = Vector3.one } });
+                Assert.Equal(1, prop.Impacts);
+                mute.Value = true;
+                Assert.True(NoiseProbe.PropsMuted);
+                hit.Invoke(prop, new object[] { new Collision { relativeVelocity = Vector3.one } });
+                Assert.Equal(1, prop.Impacts);
+                // The mark dumps the recent events: the played and the muted impact of the bottle.
+                UnityEngine.StandIn.HostInput.Press(KeyCode.Pause);
+                HostGame.RunFor(HostGame.Frame * 2);
+                UnityEngine.StandIn.HostInput.Release(KeyCode.Pause);
+                HostGame.RunFor(HostGame.Frame);
+                Assert.Contains(Client.Since(mark), l => l.Contains("Bottle Default") && l.EndsWith(" played"));
+                Assert.Contains(Client.Since(mark), l => l.Contains("Bottle Default") && l.EndsWith(" muted"));
+            });
+        }
+        finally
+        {
+            mute.Value = false;
+            mode.Value = NoiseProbeMode.Off;
+            HostGame.RunFor(0.1f);
+            if (audio != null) Object.Destroy(audio);
+            foreach (NoiseProbe.Driver extra in Plugin.Instance.GetComponents<NoiseProbe.Driver>().Skip(drivers)) Object.Destroy(extra);
+            HostGame.RunFor(0.1f);
+            DeveloperMode(false);
+        }
+    }
+
+    private static void ThrowOnTeardown(SmallPhysicsObject __instance)
+    {
+        if (__instance.name == "Fragile") throw new InvalidOperationException("prop registry gone");
+    }
+
+    [Fact]
+    public void R4_PropTeardownThrows_AbsorbedOnTheMapsScenesOnly()
+    {
+        // The services a prop unregisters from at teardown are gone: its OnDestroy throws.
+        var harmony = new Harmony("rg.teardown");
+        harmony.Patch(AccessTools.Method(typeof(SmallPhysicsObject), "OnDestroy"),
+            prefix: new HarmonyMethod(AccessTools.Method(typeof(RaidStartTests), nameof(ThrowOnTeardown))));
+        var other = new GameObject("Fragile");
+        try
+        {
+            int mark = Client.Mark;
+            Raid(AirPit, () => Node(Shoot, "R4/Fragile").gameObject.AddComponent<SmallPhysicsObject>(), () => { });
+            // The map's scenes unloaded: the prop's exception was absorbed and reported.
+            Assert.True(Client.Logged(mark, "[RaidFix] a physics prop's teardown threw (InvalidOperationException: prop registry gone) in Arena_AirPit_ShootOut",
+                LogLevel.Warning), Log(mark));
+            Object.DontDestroyOnLoad(other);
+            var prop = other.AddComponent<SmallPhysicsObject>();
+            var error = Assert.Throws<TargetInvocationException>(() => AccessTools.Method(typeof(SmallPhysicsObject), "OnDestroy").Invoke(prop, null));
+            Assert.IsType<InvalidOperationException>(error.InnerException);
+        }
+        finally
+        {
+            harmony.UnpatchAll(harmony.Id);
+            Object.Destroy(other);
+        }
+    }
+
     // ---- R5 ----
+
+    private static void ServerExits(ref BackendExitTriggerSettings[] settings)
+        => settings = AirPit.Exits.Select(e => new BackendExitTriggerSettings { Name = e.Name }).ToArray();
 
     [Fact]
     public void R5_Exits_AuthoredAndRegistered_WithSmokeSignals()
     {
-        Raid(AirPit, () => Node(Shoot, "R5/LocationScene").gameObject.AddComponent<LocationScene>(), () =>
+        // The game's object factory with the airdrop crate bundle the smoke, light and hiss come from.
+        string dir = Path.Combine(Client.Root, "rg-game-bundles");
+        string crate = Path.Combine(dir, ExfilSignals.CrateBundle);
+        Directory.CreateDirectory(Path.GetDirectoryName(crate)!);
+        File.WriteAllText(crate, "UnityStandInBundle 1\nasset AudioClip flare_hiss\nasset Material flare_smoke_mat\n"
+            + "asset GameObject scontainer_crate\ncomponent ParticleSystem Flare/Flare_Smoke\n"
+            + "component ParticleSystemRenderer Flare/Flare_Smoke\nfield sharedMaterial flare_smoke_mat\n"
+            + "component AirdropSynchronizableObject .\nfield FlareSound.Clip flare_hiss\n");
+        var factory = new Diz.Resources.ObjectsFactory { EasyAssets = new Diz.Resources.EasyAssets(new EFT.AssetsManager.BundlesManager { BundlesDirectory = dir }) };
+        Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Create(factory);
+        // The server's exit settings name the map's exits (the host passes none).
+        var harmony = new Harmony("rg.exits");
+        harmony.Patch(AccessTools.Method(typeof(ExfiltrationController), nameof(ExfiltrationController.InitAllExfiltrationPoints)),
+            prefix: new HarmonyMethod(AccessTools.Method(typeof(RaidStartTests), nameof(ServerExits))) { priority = Priority.First });
+        int mark = Client.Mark;
+        try
         {
-            foreach (ArenaExitDescriptor exit in AirPit.Exits)
+            Raid(AirPit, () => Node(Shoot, "R5/LocationScene").gameObject.AddComponent<LocationScene>(), () =>
             {
-                GameObject go = GameObject.Find(exit.Name);
-                Assert.NotNull(go);
-                Assert.NotNull(go.GetComponent<ExfiltrationPoint>());
-                Assert.True(go.GetComponent<BoxCollider>().isTrigger);
-                Assert.NotNull(go.transform.Find(exit.Name + ExfilSignals.SignalSuffix));
-            }
-        });
+                HostGame.RunFor(0.5f);
+                Assert.True(Client.Logged(mark, "[Exfil] signal assets from the airdrop crate: material=flare_smoke_mat curve=True clip=flare_hiss"), Log(mark));
+                foreach (ArenaExitDescriptor exit in AirPit.Exits)
+                {
+                    GameObject go = GameObject.Find(exit.Name);
+                    Assert.NotNull(go);
+                    Assert.NotNull(go.GetComponent<ExfiltrationPoint>());
+                    Assert.True(go.GetComponent<BoxCollider>().isTrigger);
+                    Transform signal = go.transform.Find(exit.Name + ExfilSignals.SignalSuffix);
+                    Assert.NotNull(signal);
+                    Assert.True(signal.GetComponent<ParticleSystem>().isPlaying);
+                    Assert.NotNull(signal.GetComponent<Light>());
+                    Assert.Equal("flare_hiss", signal.GetComponent<AudioSource>().clip.name);
+                    Assert.StartsWith("flare_smoke_mat", signal.GetComponent<ParticleSystemRenderer>().sharedMaterial.name);
+                    Assert.True(Client.Logged(mark, $"[Exfil] smoke signal lit at '{exit.Name}'"), Log(mark));
+                }
+            });
+        }
+        finally
+        {
+            harmony.UnpatchAll(harmony.Id);
+            Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Release(factory);
+            foreach (AssetBundle b in AssetBundle.GetAllLoadedAssetBundles().Where(b => b.Contains("scontainer_crate")).ToList()) b.Unload(true);
+            Directory.Delete(dir, true);
+        }
     }
 
     // ---- R6 ----
@@ -347,6 +484,47 @@ public class RaidStartTests
         finally { Object.Destroy(voxels.gameObject); }
     }
 
+    [Fact]
+    public void R8_BotSpawnProbe_LogsTheSpawnStepsOnAPortedMap()
+    {
+        _ = Client.Host;
+        DeveloperMode(true);
+        var harmony = new Harmony("rg.botspawn");
+        BotZone zone = null;
+        int mark = Client.Mark;
+        try
+        {
+            BotSpawnProbe.Install(harmony); // as Plugin.Awake does with DeveloperMode on
+            var wave = new SpawnWave { SpawnAreaName = "ProbeZone", BotsCount = 1, WildSpawnType = WildSpawnType.arenaFighter };
+            Raid(AirPit, () => zone = Node(Shoot, "R8/ProbeZone").gameObject.AddComponent<BotZone>(), () =>
+            {
+                Assert.True(Client.Logged(mark, "[BotSpawn] BotZone.Init 'ProbeZone': markers=0"), Log(mark));
+                // The game's bot system at work: a wave, its zone's points, a bot created and registered.
+                var spawner = new BotSpawner();
+                var controller = new BotsController();
+                controller.Init(null, spawner, new[] { zone });
+                controller.ActivateBotsByWave(wave);
+                new SpawnSystem().SelectAISpawnPoints(new BotCreationData(), zone, 2, 0f);
+                BotOwner bot = new BotCreatorClient().CreateBot(null, Vector3.zero);
+                spawner.ActivateBotCallback(bot, new BotCreationData());
+                Assert.True(Client.Logged(mark, "[BotSpawn] wave fired: zone='ProbeZone' count=1"), Log(mark));
+                Assert.True(Client.Logged(mark, "[BotSpawn] TryToSpawnInZoneInner zone='ProbeZone' count=1"), Log(mark));
+                Assert.True(Client.Logged(mark, "[BotSpawn] SelectAISpawnPoints zone='ProbeZone' requested=2 returned=0"), Log(mark));
+                Assert.True(Client.Logged(mark, "[BotSpawn] BotOwner.Create -> 'Bot' startCorePoint=NULL"), Log(mark));
+                Assert.True(Client.Logged(mark, "[BotSpawn] ActivateBotCallback: bot='Bot'"), Log(mark));
+            });
+            // Outside a ported raid the probe stays silent.
+            int after = Client.Mark;
+            new BotsController().ActivateBotsByWave(wave);
+            Assert.False(Client.Logged(after, "[BotSpawn]"));
+        }
+        finally
+        {
+            harmony.UnpatchAll(harmony.Id);
+            DeveloperMode(false);
+        }
+    }
+
     // ---- rules through their owners ----
 
     [Theory]
@@ -394,6 +572,92 @@ public class RaidStartTests
     }
 
     // ---- R7 ----
+
+    private static string Sha(byte[] bytes) => Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(bytes)).ToLowerInvariant();
+
+    /// <summary>A black 2x2 RGB PNG.</summary>
+    private static byte[] Png()
+    {
+        static byte[] Be(int v) => new[] { (byte)(v >> 24), (byte)(v >> 16), (byte)(v >> 8), (byte)v };
+        var png = new MemoryStream();
+        void Chunk(string type, byte[] body)
+        {
+            byte[] typed = System.Text.Encoding.ASCII.GetBytes(type).Concat(body).ToArray();
+            uint crc = 0xFFFFFFFF;
+            foreach (byte b in typed) { crc ^= b; for (int k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1; }
+            png.Write(Be(body.Length)); png.Write(typed); png.Write(Be((int)~crc));
+        }
+        var z = new MemoryStream();
+        using (var zlib = new System.IO.Compression.ZLibStream(z, System.IO.Compression.CompressionLevel.Fastest, true)) zlib.Write(new byte[(2 * 3 + 1) * 2]);
+        png.Write(new byte[] { 137, 80, 78, 71, 13, 10, 26, 10 });
+        Chunk("IHDR", Be(2).Concat(Be(2)).Concat(new byte[] { 8, 2, 0, 0, 0 }).ToArray());
+        Chunk("IDAT", z.ToArray());
+        Chunk("IEND", Array.Empty<byte>());
+        return png.ToArray();
+    }
+
+    [Fact]
+    public void R7_SpectatorCrowd_BuiltFromAGoodPackage()
+    {
+        const string design = "Arena_Airpit_DesignStuff", texture = "00112233aabbccdd.png";
+        string shared = Path.Combine(Client.PluginDir, "spectators", "shared"), dir = Path.Combine(Client.PluginDir, "spectators", AirPit.Key);
+        Directory.CreateDirectory(shared);
+        Directory.CreateDirectory(dir);
+        byte[] image = Png();
+        File.WriteAllBytes(Path.Combine(shared, texture), image);
+        byte[] manifest = System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(
+            new { schema = 1, files = new[] { new { file = texture, sha256 = Sha(image), bytes = image.Length } } }));
+        File.WriteAllBytes(Path.Combine(shared, "spectator-textures.json"), manifest);
+        Shader.HostDeclare("Custom/ArenaSpectator", 2000, new[] { "FORWARD" }, ("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture));
+        float[] one = { 1f, 1f, 1f }, zero = { 0f, 0f, 0f }, unit = { 0f, 0f, 0f, 1f };
+        float[] identity = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
+        object Clip(string name, float lift) => new { name, duration = 1f, frames = 2, tracks = new[] { new { path_hash = 2u, kind = 1, values = new[] { 0f, 0f, 0f, 0f, lift, 0f } } } };
+        var package = new
+        {
+            schema = 4, source_count = 1, map = AirPit.Key, source_scene = design, texture_manifest_sha256 = Sha(manifest),
+            container = new { position = new[] { 0f, 2f, 0f }, rotation = unit, scale = one },
+            actors = new[] { new {
+                source_id = 7L, name = "fan",
+                nodes = new[] { new { name = "fan", path_hash = 1u, parent = -1, position = new[] { 3f, 0f, 0f }, rotation = unit, scale = one },
+                                new { name = "head", path_hash = 2u, parent = 0, position = zero, rotation = unit, scale = one } },
+                parts = new[] { new { node = 1, root = 0, bones = new[] { 0, 1 }, mesh_id = "m", materials = new[] { "skin" } } } } },
+            meshes = new { m = new {
+                name = "fan_body", vertices = new[] { zero, new[] { 1f, 0f, 0f }, new[] { 0f, 1f, 0f } }, normals = new[] { one, one, one },
+                tangents = new[] { unit, unit, unit }, uv = new[] { new[] { 0f, 0f }, new[] { 1f, 0f }, new[] { 0f, 1f } },
+                weights = new[] { new[] { 1f, 0f, 0f, 0f }, new[] { 1f, 0f, 0f, 0f }, new[] { 0f, 1f, 0f, 0f } },
+                indices = new[] { new[] { 0, 1, 0, 0 }, new[] { 0, 1, 0, 0 }, new[] { 0, 1, 0, 0 } },
+                bindposes = new[] { identity, identity }, triangles = new[] { new[] { 0, 1, 2 } } } },
+            materials = new { skin = new { name = "skin", shader = "Custom/ArenaSpectator", queue = -1, keywords = Array.Empty<string>(),
+                floats = new { }, colors = new { }, textures = new { _MainTex = new { id = "t", scale = new[] { 1f, 1f }, offset = new[] { 0f, 0f } } } } },
+            textures = new { t = new { name = "fan_albedo", linear = false, wrap = 0, filter = 1, files = new[] { texture } } },
+            clips = new[] { Clip("idle", 0f), Clip("cheer", 0.5f) },
+        };
+        string file = Path.Combine(dir, "spectator.json.gz");
+        using (var gz = new System.IO.Compression.GZipStream(File.Create(file), System.IO.Compression.CompressionLevel.Fastest))
+            gz.Write(System.Text.Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(package)));
+        int mark = Client.Mark;
+        try
+        {
+            Raid(AirPit, () => Node(design, "SCAV_SPECTATORS/Fan (1)"), () =>
+            {
+                Assert.True(Client.Logged(mark, "[Spectator] arena_airpit: 1 original fans, 1 renderers; shared 1 meshes, 1 materials"), Log(mark));
+                var crowd = Object.FindObjectOfType<ArenaSpectators>();
+                Assert.Equal("ArenaMapPort_Spectators_" + AirPit.Key, crowd.name);
+                Assert.Equal(design, crowd.gameObject.scene.name);
+                Assert.Equal(1, crowd.OriginalGroupsDisabled);
+                Assert.False(Node(design, "SCAV_SPECTATORS").gameObject.activeSelf);
+                var skin = crowd.GetComponentInChildren<SkinnedMeshRenderer>();
+                Assert.Equal("fan_albedo", skin.sharedMaterials[0].GetTexture("_MainTex").name);
+                Near(new Vector3(3f, 2f, 0f), skin.rootBone.position);
+            });
+        }
+        finally
+        {
+            File.Delete(file);
+            File.Delete(Path.Combine(shared, texture));
+            File.Delete(Path.Combine(shared, "spectator-textures.json"));
+        }
+    }
 
     [Fact]
     public void R7_SpectatorCrowd_BadPackageRefused_RaidGoesOn()

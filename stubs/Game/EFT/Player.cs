@@ -40,6 +40,7 @@ namespace EFT
             transform.rotation = rotation;
             Profile = profile;
             MovementContext.Player = this;
+            _stepLayerMask = LayersMaskController.AudioControllerStepLayerMask;
         }
 
         /// <summary>Casts down from the collider centre on the step mask: (hit, surface under the feet).</summary>

@@ -5,7 +5,11 @@
 //   name <bundle name>
 //   scene <scene path, e.g. Assets/Scenes/Arena_X_Scripts.unity>
 //   asset <type name, e.g. NavMeshData> <asset name>
-//   field <member> <value>          (sets a field/property of the asset above; see ParseValue)
+//   field <member> <value>          (sets a field/property of the asset above; see ParseValue; a dotted
+//                                    member reaches into a nested object; an Object member names an asset above)
+//   asset GameObject <name>         (a prefab: kept out of every scene)
+//   component <type> <child path>   (the component on the prefab's child at that '/' path, made where missing;
+//                                    '.' is the prefab's root; the following field lines set it)
 //
 // Other bytes (an engine-built bundle, random data) make a bundle with no assets and no scenes.
 using System;
@@ -101,6 +105,7 @@ namespace UnityEngine
             if (bytes.Length < magic.Length || !bytes.Take(magic.Length).SequenceEqual(magic)) return;
             string text = Encoding.UTF8.GetString(bytes);
             Object current = null;
+            GameObject prefab = null;
             foreach (string raw in text.Split('\n'))
             {
                 string line = raw.TrimEnd('\r');
@@ -116,13 +121,32 @@ namespace UnityEngine
                         break;
                     case "asset":
                         if (parts.Length < 3) throw new FormatException("asset needs a type and a name: " + line);
-                        current = CreateAsset(parts[1]);
+                        current = parts[1] == nameof(GameObject) ? prefab = Prefab(parts[2].Trim()) : CreateAsset(parts[1]);
                         current.name = parts[2].Trim();
                         m_Assets.Add((current.name, current));
                         break;
+                    case "component":
+                        if (prefab == null || parts.Length < 3) throw new FormatException("component without a GameObject asset: " + line);
+                        GameObject holder = prefab;
+                        foreach (string part in parts[2].Trim().Split('/'))
+                        {
+                            if (part == ".") continue;
+                            Transform child = holder.transform.Find(part);
+                            if (child == null) { child = new GameObject(part).transform; child.SetParent(holder.transform, false); }
+                            holder = child.gameObject;
+                        }
+                        Type type = FindType(parts[1], t => typeof(Component).IsAssignableFrom(t))
+                                    ?? throw new FormatException("unknown component type '" + parts[1] + "'");
+                        current = holder.GetComponent(type) ?? holder.AddComponent(type);
+                        break;
                     case "field":
                         if (current == null || parts.Length < 3) throw new FormatException("field without asset: " + line);
-                        SetMember(current, parts[1], parts[2]);
+                        object target = current;
+                        string[] path = parts[1].Split('.');
+                        for (int i = 0; i < path.Length - 1; i++)
+                            target = target.GetType().GetField(path[i], BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(target)
+                                     ?? throw new FormatException("no member '" + path[i] + "' on " + target.GetType().Name);
+                        SetMember(target, path[path.Length - 1], parts[2]);
                         break;
                     default:
                         throw new FormatException("unknown line: " + line);
@@ -132,26 +156,44 @@ namespace UnityEngine
 
         private static Object CreateAsset(string typeName)
         {
-            Type type = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
-                .FirstOrDefault(t => typeof(Object).IsAssignableFrom(t) && !typeof(Component).IsAssignableFrom(t) && t != typeof(GameObject)
-                                     && (t.FullName == typeName || t.Name == typeName));
+            Type type = FindType(typeName, t => typeof(Object).IsAssignableFrom(t) && !typeof(Component).IsAssignableFrom(t) && t != typeof(GameObject));
             if (type == null || type.IsAbstract) throw new FormatException("unknown asset type '" + typeName + "'");
             return (Object)Activator.CreateInstance(type, true);
         }
 
-        private static void SetMember(object target, string member, string value)
+        private static Type FindType(string typeName, Func<Type, bool> kind)
+            => AppDomain.CurrentDomain.GetAssemblies()
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null); } })
+                .FirstOrDefault(t => kind(t) && (t.FullName == typeName || t.Name == typeName));
+
+        /// <summary>A prefab of the bundle: a GameObject that belongs to no scene (FindObjectsOfType does not see it).</summary>
+        private static GameObject Prefab(string prefabName)
+        {
+            var go = new GameObject(prefabName);
+            StandIn.SceneRegistry.RemoveRoot(go);
+            StandIn.SceneRegistry.SetSceneRecursive(go, null);
+            return go;
+        }
+
+        private void SetMember(object target, string member, string value)
         {
             const BindingFlags flags = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
             for (Type t = target.GetType(); t != null; t = t.BaseType)
             {
                 FieldInfo f = t.GetField(member, flags | BindingFlags.DeclaredOnly);
-                if (f != null) { f.SetValue(target, ParseValue(f.FieldType, value)); return; }
+                if (f != null) { f.SetValue(target, Value(f.FieldType, value)); return; }
                 PropertyInfo p = t.GetProperty(member, flags | BindingFlags.DeclaredOnly);
-                if (p != null && p.CanWrite) { p.SetValue(target, ParseValue(p.PropertyType, value)); return; }
+                if (p != null && p.CanWrite) { p.SetValue(target, Value(p.PropertyType, value)); return; }
             }
             throw new FormatException("no member '" + member + "' on " + target.GetType().Name);
         }
+
+        /// <summary>An Object member names an asset listed above in this bundle.</summary>
+        private object Value(Type type, string value)
+            => typeof(Object).IsAssignableFrom(type)
+                ? m_Assets.FirstOrDefault(a => a.name == value.Trim() && type.IsInstanceOfType(a.asset)).asset
+                  ?? throw new FormatException("no " + type.Name + " asset '" + value.Trim() + "' above")
+                : ParseValue(type, value);
 
         /// <summary>Numbers use '.', vectors are "x y z", arrays of vectors are separated by ';', int/float arrays by spaces.</summary>
         internal static object ParseValue(Type type, string value)

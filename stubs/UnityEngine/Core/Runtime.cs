@@ -48,7 +48,8 @@ namespace UnityEngine
     public static partial class Application
     {
         public static bool isFocused { get; set; } = true;
-        public static bool isBatchMode { get; set; } = true;
+        /// <summary>The game client runs as a windowed player, not in batch mode.</summary>
+        public static bool isBatchMode { get; set; } = false;
         public static bool isPlaying => true;
         public static bool isEditor => false;
         public static bool runInBackground { get; set; } = true;

@@ -170,8 +170,8 @@ namespace UnityEngine
 
     public static partial class SystemInfo
     {
-        /// <summary>No graphics device: the stand-in runs like a headless (-nographics) player.</summary>
-        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Null;
+        /// <summary>The device the game client runs on (Direct3D 11); the stand-in draws nothing on it.</summary>
+        public static GraphicsDeviceType graphicsDeviceType => GraphicsDeviceType.Direct3D11;
     }
 
     public static partial class Graphics

@@ -92,11 +92,11 @@ namespace UnityEngine
         public Matrix4x4 worldToLocalMatrix => transform != null ? transform.worldToLocalMatrix : Matrix4x4.identity;
 
         /// <summary>The bounds of what this renderer draws, in its own space.</summary>
-        public virtual Bounds localBounds { get => LocalBoundsCore(); set => _localBoundsOverride = value; }
+        public virtual Bounds localBounds { get => _localBoundsOverride ?? LocalBoundsCore(); set => _localBoundsOverride = value; }
 
         private Bounds? _localBoundsOverride;
 
-        internal virtual Bounds LocalBoundsCore() => _localBoundsOverride ?? default;
+        internal virtual Bounds LocalBoundsCore() => default;
 
         /// <summary>World-space axis-aligned bounds: the local bounds' corners through localToWorldMatrix.</summary>
         public Bounds bounds
