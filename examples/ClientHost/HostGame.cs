@@ -2,6 +2,7 @@
 // world, a player with a camera, the raid-start calls the game makes), and the way back to the
 // menu. examples/ClientHost runs it; the client tests drive the same sequence.
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using ArenaMapPort.Shared;
 using Comfort.Common;
@@ -105,7 +106,9 @@ public sealed class HostGame
         CameraManager.Instance.SetCamera(Camera);
         SpawnPointsCollection.CreateFromScene();
         new BotsController().Init(null, new BotSpawner(), UnityEngine.Object.FindObjectsOfType<BotZone>());
-        new ExfiltrationController().InitAllExfiltrationPoints(Array.Empty<EFT.Interactive.BackendExitTriggerSettings>());
+        // The server's exit settings for the location name the map's exits.
+        new ExfiltrationController().InitAllExfiltrationPoints(
+            map.Exits.Select(e => new EFT.Interactive.BackendExitTriggerSettings { Name = e.Name }).ToArray());
         Game.Status = GameStatus.Started;
     }
 

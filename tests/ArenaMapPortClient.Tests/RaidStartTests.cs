@@ -314,15 +314,11 @@ public class RaidStartTests
         }
         finally
         {
-            harmony.UnpatchAll(harmony.Id);
             Object.Destroy(other);
         }
     }
 
     // ---- R5 ----
-
-    private static void ServerExits(ref BackendExitTriggerSettings[] settings)
-        => settings = AirPit.Exits.Select(e => new BackendExitTriggerSettings { Name = e.Name }).ToArray();
 
     [Fact]
     public void R5_Exits_AuthoredAndRegistered_WithSmokeSignals()
@@ -337,10 +333,6 @@ public class RaidStartTests
             + "component AirdropSynchronizableObject .\nfield FlareSound.Clip flare_hiss\n");
         var factory = new Diz.Resources.ObjectsFactory { EasyAssets = new Diz.Resources.EasyAssets(new EFT.AssetsManager.BundlesManager { BundlesDirectory = dir }) };
         Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Create(factory);
-        // The server's exit settings name the map's exits (the host passes none).
-        var harmony = new Harmony("rg.exits");
-        harmony.Patch(AccessTools.Method(typeof(ExfiltrationController), nameof(ExfiltrationController.InitAllExfiltrationPoints)),
-            prefix: new HarmonyMethod(AccessTools.Method(typeof(RaidStartTests), nameof(ServerExits))) { priority = Priority.First });
         int mark = Client.Mark;
         try
         {
@@ -366,7 +358,6 @@ public class RaidStartTests
         }
         finally
         {
-            harmony.UnpatchAll(harmony.Id);
             Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Release(factory);
             foreach (AssetBundle b in AssetBundle.GetAllLoadedAssetBundles().Where(b => b.Contains("scontainer_crate")).ToList()) b.Unload(true);
             Directory.Delete(dir, true);
@@ -520,7 +511,6 @@ public class RaidStartTests
         }
         finally
         {
-            harmony.UnpatchAll(harmony.Id);
             DeveloperMode(false);
         }
     }
