@@ -13,6 +13,7 @@ using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 using Xunit;
+using static ArenaMapPort.Client.Tests.Client;
 
 namespace ArenaMapPort.Client.Tests;
 
@@ -93,12 +94,6 @@ public class AudioTests
     private static void RunUntil(Func<bool> done, float seconds = 5f)
     {
         for (float t = 0f; t < seconds && !done(); t += HostGame.Frame) EngineLoop.RunFrame(HostGame.Frame);
-    }
-
-    private static ConfigEntry<T> Setting<T>(string section, string key)
-    {
-        Assert.True(Plugin.Instance.Settings.TryGetEntry(new ConfigDefinition(section, key), out ConfigEntry<T> entry), section + "/" + key);
-        return entry;
     }
 
     internal static string Hex(byte[] bytes) => Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
@@ -401,24 +396,6 @@ public class AudioTests
 
     // ---- A5 gate sounds, A4 precipitation layers ----
 
-    /// <summary>The transform at a '/' path of a loaded scene, made where missing.</summary>
-    private static Transform Node(string scene, string path, Vector3 local, Vector3 euler)
-    {
-        Scene s = SceneManager.GetSceneByName(scene);
-        string[] names = path.Split('/');
-        Transform cur = s.GetRootGameObjects().FirstOrDefault(g => g.name == names[0])?.transform!;
-        if (cur == null) { cur = new GameObject(names[0]).transform; SceneManager.MoveGameObjectToScene(cur.gameObject, s); }
-        foreach (string name in names.Skip(1))
-        {
-            Transform? next = Enumerable.Range(0, cur.childCount).Select(cur.GetChild).FirstOrDefault(c => c.name == name);
-            if (next == null) { next = new GameObject(name).transform; next.SetParent(cur, false); }
-            cur = next;
-        }
-        cur.localPosition = local;
-        cur.localEulerAngles = euler;
-        return cur;
-    }
-
     [Fact]
     public void A5_ReleasedSpawnGatesPlayTheirPackagedSounds()
     {
@@ -542,14 +519,6 @@ public class AudioTests
     }
 
     // ---- A8 the noise probe in developer mode ----
-
-    private static void DeveloperMode(bool on)
-    {
-        var config = new ConfigFile(Path.Combine(Client.Root, "a48-dev-" + on + ".cfg"), false);
-        config.Bind("General", "DeveloperMode", false).Value = on;
-        DeveloperOptions.Install(config);
-        Assert.Equal(on, DeveloperOptions.Enabled);
-    }
 
     [Fact]
     public void A8_NoiseProbeArmsMarksCapturesAWavAndRunsItsSelfTest()

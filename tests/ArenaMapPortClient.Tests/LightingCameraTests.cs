@@ -14,6 +14,7 @@ using MultiFlare;
 using UnityEngine.Rendering;
 using UnityStandardAssets.ImageEffects;
 using Newtonsoft.Json.Linq;
+using static ArenaMapPort.Client.Tests.Client;
 
 namespace ArenaMapPort.Client.Tests;
 
@@ -551,14 +552,6 @@ public class LightingCameraTests
             Assert.True(Client.Logged(mark, "[Inspector] inspection="));
         }
         finally { DeveloperMode(false); }
-    }
-
-    private static void DeveloperMode(bool on)
-    {
-        var config = new ConfigFile(Path.Combine(Client.Root, "dev-" + on + ".cfg"), false);
-        config.Bind("General", "DeveloperMode", false).Value = on;
-        DeveloperOptions.Install(config);
-        Assert.Equal(on, DeveloperOptions.Enabled);
     }
 
     private static void Press(KeyCode key)

@@ -12,6 +12,7 @@ using UnityEngine.SceneManagement;
 using ArenaMapPort.Hosting;
 using Xunit;
 using Object = UnityEngine.Object;
+using static ArenaMapPort.Client.Tests.Client;
 
 namespace ArenaMapPort.Client.Tests;
 
@@ -31,35 +32,6 @@ public class RaidStartTests
         Client.Host.StartRaid(map, _ => fill());
         try { body(); }
         finally { Client.Host.EndRaid(); }
-    }
-
-    /// <summary>The transform at a '/' path of a loaded scene, made where missing.</summary>
-    private static Transform Node(string scene, string path, Vector3? local = null, Vector3? euler = null)
-    {
-        string[] names = path.Split('/');
-        Scene s = SceneManager.GetSceneByName(scene);
-        Transform cur = s.GetRootGameObjects().FirstOrDefault(g => g.name == names[0])?.transform;
-        if (cur == null)
-        {
-            cur = new GameObject(names[0]).transform;
-            SceneManager.MoveGameObjectToScene(cur.gameObject, s);
-        }
-        for (int i = 1; i < names.Length; i++)
-        {
-            Transform next = null;
-            for (int c = 0; c < cur.childCount; c++) if (cur.GetChild(c).name == names[i]) next = cur.GetChild(c);
-            if (next == null) { next = new GameObject(names[i]).transform; next.SetParent(cur, false); }
-            cur = next;
-        }
-        if (local.HasValue) cur.localPosition = local.Value;
-        if (euler.HasValue) cur.localEulerAngles = euler.Value;
-        return cur;
-    }
-
-    private static ConfigEntry<T> Setting<T>(string section, string key)
-    {
-        Assert.True(Plugin.Instance.Settings.TryGetEntry(new ConfigDefinition(section, key), out ConfigEntry<T> entry));
-        return entry;
     }
 
     private static string Log(int mark) => string.Join("\n", Client.Since(mark));
@@ -216,15 +188,6 @@ public class RaidStartTests
             hit.Invoke(prop, new object[] { collision });
             Assert.Equal(0, prop.Impacts);
         });
-    }
-
-    /// <summary>Developer mode on or off, as Plugin.Awake reads it (DeveloperOptions.Install).</summary>
-    private static void DeveloperMode(bool on)
-    {
-        var config = new ConfigFile(Path.Combine(Client.Root, "rg-dev-" + on + ".cfg"), false);
-        config.Bind("General", "DeveloperMode", false).Value = on;
-        DeveloperOptions.Install(config);
-        Assert.Equal(on, DeveloperOptions.Enabled);
     }
 
     /// <summary>The game's BetterAudio with a master mixer, and the listener on the raid camera.</summary>

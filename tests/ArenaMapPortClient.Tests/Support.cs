@@ -2,7 +2,10 @@ using System.Collections.Concurrent;
 using ArenaMapPort.Hosting;
 using BepInEx;
 using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using BepInEx.Logging;
+using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 
 // The engine, the game and the plugin are process-wide: tests run one at a time.
@@ -49,6 +52,44 @@ public sealed class Client : ILogListener
 
     public static bool Logged(int mark, string part, LogLevel level = LogLevel.All)
         => Since(mark, level).Any(l => l.Contains(part));
+
+    /// <summary>Developer mode on or off, as Plugin.Awake reads it (DeveloperOptions.Install).</summary>
+    internal static void DeveloperMode(bool on)
+    {
+        var config = new ConfigFile(Path.Combine(Root, "dev-" + on + ".cfg"), false);
+        config.Bind("General", "DeveloperMode", false).Value = on;
+        DeveloperOptions.Install(config);
+        Assert.Equal(on, DeveloperOptions.Enabled);
+    }
+
+    /// <summary>A bound tuning setting of the plugin.</summary>
+    internal static ConfigEntry<T> Setting<T>(string section, string key)
+    {
+        Assert.True(Plugin.Instance.Settings.TryGetEntry(new ConfigDefinition(section, key), out ConfigEntry<T> entry), section + "/" + key);
+        return entry;
+    }
+
+    /// <summary>The transform at a '/' path of a loaded scene, made where missing.</summary>
+    internal static Transform Node(string scene, string path, Vector3? local = null, Vector3? euler = null)
+    {
+        string[] names = path.Split('/');
+        Scene s = SceneManager.GetSceneByName(scene);
+        Transform cur = s.GetRootGameObjects().FirstOrDefault(g => g.name == names[0])?.transform;
+        if (cur == null)
+        {
+            cur = new GameObject(names[0]).transform;
+            SceneManager.MoveGameObjectToScene(cur.gameObject, s);
+        }
+        foreach (string name in names.Skip(1))
+        {
+            Transform next = Enumerable.Range(0, cur.childCount).Select(cur.GetChild).FirstOrDefault(c => c.name == name);
+            if (next == null) { next = new GameObject(name).transform; next.SetParent(cur, false); }
+            cur = next;
+        }
+        if (local.HasValue) cur.localPosition = local.Value;
+        if (euler.HasValue) cur.localEulerAngles = euler.Value;
+        return cur;
+    }
 }
 
 [CollectionDefinition("client")]
