@@ -392,7 +392,7 @@ public class RaidStartTests
     [InlineData("{\"schema_version\":1,\"map_key\":\"arena_bowl\"}", "is for map arena_bowl, not arena_airpit")]
     [InlineData("{\"schema_version\":1,\"map_key\":\"arena_airpit\",\"core_points\":[{\"id\":1,\"position\":[1,0]}]}", "no position of three numbers")]
     [InlineData("{\"schema_version\":1,\"map_key\":\"arena_airpit\",\"core_points\":[{\"id\":1,\"position\":[0,0,0]},{\"id\":1,\"position\":[1,0,1]}]}", "listed twice")]
-    public void R8_MissingOrBadAiFile_LeavesTheSyntheticCorePoint(string json, string message)
+    public void R8_MissingOrBadAiFile_LeavesTheSyntheticCorePoint(string? json, string message)
     {
         string file = Path.Combine(Client.PluginDir, "ai", AirPit.Key + ".ai.json");
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
