@@ -201,7 +201,7 @@ namespace ArenaMapPort.Client
         /// Non-finite input falls back to the default; everything else is clamped into [0,
         /// maximum]. For example, a length of 12 becomes 10 and -1 becomes 0.
         /// </summary>
-        private static float ClampFinite(float value, float fallback, float maximum)
+        internal static float ClampFinite(float value, float fallback, float maximum)
         {
             if (float.IsNaN(value) || float.IsInfinity(value)) return fallback;
             return Mathf.Clamp(value, 0f, maximum);

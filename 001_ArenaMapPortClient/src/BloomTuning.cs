@@ -38,12 +38,6 @@ namespace ArenaMapPort.Client
             EquatorProfiles.Subscribe(_intensity, (s, e) => ApplyToCurrentCamera("setting changed"));
         }
 
-        private static float ClampFinite(float value, float fallback, float maximum)
-        {
-            if (float.IsNaN(value) || float.IsInfinity(value)) return fallback;
-            return Mathf.Clamp(value, 0f, maximum);
-        }
-
         internal static void ApplyToCurrentCamera(string reason)
         {
             try
@@ -61,8 +55,8 @@ namespace ArenaMapPort.Client
                 // camera's own.
                 if (!Originals.ContainsKey(prism))
                     Originals.Add(prism, new Original { Prism = prism, Threshold = prism.bloomThreshold, Intensity = prism.bloomIntensity });
-                prism.bloomThreshold = ClampFinite(EquatorProfiles.Value(_threshold), DefaultThreshold, MaximumThreshold);
-                prism.bloomIntensity = ClampFinite(EquatorProfiles.Value(_intensity), DefaultIntensity, MaximumIntensity);
+                prism.bloomThreshold = AnamorphicFlareTuning.ClampFinite(EquatorProfiles.Value(_threshold), DefaultThreshold, MaximumThreshold);
+                prism.bloomIntensity = AnamorphicFlareTuning.ClampFinite(EquatorProfiles.Value(_intensity), DefaultIntensity, MaximumIntensity);
                 Plugin.Log.LogDebug("[Bloom] arena_equator '" + camera.name + "' (" + reason + "): " +
                     $"useBloom={prism.useBloom} threshold={prism.bloomThreshold:0.00} intensity={prism.bloomIntensity:0.00}");
             }
