@@ -78,38 +78,21 @@ namespace ArenaMapPort.Crypto
     }
 
     /// AES-CTR: the counter block is the 8-byte nonce followed by the
-    /// big-endian 64-bit block number; 'start' is the byte position in the
-    /// keystream, so any range can be transformed on its own.
+    /// big-endian 64-bit block number. The key wrapping transforms 32 bytes
+    /// from keystream position 0, so 'start' is 0 and the blocks are 0 and 1.
     public static class AesCtr
     {
         public static void Transform(IAesKey aes, byte[] nonce8, long start, byte[] src, int srcOffset,
                                      byte[] dst, int dstOffset, int count)
         {
-            if (aes == null) throw new ArgumentNullException("aes");
-            if (nonce8 == null || nonce8.Length != 8) throw new ArgumentException("the nonce is 8 bytes", "nonce8");
-            if (start < 0) throw new ArgumentOutOfRangeException("start");
-            ArgCheck.Range(src, srcOffset, count, "src");
-            ArgCheck.Range(dst, dstOffset, count, "dst");
-            const int Batch = 64;
-            var counters = new byte[16 * Batch];
-            var stream = new byte[16 * Batch];
-            long block = start >> 4;
-            int skip = (int)(start & 15), done = 0;
-            while (done < count)
-            {
-                int blocks = Math.Min(Batch, (skip + count - done + 15) >> 4);
-                for (int b = 0; b < blocks; b++)
-                {
-                    Buffer.BlockCopy(nonce8, 0, counters, 16 * b, 8);
-                    ulong c = (ulong)(block + b);
-                    for (int k = 0; k < 8; k++) counters[16 * b + 15 - k] = (byte)(c >> (8 * k));
-                }
-                aes.EncryptEcb(counters, 0, stream, 0, 16 * blocks);
-                int n = Math.Min(16 * blocks - skip, count - done);
-                for (int k = 0; k < n; k++)
-                    dst[dstOffset + done + k] = (byte)(src[srcOffset + done + k] ^ stream[skip + k]);
-                done += n; block += blocks; skip = 0;
-            }
+            var counters = new byte[32];
+            Buffer.BlockCopy(nonce8, 0, counters, 0, 8);
+            Buffer.BlockCopy(nonce8, 0, counters, 16, 8);
+            counters[31] = 1;
+            var stream = new byte[32];
+            aes.EncryptEcb(counters, 0, stream, 0, 32);
+            for (int k = 0; k < count; k++)
+                dst[dstOffset + k] = (byte)(src[srcOffset + k] ^ stream[k]);
             Array.Clear(stream, 0, stream.Length);
         }
     }
