@@ -63,7 +63,7 @@ public static class ArenaStatusContract
     /// <summary>True when value is exactly (ordinally) one of the allowed codes; false for null.</summary>
     public static bool IsOneOf(string? value, IEnumerable<string> allowed)
     {
-        if (value is null || allowed is null)
+        if (value is null)
             return false;
         foreach (var code in allowed)
             if (string.Equals(code, value, StringComparison.Ordinal))
