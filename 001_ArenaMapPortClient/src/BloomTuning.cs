@@ -7,9 +7,11 @@ using ArenaMapPort.Shared;
 
 namespace ArenaMapPort.Client
 {
-    // The Equator camera's bloom: threshold and intensity of its PrismEffects bloom, per Equator
-    // profile. The camera's own values are captured the first time a camera is tuned and put back
-    // by Release, like AnamorphicFlareTuning.
+    /// <summary>
+    /// The Equator camera's bloom: threshold and intensity of its PrismEffects bloom, per Equator
+    /// profile. The camera's own values are captured the first time a camera is tuned and put back
+    /// by Release, like AnamorphicFlareTuning.
+    /// </summary>
     internal static class BloomTuning
     {
         private const float MaximumThreshold = 10f;
