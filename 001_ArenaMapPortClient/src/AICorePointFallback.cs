@@ -191,9 +191,6 @@ namespace ArenaMapPort.Client
                 if (holder == null)
                 {
                     holder = new GameObject(type.Name + "(ArenaFallback)").AddComponent(type);
-                    // Into the map's Scripts scene, so the holder goes with the raid and the next raid authors its own.
-                    var scripts = UnityEngine.SceneManagement.SceneManager.GetSceneByName(ArenaMapRaid.CurrentMap.ScriptsSceneName);
-                    if (scripts.isLoaded) UnityEngine.SceneManagement.SceneManager.MoveGameObjectToScene(holder.gameObject, scripts);
                     created.Add(type.Name);
                 }
                 // Each holder gets its own try, so one holder that fails reflection does not stop
@@ -263,6 +260,9 @@ namespace ArenaMapPort.Client
                 holder = new GameObject(HolderName).AddComponent<AICorePointHolder>();
                 createdHolder = true;
             }
+            // CreatePostfix reads the points through the covers data's holder.
+            var covers = UnityEngine.Object.FindObjectOfType<AICoversData>();
+            if (covers != null && covers.AICorePointsHolder == null) covers.AICorePointsHolder = holder;
 
             if (holder.CorePoints == null) holder.CorePoints = new List<AICorePoint>(); // GetCorePoint() iterates it
             if (holder.CorePoints.Count > 0)

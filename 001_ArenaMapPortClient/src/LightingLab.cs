@@ -393,6 +393,9 @@ internal static class LightingLab
         ArenaMapDescriptor? map = ArenaMapRaid.MapForScriptsScene(scene.name);
         if (map == null)
         {
+            // The map's other scenes load after its Scripts scene, and ArenaLightingRepairs
+            // rescales the ambient on each: A writes its override again after it.
+            if (_activeMap != null && ArenaMapRaid.IsOwnedScene(scene.name)) ApplyAmbient(_activeMap, _activeCfg!, _activeState!);
             return;
         }
 

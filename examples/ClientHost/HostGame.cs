@@ -1,6 +1,6 @@
 // The game's part of the client host: frames, the main menu, a raid on one map (its scenes, a game
-// world, a player with a camera, the raid-start calls the game makes), and the way back to the
-// menu. examples/ClientHost runs it; the client tests drive the same sequence.
+// world, a player with a camera, the game's audio, the raid-start calls the game makes), and the
+// way back to the menu. examples/ClientHost runs it; the client tests drive the same sequence.
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -14,6 +14,7 @@ using EFT.UI;
 using JsonType;
 using TMPro;
 using UnityEngine;
+using UnityEngine.Audio;
 using UnityEngine.SceneManagement;
 using UnityEngine.StandIn;
 
@@ -31,6 +32,20 @@ public sealed class HostGame
     public Camera Camera { get; private set; }
     public ArenaMapDescriptor Map { get; private set; }
     public MessageWindow MessageWindow { get; }
+    public MessageWindow ScrolledMessageWindow { get; }
+    public EFT.Settings.SettingsManager Settings { get; } = new EFT.Settings.SettingsManager();
+    public BetterAudio Audio { get; private set; }
+    public BotsController Bots { get; private set; }
+    private Scene _menuScene;
+
+    /// <summary>The game's master mixer: its groups, and the exposed reverb parameters.</summary>
+    private static readonly string[] MixerGroups =
+    {
+        "Master/AmbientIn/CommonAmbInEffects", "Master/AmbientOut/CommonAmbOutEffects", "Master/CommonAmbOutBypass",
+        "Master/AmbientOut/PrecipitationAmbientOut", "Master/CommonAmbientEffects", "Master/ArenaGates", "Master/World",
+    };
+
+    public static readonly string[] ReverbParameters = ("AmbientReverbVolume AmbientReverbDryLevel AmbientReverbMix AmbientReverbDelay AmbientReverbReflectDelay AmbientReverbReflectMix AmbientReverbRoomSize AmbientReverbDecayTime AmbientReverbDecayHFRatio AmbientReverbRoomLowFreqGain AmbientReverbLFReference AmbientReverbRoomHighFreqGain AmbientReverbHFReference DelayVolume DelayTime DelayDecayTime DelayWetmix DelayLowpassFilterFreq AmbientOutDelaySend AmbientOutReverbSend AmbCommonEffectsSend AmbientOutDayEffectsSend AmbientOutNightEffectsSend CommonAmbOutEffectsSend CommonAmbInEffectsSend DelayToReverbSendLevel").Split(' ');
 
     public HostGame()
     {
@@ -47,10 +62,12 @@ public sealed class HostGame
         UnityEngine.Object.DontDestroyOnLoad(ui);
         ItemUiContext context = ui.AddComponent<ItemUiContext>();
         context._messageWindow = MessageWindow = NewWindow(ui, "MessageWindow");
-        context._scrolledMessageWindow = NewWindow(ui, "ScrolledMessageWindow");
+        context._scrolledMessageWindow = ScrolledMessageWindow = NewWindow(ui, "ScrolledMessageWindow");
         ItemUiContext.Instance = context;
         ui.AddComponent<PreloaderUI>();
         Singleton<NotificationManager>.Create(new NotificationManager());
+        // The player's saved game settings (language, graphics, PostFX).
+        Singleton<EFT.Settings.SettingsManager>.Create(Settings);
     }
 
     private static MessageWindow NewWindow(GameObject parent, string name)
@@ -74,9 +91,10 @@ public sealed class HostGame
         RunFor(1f);
     }
 
-    /// <summary>Loads the map's data and scenes; <paramref name="fill"/> authors the scenes' objects
-    /// before the raid-start calls, as the map's bundles would.</summary>
-    public void StartRaid(ArenaMapDescriptor map, Action<ArenaMapDescriptor> fill = null, EDateTime time = EDateTime.CURR)
+    /// <summary>Loads the map's data and its scenes in the descriptor's order, Scripts first;
+    /// <paramref name="content"/> authors a scene's objects as that scene loads, as the map's
+    /// bundles would. The Scripts scene is the active scene for the raid.</summary>
+    public void StartRaid(ArenaMapDescriptor map, EDateTime time = EDateTime.CURR, params (string Scene, Action<Scene> Build)[] content)
     {
         EngineLoop.EnterMainThread();
         Map = map;
@@ -85,11 +103,11 @@ public sealed class HostGame
         Task<ClientGameWorld> loading = App.LoadMapAndData();
         while (!loading.IsCompleted) EngineLoop.RunFrame(Frame);
         ClientGameWorld world = loading.Result;
-        // The Scripts scene loads last, once the geometry it repairs is in place.
-        foreach (string scene in map.AllSceneNames)
-            if (scene != map.ScriptsSceneName) SceneManager.LoadScene(scene, LoadSceneMode.Additive);
-        fill?.Invoke(map);
-        SceneManager.LoadScene(map.ScriptsSceneName, LoadSceneMode.Additive);
+        _menuScene = SceneManager.GetActiveScene();
+        foreach (var (scene, build) in content) SceneContent.Register(scene, build);
+        try { foreach (string scene in map.AllSceneNames) SceneManager.LoadScene(scene, LoadSceneMode.Additive); }
+        finally { foreach (var (scene, _) in content) SceneContent.Unregister(scene); }
+        SceneManager.SetActiveScene(SceneManager.GetSceneByName(map.ScriptsSceneName));
         RunFor(0.2f);
 
         Game = new GameObject("LocalGame").AddComponent<BaseLocalGame<EftGamePlayerOwner>>();
@@ -104,15 +122,36 @@ public sealed class HostGame
         Camera = new GameObject("FPS Camera").AddComponent<Camera>();
         Camera.transform.SetParent(Player.transform, false);
         CameraManager.Instance.SetCamera(Camera);
+        StartAudio();
         SpawnPointsCollection.CreateFromScene();
-        new BotsController().Init(null, new BotSpawner(), UnityEngine.Object.FindObjectsOfType<BotZone>());
+        Bots = new BotsController();
+        Bots.Init(null, new BotSpawner(), UnityEngine.Object.FindObjectsOfType<BotZone>());
         // The server's exit settings for the location name the map's exits.
         new ExfiltrationController().InitAllExfiltrationPoints(
             map.Exits.Select(e => new EFT.Interactive.BackendExitTriggerSettings { Name = e.Name }).ToArray());
         Game.Status = GameStatus.Started;
     }
 
-    /// <summary>Ends the raid: the world goes, the map's scenes unload, the menu shows again.</summary>
+    /// <summary>The game's audio for the raid: BetterAudio with the master mixer (the ambient parents
+    /// muted until an owner opens them), the season controller, the listener on the camera.</summary>
+    private void StartAudio()
+    {
+        AudioMixer master = AudioMixer.HostCreate("Master", MixerGroups);
+        master.HostExposeParameter("AmbientInVolume", -80f);
+        master.HostExposeParameter("AmbientOutVolume", -80f);
+        foreach (string p in ReverbParameters) master.HostExposeParameter(p, 0f);
+        Audio = new GameObject("BetterAudio").AddComponent<BetterAudio>();
+        Audio.Master = master;
+        Audio.AmbientInMixer = master.FindMatchingGroups("AmbientIn")[0];
+        Audio.CommonAmbientEffectsMixer = master.FindMatchingGroups("CommonAmbientEffects")[0];
+        foreach (BetterAudio.SourceGroup pool in Audio.SourceGroups) pool.MixerGroup = master.FindMatchingGroups("World")[0];
+        new GameObject("Seasons").AddComponent<Seasons>();
+        Camera.gameObject.AddComponent<AudioListener>();
+        Camera.gameObject.AddComponent<AudioListenerConsistencyManager>();
+    }
+
+    /// <summary>Ends the raid: the world goes, the map's scenes unload, the menu's scene is active
+    /// and the menu shows again.</summary>
     public void EndRaid()
     {
         Game.Status = GameStatus.Stopped;
@@ -122,6 +161,7 @@ public sealed class HostGame
         UnityEngine.Object.Destroy(Player.gameObject);
         foreach (string scene in Map.AllSceneNames) SceneManager.UnloadSceneAsync(scene);
         RunFor(0.5f);
+        SceneManager.SetActiveScene(_menuScene);
         ShowMenu();
     }
 }

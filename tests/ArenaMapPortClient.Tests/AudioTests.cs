@@ -24,72 +24,21 @@ public class AudioTests
 {
     private static HostGame Host => Client.Host;
 
-    // ---- the game's audio services for a raid (content the game ships) ----
-
-    private static readonly string[] Groups =
+    /// <summary>Runs a raid on the map with the host's game audio, the listener at the origin; the
+    /// raid always ends.</summary>
+    private static void Raid(ArenaMapDescriptor map, Action<BetterAudio> body, params (string Scene, Action<Scene> Build)[] content)
     {
-        "Master/AmbientIn/CommonAmbInEffects", "Master/AmbientOut/CommonAmbOutEffects", "Master/CommonAmbOutBypass",
-        "Master/AmbientOut/PrecipitationAmbientOut", "Master/CommonAmbientEffects", "Master/ArenaGates", "Master/World",
-    };
-
-    internal static readonly string[] ReverbParameters = ("AmbientReverbVolume AmbientReverbDryLevel AmbientReverbMix AmbientReverbDelay AmbientReverbReflectDelay AmbientReverbReflectMix AmbientReverbRoomSize AmbientReverbDecayTime AmbientReverbDecayHFRatio AmbientReverbRoomLowFreqGain AmbientReverbLFReference AmbientReverbRoomHighFreqGain AmbientReverbHFReference DelayVolume DelayTime DelayDecayTime DelayWetmix DelayLowpassFilterFreq AmbientOutDelaySend AmbientOutReverbSend AmbCommonEffectsSend AmbientOutDayEffectsSend AmbientOutNightEffectsSend CommonAmbOutEffectsSend CommonAmbInEffectsSend DelayToReverbSendLevel").Split(' ');
-
-    /// <summary>BetterAudio with its master mixer (ambient parents muted, as the game keeps them
-    /// until an owner opens them), the season controller and the listener on the raid camera.</summary>
-    private sealed class GameAudio : IDisposable
-    {
-        public readonly BetterAudio Audio;
-        public readonly AudioMixer Master;
-        private readonly GameObject _seasons;
-
-        public GameAudio()
-        {
-            Master = AudioMixer.HostCreate("Master", Groups);
-            Master.HostExposeParameter("AmbientInVolume", -80f);
-            Master.HostExposeParameter("AmbientOutVolume", -80f);
-            foreach (string p in ReverbParameters) Master.HostExposeParameter(p, 0f);
-            Audio = new GameObject("BetterAudio").AddComponent<BetterAudio>();
-            Audio.Master = Master;
-            Audio.AmbientInMixer = Master.FindMatchingGroups("AmbientIn")[0];
-            Audio.CommonAmbientEffectsMixer = Master.FindMatchingGroups("CommonAmbientEffects")[0];
-            foreach (BetterAudio.SourceGroup pool in Audio.SourceGroups) pool.MixerGroup = Master.FindMatchingGroups("World")[0];
-            _seasons = new GameObject("Seasons");
-            _seasons.AddComponent<Seasons>();
-        }
-
-        /// <summary>The player's listener, on the raid's camera.</summary>
-        public void Listen(Vector3 at)
-        {
-            Host.Player.transform.position = at;
-            if (Host.Camera.GetComponent<AudioListener>() == null) Host.Camera.gameObject.AddComponent<AudioListener>();
-            if (Host.Camera.GetComponent<AudioListenerConsistencyManager>() == null) Host.Camera.gameObject.AddComponent<AudioListenerConsistencyManager>();
-        }
-
-        public void Dispose()
-        {
-            UnityEngine.Object.Destroy(Audio.gameObject);
-            UnityEngine.Object.Destroy(_seasons);
-            HostGame.RunFor(0.1f);
-        }
-    }
-
-    /// <summary>Runs a raid on the map with the game's audio; the raid always ends.</summary>
-    private static void Raid(ArenaMapDescriptor map, Action<ArenaMapDescriptor>? fill, Action<GameAudio> body, Action<Scene>? scripts = null)
-    {
-        if (scripts != null) SceneContent.Register(map.ScriptsSceneName, scripts);
-        var audio = new GameAudio();
+        Host.StartRaid(map, JsonType.EDateTime.CURR, content);
         try
         {
-            Host.StartRaid(map, fill);
-            audio.Listen(new Vector3(0f, 1f, 0f));
-            body(audio);
+            Listen(new Vector3(0f, 1f, 0f));
+            body(Host.Audio);
         }
-        finally
-        {
-            SceneContent.Unregister(map.ScriptsSceneName);
-            try { Host.EndRaid(); } finally { audio.Dispose(); }
-        }
+        finally { Host.EndRaid(); }
     }
+
+    /// <summary>The player, with the listener on its camera, at a spot.</summary>
+    private static void Listen(Vector3 at) => Host.Player.transform.position = at;
 
     private static void RunUntil(Func<bool> done, float seconds = 5f)
     {
@@ -190,7 +139,7 @@ public class AudioTests
         ArenaMapDescriptor map = ArenaMapRegistry.All.Single(m => m.Key == mapKey);
         int mark = Client.Mark;
         AudioMixer? master = null;
-        Raid(map, null, audio =>
+        Raid(map, audio =>
         {
             master = audio.Master;
             RunUntil(() => Client.Logged(mark, "[NativeAudio] ready"));
@@ -200,16 +149,22 @@ public class AudioTests
             var playing = UnityEngine.Object.FindObjectsOfType<AmbientSoundPlayer>().Where(p => p.IsPlaying).ToArray();
             Assert.Equal(started, playing.Length);
             Assert.All(playing, p => Assert.NotNull(p.Source.outputAudioMixerGroup));
-            // Live settings reach the running players.
+            // Live settings reach the running players: the range at once, the gain over the fade.
             var range = Setting<float>("Audio (" + mapKey + ")", "AmbientRangeMultiplier");
-            float before = range.Value;
+            var gain = Setting<float>("Audio (" + mapKey + ")", "AmbientGainDb");
+            float before = range.Value, gainBefore = gain.Value;
             try
             {
                 range.Value = 8f;
                 Assert.All(playing, p => Assert.Equal(160f, p.Source.maxDistance, 3));
+                float loud = playing[0].Source.volume;
+                gain.Value = -6f;
+                HostGame.RunFor(1f);
+                Assert.All(playing, p => Assert.Equal(p.GetBaseVolume(), p.Source.volume, 3));
+                Assert.True(playing[0].Source.volume < loud);
             }
-            finally { range.Value = before; }
-        }, scene => { AuthorAmbience(mapKey, scene); });
+            finally { range.Value = before; gain.Value = gainBefore; }
+        }, (map.ScriptsSceneName, scene => { AuthorAmbience(mapKey, scene); }));
         Assert.True(Client.Logged(mark, "[NativeAudio] stopped ownedPlayers="));
         Assert.True(master!.GetFloat(bus, out float after));
         Assert.Equal(-80f, after);
@@ -220,7 +175,7 @@ public class AudioTests
     {
         _ = Host;
         int mark = Client.Mark;
-        Raid(ArenaMapRegistry.AirPit, null, audio => RunUntil(() => false, 1f), scene =>
+        Raid(ArenaMapRegistry.AirPit, audio => RunUntil(() => false, 1f), (ArenaMapRegistry.AirPit.ScriptsSceneName, scene =>
         {
             GameObject root = AuthorAmbience("arena_airpit", scene);
             // One player more than the census.
@@ -228,7 +183,7 @@ public class AudioTests
             extra.transform.SetParent(root.transform.Find("CommonAmbientOutGroup"), false);
             extra.AddComponent<AudioSource>();
             extra.AddComponent<AmbientSoundPlayer>();
-        });
+        }));
         Assert.True(Client.Logged(mark, "[NativeAudio] invalid imported graph map=arena_airpit; refusing playback: native graph census mismatch"));
         Assert.False(Client.Logged(mark, "[NativeAudio] ready"));
     }
@@ -276,7 +231,7 @@ public class AudioTests
         var handlers = new JObject();
         string[] handlerNames = { "effects_sends", "delay", "reverb", "effects_volumes" };
         for (int h = 0; h < 4; h++)
-            handlers[handlerNames[h]] = new JObject { ["parameters"] = new JArray(ReverbParameters.Where((_, i) => i % 4 == h)
+            handlers[handlerNames[h]] = new JObject { ["parameters"] = new JArray(HostGame.ReverbParameters.Where((_, i) => i % 4 == h)
                 .Select(p => new JObject { ["param_name"] = p, ["values"] = Values(-10f, -3f, -1f) })) };
         var data = new JObject
         {
@@ -336,14 +291,14 @@ public class AudioTests
         string dir = AcousticsPackage("arena_bay5");
         try
         {
-            Raid(ArenaMapRegistry.Bay5, null, audio =>
+            Raid(ArenaMapRegistry.Bay5, audio =>
             {
                 SpatialAudioSystem system = InitializeSpatialAudio();
                 Assert.True(Client.Logged(mark, "[Acoustics] arena_bay5: prepared rooms=2, portals=1, bake pairs=1, routes=1"));
                 Assert.True(Client.Logged(mark, "[Acoustics] arena_bay5: native initialized; valid rooms=2"));
                 Assert.True(SpatialAudioSystem.Initialized);
                 // The listener walks into the hall: its tone plays on the opened indoor bus.
-                audio.Listen(new Vector3(60f, 1f, 0f));
+                Listen(new Vector3(60f, 1f, 0f));
                 RunUntil(() => UnityEngine.Object.FindObjectsOfType<BetterSource>().Any(s => s.source1.isPlaying && s.source1.clip?.name == "hall_tone"));
                 Assert.Equal("Hall", system.ListenerCurrentRoom.Name);
                 Assert.Contains(UnityEngine.Object.FindObjectsOfType<BetterSource>(), s => s.source1.isPlaying && s.source1.clip?.name == "hall_tone");
@@ -374,7 +329,7 @@ public class AudioTests
         });
         try
         {
-            Raid(ArenaMapRegistry.Bay5, null, audio =>
+            Raid(ArenaMapRegistry.Bay5, audio =>
             {
                 SpatialAudioSystem system = InitializeSpatialAudio();
                 Assert.Contains(Client.Since(mark), l => l.StartsWith("[Acoustics] Preparation rejected; using unoccluded fallback") && l.Contains(message));
@@ -386,7 +341,7 @@ public class AudioTests
                 // and an interactive object's occlusion is skipped instead of throwing.
                 Assert.NotNull(system.OcclusionSettings);
                 Assert.NotNull(system.poolsConfig);
-                var source = audio.Audio.GetSource(BetterAudio.AudioSourceGroupType.Environment, true, true);
+                var source = audio.GetSource(BetterAudio.AudioSourceGroupType.Environment, true, true);
                 Assert.Equal(-1, system.ProcessSourceOcclusion(source.gameObject, source, EOcclusionTest.ContinuousPropagation, 50f, Vector3.zero, false));
                 system.ProcessInteractiveObjectOcclusion(source.gameObject, source);
             });
@@ -413,19 +368,19 @@ public class AudioTests
         }.ToString());
         try
         {
-            Raid(ArenaMapRegistry.AirPit, _ =>
-            {
-                // The booth door as its descriptor row poses it, closed.
-                Transform door = Node("Arena_AirPit_ShootOut", "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)", new Vector3(-0.481f, -3.23f, 3.099f), new Vector3(-90f, 0f, 0f));
-                door.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.1f);
-            }, audio =>
+            Raid(ArenaMapRegistry.AirPit, audio =>
             {
                 int mark = Client.Mark;
                 SpawnGates.Release();
                 HostGame.RunFor(0.2f);
                 Assert.True(Client.Logged(mark, "[GateSounds] released 1 part(s): 1 sound row(s), 1 playing"), string.Join("\n", Client.Since(mark)));
                 Assert.Contains(UnityEngine.Object.FindObjectsOfType<BetterSource>(), s => s.source1.isPlaying && s.source1.clip?.name == "ArenaMapPort gate booth");
-            });
+            }, ("Arena_AirPit_ShootOut", _ =>
+            {
+                // The booth door as its descriptor row poses it, closed.
+                Transform door = Node("Arena_AirPit_ShootOut", "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)", new Vector3(-0.481f, -3.23f, 3.099f), new Vector3(-90f, 0f, 0f));
+                door.gameObject.AddComponent<BoxCollider>().size = new Vector3(1f, 2f, 0.1f);
+            }));
         }
         finally { Directory.Delete(dir, true); }
     }
@@ -443,7 +398,7 @@ public class AudioTests
         int mark = Client.Mark;
         try
         {
-            Raid(ArenaMapRegistry.Bowl, null, audio =>
+            Raid(ArenaMapRegistry.Bowl, audio =>
             {
                 RainController.IntensityType = RainController.ERainIntensity.Heavy;
                 RainController.Intensity = 1f;
@@ -488,7 +443,7 @@ public class AudioTests
         int mark = Client.Mark;
         try
         {
-            Raid(ArenaMapRegistry.Bay5, null, audio =>
+            Raid(ArenaMapRegistry.Bay5, audio =>
             {
                 InitializeSpatialAudio();
                 // The crowd as ArenaSpectators hands it over: its fans' head positions.
@@ -531,7 +486,7 @@ public class AudioTests
         try
         {
             NoiseProbe.Install(); // as Plugin.Awake does with DeveloperMode on
-            Raid(ArenaMapRegistry.Equator, null, audio =>
+            Raid(ArenaMapRegistry.Equator, audio =>
             {
                 mode.Value = NoiseProbeMode.Capture;
                 selfTest.Value = true;
@@ -710,7 +665,7 @@ public class AudioTests
         });
         try
         {
-            Raid(ArenaMapRegistry.Equator, null, audio =>
+            Raid(ArenaMapRegistry.Equator, audio =>
             {
                 InitializeSpatialAudio();
                 RunUntil(() => Client.Logged(mark, "[RoomReverb] "));
@@ -723,7 +678,7 @@ public class AudioTests
                 // Outdoors in the yard, then into the hall: the table follows the listener's room.
                 RunUntil(() => audio.Master.GetFloat("AmbientReverbVolume", out float v) && v == -10f);
                 Assert.True(audio.Master.GetFloat("DelayToReverbSendLevel", out float yard) && yard == -10f);
-                audio.Listen(new Vector3(60f, 1f, 0f));
+                Listen(new Vector3(60f, 1f, 0f));
                 RunUntil(() => audio.Master.GetFloat("AmbientReverbVolume", out float v) && v == -3f);
                 Assert.True(audio.Master.GetFloat("DelayToReverbSendLevel", out float hall) && hall == -3f);
                 Assert.True(RoomReverb.IsActive("arena_equator"));
@@ -753,17 +708,22 @@ public class AudioTests
         const string DecalShader = "Decal/Water Deferred Decal";
         Shader shader = Shader.Find(DecalShader) ?? Shader.HostDeclare(DecalShader, 2000, new[] { "DEFERRED" }, ("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture));
         var toggle = Setting<bool>("Water (arena_bay5)", "PuddleFootsteps");
-        Raid(ArenaMapRegistry.Bay5, _ =>
+        Raid(ArenaMapRegistry.Bay5, audio =>
         {
-            Scene main = SceneManager.GetSceneByName("Arena_Bay5_Main");
+            Assert.Equal(BaseBallistic.ESurfaceSound.WaterPuddle, StepAt(new Vector3(0.5f, 0f, 0.5f)));
+            Assert.Equal(BaseBallistic.ESurfaceSound.HMGConcrete, StepAt(new Vector3(10f, 0f, 10f)));
+            // The per-map toggle is live: off keeps the native ground on the decal too.
+            toggle.Value = false;
+            try { Assert.Equal(BaseBallistic.ESurfaceSound.HMGConcrete, StepAt(new Vector3(0.5f, 0f, 0.5f))); }
+            finally { toggle.Value = true; }
+        }, ("Arena_Bay5_Main", main =>
+        {
             // The yard's concrete ground with its ballistic surface, and Bay5's water decal on it.
             var ground = new GameObject("Ground");
-            SceneManager.MoveGameObjectToScene(ground, main);
             ground.transform.position = new Vector3(0f, -0.1f, 0f);
             ground.AddComponent<BoxCollider>().size = new Vector3(40f, 0.2f, 40f);
             ground.AddComponent<BaseBallistic>().SurfaceSound = BaseBallistic.ESurfaceSound.HMGConcrete;
             var puddle = new GameObject("Puddle_Decal");
-            SceneManager.MoveGameObjectToScene(puddle, main);
             var mesh = new Mesh
             {
                 vertices = new[] { new Vector3(-2f, 0.01f, -2f), new Vector3(2f, 0.01f, -2f), new Vector3(2f, 0.01f, 2f), new Vector3(-2f, 0.01f, 2f) },
@@ -779,15 +739,7 @@ public class AudioTests
             water.SetFloat("_EditorWaterLevel", 0.5f);
             water.SetFloat("_FadeStrength", 2f);
             puddle.AddComponent<MeshRenderer>().sharedMaterial = water;
-        }, audio =>
-        {
-            Assert.Equal(BaseBallistic.ESurfaceSound.WaterPuddle, StepAt(new Vector3(0.5f, 0f, 0.5f)));
-            Assert.Equal(BaseBallistic.ESurfaceSound.HMGConcrete, StepAt(new Vector3(10f, 0f, 10f)));
-            // The per-map toggle is live: off keeps the native ground on the decal too.
-            toggle.Value = false;
-            try { Assert.Equal(BaseBallistic.ESurfaceSound.HMGConcrete, StepAt(new Vector3(0.5f, 0f, 0.5f))); }
-            finally { toggle.Value = true; }
-        });
+        }));
     }
 
     [Fact]
@@ -801,17 +753,17 @@ public class AudioTests
         Meta.XR.Acoustics.AcousticModel shipped = settings.AcousticModel;
         try
         {
-            Raid(ArenaMapRegistry.Equator, null, audio =>
+            Raid(ArenaMapRegistry.Equator, audio =>
             {
                 InitializeSpatialAudio();
-                audio.Listen(new Vector3(60f, 1f, 0f));
+                Listen(new Vector3(60f, 1f, 0f));
                 RunUntil(() => Client.Logged(mark, "[ShotAcoustics] arena_equator: room=1/"));
                 Assert.Contains(Client.Since(mark), l => l.StartsWith("[ShotAcoustics] arena_equator: room=1/") && l.Contains(" class=Metal dims=10.0x10.0x10.0 materials=Steel,Steel,Steel,Carpet,Steel,Steel") && l.Contains(" model=ShoeboxRoom"));
                 var room = UnityEngine.Object.FindObjectsOfType<MetaXRAudioRoomAcousticProperties>().Single(r => r.name == "ArenaMapPort Shot Acoustics Room");
                 Assert.True(room.enabled && room.lockPositionToListener);
                 Assert.Equal(MetaXRAudioRoomAcousticProperties.MaterialPreset.Steel, room.rightMaterial);
                 // Back outdoors in the yard: the shipped model returns.
-                audio.Listen(new Vector3(0f, 1f, 0f));
+                Listen(new Vector3(0f, 1f, 0f));
                 RunUntil(() => Client.Logged(mark, "[ShotAcoustics] arena_equator: room=0/"));
                 Assert.Equal(shipped, settings.AcousticModel);
                 Assert.False(room.enabled);

@@ -46,14 +46,9 @@ public class LightingCameraTests
     /// <summary>Authors scenes' objects as the map's bundle would, runs a raid on the map, ends it.</summary>
     private static void Raid(ArenaMapDescriptor map, Action inRaid, params (string Scene, Action<Scene> Build)[] scenes)
     {
-        foreach (var (scene, build) in scenes) SceneContent.Register(scene, build);
-        try
-        {
-            Client.Host.StartRaid(map);
-            try { inRaid(); }
-            finally { Client.Host.EndRaid(); }
-        }
-        finally { foreach (var (scene, _) in scenes) SceneContent.Unregister(scene); }
+        Client.Host.StartRaid(map, JsonType.EDateTime.CURR, scenes);
+        try { inRaid(); }
+        finally { Client.Host.EndRaid(); }
     }
 
     private static Light NewLight(string path, LightType type, float intensity, Transform parent = null)
@@ -85,6 +80,8 @@ public class LightingCameraTests
         LevelSettings level = null;
         With(Lighting<float>("FogDensity"), 0.02f, () => Raid(Equator, () =>
         {
+            // The lamp's culling keeps the scaled value frame after frame.
+            HostGame.RunFor(1f);
             Assert.Equal(1f, lamp.intensity, 3); // 2 × GlobalLightIntensityMultiplier 0.5
             Assert.Equal(1f, Field<float>(lamp.GetComponent<CullingLightObject>(), "float_1"), 3);
             Assert.Equal(0.25f, level.SkyColor.r, 3); // 0.5 × AmbientColorMultiplier 0.5
@@ -93,9 +90,9 @@ public class LightingCameraTests
             var fill = GameObject.Find("ArenaMapPort_FillLight");
             Assert.NotNull(fill);
             Assert.Equal(new[] { 0.2f, 0.1f }, fill.GetComponentsInChildren<Light>().Select(l => (float)Math.Round(l.intensity, 3)));
-        }, (Equator.ScriptsSceneName, _ =>
+        }, (Equator.ScriptsSceneName, _ => level = new GameObject("LevelSettings").AddComponent<LevelSettings>()),
+        (ArenaEquatorLocation.LightingSceneName, _ =>
         {
-            level = new GameObject("LevelSettings").AddComponent<LevelSettings>();
             lamp = NewLight("Lamps/Lamp", LightType.Point, 2f);
             lamp.gameObject.AddComponent<CullingLightObject>();
         })));
@@ -103,29 +100,19 @@ public class LightingCameraTests
         Assert.Equal(0f, RenderSettings.fogDensity);
     }
 
-    [Fact]
-    public void L1_NightSunFollowsTheFixedHour_DimmedAtHourZero()
+    [Theory]
+    [InlineData(JsonType.EDateTime.PAST, 0f)] // hour 0: NightSunMultiplier 0
+    [InlineData(JsonType.EDateTime.CURR, 1.7f * 0.2f)] // day: SunIntensityMultiplier only
+    public void L1_NightSunFollowsTheFixedHour_DimmedAtHourZero(JsonType.EDateTime time, float intensity)
     {
         Light sun = null;
-        Action<Scene> lighting = _ => sun = NewLight("FAKE_SUN", LightType.Directional, 1.7f);
-        Raid(Equator, () =>
+        Client.Host.StartRaid(Equator, time, (Equator.SunScene, _ => sun = NewLight("FAKE_SUN", LightType.Directional, 1.7f)));
+        try
         {
-            // The night hour is chosen through the game's InitWeather, as the raid start does.
-            Client.Host.Game.Location = new JsonType.LocationSettings.Location { Id = Equator.Key };
-            Client.Host.Game.SetSelectedDateTime(JsonType.EDateTime.PAST);
-            Client.Host.Game.InitWeather(new TimeAndWeatherSettings());
-            Assert.Equal(0, TimeOfDayRepairs.ActiveFixedHour);
-            // The sun scene arrives while the Scripts scene is loaded.
-            SceneManager.UnloadSceneAsync(Equator.SunScene);
-            HostGame.RunFor(0.1f);
-            SceneManager.LoadScene(Equator.SunScene, LoadSceneMode.Additive);
             HostGame.RunFor(1f);
-            Assert.Equal(0f, sun.intensity, 4); // NightSunMultiplier 0 at hour 0
-            Client.Host.Game.SetSelectedDateTime(JsonType.EDateTime.CURR);
-            Client.Host.Game.InitWeather(new TimeAndWeatherSettings());
-            HostGame.RunFor(1f);
-            Assert.Equal(1.7f * 0.2f, sun.intensity, 3); // day: SunIntensityMultiplier only
-        }, (Equator.SunScene, lighting));
+            Assert.Equal(intensity, sun.intensity, 3);
+        }
+        finally { Client.Host.EndRaid(); }
     }
 
     // ── L2 LightingLab ──

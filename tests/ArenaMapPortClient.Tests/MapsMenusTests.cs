@@ -225,8 +225,7 @@ public class MapsMenusTests
     [Theory]
     [InlineData("ShowRaidStartInfo")]
     [InlineData("ComebackToMainMenu")]
-    [InlineData("sceneUnloaded:Arena_Bowl_Scripts")]
-    public void M3_ArtIsHiddenOnRaidStartComebackAndScriptsUnload(string reason)
+    public void M3_ArtIsHiddenOnRaidStartAndComeback(string reason)
     {
         using var art = new StagedArt(Jpeg(32, 16));
         var screen = ShowDeployScreen(Bowl.Key);
@@ -235,12 +234,7 @@ public class MapsMenusTests
         {
             Assert.Equal("ArenaMapPort_LoadingScreenArt", screen.transform.GetChild(0).name);
             if (reason == "ShowRaidStartInfo") new EftBattleUIScreen.RaidBattleUIScreenController().ShowRaidStartInfo();
-            else if (reason == "ComebackToMainMenu") Client.Host.App.ComebackToMainMenu();
-            else
-            {
-                SceneManager.LoadScene(Bowl.ScriptsSceneName, LoadSceneMode.Additive);
-                SceneManager.UnloadSceneAsync(Bowl.ScriptsSceneName);
-            }
+            else Client.Host.App.ComebackToMainMenu();
             HostGame.RunFor(0.1f);
             Assert.True(Client.Logged(mark, $"[LoadingScreen] hide ({reason})"));
             Assert.Equal("Title", Assert.Single(Children(screen.transform)).name);

@@ -27,11 +27,11 @@ public class NightWeatherMaterialTests
         public readonly Player Player;
         public readonly Camera Camera;
 
-        public Raid(ArenaMapDescriptor map, EDateTime when, Action<ArenaMapDescriptor>? fill = null)
+        public Raid(ArenaMapDescriptor map, EDateTime when, params (string Scene, Action<Scene> Build)[] content)
         {
             HostGame host = Client.Host;
             Map = map;
-            host.StartRaid(map, fill, when);
+            host.StartRaid(map, when, content);
             Game = host.Game;
             Player = host.Player;
             Camera = host.Camera;
@@ -41,15 +41,6 @@ public class NightWeatherMaterialTests
     }
 
     private static GameObject? Find(string name) => GameObject.Find(name);
-
-    /// <summary>Authors objects into one of the map's loaded scenes (the fill runs before Scripts loads).</summary>
-    private static void AuthorIn(string scene, Action author)
-    {
-        Scene previous = SceneManager.GetActiveScene();
-        SceneManager.SetActiveScene(SceneManager.GetSceneByName(scene));
-        try { author(); }
-        finally { SceneManager.SetActiveScene(previous); }
-    }
 
     private static string Geometry(ArenaMapDescriptor map) => map.AllSceneNames.First(n => n != map.ScriptsSceneName);
 
@@ -73,16 +64,14 @@ public class NightWeatherMaterialTests
         _ = Client.Host;
         Shader.HostDeclare("Hidden/GlobalFog", 2000, new[] { "FORWARD" });
         Shader.HostDeclare("Sandbox/VolumetricLight", 3000, new[] { "FORWARD" });
-        // The game's settings (volumetric light on, the saved PostFX) and its object factory with the airdrop crate.
-        var settings = new EFT.Settings.SettingsManager();
+        // The game's object factory with the airdrop crate.
         var crate = CratePrefab();
         var factory = new Diz.Resources.ObjectsFactory { EasyAssets = new CrateAssets(crate) };
-        Comfort.Common.Singleton<EFT.Settings.SettingsManager>.Create(settings);
         Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Create(factory);
         var postFx = (BepInEx.Configuration.ConfigEntry<bool>)Plugin.Instance.Settings["Night neon (arena_equator)", "PostFx"];
         try
         {
-            using (var raid = new Raid(ArenaMapRegistry.Equator, EDateTime.PAST, AuthorChemlight))
+            using (var raid = new Raid(ArenaMapRegistry.Equator, EDateTime.PAST, ("Arena_Equator_Lighting", AuthorChemlight)))
             {
                 var grading = raid.Camera.gameObject.AddComponent<EFT.Settings.PostFx.GradingPostFX>();
                 CameraManager.Instance.SetCamera(raid.Camera);
@@ -114,7 +103,6 @@ public class NightWeatherMaterialTests
         finally
         {
             postFx.Value = true;
-            Comfort.Common.Singleton<EFT.Settings.SettingsManager>.Release(settings);
             Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Release(factory);
             UnityEngine.Object.Destroy(crate);
         }
@@ -142,14 +130,14 @@ public class NightWeatherMaterialTests
         public T GetAsset<T>(string key) where T : UnityEngine.Object => key == ExfilSignals.CrateBundle ? crate as T : null!;
     }
 
-    private static void AuthorChemlight(ArenaMapDescriptor map) => AuthorIn("Arena_Equator_Lighting", () =>
+    private static void AuthorChemlight(Scene lighting)
     {
         var root = new GameObject("SBG_Arena_Equator_Light");
         var chem = new GameObject("chemlight_LOD0");
         chem.transform.SetParent(Nest(root, "OO/LIGHT/glowstick_yellow"), false);
         chem.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "chemlight", vertices = new[] { Vector3.zero, Vector3.up, Vector3.right } };
         chem.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "chemlight_yellow" };
-    });
+    }
 
     private static Transform Nest(GameObject root, string path)
     {
@@ -278,9 +266,7 @@ public class NightWeatherMaterialTests
     /// A built-in scene with a full "Weather" rig (sky, controller with wind, rain and clouds, the
     /// time-of-day ambient script). Equator's Donor setting points at it until disposed, as a player
     /// may set it, so other tests keep the rig state they find. The harvest runs in the menu while no
-    /// raid singleton exists (WeatherRig's preflight); the host leaves the fallback singletons
-    /// EnsureEnvironmentPrefix made on Player.Init in its persistent scene after a raid, so those
-    /// ended-raid leftovers are cleared first.
+    /// raid singleton exists (WeatherRig's preflight).
     /// </summary>
     internal static IDisposable UseDonor(out WeatherRig.HarvestedRig rig)
     {
@@ -298,9 +284,6 @@ public class NightWeatherMaterialTests
         var donor = (BepInEx.Configuration.ConfigEntry<string>)Plugin.Instance.Settings["Lighting (arena_equator)", "Donor"];
         string before = donor.Value;
         donor.Value = Donor;
-        foreach (var leftover in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()
-            .Where(b => b.gameObject.name.Contains("ArenaFallback") || b.gameObject.name.Contains("ArenaMapPort fallback")))
-            UnityEngine.Object.DestroyImmediate(leftover.gameObject);
         for (int i = 0; i < 600 && WeatherRig.LastHarvestResult(Donor) == null; i++) EngineLoop.RunFrame(HostGame.Frame);
         rig = WeatherRig.LastHarvestResult(Donor) ?? throw new Xunit.Sdk.XunitException("the donor rig was not harvested in the menu: "
             + string.Join(" | ", Client.Since(0).Where(l => l.Contains("[WeatherRig] '" + Donor))));
@@ -319,30 +302,26 @@ public class NightWeatherMaterialTests
         using IDisposable donor = UseDonor(out WeatherRig.HarvestedRig rig);
         Assert.Equal(WeatherRig.RigKind.Full, rig.Kind);
         Assert.False(rig.Root.activeSelf);
-        SceneContent.Register(ArenaMapRegistry.Equator.ScriptsSceneName, _ => new GameObject("LevelSettings").AddComponent<LevelSettings>());
-        try
+        using (new Raid(ArenaMapRegistry.Equator, EDateTime.CURR,
+            (ArenaMapRegistry.Equator.ScriptsSceneName, _ => new GameObject("LevelSettings").AddComponent<LevelSettings>())))
         {
-            using (new Raid(ArenaMapRegistry.Equator, EDateTime.CURR))
-            {
-                Assert.True(WeatherRig.IsActiveForCurrentMap());
-                Assert.True(rig.Root.activeSelf);
-                Assert.Same(rig.Controller, EFT.Weather.WeatherController.Instance);
-                LevelSettings settings = Comfort.Common.Singleton<LevelSettings>.Instance;
-                WeatherRig.GetDonorAmbient(out Color sky, out _, out float intensity);
-                Assert.Equal(sky, settings.SkyColor);
-                Assert.Equal(intensity, settings.AmbientIntensity);
-                // The ambient harmonics reach the map's AmbientLight scaled by the map's setting.
-                var ambient = new GameObject("ambient").AddComponent<AmbientLight>();
-                var sh = new UnityEngine.Rendering.SphericalHarmonicsL2();
-                sh[0, 0] = 1f;
-                ambient.SetSH(sh);
-                var stored = (UnityEngine.Rendering.SphericalHarmonicsL2)HarmonyLib.AccessTools.Field(typeof(AmbientLight), "_sh").GetValue(ambient)!;
-                Assert.Equal(WeatherRig.AmbientIntensityForCurrentMap(), stored[0, 0], 4);
-                Assert.NotEqual(1f, stored[0, 0]);
-                UnityEngine.Object.Destroy(ambient.gameObject);
-            }
+            Assert.True(WeatherRig.IsActiveForCurrentMap());
+            Assert.True(rig.Root.activeSelf);
+            Assert.Same(rig.Controller, EFT.Weather.WeatherController.Instance);
+            LevelSettings settings = Comfort.Common.Singleton<LevelSettings>.Instance;
+            WeatherRig.GetDonorAmbient(out Color sky, out _, out float intensity);
+            Assert.Equal(sky, settings.SkyColor);
+            Assert.Equal(intensity, settings.AmbientIntensity);
+            // The ambient harmonics reach the map's AmbientLight scaled by the map's setting.
+            var ambient = new GameObject("ambient").AddComponent<AmbientLight>();
+            var sh = new UnityEngine.Rendering.SphericalHarmonicsL2();
+            sh[0, 0] = 1f;
+            ambient.SetSH(sh);
+            var stored = (UnityEngine.Rendering.SphericalHarmonicsL2)HarmonyLib.AccessTools.Field(typeof(AmbientLight), "_sh").GetValue(ambient)!;
+            Assert.Equal(WeatherRig.AmbientIntensityForCurrentMap(), stored[0, 0], 4);
+            Assert.NotEqual(1f, stored[0, 0]);
+            UnityEngine.Object.Destroy(ambient.gameObject);
         }
-        finally { SceneContent.Unregister(ArenaMapRegistry.Equator.ScriptsSceneName); }
         Assert.False(rig.Root.activeSelf);
         Assert.False(WeatherRig.IsActiveForCurrentMap());
     }
@@ -414,7 +393,7 @@ public class NightWeatherMaterialTests
         hideDecals.Value = true;
         try
         {
-            using (new Raid(ArenaMapRegistry.Bowl, EDateTime.CURR, map => AuthorIn(Geometry(map), () =>
+            using (new Raid(ArenaMapRegistry.Bowl, EDateTime.CURR, (Geometry(ArenaMapRegistry.Bowl), _ =>
             {
                 new GameObject("e19_props").AddComponent<MeshRenderer>().sharedMaterials = new[] { twoSided, plain, missing, ground };
                 projector = new GameObject("e19_decal").AddComponent<MeshRenderer>();
@@ -500,7 +479,7 @@ public class NightWeatherMaterialTests
         MeshRenderer? sea = null, harbor = null;
         try
         {
-            using (new Raid(ArenaMapRegistry.Bay5, EDateTime.CURR, map => AuthorIn(Geometry(map), () =>
+            using (new Raid(ArenaMapRegistry.Bay5, EDateTime.CURR, (Geometry(ArenaMapRegistry.Bay5), _ =>
             {
                 var root = new GameObject("E19_Water");
                 var water = new GameObject("Harbor") { layer = 4 };
@@ -532,30 +511,21 @@ public class NightWeatherMaterialTests
             ("_ParticleTex", UnityEngine.Rendering.ShaderPropertyType.Texture))) { name = "dust" };
         source.SetTexture("_ParticleTex", new Texture3D(4, 4, 4, TextureFormat.RGBA32, false));
         MeshRenderer? renderer = null;
-        SceneContent.Register(dust.Scene, _ =>
+        int mark = Client.Mark;
+        using (new Raid(bay5, EDateTime.CURR, (dust.Scene, _ =>
         {
             var go = new GameObject(dust.Path);
             go.AddComponent<MeshFilter>().sharedMesh = new Mesh { name = "dust", vertices = new[] { Vector3.zero, Vector3.up, Vector3.right } };
             renderer = go.AddComponent<MeshRenderer>();
             renderer.sharedMaterial = source;
-        });
-        int mark = Client.Mark;
-        try
+        })))
         {
-            using (new Raid(bay5, EDateTime.CURR))
-            {
-                // The dust scene loads while the Scripts scene is loaded, as the map's scene list orders them.
-                UnityEngine.SceneManagement.SceneManager.UnloadSceneAsync(dust.Scene);
-                HostGame.RunFor(0.1f);
-                UnityEngine.SceneManagement.SceneManager.LoadScene(dust.Scene, UnityEngine.SceneManagement.LoadSceneMode.Additive);
-                HostGame.RunFor(0.1f);
-                Assert.Equal("dust (ArenaMapPort dust)", renderer!.sharedMaterial.name);
-                Assert.Equal(dust.TimeSpeed, renderer.GetComponent<LocalDustParticlesParent>().TimeSpeed);
-                Assert.Equal(new Bounds(new Vector3(dust.CenterX, dust.CenterY, dust.CenterZ), new Vector3(dust.ExtentX, dust.ExtentY, dust.ExtentZ) * 2f), renderer.localBounds);
-            }
-            Assert.True(Client.Logged(mark, "[Dust] map=arena_bay5 cleanup reason=scene unload ownedMaterials=1"));
+            HostGame.RunFor(0.1f);
+            Assert.Equal("dust (ArenaMapPort dust)", renderer!.sharedMaterial.name);
+            Assert.Equal(dust.TimeSpeed, renderer.GetComponent<LocalDustParticlesParent>().TimeSpeed);
+            Assert.Equal(new Bounds(new Vector3(dust.CenterX, dust.CenterY, dust.CenterZ), new Vector3(dust.ExtentX, dust.ExtentY, dust.ExtentZ) * 2f), renderer.localBounds);
         }
-        finally { SceneContent.Unregister(dust.Scene); }
+        Assert.True(Client.Logged(mark, "[Dust] map=arena_bay5 cleanup reason=scene unload ownedMaterials=1"));
     }
 
     private static string WriteWaterPackage(out string json)
@@ -587,29 +557,24 @@ public class NightWeatherMaterialTests
         ArenaMapDescriptor airPit = ArenaMapRegistry.AirPit;
         BoxCollider? border = null;
         MeshRenderer? borderRenderer = null;
-        SceneContent.Register(airPit.ScriptsSceneName, _ =>
+        using (new Raid(airPit, EDateTime.CURR, (airPit.ScriptsSceneName, _ =>
         {
             var go = new GameObject("LevelBorder_E19");
             border = go.AddComponent<BoxCollider>();
             borderRenderer = go.AddComponent<MeshRenderer>();
-        });
-        try
+        })))
         {
-            using (new Raid(airPit, EDateTime.CURR))
+            foreach (ArenaBorderDescriptor wall in airPit.AuthoredBorders)
             {
-                foreach (ArenaBorderDescriptor wall in airPit.AuthoredBorders)
-                {
-                    GameObject go = Find(AuthoredBorderRepairs.ObjectPrefix + wall.Name)!;
-                    Assert.NotNull(go);
-                    Assert.Equal(new Vector3(0.4f, wall.MaxY - wall.MinY,
-                        Vector2.Distance(new Vector2(wall.X0, wall.Z0), new Vector2(wall.X1, wall.Z1))), go.GetComponent<BoxCollider>().size);
-                }
-                Assert.False(border!.enabled);
-                Assert.False(borderRenderer!.enabled);
+                GameObject go = Find(AuthoredBorderRepairs.ObjectPrefix + wall.Name)!;
+                Assert.NotNull(go);
+                Assert.Equal(new Vector3(0.4f, wall.MaxY - wall.MinY,
+                    Vector2.Distance(new Vector2(wall.X0, wall.Z0), new Vector2(wall.X1, wall.Z1))), go.GetComponent<BoxCollider>().size);
             }
-            Assert.Null(Find(AuthoredBorderRepairs.ObjectPrefix + airPit.AuthoredBorders[0].Name));
+            Assert.False(border!.enabled);
+            Assert.False(borderRenderer!.enabled);
         }
-        finally { SceneContent.Unregister(airPit.ScriptsSceneName); }
+        Assert.Null(Find(AuthoredBorderRepairs.ObjectPrefix + airPit.AuthoredBorders[0].Name));
     }
 
     [Fact]
@@ -620,7 +585,7 @@ public class NightWeatherMaterialTests
         Layers.Set(18, "LowPolyCollider");
         Layers.Set(12, "HighPolyCollider");
         BoxCollider? lone = null, paired = null, wire = null;
-        using (new Raid(ArenaMapRegistry.Bay5, EDateTime.CURR, map => AuthorIn(Geometry(map), () =>
+        using (new Raid(ArenaMapRegistry.Bay5, EDateTime.CURR, (Geometry(ArenaMapRegistry.Bay5), _ =>
         {
             lone = new GameObject("e19_crate") { layer = 18 }.AddComponent<BoxCollider>();
             lone.size = new Vector3(2f, 3f, 4f);

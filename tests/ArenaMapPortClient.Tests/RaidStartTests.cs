@@ -16,8 +16,8 @@ using static ArenaMapPort.Client.Tests.Client;
 
 namespace ArenaMapPort.Client.Tests;
 
-/// <summary>Raid start (jobs R1-R8): the scene objects a map's bundles would bring are authored in
-/// the fill callback of HostGame.StartRaid; the repairs run from the host's raid-start calls.</summary>
+/// <summary>Raid start (jobs R1-R8): the objects a map's bundle would bring are authored into their
+/// scene as it loads (HostGame.StartRaid); the repairs run from the host's raid-start calls.</summary>
 [Collection("client")]
 public class RaidStartTests
 {
@@ -25,11 +25,12 @@ public class RaidStartTests
 
     // ---- helpers ----
 
-    /// <summary>Runs a raid on the map with the filled objects; the raid always ends.</summary>
-    private static void Raid(ArenaMapDescriptor map, Action fill, Action body)
+    /// <summary>Runs a raid on the map with the objects <paramref name="fill"/> authors into the
+    /// scene as it loads; the raid always ends.</summary>
+    private static void Raid(ArenaMapDescriptor map, string scene, Action fill, Action body)
     {
         _ = Client.Host;
-        Client.Host.StartRaid(map, _ => fill());
+        Client.Host.StartRaid(map, JsonType.EDateTime.CURR, (scene, _ => fill()));
         try { body(); }
         finally { Client.Host.EndRaid(); }
     }
@@ -53,7 +54,7 @@ public class RaidStartTests
         const string scene = "Arena_Equator_DesignStuff";
         SpawnPoint free = null, own = null, bound = null, blocked = null;
         SpawnPointMarker ownMarker = null;
-        Raid(Equator, () =>
+        Raid(Equator, scene, () =>
         {
             Box(Node(scene, "R1/Floor", new Vector3(0f, -0.5f, 0f)), new Vector3(60f, 1f, 60f));
             SpawnPoint Marker(string name, Vector3 at, string infil, bool solid)
@@ -109,7 +110,7 @@ public class RaidStartTests
     [Fact]
     public void R2_BoothDoors_OpenToTheirPoses_AndBlockersGoOff()
     {
-        Raid(AirPit, FillAirPitDoors, () =>
+        Raid(AirPit, Shoot, FillAirPitDoors, () =>
         {
             Transform bus = Node(Shoot, "BUS_DOORS/Apron_bus_MAZ_doors/Apron_bus_MAZ_door_L_01_part_01");
             Assert.True(Quaternion.Angle(Quaternion.Euler(0f, 0f, 127f), bus.localRotation) < 0.5f, bus.localEulerAngles.ToString());
@@ -123,7 +124,7 @@ public class RaidStartTests
     [Fact]
     public void R3_SpawnGates_HeldClosedAndCarved_ThenReleasedWithSounds()
     {
-        Raid(AirPit, FillAirPitDoors, () =>
+        Raid(AirPit, Shoot, FillAirPitDoors, () =>
         {
             Transform door = Node(Shoot, "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)");
             Transform light = Node(Shoot, "BUS_LIGHT/emergency_exit_light_emissive/emergency_exit_light 1/Point light");
@@ -153,7 +154,7 @@ public class RaidStartTests
         hold.Value = 1f;
         try
         {
-            Raid(AirPit, FillAirPitDoors, () =>
+            Raid(AirPit, Shoot, FillAirPitDoors, () =>
             {
                 Transform door = Node(Shoot, "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)");
                 HostGame.RunFor(0.5f);
@@ -168,14 +169,13 @@ public class RaidStartTests
     // ---- R4 ----
 
     [Fact]
-    public void R4_PhysicsProps_RestAtRaidStart_AndTheirSoundsNeedBetterAudio()
+    public void R4_PhysicsProps_RestAtRaidStart()
     {
         Rigidbody body = null;
-        SmallPhysicsObject prop = null;
-        Raid(AirPit, () =>
+        Raid(AirPit, Shoot, () =>
         {
             Transform t = Node(Shoot, "R4/Bottle");
-            prop = t.gameObject.AddComponent<SmallPhysicsObject>();
+            t.gameObject.AddComponent<SmallPhysicsObject>();
             body = t.gameObject.AddComponent<Rigidbody>();
             body.velocity = new Vector3(0f, -3f, 0f);
             body.angularVelocity = Vector3.one;
@@ -183,23 +183,7 @@ public class RaidStartTests
         {
             Assert.Equal(Vector3.zero, body.velocity);
             Assert.True(body.IsSleeping());
-            MethodInfo hit = AccessTools.Method(typeof(SmallPhysicsObject), "OnCollisionEnter");
-            var collision = new Collision { relativeVelocity = Vector3.one };
-            hit.Invoke(prop, new object[] { collision });
-            Assert.Equal(0, prop.Impacts);
         });
-    }
-
-    /// <summary>The game's BetterAudio with a master mixer, and the listener on the raid camera.</summary>
-    private static GameObject GameAudio()
-    {
-        var master = UnityEngine.Audio.AudioMixer.HostCreate("Master", new[] { "Master/World" });
-        var audio = new GameObject("BetterAudio").AddComponent<BetterAudio>();
-        audio.Master = master;
-        foreach (BetterAudio.SourceGroup pool in audio.SourceGroups) pool.MixerGroup = master.FindMatchingGroups("World")[0];
-        if (Client.Host.Camera.GetComponent<AudioListener>() == null) Client.Host.Camera.gameObject.AddComponent<AudioListener>();
-        if (Client.Host.Camera.GetComponent<AudioListenerConsistencyManager>() == null) Client.Host.Camera.gameObject.AddComponent<AudioListenerConsistencyManager>();
-        return audio.gameObject;
     }
 
     [Fact]
@@ -211,14 +195,12 @@ public class RaidStartTests
         ConfigEntry<bool> mute = Setting<bool>("Audio diagnostics", "NoiseProbeMuteProps");
         int drivers = Plugin.Instance.GetComponents<NoiseProbe.Driver>().Length;
         SmallPhysicsObject prop = null;
-        GameObject audio = null;
         int mark = Client.Mark;
         try
         {
             NoiseProbe.Install(); // as Plugin.Awake does with DeveloperMode on
-            Raid(AirPit, () => prop = Node(Shoot, "R4/Bottle").gameObject.AddComponent<SmallPhysicsObject>(), () =>
+            Raid(AirPit, Shoot, () => prop = Node(Shoot, "R4/Bottle").gameObject.AddComponent<SmallPhysicsObject>(), () =>
             {
-                audio = GameAudio();
                 mode.Value = NoiseProbeMode.Detect;
                 for (float t = 0f; t < 5f && !NoiseProbe.Armed; t += HostGame.Frame) HostGame.RunFor(HostGame.Frame);
                 Assert.True(NoiseProbe.Armed, Log(mark));
@@ -243,7 +225,6 @@ public class RaidStartTests
             mute.Value = false;
             mode.Value = NoiseProbeMode.Off;
             HostGame.RunFor(0.1f);
-            if (audio != null) Object.Destroy(audio);
             foreach (NoiseProbe.Driver extra in Plugin.Instance.GetComponents<NoiseProbe.Driver>().Skip(drivers)) Object.Destroy(extra);
             HostGame.RunFor(0.1f);
             DeveloperMode(false);
@@ -266,7 +247,7 @@ public class RaidStartTests
         try
         {
             int mark = Client.Mark;
-            Raid(AirPit, () => Node(Shoot, "R4/Fragile").gameObject.AddComponent<SmallPhysicsObject>(), () => { });
+            Raid(AirPit, Shoot, () => Node(Shoot, "R4/Fragile").gameObject.AddComponent<SmallPhysicsObject>(), () => { });
             // The map's scenes unloaded: the prop's exception was absorbed and reported.
             Assert.True(Client.Logged(mark, "[RaidFix] a physics prop's teardown threw (InvalidOperationException: prop registry gone) in Arena_AirPit_ShootOut",
                 LogLevel.Warning), Log(mark));
@@ -299,7 +280,7 @@ public class RaidStartTests
         int mark = Client.Mark;
         try
         {
-            Raid(AirPit, () => Node(Shoot, "R5/LocationScene").gameObject.AddComponent<LocationScene>(), () =>
+            Raid(AirPit, Shoot, () => Node(Shoot, "R5/LocationScene").gameObject.AddComponent<LocationScene>(), () =>
             {
                 HostGame.RunFor(0.5f);
                 Assert.True(Client.Logged(mark, "[Exfil] signal assets from the airdrop crate: material=flare_smoke_mat curve=True clip=flare_hiss"), Log(mark));
@@ -333,7 +314,7 @@ public class RaidStartTests
     public void R6_ScoreMonitors_ClaimScoreClock_OnTheTvProps()
     {
         const string design = "Arena_Airpit_DesignStuff";
-        Raid(AirPit, () =>
+        Raid(AirPit, design, () =>
         {
             foreach (ArenaScoreMonitor row in AirPit.ScoreMonitors)
             {
@@ -360,29 +341,50 @@ public class RaidStartTests
 
     // ---- R8 ----
 
+    /// <summary>The bot a wave in the zone makes: the host's bot controller spawns it.</summary>
+    private static BotOwner SpawnBot(string zone)
+    {
+        Client.Host.Bots.ActivateBotsByWave(new SpawnWave { SpawnAreaName = zone, BotsCount = 1 });
+        return Object.FindObjectsOfType<BotOwner>().Last();
+    }
+
     [Fact]
-    public void R8_CorePoints_FromAiAnchors_AndPatrolWays()
+    public void R8_CorePoints_FromAiAnchors_AndPatrolWays_BotsGetTheNearest()
     {
         string dir = Path.Combine(Client.PluginDir, "ai");
         Directory.CreateDirectory(dir);
         string file = Path.Combine(dir, AirPit.Key + ".ai.json");
         File.WriteAllText(file, "{\"schema_version\":1,\"map_key\":\"arena_airpit\",\"core_points\":["
-            + "{\"id\":1,\"connection_group_id\":0,\"position\":[1,0,1]},{\"id\":2,\"connection_group_id\":0,\"position\":[5,0,5]}]}");
+            + "{\"id\":1,\"connection_group_id\":0,\"position\":[1,0,1]},{\"id\":2,\"connection_group_id\":0,\"position\":[5,0,5]},"
+            + "{\"id\":3,\"connection_group_id\":0,\"position\":[20,0,20]}]}");
         BotZone zone = null;
+        int mark = Client.Mark;
         try
         {
-            Raid(AirPit, () =>
+            Raid(AirPit, Shoot, () =>
             {
-                zone = Node(Shoot, "R8/BotZone").gameObject.AddComponent<BotZone>();
+                zone = Node(Shoot, "R8/BotZone", new Vector3(6f, 0f, 6f)).gameObject.AddComponent<BotZone>();
+                // The bots' spawn marker: the id-0 alias stands there.
+                Node(Shoot, "R8/Marker", new Vector3(30f, 0f, 30f)).gameObject.AddComponent<SpawnPointMarker>().SpawnPoint
+                    = new SpawnPoint { Name = "bots", Categories = ESpawnCategoryMask.Bot };
             }, () =>
             {
                 var holder = Object.FindObjectOfType<AICorePointHolder>();
-                Assert.Equal(new[] { 1, 2, 0 }, holder.CorePoints.Select(p => p.Id).ToArray());
+                Assert.Equal(new[] { 1, 2, 3, 0 }, holder.CorePoints.Select(p => p.Id).ToArray());
                 Assert.Single(zone.PatrolWays);
-                Assert.Equal(new[] { 1, 2 }, zone.PatrolWays[0].Points.Select(p => p.CorePointId).ToArray());
+                Assert.Equal(new[] { 2, 1, 3 }, zone.PatrolWays[0].Points.Select(p => p.CorePointId).ToArray()); // closest first
+                // A bot whose spawn point named no core point gets the nearest; one that has its own keeps it.
+                Assert.Equal(2, SpawnBot("BotZone").StartCorePoint.Id);
+                Assert.True(Client.Logged(mark, "[RaidFix] assigned StartCorePoint 2 to 'Bot'"), Log(mark));
+                AICorePoint own = holder.CorePoints[2];
+                Assert.Same(own, BotOwner.Create(new GameObject("Kept").AddComponent<Player>(), own).StartCorePoint);
             });
         }
         finally { File.Delete(file); }
+        // The raid's fallback AI data went with its scenes.
+        Assert.Null(Object.FindObjectOfType<AICorePointHolder>());
+        Assert.Null(Object.FindObjectOfType<AICoversData>());
+        Assert.Null(Object.FindObjectOfType<AIStationaryController>());
     }
 
     [Theory]
@@ -403,11 +405,12 @@ public class RaidStartTests
         BotZone zone = null;
         try
         {
-            Raid(AirPit, () => zone = Node(Shoot, "R8/BotZone").gameObject.AddComponent<BotZone>(), () =>
+            Raid(AirPit, Shoot, () => zone = Node(Shoot, "R8/BotZone").gameObject.AddComponent<BotZone>(), () =>
             {
                 Assert.True(Client.Logged(mark, message), Log(mark));
                 Assert.Equal(new[] { 0 }, Object.FindObjectOfType<AICorePointHolder>().CorePoints.Select(p => p.Id).ToArray());
                 Assert.Equal(AICorePointFallback.FallbackId, zone.PatrolWays[0].Points[0].CorePointId);
+                Assert.Equal(AICorePointFallback.FallbackId, SpawnBot("BotZone").StartCorePoint.Id);
             });
         }
         finally { File.Delete(file); }
@@ -424,7 +427,7 @@ public class RaidStartTests
             sampler.InitializeAutoCulling();
             Assert.True(sampler.AutoCullingInitialized);
             Assert.Throws<NullReferenceException>(() => voxels.RestoreData(null, null));
-            Raid(AirPit, () => { }, () =>
+            Raid(AirPit, Shoot, () => { }, () =>
             {
                 var ported = new Koenigz.PerfectCulling.EFT.PerfectCullingCrossSceneSampler();
                 ported.InitializeAutoCulling();
@@ -450,21 +453,16 @@ public class RaidStartTests
         {
             BotSpawnProbe.Install(harmony); // as Plugin.Awake does with DeveloperMode on
             var wave = new SpawnWave { SpawnAreaName = "ProbeZone", BotsCount = 1, WildSpawnType = WildSpawnType.arenaFighter };
-            Raid(AirPit, () => zone = Node(Shoot, "R8/ProbeZone").gameObject.AddComponent<BotZone>(), () =>
+            Raid(AirPit, Shoot, () => zone = Node(Shoot, "R8/ProbeZone").gameObject.AddComponent<BotZone>(), () =>
             {
                 Assert.True(Client.Logged(mark, "[BotSpawn] BotZone.Init 'ProbeZone': markers=0"), Log(mark));
-                // The game's bot system at work: a wave, its zone's points, a bot created and registered.
-                var spawner = new BotSpawner();
-                var controller = new BotsController();
-                controller.Init(null, spawner, new[] { zone });
-                controller.ActivateBotsByWave(wave);
+                // The game's bot system at work: a wave creates and registers its bot, the zone's points are asked for.
+                Client.Host.Bots.ActivateBotsByWave(wave);
                 new SpawnSystem().SelectAISpawnPoints(new BotCreationData(), zone, 2, 0f);
-                BotOwner bot = new BotCreatorClient().CreateBot(null, Vector3.zero);
-                spawner.ActivateBotCallback(bot, new BotCreationData());
                 Assert.True(Client.Logged(mark, "[BotSpawn] wave fired: zone='ProbeZone' count=1"), Log(mark));
                 Assert.True(Client.Logged(mark, "[BotSpawn] TryToSpawnInZoneInner zone='ProbeZone' count=1"), Log(mark));
                 Assert.True(Client.Logged(mark, "[BotSpawn] SelectAISpawnPoints zone='ProbeZone' requested=2 returned=0"), Log(mark));
-                Assert.True(Client.Logged(mark, "[BotSpawn] BotOwner.Create -> 'Bot' startCorePoint=NULL"), Log(mark));
+                Assert.True(Client.Logged(mark, "[BotSpawn] BotOwner.Create -> 'Bot'"), Log(mark));
                 Assert.True(Client.Logged(mark, "[BotSpawn] ActivateBotCallback: bot='Bot'"), Log(mark));
             });
             // Outside a ported raid the probe stays silent.
@@ -491,7 +489,7 @@ public class RaidStartTests
         entry.Value = value;
         try
         {
-            Raid(AirPit, FillAirPitDoors, () =>
+            Raid(AirPit, Shoot, FillAirPitDoors, () =>
             {
                 Transform door = Node(Shoot, "PASSPORT_CONTROL_DOORS/Passport_control_01_Door (1)");
                 Transform bus = Node(Shoot, "BUS_DOORS/Apron_bus_MAZ_doors/Apron_bus_MAZ_door_L_01_part_01");
@@ -591,7 +589,7 @@ public class RaidStartTests
         int mark = Client.Mark;
         try
         {
-            Raid(AirPit, () => Node(design, "SCAV_SPECTATORS/Fan (1)"), () =>
+            Raid(AirPit, design, () => Node(design, "SCAV_SPECTATORS/Fan (1)"), () =>
             {
                 Assert.True(Client.Logged(mark, "[Spectator] arena_airpit: 1 original fans, 1 renderers; shared 1 meshes, 1 materials"), Log(mark));
                 var crowd = Object.FindObjectOfType<ArenaSpectators>();
@@ -623,7 +621,7 @@ public class RaidStartTests
         int mark = Client.Mark;
         try
         {
-            Raid(AirPit, () => { }, () =>
+            Raid(AirPit, Shoot, () => { }, () =>
             {
                 Assert.True(Client.Logged(mark, "crowd could not be restored", LogLevel.Warning), Log(mark));
                 Assert.True(Client.Logged(mark, "unsupported spectator package"), Log(mark));

@@ -4,6 +4,7 @@ using BepInEx.Configuration;
 using Comfort.Common;
 using EFT.Rendering.Clouds;
 using EFT.Weather;
+using JsonType;
 using UnityEngine;
 using UnityEngine.Rendering;
 using UnityEngine.SceneManagement;
@@ -28,9 +29,6 @@ internal static class WeatherDonorScene
 
     /// <summary>
     /// Equator's rig uses this donor until disposed; waits (in frames) for its harvest in the menu.
-    /// The harvest runs only while no raid singleton exists: the host keeps the fallback singletons
-    /// EnsureEnvironmentPrefix makes at a raid's start in its persistent scene, so those ended-raid
-    /// leftovers are removed first.
     /// </summary>
     internal static IDisposable Use()
     {
@@ -40,9 +38,6 @@ internal static class WeatherDonorScene
         string before = donor.Value;
         var restore = new Restore(() => donor.Value = before);
         donor.Value = Name;
-        foreach (MonoBehaviour leftover in UnityEngine.Object.FindObjectsOfType<MonoBehaviour>()
-            .Where(b => b.gameObject.name.Contains("ArenaFallback") || b.gameObject.name.Contains("ArenaMapPort fallback")))
-            UnityEngine.Object.DestroyImmediate(leftover.gameObject);
         for (int i = 0; i < 300 && WeatherRig.LastHarvestResult(Name) == null; i++) HostGame.RunFor(0.1f);
         if (WeatherRig.LastHarvestResult(Name) != null) return restore;
         restore.Dispose();
@@ -93,15 +88,13 @@ public class RainCoverTests
     private static readonly int SpecColor = Shader.PropertyToID("_SpecColor");
 
     /// <summary>
-    /// As the map's bundle would: the level settings; a hall floor (20 x 20 m) under a roof 8 m up
+    /// As the map's bundles would: the level settings in the Scripts scene; in the main scene a hall floor (20 x 20 m) under a roof 8 m up
     /// and a yard floor in the open, both with one shared polished material, and a floor tile on
     /// each; a small prop with a
     /// hot specular material and one with a mild one.
     /// </summary>
-    internal static void Fill(ArenaMapDescriptor map)
+    private static void Fill(Scene main)
     {
-        Scene main = SceneManager.GetSceneByName(ArenaEquatorLocation.MainSceneName);
-        SceneManager.MoveGameObjectToScene(new GameObject("LevelSettings").AddComponent<LevelSettings>().gameObject, main);
         var floor = Material(Reflective, 0.8f, new Color(0.5f, 0.5f, 0.5f), 0.5f);
         Author(main, "hall_floor", new Vector3(-20f, 0f, 0f), new Vector3(20f, 0f, 20f), floor);
         Author(main, "hall_roof", new Vector3(-20f, 8f, 0f), new Vector3(20f, 0f, 20f), new Material(Opaque));
@@ -111,6 +104,9 @@ public class RainCoverTests
         Author(main, "kiosk_hot", new Vector3(20f, 0.5f, 5f), new Vector3(1f, 0f, 1f), Material(Reflective, 0.5f, new Color(1f, 0.5f, 0.25f, 0.7f), 2f));
         Author(main, "kiosk_mild", new Vector3(20f, 0.5f, -5f), new Vector3(1f, 0f, 1f), Material(Reflective, 0.5f, new Color(0.1f, 0.1f, 0.1f), 1f));
     }
+
+    internal static void StartRaid() => Client.Host.StartRaid(Map, EDateTime.CURR,
+        (Map.ScriptsSceneName, _ => new GameObject("LevelSettings").AddComponent<LevelSettings>()), (ArenaEquatorLocation.MainSceneName, Fill));
 
     private static Material Material(Shader shader, float gloss, Color spec, float strength)
     {
@@ -190,7 +186,7 @@ public class RainCoverTests
     {
         using IDisposable donor = WeatherDonorScene.Use();
         int mark = Client.Mark;
-        Client.Host.StartRaid(Map, Fill);
+        StartRaid();
         try
         {
             Assert.True(WeatherRig.IsActiveForCurrentMap());
@@ -230,7 +226,7 @@ public class RainCoverTests
     {
         using IDisposable donor = WeatherDonorScene.Use();
         int mark = Client.Mark;
-        Client.Host.StartRaid(Map, Fill);
+        StartRaid();
         try
         {
             Material shared = Renderer("yard_floor").sharedMaterial;
@@ -296,7 +292,7 @@ public class RainCoverRuleTests : IClassFixture<RainCoverRuleTests.Raid>
         {
             _donor = WeatherDonorScene.Use();
             // An earlier raid on the map leaves a completed photo behind.
-            Client.Host.StartRaid(Map, RainCoverTests.Fill);
+            RainCoverTests.StartRaid();
             WeatherRig.DepthPhotographerForCurrentMap().Render();
             Client.Host.EndRaid();
             // Runs after the plugin's own Scripts-scene handlers (WeatherRig's activation among them).
@@ -309,7 +305,7 @@ public class RainCoverRuleTests : IClassFixture<RainCoverRuleTests.Raid>
                 CoverAtLoad = cover.Sample(Map, new Vector3(-20f, 1.5f, 0f), 0f);
             };
             SceneManager.sceneLoaded += atLoad;
-            try { Client.Host.StartRaid(Map, RainCoverTests.Fill); }
+            try { RainCoverTests.StartRaid(); }
             finally { SceneManager.sceneLoaded -= atLoad; }
             RainCoverTests.Photograph((x, z, camera) => z < 0f ? 0f : Bands[Math.Clamp(Band(x), 0, Bands.Length - 1)]);
             DepthPhotograper photographer = WeatherRig.DepthPhotographerForCurrentMap();

@@ -27,19 +27,30 @@ namespace Audio.AmbientSubsystem
 
     public partial class AmbientAudioSystem : MonoBehaviourSingleton<AmbientAudioSystem> { }
 
-    // Volume ramp of one ambient player: moves the source's volume towards a target.
+    // Volume ramp of one ambient player: moves the source's volume to a target over the fade time
+    // (its player's frames drive it).
     public partial class AmbientVolumeFader
     {
         public readonly AudioSource Source;
         public float Target;
         public float Duration;
+        private float _speed;
         public AmbientVolumeFader(AudioSource source) { Source = source; }
 
         public void FadeTo(float volume, float duration)
         {
             Target = volume;
             Duration = duration;
-            if (Source != null && duration <= 0f) Source.volume = volume;
+            if (Source == null) return;
+            if (duration <= 0f) Source.volume = volume;
+            else _speed = Mathf.Abs(volume - Source.volume) / duration;
+        }
+
+        public void Update(float deltaTime)
+        {
+            if (Source == null || Duration <= 0f) return;
+            Source.volume = Mathf.MoveTowards(Source.volume, Target, _speed * deltaTime);
+            if (Source.volume == Target) Duration = 0f;
         }
     }
 
@@ -66,6 +77,8 @@ namespace Audio.AmbientSubsystem
         }
 
         public float GetBaseVolume() => Mathf.Clamp01(_volume);
+
+        protected virtual void Update() => Fader?.Update(Time.deltaTime);
 
         public virtual void Play()
         {

@@ -73,6 +73,8 @@ namespace EFT
         {
             if (botZone == null || data == null || count <= 0) return null;
             if (withCheckMinMax && !botZone.HaveFreeSpace(count)) return new SimpleBotSpawnDelayModel();
+            // The wave's bots are created in the zone and registered.
+            for (int i = 0; i < count; i++) ActivateBotCallback(new BotCreatorClient().CreateBot(null, botZone.transform.position), data);
             return null;
         }
 

@@ -92,12 +92,13 @@ public partial class CullingLightObject : MonoBehaviour
     private float float_1 = 1f;
     private Light _light;
 
-    private void Start()
+    private void Awake()
     {
         _light = GetComponent<Light>();
         if (_light != null) float_1 = _useLightIntensityFromEditor ? _maxLightIntensity : _light.intensity;
-        CullingManager.Register(this);
     }
+
+    private void Start() => CullingManager.Register(this);
 
     public float CalculateMultiplier()
     {
