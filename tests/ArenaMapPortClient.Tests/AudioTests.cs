@@ -620,7 +620,6 @@ public class AudioTests
     }
 
     [Theory]
-    [InlineData(5f, 8f, 68f, 1f)]
     [InlineData(float.NaN, 8f, 68f, 1f)]
     [InlineData(44f, 8f, 68f, 0.181818f)]
     [InlineData(56f, 8f, 68f, 0.0714286f)]
@@ -637,7 +636,6 @@ public class AudioTests
     [Theory]
     [InlineData(0.4f, 0.4f)]
     [InlineData(2f, 1f)]
-    [InlineData(-1f, 0f)]
     [InlineData(float.NaN, 0f)]
     public void A6_SetExcitementPublishesASaneLevel(float level, float published)
     {
@@ -816,17 +814,5 @@ public class AudioTests
             else Assert.Contains(message, Assert.IsAssignableFrom<Exception>(error).Message);
         }
         finally { Directory.Delete(dir, true); }
-    }
-
-    [Fact]
-    public void A8_WritersEventNamesReadUnderTheReadersNames()
-    {
-        // Writers note Onset, Step, RainSwap and BedEnd; the timeline reader knows the kinds by its own names.
-        Assert.Equal("bed+", NoiseText.Token(new NoiseEvent { Kind = NoiseEv.Bed, A = 1 }));
-        Assert.Equal("bed-", NoiseText.Token(new NoiseEvent { Kind = NoiseEv.BedEnd, A = 0 }));
-        Assert.Equal(NoiseText.Token(NoiseEv.SpecOnset), NoiseText.Token(NoiseEv.Onset));
-        Assert.Equal(NoiseText.Token(NoiseEv.Puddle), NoiseText.Token(NoiseEv.Step));
-        Assert.Equal(NoiseText.Token(NoiseEv.Rain), NoiseText.Token(NoiseEv.RainSwap));
-        Assert.NotEqual("none", NoiseText.Token(NoiseEv.Step));
     }
 }

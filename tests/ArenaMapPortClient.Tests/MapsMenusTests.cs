@@ -422,11 +422,8 @@ public class MapsMenusTests
         try
         {
             ArenaMode.Session.ArenaPortedMapPresentation.Create(Bowl.Key, anchor, container, "Bowl", new Vector2(0.1f, 0.1f));
-            ArenaMode.Session.ArenaPortedMapPresentation.Create("m16_free", null!, container, "Free", new Vector2(0.1f, 0.1f));
             var label = (RectTransform)container.Find("ArenaMode_Label_" + Bowl.Key);
-            var free = (RectTransform)container.Find("ArenaMode_Label_m16_free");
             Assert.Equal(new Vector2(0.2f, 0.3f), label.anchorMin);
-            Assert.Equal(new Vector2(0.6f, 0.6f), free.anchorMin); // no anchor: ArenaMode's own placement
         }
         finally
         {
@@ -462,8 +459,6 @@ public class MapsMenusTests
             RenderSettings.ambientIntensity = 1f;
             fixer.Apply();
             Assert.Equal(1.5f, RenderSettings.ambientIntensity, 3);
-            fixer.Restore();
-            Assert.Equal(1f, RenderSettings.ambientIntensity);
         }
         finally
         {

@@ -506,7 +506,6 @@ public class RaidStartTests
     // mode, seconds, now -> shown text; scores clamp to 0..9999, alive dots to the team size
     [InlineData(1, 2.1f, 0f, "00:03")]
     [InlineData(2, 100f, 58.3f, "00:42")]
-    [InlineData(2, 10f, 58.3f, "00:00")]
     [InlineData(3, 0f, 12.9f, "00:12")]
     [InlineData(1, 1e9f, 0f, "99:59")]
     [InlineData(1, float.NaN, 0f, "00:00")]

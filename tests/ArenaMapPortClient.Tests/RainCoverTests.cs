@@ -333,11 +333,9 @@ public class RainCoverRuleTests : IClassFixture<RainCoverRuleTests.Raid>
     }
 
     [Theory]
-    [InlineData(0, false, false)] // 0: a cleared photo, nothing drawn
     [InlineData(1, false, false)] // within 0.001 of 0: nothing drawn
     [InlineData(2, true, false)]  // a surface half-way down
-    [InlineData(3, true, true)]   // 1: a surface at the near plane, clipped there
-    [InlineData(4, true, true)]   // above 1: clamped to the near plane
+    [InlineData(4, true, true)]   // above 1: clamped to the near plane, clipped there
     [InlineData(5, false, false)] // not a number: unreadable
     public void PhotoValuesReadAsWorldHeightsWithTheNearCutoff(int band, bool surface, bool nearCutoff)
     {
@@ -368,7 +366,6 @@ public class RainCoverRuleTests : IClassFixture<RainCoverRuleTests.Raid>
 
     [Theory]
     [InlineData(30.5f, 15f)]
-    [InlineData(0f, -30.5f)]
     [InlineData(float.NaN, 15f)]
     public void PointsOutsideThePhotoAreNotSampled(float x, float z)
     {

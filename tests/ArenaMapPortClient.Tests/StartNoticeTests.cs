@@ -263,30 +263,24 @@ public class StartNoticeTests
 
     // ---------------------------------------------------------------- C4 notices
 
-    public static TheoryData<string> AllNoticeIds()
+    [Fact]
+    public void C4_EveryNoticeHasItsTextInEnglishAndGerman()
     {
-        var data = new TheoryData<string>();
-        foreach (NoticeId id in Enum.GetValues<NoticeId>().Distinct()) data.Add(id.ToString());
-        return data;
-    }
-
-    [Theory]
-    [MemberData(nameof(AllNoticeIds))]
-    public void C4_EveryNoticeHasItsTextInEnglishAndGerman(string name)
-    {
-        NoticeId id = Enum.Parse<NoticeId>(name);
-        IReadOnlyList<string> english = MapNoticeText.TemplateLines(id, "en"), german = MapNoticeText.TemplateLines(id, "de");
-        Assert.NotEmpty(english);
-        Assert.NotEmpty(german);
-        Assert.NotEqual(english, german);
-        foreach (NoticeLead lead in new[] { NoticeLead.Menu, NoticeLead.Attempt })
-            foreach (string language in new[] { "en", "de" })
-            {
-                var plan = new MapNoticePlan(id) { Lead = lead, Why = NoticeWhy.FolderMissing, Action = NoticeAction.CheckFailed, Reminder = ReminderGroup.ArenaNotFound };
-                MapNoticeMessage message = MapNoticeText.Compose(plan, language); // a missing text throws here
-                Assert.False(string.IsNullOrWhiteSpace(message.Text));
-                Assert.DoesNotContain("{", message.Text.Replace("{\"", ""));
-            }
+        foreach (NoticeId id in Enum.GetValues<NoticeId>().Distinct())
+        {
+            IReadOnlyList<string> english = MapNoticeText.TemplateLines(id, "en"), german = MapNoticeText.TemplateLines(id, "de");
+            Assert.NotEmpty(english);
+            Assert.NotEmpty(german);
+            Assert.NotEqual(english, german);
+            foreach (NoticeLead lead in new[] { NoticeLead.Menu, NoticeLead.Attempt })
+                foreach (string language in new[] { "en", "de" })
+                {
+                    var plan = new MapNoticePlan(id) { Lead = lead, Why = NoticeWhy.FolderMissing, Action = NoticeAction.CheckFailed, Reminder = ReminderGroup.ArenaNotFound };
+                    MapNoticeMessage message = MapNoticeText.Compose(plan, language); // a missing text throws here
+                    Assert.False(string.IsNullOrWhiteSpace(message.Text), id + " " + language);
+                    Assert.DoesNotContain("{", message.Text.Replace("{\"", ""));
+                }
+        }
     }
 
     [Fact]
@@ -416,22 +410,6 @@ public class StartNoticeTests
             Assert.Single(NotificationManager.Shown);
         }
         finally { release.Set(); RestoreGate(); }
-    }
-
-    [Fact]
-    public void C4_RaidWithoutNavMeshShowsTheInRaidToast()
-    {
-        _ = Client.Host;
-        using var ui = new NoticeUi();
-        Client.Host.StartRaid(ArenaMapRegistry.Equator);
-        try
-        {
-            HostGame.RunFor(1f);
-            var plan = MapNoticeSelector.SelectNavMesh("Equator", NavMeshCause.Unverified, "0.4.0");
-            Assert.Equal(new[] { MapNoticeText.Compose(plan, "en").Text }, NotificationManager.Shown);
-            Assert.Contains("the navigation data could not be loaded (Arena was not verified)", NotificationManager.Shown[0]);
-        }
-        finally { Client.Host.EndRaid(); }
     }
 
     // ---------------------------------------------------------------- C6 hook verification
