@@ -381,10 +381,12 @@ public class RaidStartTests
             });
         }
         finally { File.Delete(file); }
-        // The raid's fallback AI data went with its scenes.
+        // The raid's fallback AI data and managers went with its scenes.
         Assert.Null(Object.FindObjectOfType<AICorePointHolder>());
         Assert.Null(Object.FindObjectOfType<AICoversData>());
         Assert.Null(Object.FindObjectOfType<AIStationaryController>());
+        Assert.Null(Object.FindObjectOfType<CullingManager>());
+        Assert.Null(Object.FindObjectOfType<EFT.EnvironmentEffect.EnvironmentManager>());
     }
 
     [Theory]
