@@ -7,10 +7,7 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Invalid = 0,
         None = 1,
-        Temp = 2,
-        TempJob = 3,
         Persistent = 4
     }
 
@@ -18,11 +15,7 @@ namespace Unity.Collections
     {
         private List<T> m_Items;
 
-        public NativeList(Allocator allocator) { m_Items = new List<T>(); }
-
         public NativeList(int initialCapacity, Allocator allocator) { m_Items = new List<T>(initialCapacity); }
-
-        public bool IsCreated => m_Items != null;
 
         public int Length => m_Items?.Count ?? 0;
 
@@ -37,13 +30,6 @@ namespace Unity.Collections
         public void Add(ref T value) => Items.Add(value);
 
         public void Clear() => Items.Clear();
-
-        public void RemoveAtSwapBack(int index)
-        {
-            List<T> items = Items;
-            items[index] = items[items.Count - 1];
-            items.RemoveAt(items.Count - 1);
-        }
 
         public void Dispose() => m_Items = null;
     }
