@@ -36,7 +36,6 @@ namespace UnityEngine
     public partial class Collision
     {
         public Vector3 relativeVelocity;
-        public Collider collider;
     }
 }
 
@@ -69,8 +68,6 @@ namespace UnityEngine.AI
         internal readonly List<Vector3> m_Corners = new List<Vector3>();
 
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public Vector3[] corners => m_Corners.ToArray();
 
         public void ClearCorners()
         {

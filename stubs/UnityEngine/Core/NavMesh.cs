@@ -14,21 +14,9 @@ namespace UnityEngine.AI
         public int[] areas = Array.Empty<int>();
 
         public NavMeshData() { }
-        public NavMeshData(int agentTypeID) { }
 
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-
-        public Bounds sourceBounds
-        {
-            get
-            {
-                if (vertices.Length == 0) return default;
-                var b = new Bounds(vertices[0], Vector3.zero);
-                foreach (Vector3 v in vertices) b.Encapsulate(v);
-                return b;
-            }
-        }
     }
 
     public partial struct NavMeshDataInstance
@@ -36,7 +24,6 @@ namespace UnityEngine.AI
         internal int m_Handle;
 
         public bool valid => m_Handle != 0 && NavMesh.s_Instances.ContainsKey(m_Handle);
-        public Object owner { get; set; }
 
         public void Remove() => NavMesh.RemoveNavMeshData(this);
     }
