@@ -13,9 +13,6 @@ namespace UnityEngine.StandIn
     /// <summary>The host drives the engine with one RunFrame call per frame.</summary>
     public static partial class EngineLoop
     {
-        /// <summary>Number of coroutines still running (handy for hosts and tests).</summary>
-        public static int RunningCoroutines => Coroutines.RunningCount;
-
         /// <summary>Raised at the end of each frame, after destruction (hosts hook checks here).</summary>
         public static event Action FrameEnded;
 
@@ -76,17 +73,6 @@ namespace UnityEngine.StandIn
                 try { ended(); }
                 catch (Exception ex) { Debug.LogException(ex); }
             }
-        }
-
-        /// <summary>Runs frames until the predicate holds or maxFrames ran; returns whether it holds.</summary>
-        public static bool RunUntil(Func<bool> predicate, float deltaTime, int maxFrames)
-        {
-            for (int i = 0; i < maxFrames; i++)
-            {
-                if (predicate()) return true;
-                RunFrame(deltaTime);
-            }
-            return predicate();
         }
     }
 
@@ -159,22 +145,10 @@ namespace UnityEngine
         public static float time => (float)s_Time;
         public static double timeAsDouble => s_Time;
         public static float unscaledTime => (float)s_Unscaled;
-        public static double unscaledTimeAsDouble => s_Unscaled;
         public static float deltaTime { get; private set; }
         public static float unscaledDeltaTime { get; private set; }
         public static float smoothDeltaTime { get; private set; }
-        public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)s_Time;
-        public static float timeSinceLevelLoad => (float)s_Time;
-        public static float maximumDeltaTime { get; set; } = 0.3333333f;
         public static int frameCount { get; private set; }
-        public static bool inFixedTimeStep => false;
-
-        public static float timeScale
-        {
-            get => s_TimeScale;
-            set => s_TimeScale = value < 0f ? 0f : value;
-        }
 
         /// <summary>Real time since start: the host's frame clock or the wall clock, whichever is further.</summary>
         public static float realtimeSinceStartup => (float)realtimeSinceStartupAsDouble;
@@ -187,12 +161,5 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => StandIn.HostInput.Down.Contains(key);
         public static bool GetKeyUp(KeyCode key) => StandIn.HostInput.Up.Contains(key);
         public static bool GetKey(KeyCode key) => StandIn.HostInput.IsHeld(key);
-        public static bool anyKey => false;
-        public static bool anyKeyDown => StandIn.HostInput.Down.Count > 0;
-        public static Vector3 mousePosition => Vector3.zero;
-        public static bool GetMouseButton(int button) => false;
-        public static bool GetMouseButtonDown(int button) => false;
-        public static bool GetMouseButtonUp(int button) => false;
-        public static float GetAxis(string axisName) => 0f;
     }
 }
