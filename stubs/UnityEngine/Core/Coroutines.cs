@@ -17,7 +17,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Root;
-        internal string m_MethodName;
         internal readonly Stack<IEnumerator> m_Stack = new Stack<IEnumerator>();
         internal object m_Wait;
         internal int m_WaitFrame;
@@ -74,8 +73,6 @@ namespace UnityEngine.StandIn
     {
         private static readonly List<Coroutine> s_Running = new List<Coroutine>();
 
-        internal static int RunningCount => s_Running.Count;
-
         internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             var co = new Coroutine { m_Owner = owner, m_Root = routine };
@@ -89,18 +86,6 @@ namespace UnityEngine.StandIn
         {
             co.m_Done = true;
             s_Running.Remove(co);
-        }
-
-        internal static void Stop(MonoBehaviour owner, IEnumerator routine)
-        {
-            foreach (Coroutine co in s_Running.Where(c => ReferenceEquals(c.m_Owner, owner) && ReferenceEquals(c.m_Root, routine)).ToList())
-                Stop(co);
-        }
-
-        internal static void Stop(MonoBehaviour owner, string methodName)
-        {
-            foreach (Coroutine co in s_Running.Where(c => ReferenceEquals(c.m_Owner, owner) && c.m_MethodName == methodName).ToList())
-                Stop(co);
         }
 
         internal static void StopAll(MonoBehaviour owner)

@@ -122,16 +122,6 @@ namespace UnityEngine.StandIn
                 Coroutines.Start(mb, routine);
         }
 
-        internal static void SendMessage(GameObject go, string message)
-        {
-            foreach (Component c in go.m_Components.ToArray())
-            {
-                if (c.m_Destroyed) continue;
-                MethodInfo m = FindMessage(c.GetType(), message, 0);
-                if (m != null) Invoke(c, m);
-            }
-        }
-
         // ---- activation ----
 
         /// <summary>A component on an object that just became active in the hierarchy.</summary>
@@ -417,14 +407,8 @@ namespace UnityEngine.StandIn
         private sealed class Entry { public MonoBehaviour Target; public string Method; public float At; public float Repeat; }
         private static readonly List<Entry> s_Entries = new List<Entry>();
 
-        internal static void Add(MonoBehaviour mb, string method, float delay, float repeat)
-            => s_Entries.Add(new Entry { Target = mb, Method = method, At = Time.time + delay, Repeat = repeat });
-
         internal static void Cancel(MonoBehaviour mb, string method)
             => s_Entries.RemoveAll(e => ReferenceEquals(e.Target, mb) && (method == null || e.Method == method));
-
-        internal static bool IsInvoking(MonoBehaviour mb, string method)
-            => s_Entries.Any(e => ReferenceEquals(e.Target, mb) && (method == null || e.Method == method));
 
         internal static void Run()
         {
