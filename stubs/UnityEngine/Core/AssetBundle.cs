@@ -34,8 +34,6 @@ namespace UnityEngine
 
         private AssetBundle() { }
 
-        public bool isStreamedSceneAssetBundle => m_Scenes.Count > 0;
-
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
 
         public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
@@ -69,8 +67,6 @@ namespace UnityEngine
             stream.CopyTo(ms); // exceptions from the stream (a refused decryptor) reach the caller
             return FromBytes(ms.ToArray(), "stream", null);
         }
-
-        public static AssetBundle LoadFromMemory(byte[] binary) => FromBytes(binary ?? Array.Empty<byte>(), "memory", null);
 
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_Loaded.Where(b => b != null).ToList();
 
@@ -240,25 +236,11 @@ namespace UnityEngine
 
         public string[] GetAllScenePaths() => m_Scenes.ToArray();
 
-        public string[] GetAllAssetNames() => m_Assets.Select(a => a.name.ToLowerInvariant()).ToArray();
-
         public bool Contains(string name) => m_Assets.Any(a => Matches(a.name, name));
 
         private static bool Matches(string assetName, string asked)
             => string.Equals(assetName, asked, StringComparison.OrdinalIgnoreCase)
                || string.Equals(Path.GetFileNameWithoutExtension(assetName), asked, StringComparison.OrdinalIgnoreCase);
-
-        public Object LoadAsset(string name) => LoadAsset(name, typeof(Object));
-
-        public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-
-        public Object LoadAsset(string name, Type type)
-        {
-            if (name == null) throw new NullReferenceException("The input asset name cannot be null.");
-            return m_Assets.Where(a => Matches(a.name, name) && type.IsInstanceOfType(a.asset) && a.asset != null).Select(a => a.asset).FirstOrDefault();
-        }
-
-        public Object[] LoadAllAssets() => LoadAllAssets(typeof(Object));
 
         public T[] LoadAllAssets<T>() where T : Object => LoadAllAssets(typeof(T)).Cast<T>().ToArray();
 
@@ -270,11 +252,6 @@ namespace UnityEngine
             if (unloadAllLoadedObjects)
                 foreach (var a in m_Assets) if (a.asset != null) DestroyImmediate(a.asset);
             DestroyImmediate(this);
-        }
-
-        public static void UnloadAllAssetBundles(bool unloadAllObjects)
-        {
-            foreach (AssetBundle b in s_Loaded.ToList()) if (b != null) b.Unload(unloadAllObjects);
         }
 
         protected internal override void OnStandInDestroyed() => s_Loaded.Remove(this);
