@@ -39,11 +39,7 @@ namespace UnityEngine.SceneManagement
         public int handle => m_Handle;
         public string name => Data?.name;
         public string path => Data?.path;
-        public int buildIndex => Data?.buildIndex ?? -1;
         public bool isLoaded => Data != null && Data.isLoaded;
-        public bool isDirty => false;
-        public bool isSubScene { get; set; }
-        public int rootCount => Data?.roots.Count(r => !r.m_Destroyed) ?? 0;
 
         public bool IsValid() => Data != null && Data.valid;
 
@@ -52,12 +48,6 @@ namespace UnityEngine.SceneManagement
             SceneData d = Data;
             if (d == null || !d.isLoaded) throw new ArgumentException("The scene is not loaded.");
             return d.roots.Where(r => !r.m_Destroyed).ToArray();
-        }
-
-        public void GetRootGameObjects(List<GameObject> rootGameObjects)
-        {
-            rootGameObjects.Clear();
-            rootGameObjects.AddRange(GetRootGameObjects());
         }
 
         public static bool operator ==(Scene lhs, Scene rhs) => lhs.m_Handle == rhs.m_Handle;
@@ -109,10 +99,6 @@ namespace UnityEngine.SceneManagement
 
         public static int sceneCount => SceneRegistry.Loaded.Count;
 
-        public static int loadedSceneCount => SceneRegistry.Loaded.Count(s => s.isLoaded);
-
-        public static int sceneCountInBuildSettings => 0;
-
         public static Scene GetSceneAt(int index)
         {
             List<SceneData> list = SceneRegistry.Loaded;
@@ -124,13 +110,6 @@ namespace UnityEngine.SceneManagement
         {
             foreach (SceneData d in SceneRegistry.Loaded)
                 if (string.Equals(d.name, name, StringComparison.OrdinalIgnoreCase) || d.path == name) return new Scene(d.handle);
-            return default;
-        }
-
-        public static Scene GetSceneByPath(string scenePath)
-        {
-            foreach (SceneData d in SceneRegistry.Loaded)
-                if (string.Equals(d.path, scenePath, StringComparison.OrdinalIgnoreCase)) return new Scene(d.handle);
             return default;
         }
 
@@ -148,25 +127,12 @@ namespace UnityEngine.SceneManagement
             return true;
         }
 
-        public static void LoadScene(string sceneName) => LoadScene(sceneName, LoadSceneMode.Single);
-
         public static void LoadScene(string sceneName, LoadSceneMode mode) => SceneRegistry.LoadNow(sceneName, mode);
-
-        public static Scene LoadScene(string sceneName, LoadSceneParameters parameters)
-            => SceneRegistry.LoadNow(sceneName, parameters.loadSceneMode);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName) => LoadSceneAsync(sceneName, LoadSceneMode.Single);
-
-        public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneMode mode)
-            => SceneRegistry.QueueLoad(sceneName, mode);
 
         public static AsyncOperation LoadSceneAsync(string sceneName, LoadSceneParameters parameters)
             => SceneRegistry.QueueLoad(sceneName, parameters.loadSceneMode);
 
         public static AsyncOperation UnloadSceneAsync(string sceneName) => UnloadSceneAsync(GetSceneByName(sceneName));
-
-        public static AsyncOperation UnloadSceneAsync(int sceneBuildIndex)
-            => UnloadSceneAsync(new Scene(SceneRegistry.Loaded.FirstOrDefault(s => s.buildIndex == sceneBuildIndex)?.handle ?? 0));
 
         public static AsyncOperation UnloadSceneAsync(Scene scene)
         {
@@ -196,23 +162,12 @@ namespace UnityEngine
         private Action<AsyncOperation> m_Completed;
 
         public bool isDone => m_IsDone;
-        public float progress => m_IsDone ? 1f : m_Progress;
         public int priority { get; set; }
 
         public bool allowSceneActivation
         {
             get => m_AllowSceneActivation;
             set => m_AllowSceneActivation = value;
-        }
-
-        public event Action<AsyncOperation> completed
-        {
-            add
-            {
-                if (m_IsDone) value(this);
-                else m_Completed += value;
-            }
-            remove => m_Completed -= value;
         }
 
         internal void Complete()
@@ -236,7 +191,6 @@ namespace UnityEngine.StandIn
         public int handle;
         public string name;
         public string path;
-        public int buildIndex = -1;
         public bool isLoaded;
         public bool valid = true;
         public readonly List<GameObject> roots = new List<GameObject>();
@@ -416,8 +370,6 @@ namespace UnityEngine.StandIn
             go.m_Scene = scene;
             foreach (Transform child in go.m_Transform.m_Children) SetSceneRecursive(child.gameObject, scene);
         }
-
-        internal static int RootIndex(GameObject go) => go.m_Scene?.roots.IndexOf(go) ?? 0;
 
         internal static void SetRootIndex(GameObject go, int index)
         {
