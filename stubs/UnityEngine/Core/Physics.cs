@@ -24,12 +24,7 @@ namespace UnityEngine
 
         public Collider collider => m_Collider;
         public Vector3 point { get => m_Point; set => m_Point = value; }
-        public Vector3 normal { get => m_Normal; set => m_Normal = value; }
         public float distance { get => m_Distance; set => m_Distance = value; }
-        public Transform transform => m_Collider != null ? m_Collider.transform : null;
-        public Vector3 barycentricCoordinate => Vector3.zero;
-        public int triangleIndex => -1;
-        public Vector2 textureCoord => Vector2.zero;
     }
 
     public partial class Collider : Component
@@ -43,7 +38,6 @@ namespace UnityEngine
         }
 
         public bool isTrigger { get; set; }
-        public float contactOffset { get; set; } = 0.01f;
 
         /// <summary>World-space axis-aligned bounds.</summary>
         public Bounds bounds => WorldBounds();
@@ -109,16 +103,6 @@ namespace UnityEngine
             Vector3 lp = toLocal.MultiplyPoint3x4(position);
             Bounds local = LocalBounds();
             return transform.localToWorldMatrix.MultiplyPoint3x4(local.ClosestPoint(lp));
-        }
-
-        public Vector3 ClosestPoint(Vector3 position) => ClosestPointCore(position);
-
-        public Vector3 ClosestPointOnBounds(Vector3 position) => bounds.ClosestPoint(position);
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            if (!enabled) { hitInfo = default; return false; }
-            return RaycastCore(ray.origin, ray.direction, maxDistance, out hitInfo);
         }
     }
 
@@ -231,28 +215,15 @@ namespace UnityEngine
 
     public static partial class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
 
         private static readonly bool[,] s_IgnoreLayers = new bool[32, 32];
 
         public static bool queriesHitTriggers { get; set; } = true;
-        public static bool queriesHitBackfaces { get; set; }
-        public static bool autoSyncTransforms { get; set; }
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         public static void SyncTransforms() { }
 
         public static void RebuildBroadphaseRegions(Bounds worldBounds, int subdivisions) { }
-
-        public static void IgnoreLayerCollision(int layer1, int layer2) => IgnoreLayerCollision(layer1, layer2, true);
-
-        public static void IgnoreLayerCollision(int layer1, int layer2, bool ignore)
-        {
-            s_IgnoreLayers[layer1, layer2] = ignore;
-            s_IgnoreLayers[layer2, layer1] = ignore;
-        }
 
         public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoreLayers[layer1, layer2];
 
@@ -275,20 +246,8 @@ namespace UnityEngine
 
         // ---- raycasts ----
 
-        public static bool Raycast(Vector3 origin, Vector3 direction)
-            => Raycast(origin, direction, out _, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance)
-            => Raycast(origin, direction, out _, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-            => Raycast(origin, direction, out _, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo)
-            => Raycast(origin, direction, out hitInfo, float.PositiveInfinity, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
             => Raycast(origin, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
@@ -304,22 +263,8 @@ namespace UnityEngine
             return true;
         }
 
-        public static bool Raycast(Ray ray) => Raycast(ray.origin, ray.direction);
-        public static bool Raycast(Ray ray, float maxDistance) => Raycast(ray.origin, ray.direction, maxDistance);
-        public static bool Raycast(Ray ray, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, maxDistance, layerMask);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo) => Raycast(ray.origin, ray.direction, out hitInfo);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance);
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask) => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static RaycastHit[] RaycastAll(Ray ray) => RaycastAll(ray.origin, ray.direction);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance) => RaycastAll(ray.origin, ray.direction, maxDistance);
-        public static RaycastHit[] RaycastAll(Ray ray, float maxDistance, int layerMask) => RaycastAll(ray.origin, ray.direction, maxDistance, layerMask);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction) => RaycastAll(origin, direction, float.PositiveInfinity);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance) => RaycastAll(origin, direction, maxDistance, DefaultRaycastLayers);
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask)
-            => RaycastAll(origin, direction, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
@@ -342,137 +287,13 @@ namespace UnityEngine
         public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask)
             => RaycastNonAlloc(origin, direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
 
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance)
-            => RaycastNonAlloc(origin, direction, results, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance, int layerMask)
-            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Linecast(Vector3 start, Vector3 end) => Linecast(start, end, DefaultRaycastLayers);
-
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask)
-            => Linecast(start, end, out _, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo)
-            => Linecast(start, end, out hitInfo, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask)
-            => Linecast(start, end, out hitInfo, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            Vector3 d = end - start;
-            return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
-        }
-
-        // ---- sphere casts ----
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance)
-            => SphereCast(origin, radius, direction, out hitInfo, maxDistance, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask)
-            => SphereCast(origin, radius, direction, out hitInfo, maxDistance, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        /// <summary>Swept sphere, approximated by marching: the first step whose sphere overlaps a collider.</summary>
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            hitInfo = default;
-            if (direction.sqrMagnitude < 1E-12f) return false;
-            Vector3 dir = direction.normalized;
-            float step = Mathf.Max(0.01f, radius * 0.25f);
-            float limit = float.IsInfinity(maxDistance) ? 10000f : maxDistance;
-            for (float t = 0f; t <= limit + 1E-4f; t += step)
-            {
-                Vector3 p = origin + dir * Mathf.Min(t, limit);
-                Collider best = null;
-                float bestD = float.MaxValue;
-                Vector3 bestPoint = Vector3.zero;
-                foreach (Collider c in Candidates(layerMask, queryTriggerInteraction))
-                {
-                    Vector3 cp = c.ClosestPointCore(p);
-                    float d = (cp - p).magnitude;
-                    if (d <= radius && d < bestD) { best = c; bestD = d; bestPoint = cp; }
-                }
-                if (best != null)
-                {
-                    hitInfo.m_Collider = best;
-                    hitInfo.m_Distance = Mathf.Min(t, limit);
-                    hitInfo.m_Point = bestPoint;
-                    Vector3 n = p - bestPoint;
-                    hitInfo.m_Normal = n.sqrMagnitude > 1E-12f ? n.normalized : -dir;
-                    return true;
-                }
-            }
-            return false;
-        }
-
         // ---- overlaps ----
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius)
-            => OverlapSphere(position, radius, AllLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask)
-            => OverlapSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => Candidates(layerMask, queryTriggerInteraction).Where(c => (c.ClosestPointCore(position) - position).magnitude <= radius).ToArray();
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            Collider[] all = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
-            int n = Math.Min(all.Length, results.Length);
-            Array.Copy(all, results, n);
-            return n;
-        }
-
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask)
-            => OverlapSphereNonAlloc(position, radius, results, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-            => OverlapSphere(position, radius, layerMask, queryTriggerInteraction).Length > 0;
-
-        public static bool CheckSphere(Vector3 position, float radius, int layerMask)
-            => CheckSphere(position, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-
-        public static bool CheckSphere(Vector3 position, float radius)
-            => CheckSphere(position, radius, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius)
-            => OverlapCapsule(point0, point1, radius, AllLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask)
-            => OverlapCapsule(point0, point1, radius, layerMask, QueryTriggerInteraction.UseGlobal);
 
         public static Collider[] OverlapCapsule(Vector3 point0, Vector3 point1, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => Candidates(layerMask, queryTriggerInteraction).Where(c => PhysicsMath.SegmentDistance(c, point0, point1) <= radius).ToArray();
 
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius)
-            => CheckCapsule(start, end, radius, DefaultRaycastLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask)
-            => CheckCapsule(start, end, radius, layerMask, QueryTriggerInteraction.UseGlobal);
-
         public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
             => OverlapCapsule(start, end, radius, layerMask, queryTriggerInteraction).Length > 0;
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents)
-            => OverlapBox(center, halfExtents, Quaternion.identity, AllLayers, QueryTriggerInteraction.UseGlobal);
-
-        public static Collider[] OverlapBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
-        {
-            var box = new Bounds(center, halfExtents * 2f);
-            Quaternion inv = Quaternion.Inverse(orientation);
-            return Candidates(layerMask, queryTriggerInteraction).Where(c =>
-            {
-                // Closest point of the collider to the box centre, tested inside the box frame.
-                Vector3 cp = c.ClosestPointCore(center);
-                Vector3 local = inv * (cp - center) + center;
-                return box.Contains(local) || c.WorldBounds().Contains(center);
-            }).ToArray();
-        }
-
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation, int layermask, QueryTriggerInteraction queryTriggerInteraction)
-            => OverlapBox(center, halfExtents, orientation, layermask, queryTriggerInteraction).Length > 0;
     }
 
     internal static partial class PhysicsMath
