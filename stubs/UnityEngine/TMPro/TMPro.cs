@@ -7,30 +7,15 @@ namespace TMPro
     public enum TextAlignmentOptions
     {
         TopLeft = 257,
-        Top = 258,
-        TopRight = 260,
-        TopJustified = 264,
         Left = 513,
         Center = 514,
-        Right = 516,
-        Justified = 520,
-        BottomLeft = 1025,
-        Bottom = 1026,
-        BottomRight = 1028,
-        Midline = 4098,
-        Baseline = 2050,
-        Capline = 8194
+        Right = 516
     }
 
     public enum TextOverflowModes
     {
         Overflow = 0,
-        Ellipsis = 1,
-        Masking = 2,
-        Truncate = 3,
-        ScrollRect = 4,
-        Page = 5,
-        Linked = 6
+        Ellipsis = 1
     }
 
     public partial class TMP_FontAsset : ScriptableObject
