@@ -6,10 +6,7 @@ namespace UnityEngine
 {
     public enum FontStyle
     {
-        Normal = 0,
-        Bold = 1,
-        Italic = 2,
-        BoldAndItalic = 3
+        Bold = 1
     }
 
     public partial class GUIContent
@@ -49,9 +46,6 @@ namespace UnityEngine
     public sealed partial class GUISkin : ScriptableObject
     {
         public GUIStyle label { get; set; } = new GUIStyle { name = "label" };
-        public GUIStyle button { get; set; } = new GUIStyle { name = "button" };
-        public GUIStyle box { get; set; } = new GUIStyle { name = "box" };
-        public GUIStyle textField { get; set; } = new GUIStyle { name = "textfield" };
     }
 
     public sealed partial class GUILayoutOption
@@ -74,18 +68,11 @@ namespace UnityEngine
         }
 
         public static Color color { get; set; } = Color.white;
-        public static Color backgroundColor { get; set; } = Color.white;
-        public static Color contentColor { get; set; } = Color.white;
         public static bool changed { get; set; }
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
 
-        public static void Label(Rect position, string text) { }
         public static void Label(Rect position, string text, GUIStyle style) { }
-        public static void Label(Rect position, GUIContent content) { }
-        public static void Label(Rect position, GUIContent content, GUIStyle style) { }
-        public static void Box(Rect position, string text) { }
-        public static bool Button(Rect position, string text) => false;
 
         public static void SetNextControlName(string name) => s_NextControlName = name ?? "";
         public static string GetNameOfFocusedControl() => s_FocusedControl;
@@ -95,10 +82,7 @@ namespace UnityEngine
     public partial class GUILayout
     {
         public static GUILayoutOption Width(float width) => new GUILayoutOption("width", width);
-        public static GUILayoutOption Height(float height) => new GUILayoutOption("height", height);
-        public static GUILayoutOption MinWidth(float minWidth) => new GUILayoutOption("minWidth", minWidth);
         public static GUILayoutOption ExpandWidth(bool expand) => new GUILayoutOption("expandWidth", expand);
-        public static GUILayoutOption ExpandHeight(bool expand) => new GUILayoutOption("expandHeight", expand);
 
         public static void BeginVertical(params GUILayoutOption[] options) { }
         public static void EndVertical() { }
@@ -107,21 +91,11 @@ namespace UnityEngine
 
         public static void Label(string text, params GUILayoutOption[] options) { }
         public static void Label(GUIContent content, params GUILayoutOption[] options) { }
-        public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) { }
-        public static void Label(GUIContent content, GUIStyle style, params GUILayoutOption[] options) { }
 
-        public static bool Button(string text, params GUILayoutOption[] options) => false;
         public static bool Button(GUIContent content, params GUILayoutOption[] options) => false;
-        public static bool Button(GUIContent content, GUIStyle style, params GUILayoutOption[] options) => false;
 
         public static string TextField(string text, params GUILayoutOption[] options) => text;
-        public static string TextField(string text, GUIStyle style, params GUILayoutOption[] options) => text;
 
         public static float HorizontalSlider(float value, float leftValue, float rightValue, params GUILayoutOption[] options) => value;
-
-        public static bool Toggle(bool value, string text, params GUILayoutOption[] options) => value;
-
-        public static void Space(float pixels) { }
-        public static void FlexibleSpace() { }
     }
 }
