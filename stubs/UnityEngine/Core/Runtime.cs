@@ -10,7 +10,6 @@ namespace UnityEngine
     public enum LogType
     {
         Error = 0,
-        Assert = 1,
         Warning = 2,
         Log = 3,
         Exception = 4
@@ -25,24 +24,10 @@ namespace UnityEngine
             else Console.Error.WriteLine("[Unity " + type + "] " + text);
         };
 
-        public static bool isDebugBuild => true;
         public static void Log(object message) => StandInSink(LogType.Log, message?.ToString() ?? "Null");
-        public static void Log(object message, Object context) => Log(message);
         public static void LogWarning(object message) => StandInSink(LogType.Warning, message?.ToString() ?? "Null");
-        public static void LogWarning(object message, Object context) => LogWarning(message);
         public static void LogError(object message) => StandInSink(LogType.Error, message?.ToString() ?? "Null");
-        public static void LogError(object message, Object context) => LogError(message);
         public static void LogException(Exception exception) => StandInSink(LogType.Exception, exception?.ToString() ?? "Null");
-        public static void LogException(Exception exception, Object context) => LogException(exception);
-        public static void LogFormat(string format, params object[] args) => Log(string.Format(format, args));
-        public static void LogWarningFormat(string format, params object[] args) => LogWarning(string.Format(format, args));
-        public static void LogErrorFormat(string format, params object[] args) => LogError(string.Format(format, args));
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
     }
 
     public static partial class Application
@@ -50,61 +35,14 @@ namespace UnityEngine
         public static bool isFocused { get; set; } = true;
         /// <summary>The game client runs as a windowed player, not in batch mode.</summary>
         public static bool isBatchMode { get; set; } = false;
-        public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool runInBackground { get; set; } = true;
-        public static int targetFrameRate { get; set; } = -1;
-        public static string version { get; set; } = "0.0.0";
-        public static string unityVersion => "2022.3.43f1";
-        public static string productName { get; set; } = "StandIn";
-        public static string companyName { get; set; } = "StandIn";
-        public static string dataPath { get; set; } = System.IO.Path.Combine(AppContext.BaseDirectory, "Data");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static string persistentDataPath { get; set; } = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "standin-persistent");
-        public static string temporaryCachePath => System.IO.Path.GetTempPath();
-
-        public static event Action quitting;
-
-        public static void Quit() => Quit(0);
-
-        public static void Quit(int exitCode)
-        {
-            try { quitting?.Invoke(); }
-            catch (Exception ex) { Debug.LogException(ex); }
-        }
     }
 
     public static partial class Random
     {
         private static System.Random s_Random = new System.Random(12345);
 
-        public static void InitState(int seed) => s_Random = new System.Random(seed);
         public static float value => (float)s_Random.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_Random.NextDouble() * (maxInclusive - minInclusive);
-        public static int Range(int minInclusive, int maxExclusive) => maxExclusive <= minInclusive ? minInclusive : s_Random.Next(minInclusive, maxExclusive);
-        public static Vector3 insideUnitSphere
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector3(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector2 insideUnitCircle
-        {
-            get
-            {
-                while (true)
-                {
-                    var v = new Vector2(Range(-1f, 1f), Range(-1f, 1f));
-                    if (v.sqrMagnitude <= 1f) return v;
-                }
-            }
-        }
-        public static Vector3 onUnitSphere => insideUnitSphere.normalized;
         public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
@@ -112,19 +50,6 @@ namespace UnityEngine
     {
         public static int width { get; set; } = 1920;
         public static int height { get; set; } = 1080;
-        public static float dpi => 96f;
-        public static bool fullScreen { get; set; } = true;
-    }
-
-    public static partial class SystemInfo
-    {
-        public static string deviceName => Environment.MachineName;
-        public static string operatingSystem => Environment.OSVersion.ToString();
-        public static int processorCount => Environment.ProcessorCount;
-        public static int systemMemorySize => 16384;
-        public static string graphicsDeviceName => "Null Device";
-        public static int graphicsMemorySize => 0;
-        public static bool supportsComputeShaders => false;
     }
 
     public static partial class Resources
@@ -137,21 +62,7 @@ namespace UnityEngine
         public static T[] LoadAll<T>(string path) where T : Object
             => StandIn.ResourceStore.Under(path).OfType<T>().Where(o => o != null).ToArray();
 
-        public static Object[] LoadAll(string path) => StandIn.ResourceStore.Under(path).Where(o => o != null).ToArray();
-
-        public static Object[] LoadAll(string path, Type systemTypeInstance)
-            => StandIn.ResourceStore.Under(path).Where(o => o != null && systemTypeInstance.IsInstanceOfType(o)).ToArray();
-
         public static T Load<T>(string path) where T : Object => StandIn.ResourceStore.At(path) as T;
-
-        public static Object Load(string path) => StandIn.ResourceStore.At(path);
-
-        public static AsyncOperation UnloadUnusedAssets()
-        {
-            var op = new AsyncOperation();
-            op.Complete();
-            return op;
-        }
     }
 
     public partial struct LayerMask
@@ -190,45 +101,27 @@ namespace UnityEngine
     public enum KeyCode
     {
         None = 0,
-        Backspace = 8,
-        Tab = 9,
         Clear = 12,
-        Return = 13,
         Pause = 19,
-        Escape = 27,
-        Space = 32,
-        Alpha0 = 48, Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54, Alpha7 = 55, Alpha8 = 56, Alpha9 = 57,
-        A = 97, B = 98, C = 99, D = 100, E = 101, F = 102, G = 103, H = 104, I = 105, J = 106, K = 107, L = 108, M = 109,
-        N = 110, O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116, U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
-        Delete = 127,
-        Keypad0 = 256, Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262, Keypad7 = 263, Keypad8 = 264, Keypad9 = 265,
-        KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268, KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271,
-        UpArrow = 273, DownArrow = 274, RightArrow = 275, LeftArrow = 276,
-        Insert = 277, Home = 278, End = 279, PageUp = 280, PageDown = 281,
-        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292, F12 = 293,
-        F13 = 294, F14 = 295, F15 = 296,
-        Numlock = 300, CapsLock = 301, ScrollLock = 302,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308,
-        Print = 316, SysReq = 317, Break = 318, Menu = 319,
-        Mouse0 = 323, Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329
+        N = 110, R = 114,
+        F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F7 = 288, F8 = 289, F9 = 290, F10 = 291,
+        LeftControl = 306,
+        Mouse3 = 326, Mouse4 = 327
     }
 
     public enum WrapMode
     {
-        Once = 1,
         Loop = 2,
         PingPong = 4,
         Default = 0,
-        ClampForever = 8,
-        Clamp = 1
+        ClampForever = 8
     }
 
     public enum WeightedMode
     {
         None = 0,
         In = 1,
-        Out = 2,
-        Both = 3
+        Out = 2
     }
 
     public partial struct Keyframe
@@ -272,21 +165,6 @@ namespace UnityEngine
         public WrapMode preWrapMode { get; set; } = WrapMode.ClampForever;
         public WrapMode postWrapMode { get; set; } = WrapMode.ClampForever;
 
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            if (m_Keys.Any(k => k.time == key.time)) return -1;
-            var list = m_Keys.ToList();
-            list.Add(key);
-            m_Keys = list.OrderBy(k => k.time).ToArray();
-            return Array.FindIndex(m_Keys, k => k.time == key.time);
-        }
-
-        public void MoveKey(int index, Keyframe key) { m_Keys[index] = key; m_Keys = m_Keys.OrderBy(k => k.time).ToArray(); }
-
-        public void RemoveKey(int index) { var l = m_Keys.ToList(); l.RemoveAt(index); m_Keys = l.ToArray(); }
-
         /// <summary>Sets key index's in and out tangent from its neighbours' slopes; weight -1..1 leans to the left or right slope.</summary>
         public void SmoothTangents(int index, float weight)
         {
@@ -315,12 +193,6 @@ namespace UnityEngine
             float tangent = (valueEnd - valueStart) / (timeEnd - timeStart);
             return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, tangent), new Keyframe(timeEnd, valueEnd, tangent, 0f));
         }
-
-        public static AnimationCurve Constant(float timeStart, float timeEnd, float value)
-            => new AnimationCurve(new Keyframe(timeStart, value, 0f, 0f), new Keyframe(timeEnd, value, 0f, 0f));
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd)
-            => new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, 0f), new Keyframe(timeEnd, valueEnd, 0f, 0f));
 
         /// <summary>Cubic Hermite between keys (weighted keys use the Bezier form), clamped outside.</summary>
         public float Evaluate(float time)
