@@ -64,18 +64,6 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>Reads interleaved samples starting at sample frame offsetSamples (wrapping around the clip's end).</summary>
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            if (data == null) throw new ArgumentNullException(nameof(data));
-            if (offsetSamples < 0 || offsetSamples >= samples) throw new ArgumentException("AudioClip.GetData failed; invalid offsetSamples", nameof(offsetSamples));
-            if (loadState != AudioDataLoadState.Loaded) return false;
-            float[] store = Data;
-            long start = (long)offsetSamples * channels;
-            for (long i = 0; i < data.Length; i++) data[i] = store[(start + i) % store.Length];
-            return true;
-        }
-
         public bool LoadAudioData()
         {
             loadState = AudioDataLoadState.Loaded;
@@ -84,6 +72,6 @@ namespace UnityEngine
 
     }
 
-    public enum AudioDataLoadState { Unloaded = 0, Loading = 1, Loaded = 2, Failed = 3 }
+    public enum AudioDataLoadState { Unloaded = 0, Loaded = 2, Failed = 3 }
 
 }

@@ -83,24 +83,9 @@ namespace UnityEngine
 
         public static int outputSampleRate => _config.sampleRate;
 
-        public static AudioSpeakerMode speakerMode
-        {
-            get => _config.speakerMode;
-            set { var c = _config; c.speakerMode = value; Reset(c); }
-        }
-
         public static AudioSpeakerMode driverCapabilities => AudioSpeakerMode.Mode7point1;
 
         public static AudioConfiguration GetConfiguration() => _config;
-
-        /// <summary>Applies a new configuration and raises OnAudioConfigurationChanged(false).</summary>
-        public static bool Reset(AudioConfiguration config)
-        {
-            if (config.sampleRate < 0 || config.dspBufferSize < 0) return false;
-            _config = config;
-            OnAudioConfigurationChanged?.Invoke(false);
-            return true;
-        }
 
         internal static int ChannelCount(AudioSpeakerMode mode)
         {
@@ -125,45 +110,5 @@ namespace UnityEngine
         public int numVirtualVoices;
     }
 
-    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6, Prologic = 7 }
-
-    public sealed partial class AudioLowPassFilter : AudioBehaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-        public float lowpassResonanceQ { get; set; } = 1f;
-        public AnimationCurve customCutoffCurve { get; set; }
-    }
-
-    public sealed partial class AudioHighPassFilter : AudioBehaviour
-    {
-        public float cutoffFrequency { get; set; } = 5000f;
-        public float highpassResonanceQ { get; set; } = 1f;
-    }
-
-    public sealed partial class AudioReverbFilter : AudioBehaviour
-    {
-        public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.User;
-        public float dryLevel { get; set; }
-        public float room { get; set; }
-        public float roomHF { get; set; }
-        public float decayTime { get; set; } = 1f;
-        public float reverbLevel { get; set; }
-    }
-
-    public sealed partial class AudioReverbZone : Behaviour
-    {
-        public float minDistance { get; set; } = 10f;
-        public float maxDistance { get; set; } = 15f;
-        public AudioReverbPreset reverbPreset { get; set; } = AudioReverbPreset.Generic;
-        public int room { get; set; } = -1000;
-        public float decayTime { get; set; } = 1.49f;
-        public int reverb { get; set; } = 200;
-    }
-
-    public enum AudioReverbPreset
-    {
-        Off = 0, Generic, PaddedCell, Room, Bathroom, Livingroom, Stoneroom, Auditorium, Concerthall, Cave, Arena, Hangar,
-        CarpetedHallway, Hallway, StoneCorridor, Alley, Forest, City, Mountains, Quarry, Plain, ParkingLot, SewerPipe,
-        Underwater, Drugged, Dizzy, Psychotic, User
-    }
+    public enum AudioSpeakerMode { Mono = 1, Stereo = 2, Quad = 3, Surround = 4, Mode5point1 = 5, Mode7point1 = 6 }
 }
