@@ -40,8 +40,6 @@ namespace UnityEngine.Audio
         /// <summary>Stand-in hook: exposes a parameter with its snapshot value.</summary>
         public void HostExposeParameter(string name, float snapshotValue) => _defaults[name] = snapshotValue;
 
-        public AudioMixerGroup outputAudioMixerGroup { get; set; }
-
         /// <summary>Sets an exposed parameter; false when no parameter of that name is exposed.</summary>
         public bool SetFloat(string name, float value)
         {
@@ -74,10 +72,6 @@ namespace UnityEngine.Audio
             string needle = "/" + subPath.Trim('/') + "/";
             return _groups.FindAll(g => ("/" + g.Path + "/").IndexOf(needle, StringComparison.OrdinalIgnoreCase) >= 0).ToArray();
         }
-
-        public AudioMixerSnapshot FindSnapshot(string name) => _snapshots.Find(s => s.name == name);
-
-        internal void TransitionTo(AudioMixerSnapshot snapshot) => _overrides.Clear();
     }
 
     public partial class AudioMixerGroup : Object
@@ -104,9 +98,6 @@ namespace UnityEngine.Audio
         }
 
         public AudioMixer audioMixer { get; }
-
-        /// <summary>No mixing: the transition completes at once (parameters return to snapshot control).</summary>
-        public void TransitionTo(float timeToReach) => audioMixer.TransitionTo(this);
     }
 
 }

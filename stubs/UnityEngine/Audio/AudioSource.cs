@@ -122,54 +122,13 @@ namespace UnityEngine
             _scheduledEnd = double.PositiveInfinity;
         }
 
-        public void PlayScheduled(double time)
-        {
-            if (_clip == null || !isActiveAndEnabled) return;
-            _playing = true;
-            _paused = false;
-            _pausedAt = 0;
-            _startDsp = Math.Max(time, AudioSettings.dspTime);
-            _scheduledEnd = double.PositiveInfinity;
-        }
-
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
-
-        public void PlayOneShot(AudioClip clip, float volumeScale)
-        {
-            if (clip == null || !isActiveAndEnabled) return;
-            _oneShots.Add((clip, AudioSettings.dspTime));
-        }
-
         public void Stop()
         {
             StopRun();
             _oneShots.Clear();
         }
 
-        public void Stop(bool stopOneShots)
-        {
-            StopRun();
-            if (stopOneShots) _oneShots.Clear();
-        }
-
-        public void Pause()
-        {
-            if (!_playing || _paused) return;
-            _pausedAt = Position();
-            _paused = true;
-        }
-
-        public void UnPause()
-        {
-            if (!_playing || !_paused) return;
-            _paused = false;
-            _startDsp = AudioSettings.dspTime - _pausedAt / Math.Max(1e-6, Math.Abs(pitch));
-            _pausedAt = 0;
-        }
-
         public void SetCustomCurve(AudioSourceCurveType type, AnimationCurve curve) => _curves[type] = curve;
-
-        public AnimationCurve GetCustomCurve(AudioSourceCurveType type) => _curves.TryGetValue(type, out var c) ? c : null;
 
         /// <summary>No mixer runs: the output is silence. Checks the arguments as the engine does.</summary>
         public void GetOutputData(float[] samples, int channel)
@@ -187,6 +146,6 @@ namespace UnityEngine
 
     public enum AudioRolloffMode { Logarithmic = 0, Linear = 1, Custom = 2 }
 
-    public enum AudioSourceCurveType { CustomRolloff = 0, SpatialBlend = 1, ReverbZoneMix = 2, Spread = 3 }
+    public enum AudioSourceCurveType { CustomRolloff = 0 }
 
 }
