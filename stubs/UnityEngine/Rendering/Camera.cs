@@ -60,17 +60,12 @@ namespace UnityEngine
         /// <summary>The camera being rendered: no camera renders in the stand-in, so always null.</summary>
         public static Camera current => null;
 
-        /// <summary>The enabled cameras, in depth order.</summary>
-        public static Camera[] allCameras => Live().ToArray();
-
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }
         public RenderTexture targetTexture { get; set; }
         public float fieldOfView { get; set; } = 60f;
         public float nearClipPlane { get; set; } = 0.3f;
         public float farClipPlane { get; set; } = 1000f;
-        public CameraClearFlags clearFlags { get; set; } = CameraClearFlags.Skybox;
-        public Color backgroundColor { get; set; } = new Color(0.19215687f, 0.3019608f, 0.4745098f, 0f);
         public bool allowHDR { get; set; } = true;
         public bool orthographic { get; set; }
         public float orthographicSize { get; set; } = 5f;
@@ -96,18 +91,6 @@ namespace UnityEngine
             float tanHalf = (float)Math.Tan(fieldOfView * 0.5f * Math.PI / 180.0);
             if (Math.Abs(local.z) < 1e-7f) return new Vector3(0.5f, 0.5f, local.z);
             return new Vector3(0.5f + 0.5f * local.x / (local.z * tanHalf * aspect), 0.5f + 0.5f * local.y / (local.z * tanHalf), local.z);
-        }
-
-        public void AddCommandBuffer(CameraEvent evt, CommandBuffer buffer)
-        {
-            if (buffer == null) throw new ArgumentNullException(nameof(buffer));
-            if (!_buffers.TryGetValue(evt, out var list)) _buffers[evt] = list = new List<CommandBuffer>();
-            list.Add(buffer);
-        }
-
-        public void RemoveCommandBuffer(CameraEvent evt, CommandBuffer buffer)
-        {
-            if (_buffers.TryGetValue(evt, out var list)) list.RemoveAll(b => ReferenceEquals(b, buffer));
         }
 
         public CommandBuffer[] GetCommandBuffers(CameraEvent evt) => _buffers.TryGetValue(evt, out var list) ? list.ToArray() : Array.Empty<CommandBuffer>();
