@@ -117,12 +117,6 @@ namespace UnityEngine
             if (from == null || to == null) return;
             if (dstMip == 0) Array.Copy(from, to, Math.Min(from.Length, to.Length));
         }
-
-        public static void CopyTexture(Texture src, Texture dst)
-        {
-            if (src == null) throw new ArgumentNullException(nameof(src));
-            for (int e = 0; e < Math.Min(src.ElementCount, dst.ElementCount); e++) CopyTexture(src, e, 0, dst, e, 0);
-        }
     }
 
     public static partial class GL

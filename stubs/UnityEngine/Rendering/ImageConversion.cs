@@ -12,8 +12,6 @@ namespace UnityEngine
     {
         private static readonly byte[] PngSignature = { 137, 80, 78, 71, 13, 10, 26, 10 };
 
-        public static bool LoadImage(this Texture2D tex, byte[] data) => LoadImage(tex, data, false);
-
         /// <summary>Replaces the texture's size, format and pixels with the decoded image. False on unreadable data.</summary>
         public static bool LoadImage(this Texture2D tex, byte[] data, bool markNonReadable)
         {
