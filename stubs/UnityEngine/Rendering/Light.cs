@@ -30,22 +30,8 @@ namespace UnityEngine
         public float shadowNearPlane { get; set; } = 0.2f;
         public int shadowCustomResolution { get; set; } = -1;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
-        public int cullingMask { get; set; } = -1;
         public Flare flare { get; set; }
-        public LightmapBakeType lightmapBakeType { get; set; } = LightmapBakeType.Realtime;
         public LightBakingOutput bakingOutput { get; set; } = new LightBakingOutput { lightmapBakeType = LightmapBakeType.Realtime, isBaked = false, probeOcclusionLightIndex = -1, occlusionMaskChannel = -1 };
-
-        public void AddCommandBuffer(LightEvent evt, CommandBuffer buffer)
-        {
-            if (buffer == null) throw new ArgumentNullException(nameof(buffer));
-            if (!_buffers.TryGetValue(evt, out var list)) _buffers[evt] = list = new List<CommandBuffer>();
-            list.Add(buffer);
-        }
-
-        public void RemoveCommandBuffer(LightEvent evt, CommandBuffer buffer)
-        {
-            if (_buffers.TryGetValue(evt, out var list)) list.RemoveAll(b => ReferenceEquals(b, buffer));
-        }
 
         public CommandBuffer[] GetCommandBuffers(LightEvent evt) => _buffers.TryGetValue(evt, out var list) ? list.ToArray() : Array.Empty<CommandBuffer>();
 
@@ -56,11 +42,8 @@ namespace UnityEngine
         public int probeOcclusionLightIndex;
         public int occlusionMaskChannel;
         public LightmapBakeType lightmapBakeType;
-        public MixedLightingMode mixedLightingMode;
         public bool isBaked;
     }
-
-    public enum MixedLightingMode { IndirectOnly = 0, Subtractive = 1, Shadowmask = 2 }
 
     /// <summary>A lens flare asset (data only).</summary>
     public sealed partial class Flare : Object
