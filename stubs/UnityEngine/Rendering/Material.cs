@@ -9,7 +9,6 @@ namespace UnityEngine
     public partial class Material : Object
     {
         private static readonly int ColorId = Shader.PropertyToID("_Color");
-        private static readonly int MainTexId = Shader.PropertyToID("_MainTex");
 
         private ShaderPropertyStore _props = new ShaderPropertyStore();
         private Dictionary<int, (Vector2 Offset, Vector2 Scale)> _textureTransforms = new Dictionary<int, (Vector2, Vector2)>();
@@ -58,8 +57,6 @@ namespace UnityEngine
 
         public Color color { get => GetColor(ColorId); set => SetColor(ColorId, value); }
 
-        public Texture mainTexture { get => GetTexture(MainTexId); set => SetTexture(MainTexId, value); }
-
         public string[] shaderKeywords
         {
             get => _keywords.ToArray();
@@ -76,8 +73,6 @@ namespace UnityEngine
 
         public void SetInt(string name, int value) => SetInt(Shader.PropertyToID(name), value);
         public void SetInt(int nameID, int value) => _props.Set(nameID, (float)value);
-        public int GetInt(string name) => GetInt(Shader.PropertyToID(name));
-        public int GetInt(int nameID) => (int)_props.GetFloat(nameID);
 
         public void SetColor(string name, Color value) => SetColor(Shader.PropertyToID(name), value);
         public void SetColor(int nameID, Color value) => _props.Set(nameID, value);
@@ -94,18 +89,12 @@ namespace UnityEngine
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => _props.GetTexture(nameID);
 
-        public void SetMatrix(string name, Matrix4x4 value) => SetMatrix(Shader.PropertyToID(name), value);
-        public void SetMatrix(int nameID, Matrix4x4 value) => _props.Set(nameID, value);
-        public Matrix4x4 GetMatrix(string name) => GetMatrix(Shader.PropertyToID(name));
-        public Matrix4x4 GetMatrix(int nameID) => _props.GetMatrix(nameID);
-
         public Vector2 GetTextureOffset(string name) => _textureTransforms.TryGetValue(Shader.PropertyToID(name), out var t) ? t.Offset : new Vector2(0f, 0f);
         public Vector2 GetTextureScale(string name) => _textureTransforms.TryGetValue(Shader.PropertyToID(name), out var t) ? t.Scale : new Vector2(1f, 1f);
         public void SetTextureOffset(string name, Vector2 value) => _textureTransforms[Shader.PropertyToID(name)] = (value, GetTextureScale(name));
         public void SetTextureScale(string name, Vector2 value) => _textureTransforms[Shader.PropertyToID(name)] = (GetTextureOffset(name), value);
 
         public void EnableKeyword(string keyword) { if (!_keywords.Contains(keyword)) _keywords.Add(keyword); }
-        public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
         public bool IsKeywordEnabled(string keyword) => _keywords.Contains(keyword);
 
         public void CopyPropertiesFromMaterial(Material mat)
@@ -118,8 +107,6 @@ namespace UnityEngine
             globalIlluminationFlags = mat.globalIlluminationFlags;
         }
 
-        public void SetInteger(string name, int value) => SetInteger(Shader.PropertyToID(name), value);
-        public void SetInteger(int nameID, int value) => _props.Set(nameID, value);
         public int GetInteger(string name) => GetInteger(Shader.PropertyToID(name));
         public int GetInteger(int nameID) => _props.GetInt(nameID);
 
