@@ -19,7 +19,6 @@ namespace UnityEngine
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
         public int lightmapIndex { get; set; } = -1;
-        public int sortingOrder { get; set; }
 
         /// <summary>No camera renders in the stand-in, so nothing is ever visible.</summary>
         public bool isVisible => false;
@@ -89,7 +88,6 @@ namespace UnityEngine
         }
 
         public Matrix4x4 localToWorldMatrix => transform != null ? transform.localToWorldMatrix : Matrix4x4.identity;
-        public Matrix4x4 worldToLocalMatrix => transform != null ? transform.worldToLocalMatrix : Matrix4x4.identity;
 
         /// <summary>The bounds of what this renderer draws, in its own space.</summary>
         public virtual Bounds localBounds { get => _localBoundsOverride ?? LocalBoundsCore(); set => _localBoundsOverride = value; }
@@ -150,41 +148,8 @@ namespace UnityEngine
     public sealed partial class MeshFilter : Component
     {
         private Mesh _mesh;
-        private bool _instanced;
 
-        public Mesh sharedMesh { get => _mesh; set { _mesh = value; _instanced = false; } }
-
-        /// <summary>The filter's own mesh copy: made on first access, as the engine does.</summary>
-        public Mesh mesh
-        {
-            get
-            {
-                if (_mesh != null && !_instanced)
-                {
-                    var source = _mesh;
-                    var copy = new Mesh { name = source.name + " Instance", indexFormat = source.indexFormat };
-                    copy.vertices = source.vertices;
-                    copy.normals = source.normals;
-                    copy.tangents = source.tangents;
-                    copy.colors = source.colors;
-                    for (int ch = 0; ch < 8; ch++)
-                    {
-                        var uvs = new List<Vector4>();
-                        source.GetUVs(ch, uvs);
-                        if (uvs.Count > 0) copy.SetUVs(ch, uvs);
-                    }
-                    copy.boneWeights = source.boneWeights;
-                    copy.bindposes = source.bindposes;
-                    copy.subMeshCount = source.subMeshCount;
-                    for (int s = 0; s < source.subMeshCount; s++) copy.SetIndices(source.GetIndices(s), source.GetTopology(s), s, false);
-                    copy.bounds = source.bounds;
-                    _mesh = copy;
-                    _instanced = true;
-                }
-                return _mesh;
-            }
-            set => sharedMesh = value;
-        }
+        public Mesh sharedMesh { get => _mesh; set { _mesh = value; } }
     }
 
     public partial class LODGroup : Component
