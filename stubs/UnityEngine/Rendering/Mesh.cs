@@ -49,12 +49,6 @@ namespace UnityEngine
         public Vector4[] tangents { get => (Vector4[])_tangents.Clone(); set => _tangents = Attribute(value); }
         public Color[] colors { get => (Color[])_colors.Clone(); set => _colors = Attribute(value); }
 
-        public Color32[] colors32
-        {
-            get { var r = new Color32[_colors.Length]; for (int i = 0; i < r.Length; i++) r[i] = _colors[i]; return r; }
-            set { if (value == null) { _colors = Array.Empty<Color>(); return; } var c = new Color[value.Length]; for (int i = 0; i < c.Length; i++) c[i] = value[i]; colors = c; }
-        }
-
         public Vector2[] uv { get => GetUV2(0); set => SetUV2(0, value); }
 
         public BoneWeight[] boneWeights { get => (BoneWeight[])_boneWeights.Clone(); set => _boneWeights = Attribute(value); }
@@ -113,7 +107,6 @@ namespace UnityEngine
         public void SetUVs(int channel, List<Vector2> uvs) => SetUVs(channel, uvs?.ConvertAll(v => new Vector4(v.x, v.y, 0f, 0f)), 2);
         public void SetUVs(int channel, List<Vector3> uvs) => SetUVs(channel, uvs?.ConvertAll(v => new Vector4(v.x, v.y, v.z, 0f)), 3);
         public void SetUVs(int channel, List<Vector4> uvs) => SetUVs(channel, uvs, 4);
-        public void SetUVs(int channel, Vector2[] uvs) => SetUVs(channel, uvs == null ? null : new List<Vector2>(uvs));
 
         private void SetUVs(int channel, List<Vector4> data, int dims)
         {
@@ -188,19 +181,11 @@ namespace UnityEngine
             return s.Topology == MeshTopology.Triangles ? (int[])s.Indices.Clone() : Array.Empty<int>();
         }
 
-        public int[] GetIndices(int submesh) => (int[])_subMeshes[CheckSubMesh(submesh)].Indices.Clone();
-
         public MeshTopology GetTopology(int submesh) => _subMeshes[CheckSubMesh(submesh)].Topology;
 
         public void SetTriangles(int[] triangles, int submesh) => SetTriangles(triangles, submesh, true);
 
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetIndices(triangles, MeshTopology.Triangles, submesh, calculateBounds);
-
-        public void SetTriangles(List<int> triangles, int submesh) => SetTriangles(triangles?.ToArray(), submesh, true);
-
-        public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds) => SetTriangles(triangles?.ToArray(), submesh, calculateBounds);
-
-        public void SetIndices(int[] indices, MeshTopology topology, int submesh) => SetIndices(indices, topology, submesh, true);
 
         public void SetIndices(int[] indices, MeshTopology topology, int submesh, bool calculateBounds)
         {
