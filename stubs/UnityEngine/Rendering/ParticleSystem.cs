@@ -62,17 +62,7 @@ namespace UnityEngine
             ForChildren(withChildren, ps => ps.Play(false));
         }
 
-        public void Pause() => Pause(true);
-
-        public void Pause(bool withChildren)
-        {
-            if (_state == State.Playing) _state = State.Paused;
-            ForChildren(withChildren, ps => ps.Pause(false));
-        }
-
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         /// <summary>StopEmitting leaves the emitted particles to live out startLifetime; StopEmittingAndClear removes them.</summary>
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
@@ -91,8 +81,6 @@ namespace UnityEngine
             ForChildren(withChildren, ps => ps.Clear(false));
         }
 
-        public bool IsAlive() => IsAlive(true);
-
         public bool IsAlive(bool withChildren)
         {
             if (_state != State.Stopped || Time.time < _aliveUntil) return true;
@@ -109,12 +97,6 @@ namespace UnityEngine
             _state = State.Paused;
             ForChildren(withChildren, ps => ps.Simulate(t, false, restart, fixedTimeStep));
         }
-
-        public void Simulate(float t, bool withChildren, bool restart) => Simulate(t, withChildren, restart, true);
-
-        public void Simulate(float t, bool withChildren) => Simulate(t, withChildren, true, true);
-
-        public void Simulate(float t) => Simulate(t, true, true, true);
 
         private void ForChildren(bool withChildren, Action<ParticleSystem> action)
         {
@@ -247,7 +229,6 @@ namespace UnityEngine
             public ParticleSystemCurveMode mode { get; set; }
             public float constantMin { get; set; }
             public float constantMax { get; set; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curve { get; set; }
 
@@ -274,10 +255,8 @@ namespace UnityEngine
 
     public sealed partial class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode { get; set; } = ParticleSystemRenderMode.Billboard;
         public float maxParticleSize { get; set; } = 0.5f;
         public bool enableGPUInstancing { get; set; } = true;
-        public Mesh mesh { get; set; }
     }
 
     public partial class Gradient
@@ -304,13 +283,12 @@ namespace UnityEngine
     }
 
     public enum ParticleSystemSimulationSpace { Local = 0, World = 1, Custom = 2 }
-    public enum ParticleSystemScalingMode { Hierarchy = 0, Local = 1, Shape = 2 }
-    public enum ParticleSystemCullingMode { Automatic = 0, PauseAndCatchup = 1, Pause = 2, AlwaysSimulate = 3 }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Mesh = 6, Circle = 10, SingleSidedEdge = 12 }
+    public enum ParticleSystemScalingMode { Local = 1, Shape = 2 }
+    public enum ParticleSystemCullingMode { Automatic = 0, AlwaysSimulate = 3 }
+    public enum ParticleSystemShapeType { Sphere = 0, Cone = 4, Box = 5 }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear = 0, StopEmitting = 1 }
-    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoCurves = 2, TwoConstants = 3 }
-    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1, TwoColors = 2, TwoGradients = 3, RandomColor = 4 }
-    public enum ParticleSystemAnimationMode { Grid = 0, Sprites = 1 }
-    public enum ParticleSystemAnimationType { WholeSheet = 0, SingleRow = 1 }
-    public enum ParticleSystemRenderMode { Billboard = 0, Stretch = 1, HorizontalBillboard = 2, VerticalBillboard = 3, Mesh = 4, None = 5 }
+    public enum ParticleSystemCurveMode { Constant = 0, Curve = 1, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color = 0, Gradient = 1 }
+    public enum ParticleSystemAnimationMode { Sprites = 1 }
+    public enum ParticleSystemAnimationType { }
 }
