@@ -26,14 +26,12 @@ namespace UnityEngine
         public static Color ambientLight { get => ambientSkyColor; set => ambientSkyColor = value; }
 
         public static Material skybox { get; set; }
-        public static Light sun { get; set; }
         public static DefaultReflectionMode defaultReflectionMode { get; set; } = DefaultReflectionMode.Skybox;
         public static Texture customReflectionTexture { get; set; }
     }
 
     public sealed partial class ReflectionProbe : Behaviour
     {
-        public float intensity { get; set; } = 1f;
         public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
         public Vector3 center { get; set; }
     }
@@ -62,31 +60,6 @@ namespace UnityEngine.Rendering
         }
 
         public void Clear() => _c = default;
-
-        /// <summary>Adds a uniform ambient colour to the constant (DC) coefficient of each channel.</summary>
-        public void AddAmbientLight(Color color)
-        {
-            _c[0] += color.r; _c[9] += color.g; _c[18] += color.b;
-        }
-
-        public static SphericalHarmonicsL2 operator *(SphericalHarmonicsL2 lhs, float rhs)
-        {
-            var r = lhs;
-            for (int i = 0; i < 27; i++) r._c[i] *= rhs;
-            return r;
-        }
-
-        public static SphericalHarmonicsL2 operator *(float lhs, SphericalHarmonicsL2 rhs) => rhs * lhs;
-
-        public static SphericalHarmonicsL2 operator +(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs)
-        {
-            var r = lhs;
-            for (int i = 0; i < 27; i++) r._c[i] += rhs._c[i];
-            return r;
-        }
-
-        public static bool operator ==(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs) => lhs.Equals(rhs);
-        public static bool operator !=(SphericalHarmonicsL2 lhs, SphericalHarmonicsL2 rhs) => !lhs.Equals(rhs);
 
         public bool Equals(SphericalHarmonicsL2 other)
         {
