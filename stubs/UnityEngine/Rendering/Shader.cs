@@ -114,8 +114,6 @@ namespace UnityEngine
             lock (Gate) return id >= 1 && id <= IdNames.Count ? IdNames[id - 1] : null;
         }
 
-        public int passCount => PassCount;
-
         internal int PassCount => _passes.Count;
 
         internal int FindPass(string passName) => _passes.IndexOf(passName);
@@ -150,15 +148,10 @@ namespace UnityEngine
         public static void SetGlobalFloat(int nameID, float value) { lock (Gate) Globals.Set(nameID, value); }
         public static float GetGlobalFloat(string name) => GetGlobalFloat(PropertyToID(name));
         public static float GetGlobalFloat(int nameID) { lock (Gate) return Globals.GetFloat(nameID); }
-        public static void SetGlobalInt(string name, int value) => SetGlobalInt(PropertyToID(name), value);
-        public static void SetGlobalInt(int nameID, int value) { lock (Gate) Globals.Set(nameID, value); }
-        public static int GetGlobalInt(string name) => GetGlobalInt(PropertyToID(name));
-        public static int GetGlobalInt(int nameID) { lock (Gate) return Globals.GetInt(nameID); }
         public static void SetGlobalColor(string name, Color value) => SetGlobalColor(PropertyToID(name), value);
         public static void SetGlobalColor(int nameID, Color value) { lock (Gate) Globals.Set(nameID, value); }
         public static Color GetGlobalColor(string name) => GetGlobalColor(PropertyToID(name));
         public static Color GetGlobalColor(int nameID) { lock (Gate) return Globals.GetColor(nameID); }
-        public static void SetGlobalVector(string name, Vector4 value) => SetGlobalVector(PropertyToID(name), value);
         public static void SetGlobalVector(int nameID, Vector4 value) { lock (Gate) Globals.Set(nameID, value); }
         public static Vector4 GetGlobalVector(string name) => GetGlobalVector(PropertyToID(name));
         public static Vector4 GetGlobalVector(int nameID) { lock (Gate) return Globals.GetVector(nameID); }
@@ -166,10 +159,6 @@ namespace UnityEngine
         public static void SetGlobalTexture(int nameID, Texture value) { lock (Gate) Globals.Set(nameID, value); }
         public static Texture GetGlobalTexture(string name) => GetGlobalTexture(PropertyToID(name));
         public static Texture GetGlobalTexture(int nameID) { lock (Gate) return Globals.GetTexture(nameID); }
-        public static void SetGlobalMatrix(string name, Matrix4x4 value) => SetGlobalMatrix(PropertyToID(name), value);
-        public static void SetGlobalMatrix(int nameID, Matrix4x4 value) { lock (Gate) Globals.Set(nameID, value); }
-        public static Matrix4x4 GetGlobalMatrix(string name) => GetGlobalMatrix(PropertyToID(name));
-        public static Matrix4x4 GetGlobalMatrix(int nameID) { lock (Gate) return Globals.GetMatrix(nameID); }
 
         public static void EnableKeyword(string keyword) { lock (Gate) GlobalKeywords.Add(keyword); }
         public static void DisableKeyword(string keyword) { lock (Gate) GlobalKeywords.Remove(keyword); }

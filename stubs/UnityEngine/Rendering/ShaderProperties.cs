@@ -8,11 +8,8 @@ namespace UnityEngine
     {
         private readonly Dictionary<int, object> _values = new Dictionary<int, object>();
 
-        internal int Count => _values.Count;
-        internal IEnumerable<int> Ids => _values.Keys;
         internal bool Has(int id) => _values.ContainsKey(id);
         internal void Set(int id, object value) => _values[id] = value;
-        internal bool TryGet(int id, out object value) => _values.TryGetValue(id, out value);
         internal void Clear() => _values.Clear();
 
         internal void CopyFrom(ShaderPropertyStore other)
@@ -64,7 +61,5 @@ namespace UnityEngine
         }
 
         internal Texture GetTexture(int id) => _values.TryGetValue(id, out var v) ? v as Texture : null;
-
-        internal Matrix4x4 GetMatrix(int id) => _values.TryGetValue(id, out var v) && v is Matrix4x4 m ? m : default;
     }
 }
