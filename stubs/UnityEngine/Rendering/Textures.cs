@@ -98,9 +98,6 @@ namespace UnityEngine
             Allocate(width, height, mipCount);
         }
 
-        public Texture2D(int width, int height, GraphicsFormat format, TextureCreationFlags flags)
-            : this(width, height, FormatOf(format), (flags & TextureCreationFlags.MipChain) != 0 ? -1 : 1, IsLinear(format)) { }
-
         public TextureFormat format { get; private set; }
 
         internal bool linear { get; private set; }
@@ -151,8 +148,6 @@ namespace UnityEngine
             return _pixels[Wrap(y, height, wrapModeV) * width + Wrap(x, width, wrapModeU)];
         }
 
-        public Color GetPixel(int x, int y, int mipLevel) => GetPixel(x, y);
-
         public void SetPixel(int x, int y, Color color)
         {
             CheckReadable();
@@ -160,25 +155,12 @@ namespace UnityEngine
             _pixels[y * width + x] = Quantize(color);
         }
 
-        public void SetPixel(int x, int y, Color color, int mipLevel) { if (mipLevel == 0) SetPixel(x, y, color); }
-
         public Color[] GetPixels() => GetPixels(0);
 
         public Color[] GetPixels(int miplevel)
         {
             CheckReadable();
             return (Color[])_pixels.Clone();
-        }
-
-        public Color[] GetPixels(int x, int y, int blockWidth, int blockHeight)
-        {
-            CheckReadable();
-            if (x < 0 || y < 0 || blockWidth < 0 || blockHeight < 0 || x + blockWidth > width || y + blockHeight > height)
-                throw new ArgumentException("Texture rectangle is out of bounds");
-            var result = new Color[blockWidth * blockHeight];
-            for (int row = 0; row < blockHeight; row++)
-                Array.Copy(_pixels, (y + row) * width + x, result, row * blockWidth, blockWidth);
-            return result;
         }
 
         public void SetPixels(Color[] colors) => SetPixels(colors, 0);
@@ -199,27 +181,6 @@ namespace UnityEngine
                     SetPixel(x + col, y + row, colors[row * blockWidth + col]);
         }
 
-        public Color32[] GetPixels32() => GetPixels32(0);
-
-        public Color32[] GetPixels32(int miplevel)
-        {
-            CheckReadable();
-            var result = new Color32[_pixels.Length];
-            for (int i = 0; i < result.Length; i++) result[i] = _pixels[i];
-            return result;
-        }
-
-        public void SetPixels32(Color32[] colors) => SetPixels32(colors, 0);
-
-        public void SetPixels32(Color32[] colors, int miplevel)
-        {
-            if (colors == null) throw new ArgumentNullException(nameof(colors));
-            if (miplevel != 0) return;
-            CheckReadable();
-            if (colors.Length < _pixels.Length) throw new ArgumentException("Array size must be at least width*height");
-            for (int i = 0; i < _pixels.Length; i++) _pixels[i] = colors[i];
-        }
-
         public void Apply() => Apply(true, false);
 
         public void Apply(bool updateMipmaps) => Apply(updateMipmaps, false);
@@ -228,20 +189,6 @@ namespace UnityEngine
         {
             CheckReadable();
             if (makeNoLongerReadable) _readable = false;
-        }
-
-        public bool Resize(int width, int height) => Reinitialize(width, height);
-
-        public bool Resize(int width, int height, TextureFormat format, bool hasMipMap) => Reinitialize(width, height, format, hasMipMap);
-
-        public bool Reinitialize(int width, int height) => Reinitialize(width, height, format, _mipCount > 1);
-
-        public bool Reinitialize(int width, int height, TextureFormat format, bool hasMipMap)
-        {
-            if (width <= 0 || height <= 0) return false;
-            this.format = format;
-            Allocate(width, height, hasMipMap ? -1 : 1);
-            return true;
         }
 
         /// <summary>Copies a rectangle of the active RenderTexture's pixels into this texture at (destX, destY).</summary>
@@ -362,22 +309,6 @@ namespace UnityEngine
             }
         }
 
-        private static TextureFormat FormatOf(GraphicsFormat format)
-        {
-            switch (format)
-            {
-                case GraphicsFormat.R8_SRGB: case GraphicsFormat.R8_UNorm: return TextureFormat.R8;
-                case GraphicsFormat.R8G8B8_SRGB: case GraphicsFormat.R8G8B8_UNorm: return TextureFormat.RGB24;
-                case GraphicsFormat.R16G16B16A16_SFloat: return TextureFormat.RGBAHalf;
-                case GraphicsFormat.R32_SFloat: return TextureFormat.RFloat;
-                case GraphicsFormat.R32G32B32A32_SFloat: return TextureFormat.RGBAFloat;
-                case GraphicsFormat.RGBA_DXT1_SRGB: case GraphicsFormat.RGBA_DXT1_UNorm: return TextureFormat.DXT1;
-                case GraphicsFormat.RGBA_DXT5_SRGB: case GraphicsFormat.RGBA_DXT5_UNorm: return TextureFormat.DXT5;
-                case GraphicsFormat.RGBA_BC7_SRGB: case GraphicsFormat.RGBA_BC7_UNorm: return TextureFormat.BC7;
-                default: return TextureFormat.RGBA32;
-            }
-        }
-
         internal static bool IsLinear(GraphicsFormat format) => !format.ToString().Contains("SRGB");
 
         internal static GraphicsFormat GraphicsFormatOf(TextureFormat format, bool linear)
@@ -494,8 +425,6 @@ namespace UnityEngine
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = c;
         }
 
-        public static RenderTexture GetTemporary(int width, int height) => GetTemporary(width, height, 0, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
-        public static RenderTexture GetTemporary(int width, int height, int depthBuffer) => GetTemporary(width, height, depthBuffer, RenderTextureFormat.Default, RenderTextureReadWrite.Default);
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format) => GetTemporary(width, height, depthBuffer, format, RenderTextureReadWrite.Default);
 
         public static RenderTexture GetTemporary(int width, int height, int depthBuffer, RenderTextureFormat format, RenderTextureReadWrite readWrite)
@@ -572,14 +501,6 @@ namespace UnityEngine
             return _faces[(int)face];
         }
 
-        public void SetPixel(CubemapFace face, int x, int y, Color color)
-        {
-            if (x < 0 || y < 0 || x >= width || y >= width) return;
-            Face(face)[y * width + x] = color;
-        }
-
-        public Color GetPixel(CubemapFace face, int x, int y) => Face(face)[Math.Clamp(y, 0, width - 1) * width + Math.Clamp(x, 0, width - 1)];
-
         public void SetPixels(Color[] colors, CubemapFace face) => SetPixels(colors, face, 0);
 
         public void SetPixels(Color[] colors, CubemapFace face, int miplevel)
@@ -591,10 +512,6 @@ namespace UnityEngine
             Array.Copy(colors, target, target.Length);
         }
 
-        public Color[] GetPixels(CubemapFace face) => (Color[])Face(face).Clone();
-
-        public Color[] GetPixels(CubemapFace face, int miplevel) => GetPixels(face);
-
         public void Apply() { }
         public void Apply(bool updateMipmaps) { }
         public void Apply(bool updateMipmaps, bool makeNoLongerReadable) { }
@@ -603,7 +520,7 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum TextureDimension { Unknown = -1, None = 0, Any = 1, Tex2D = 2, Tex3D = 3, Cube = 4, Tex2DArray = 5, CubeArray = 6 }
+    public enum TextureDimension { None = 0, Tex2D = 2, Tex3D = 3, Cube = 4 }
 }
 
 namespace UnityEngine.Experimental.Rendering
