@@ -95,19 +95,6 @@ namespace BepInEx.Configuration
             lock (Converters) return Converters.TryGetValue(valueType, out var converter) ? converter : null;
         }
 
-        /// <summary>Lets a plugin teach the config system a type of its own.</summary>
-        public static bool AddConverter(Type type, TypeConverter converter)
-        {
-            if (type == null) throw new ArgumentNullException(nameof(type));
-            if (converter == null) throw new ArgumentNullException(nameof(converter));
-            lock (Converters)
-            {
-                if (Converters.ContainsKey(type)) return false;
-                Converters.Add(type, converter);
-                return true;
-            }
-        }
-
         public static bool CanConvert(Type type) => GetConverter(type) != null;
 
         public static IEnumerable<Type> GetSupportedTypes() { lock (Converters) return Converters.Keys.ToList(); }
