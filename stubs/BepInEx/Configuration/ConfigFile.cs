@@ -55,16 +55,11 @@ namespace BepInEx.Configuration
 
         public int Count { get { lock (_ioLock) return _entries.Count; } }
 
-        public ICollection<ConfigDefinition> Keys { get { lock (_ioLock) return _entries.Keys.ToList(); } }
-
         public ConfigEntryBase this[ConfigDefinition key] { get { lock (_ioLock) return _entries[key]; } }
 
         public ConfigEntryBase this[string section, string key] => this[new ConfigDefinition(section, key)];
 
         public bool ContainsKey(ConfigDefinition key) { lock (_ioLock) return _entries.ContainsKey(key); }
-
-        /// <summary>Unbinds a setting. Its value is not kept in the file on the next Save.</summary>
-        public bool Remove(ConfigDefinition key) { lock (_ioLock) return _entries.Remove(key); }
 
         public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator()
         {
