@@ -39,12 +39,6 @@ namespace BepInEx.Configuration
         /// <summary>The main key went down this frame while every modifier is held.</summary>
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && ModifiersHeld();
 
-        /// <summary>The main key and every modifier are held.</summary>
-        public bool IsPressed() => MainKey != KeyCode.None && Input.GetKey(MainKey) && ModifiersHeld();
-
-        /// <summary>The main key went up this frame while every modifier is held.</summary>
-        public bool IsUp() => MainKey != KeyCode.None && Input.GetKeyUp(MainKey) && ModifiersHeld();
-
         private bool ModifiersHeld() => Modifiers.All(Input.GetKey);
 
         public override string ToString()
