@@ -22,9 +22,6 @@ namespace ArenaMode.Session
     {
         private static volatile string _selectedLocationId;
 
-        /// <summary>The location id chosen in Arena mode; null when Arena mode is not selected.</summary>
-        public static string SelectedLocationId => _selectedLocationId;
-
         public static void Select(string locationId) => _selectedLocationId = locationId;
 
         public static void Clear() => _selectedLocationId = null;
