@@ -149,7 +149,6 @@ namespace SPTarkov.Server.Core.Models.Spt.Config
     /// <summary>How a scav raid on one map shortens and thins out.</summary>
     public partial class ScavRaidTimeLocationSettings
     {
-        public bool ReduceLootByPercent { get; set; }
         public Dictionary<string, int> ReductionPercentWeights { get; set; } = new();
     }
 

@@ -29,8 +29,6 @@ namespace SPTarkov.Server.Core.Utils
         }
 
         public T? Deserialize<T>(string json) => JsonSerializer.Deserialize<T>(json, Options);
-
-        public string Serialize<T>(T value) => JsonSerializer.Serialize(value, Options);
     }
 }
 
