@@ -61,13 +61,6 @@ namespace WaterSSR
     {
         public readonly Dictionary<Camera, CommandBuffer> Cameras = new Dictionary<Camera, CommandBuffer>();
 
-        public CommandBuffer Get(Camera camera)
-        {
-            if (!Cameras.TryGetValue(camera, out var buffer))
-                Cameras[camera] = buffer = new CommandBuffer { name = "WaterSSR " + camera.name };
-            return buffer;
-        }
-
         public void Dispose()
         {
             foreach (var buffer in Cameras.Values) buffer.Dispose();
@@ -108,17 +101,6 @@ namespace WaterSSR
 
         // Ready to draw: a material and at least one water target.
         public bool method_4() => _material != null && _water != null && _water.Targets.Length > 0;
-
-        private void OnWillRenderObject()
-        {
-            var camera = Camera.current;
-            if (camera == null || !method_4()) return;
-            var buffer = commandBufferManager.Get(camera);
-            buffer.Clear();
-            foreach (var target in _water.Targets)
-                if (target.MeshFilter != null && target.MeshFilter.sharedMesh != null)
-                    buffer.DrawMesh(target.MeshFilter.sharedMesh, target.Owner.transform.localToWorldMatrix, _material);
-        }
 
         private void OnDestroy() => commandBufferManager.Dispose();
     }
