@@ -62,7 +62,7 @@ public partial class AmbientLight : MonoBehaviour
 
 public partial class AmbientHighlight : MonoBehaviour
 {
-    public enum StencilType { None, Hands, Weapon }
+    public enum StencilType { None, Hands }
 
     [Serializable]
     public partial class HighlightSettings
@@ -407,17 +407,6 @@ public partial class StaticDeferredDecalRenderer : MonoBehaviour
     }
 
     public DecalDrawInstances[] GetDecalDrawInstancesArray() => _instances;
-
-    private void OnWillRenderObject()
-    {
-        var camera = Camera.current;
-        if (camera == null || _cameras.ContainsKey(camera)) return;
-        _cameras[camera] = new CameraDecalsCommandBuffers
-        {
-            BeginCB = new CommandBuffer { name = "Decals begin" },
-            EndCB = new CommandBuffer { name = "Decals end" },
-        };
-    }
 }
 
 public partial class StencilShadow : MonoBehaviour { }
@@ -467,7 +456,7 @@ public partial class TOD_Sky : MonoBehaviour
     public partial class TOD_WorldParameters { public float Latitude; public float Longitude; public float UTC; }
     public partial class TOD_AtmosphereParameters { public float Fogginess; }
     public partial class TOD_LightParameters { public float LightIntensity = 1f; }
-    public enum TOD_FogType { None, Atmosphere, Directional, Gradient }
+    public enum TOD_FogType { None, Atmosphere }
     public partial class TOD_FogParameters { public TOD_FogType Mode = TOD_FogType.Atmosphere; }
 
     public TOD_Components Components;
