@@ -26,7 +26,7 @@ namespace Prism
 {
     // Index order of the tonemap shader keywords.
     public enum TonemapType { Filmic = 0, RomB = 1, ACES = 2 }
-    public enum BloomType { Simple, HDR }
+    public enum BloomType { Simple }
 }
 
 namespace Prism.Utils
@@ -38,13 +38,10 @@ namespace Prism.Utils
 namespace UnityStandardAssets.ImageEffects
 {
     public enum HDRBloomMode { Auto = 0, On = 1, Off = 2 }
-    public enum LensflareStyle34 { Ghosting = 0, Anamorphic = 1, Combined = 2 }
+    public enum LensflareStyle34 { Anamorphic = 1 }
 
     // Carries the camera's supersampling target to the effects of the camera.
-    public partial class SSAAPropagator : MonoBehaviour
-    {
-        public RenderTexture Target;
-    }
+    public partial class SSAAPropagator : MonoBehaviour { }
 
     public partial class PostEffectsBase : MonoBehaviour
     {
@@ -74,7 +71,6 @@ namespace UnityStandardAssets.ImageEffects
         public bool useRadialDistance;
         public bool heightFog = true;
         public float height = 1f;
-        public float heightDensity = 2f;
         public float startDistance;
         public Shader fogShader;
         private Material fogMaterial;
