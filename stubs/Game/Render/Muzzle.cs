@@ -16,7 +16,7 @@ public partial interface IMuzzleParticlePivot
 
 namespace Systems.Effects
 {
-    public enum EMuzzleParticlePivot { Muzzle = 0, Barrel = 1, Ejection = 2 }
+    public enum EMuzzleParticlePivot { }
 
     public partial class MuzzleJet : MonoBehaviour
     {
