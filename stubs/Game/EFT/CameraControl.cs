@@ -32,7 +32,6 @@ namespace EFT.CameraControl
         public NightVision NightVision { get; private set; }
         public EFT.Settings.PostFx.GradingPostFX PostFX { get; private set; }
         public OpticCameraManager OpticCameraManager { get; } = new OpticCameraManager();
-        public Dictionary<Camera, CommandBuffer> Cameras { get; } = new Dictionary<Camera, CommandBuffer>();
         public bool SSREnabled { get; set; }
 
         public event Action OnCameraChanged;
@@ -48,11 +47,6 @@ namespace EFT.CameraControl
             NightVision = camera != null ? camera.GetComponent<NightVision>() : null;
             PostFX = camera != null ? camera.GetComponent<EFT.Settings.PostFx.GradingPostFX>() : null;
             OnCameraChanged?.Invoke();
-        }
-
-        public static void Dispose()
-        {
-            _instance = null;
         }
     }
 }
