@@ -28,12 +28,6 @@ namespace EFT
 
         public float GetBlindnessProtection() => _blindnessProtection;
 
-        public void SetBlindnessProtection(float value)
-        {
-            _blindnessProtection = value;
-            OnBlindnessProtectionChanged?.Invoke(value);
-        }
-
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Init(Quaternion rotation, string layerName, Profile profile)
         {
@@ -68,7 +62,6 @@ namespace EFT
     public partial class CharacterControllerSpirit
     {
         public float height = 1.8f;
-        public float radius = 0.3f;
     }
 
     public partial class MovementContext
