@@ -84,8 +84,6 @@ namespace Diz.Utils
     {
         private static int _mainThreadId = Thread.CurrentThread.ManagedThreadId;
 
-        public static void SetMainThread() => _mainThreadId = Thread.CurrentThread.ManagedThreadId;
-
         public static bool CheckIsMainThread() => Thread.CurrentThread.ManagedThreadId == _mainThreadId;
     }
 }
