@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 namespace EFT.UI
 {
-    public enum EEftScreenType { None, Menu, LocationSelection, MatchmakerTimeHasCome, BattleUI }
+    public enum EEftScreenType { None, Menu, LocationSelection, MatchmakerTimeHasCome }
 
     public partial class EftScreenManager
     {
@@ -66,10 +66,6 @@ namespace EFT.UI
         public event Action OnDecline;
         public event Action OnClose;
         public event Action OnCloseSilent;
-
-        public void Accept() { OnAccept?.Invoke(); OnClose?.Invoke(); }
-        public void Decline() { OnDecline?.Invoke(); OnClose?.Invoke(); }
-        public void CloseSilent() => OnCloseSilent?.Invoke();
     }
 
     public partial class MessageWindow : MonoBehaviour
