@@ -81,7 +81,6 @@ namespace EFT.Weather
         private readonly List<WeatherClass> _nodes = new List<WeatherClass>();
 
         public IWeatherCurve WeatherCurve => _nodes.Count > 0 ? _nodes[0] : null;
-        public IReadOnlyList<WeatherClass> Nodes => _nodes;
 
         private void Awake()
         {
