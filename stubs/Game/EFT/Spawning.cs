@@ -10,10 +10,10 @@ using UnityEngine;
 namespace EFT.Game.Spawning
 {
     [Flags]
-    public enum ESpawnCategoryMask { None = 0, Player = 1, Bot = 2, Boss = 4, Coop = 8, Group = 16, Opposite = 32, All = 63 }
+    public enum ESpawnCategoryMask { None = 0, Player = 1, Bot = 2, Group = 16 }
 
     [Flags]
-    public enum EPlayerSideMask { None = 0, Usec = 1, Bear = 2, Savage = 4, Pmc = 3, All = 7 }
+    public enum EPlayerSideMask { None = 0, All = 7 }
 
     public partial interface ISpawnPoint
     {
@@ -30,11 +30,9 @@ namespace EFT.Game.Spawning
         public string Id;
         public string Name { get; set; }
         public Vector3 Position { get; set; }
-        public Quaternion Rotation;
         public EPlayerSideMask Sides { get; set; } = EPlayerSideMask.All;
         public ESpawnCategoryMask Categories { get; set; }
         public string Infiltration;
-        public string BotZoneName;
         public float DelayToCanSpawnSec { get; set; } = 4f;
         public float NextBornTime { get; set; }
     }
@@ -58,8 +56,6 @@ namespace EFT.Game.Spawning
     {
         public Dictionary<ISpawnPoint, SpawnPointMarker> _dictionary = new Dictionary<ISpawnPoint, SpawnPointMarker>();
         private readonly List<ISpawnPoint> _points = new List<ISpawnPoint>();
-
-        public int Count => _points.Count;
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         public static SpawnPointsCollection CreateFromScene()
