@@ -10,9 +10,9 @@ using UnityEngine;
 namespace EFT
 {
     public enum WildSpawnType { marksman, assault, pmcBot, arenaFighter }
-    public enum BotDifficulty { easy, normal, hard, impossible }
-    public enum EPlayerSide { Usec, Bear, Savage }
-    public enum EBotState { NonActive, PreActive, Active, Disposed }
+    public enum BotDifficulty { easy }
+    public enum EPlayerSide { Usec }
+    public enum EBotState { NonActive, PreActive, Active }
 
     public partial interface IBotGame
     {
@@ -174,7 +174,7 @@ namespace EFT
         public PatrolWay Way;
         public CurrentPatrolPoint CurPatrolPoint;
     }
-    public enum PatrolStatus { None, Going, Stopped }
+    public enum PatrolStatus { None }
     public partial class CurrentPatrolPoint { public PatrolPoint TargetPoint; }
 
     /// <summary>A bot: created for a player, pre-activated, then activated (method_10).</summary>
@@ -185,7 +185,6 @@ namespace EFT
         public EBotState BotState { get; set; }
         public Vector3 Position => transform.position;
         public AICorePoint StartCorePoint { get; set; }
-        public AICoversData Covers { get; set; }
         public BotBrain Brain { get; set; }
         public BotStandBy StandBy { get; set; }
         public BotMover Mover { get; set; }
@@ -230,7 +229,7 @@ namespace EFT
         public void Activate() { _layer = "Patrol"; }
         public string ActiveLayerName() => _layer;
     }
-    public enum BotStandByType { active, goToSave, standBy }
+    public enum BotStandByType { active }
     public partial class BotStandBy { public BotStandByType StandByType; }
     public partial class BotMover
     {
