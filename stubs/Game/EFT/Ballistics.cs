@@ -6,8 +6,8 @@ using UnityEngine;
 
 namespace EFT.Ballistics
 {
-    public enum MaterialType { None, Concrete, Metal, Wood, Glass, Soil, Body }
-    public enum EHitType { Ballistic, Body, Glass }
+    public enum MaterialType { None, Concrete, Metal, Glass, Soil }
+    public enum EHitType { Ballistic, Glass }
 
     /// <summary>A collider's ballistic material values.</summary>
     public partial class BallisticCollider : BaseBallistic
@@ -24,7 +24,7 @@ namespace EFT.Ballistics
         public int NetId;
     }
 
-    public enum EShotState { Flying, Hit, Penetrated, Ricochet, Stopped }
+    public enum EShotState { Flying, Hit }
 
     /// <summary>A bullet in flight; HandleCollision records what it hit.</summary>
     public partial class Shot

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace EFT.Interactive
 {
-    public enum EExfiltrationStatus { NotPresent = 1, UncompleteRequirements, Countdown, RegularMode, Pending, AwaitsManualActivation, Hidden }
+    public enum EExfiltrationStatus { NotPresent = 1, UncompleteRequirements, Countdown, RegularMode, Hidden }
 
     public partial class ExitTriggerSettings
     {
