@@ -11,7 +11,7 @@ using UnityEngine;
 namespace EFT
 {
     public enum GameStatus { Created, Starting, Started, Stopping, Stopped }
-    public enum ESessionMode { Regular, Pve, Arena }
+    public enum ESessionMode { Regular, Arena }
 
     public partial class AbstractGame : MonoBehaviour
     {
@@ -179,7 +179,7 @@ namespace EFT
 
 namespace EFT.Communications
 {
-    public enum ENotificationDurationType { Default, Long, Infinite }
+    public enum ENotificationDurationType { Default, Long }
 
     public partial class NotificationManager
     {

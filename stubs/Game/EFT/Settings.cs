@@ -41,7 +41,7 @@ namespace EFT.Settings.PostFx
     /// <summary>The colour filters of the PostFX settings.</summary>
     public partial class CC_Vintage : MonoBehaviour
     {
-        public enum Filter { None, F1977, Amaro, Brannan, Chillwave, Hefe, Valencia }
+        public enum Filter { None, F1977, Amaro, Brannan, Chillwave }
     }
 
     /// <summary>The player's PostFX settings (saved values).</summary>
