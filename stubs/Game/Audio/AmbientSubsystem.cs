@@ -23,7 +23,7 @@ namespace Audio.AmbientSubsystem
         OpenOutsideRoom = 4,
     }
 
-    public enum ESeasonStatus { Summer, Autumn, Winter, Spring, AutumnLate, SpringEarly, Storm }
+    public enum ESeasonStatus { Summer }
 
     public partial class AmbientAudioSystem : MonoBehaviourSingleton<AmbientAudioSystem> { }
 

@@ -118,7 +118,7 @@ public partial class BetterAudio : MonoBehaviourSingleton<BetterAudio>
 
 public partial class BetterSource : MonoBehaviour
 {
-    public enum EPlayBackState { Stopped, Playing, Paused }
+    public enum EPlayBackState { Stopped, Playing }
 
     public AudioSource source1;
     public float OcclusionVolumeFactor = 1f;
