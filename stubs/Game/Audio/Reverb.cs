@@ -62,7 +62,7 @@ namespace Audio.ReverbSubsystem
 
 namespace Meta.XR.Acoustics
 {
-    public enum AcousticModel { Automatic = -1, None = 0, ShoeboxRoom = 1, RaytracedAcoustics = 2 }
+    public enum AcousticModel { Automatic = -1, None = 0, ShoeboxRoom = 1 }
 
     // The acoustics native plugin: remembers what it was sent.
     public partial class MetaXRAcousticNativeInterface

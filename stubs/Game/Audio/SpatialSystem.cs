@@ -148,8 +148,8 @@ namespace Audio.SpatialSystem
 
     public partial class BaseSpatialAudioPortal : MonoBehaviour
     {
-        public enum PortalType { Door, Window, Opening }
-        public enum PortalState : byte { Open, Closed }
+        public enum PortalType { Door }
+        public enum PortalState : byte { }
 
         public short _iD;
         public float _transmission;
