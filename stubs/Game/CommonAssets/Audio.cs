@@ -2,5 +2,5 @@
 // states that select a player's step sound bank. Only the members the ArenaMapPort client calls.
 namespace CommonAssets.Scripts.Audio
 {
-    public enum EAudioMovementState { Walk, Run, Sprint, Crouch, Prone, Land }
+    public enum EAudioMovementState { Walk, Run }
 }
