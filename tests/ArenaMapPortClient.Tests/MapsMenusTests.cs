@@ -581,7 +581,7 @@ public class MapsMenusTests
         public void Dispose()
         {
             Forget();
-            File.Delete(_path);
+            if (File.Exists(_path)) File.Delete(_path); // a run's first case may stage none
         }
     }
 
