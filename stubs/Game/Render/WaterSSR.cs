@@ -1,6 +1,6 @@
 // Stand-in for the game's assembly (Assembly-CSharp): the WaterSSR namespace (screen-space
 // reflecting water), only the members the ArenaMapPort client calls. Rendering is a no-op: the
-// renderer keeps one command buffer per camera and its settings in the material.
+// renderer's per-camera command buffers and settings are data.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;

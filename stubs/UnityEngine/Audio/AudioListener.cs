@@ -1,5 +1,5 @@
-// Stand-in for the Unity engine (audio half): AudioListener, AudioSettings and the audio filter
-// components (settings as data). There is no sound device: the output is silence (also as the
+// Stand-in for the Unity engine (audio half): AudioListener and AudioSettings. There is no sound
+// device: the output is silence (also as the
 // listener's filter callbacks receive it, once per engine frame) and dspTime is the process's own clock.
 using System;
 using System.Diagnostics;

@@ -59,7 +59,6 @@ namespace UnityEngine.StandIn
             Lifecycle.RunMessage("FixedUpdate");
             Lifecycle.RunMessage("Update");
             Coroutines.Run(endOfFrame: false);
-            Invokes.Run();
             Lifecycle.RunMessage("LateUpdate");
             AudioListener.RunFilterReads(deltaTime);
             Lifecycle.RunMessage("OnGUI");
@@ -130,13 +129,12 @@ namespace UnityEngine
         private static readonly Stopwatch s_Clock = Stopwatch.StartNew();
         private static double s_Time;
         private static double s_Unscaled;
-        private static float s_TimeScale = 1f;
 
         internal static void Advance(float dt)
         {
             frameCount++;
             unscaledDeltaTime = dt;
-            deltaTime = dt * s_TimeScale;
+            deltaTime = dt;
             smoothDeltaTime = deltaTime;
             s_Time += deltaTime;
             s_Unscaled += dt;
@@ -159,7 +157,6 @@ namespace UnityEngine
     public static partial class Input
     {
         public static bool GetKeyDown(KeyCode key) => StandIn.HostInput.Down.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => StandIn.HostInput.Up.Contains(key);
         public static bool GetKey(KeyCode key) => StandIn.HostInput.IsHeld(key);
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Unity engine's player loop: component creation, the Awake/OnEnable/Start/Update/
 // LateUpdate/OnGUI/OnDisable/OnDestroy messages (found by name, private or public, through
-// reflection), deferred destruction, cloning, coroutines and Invoke. The host drives it through
+// reflection), deferred destruction, cloning and coroutines. The host drives it through
 // UnityEngine.StandIn.EngineLoop.RunFrame.
 using System;
 using System.Collections;
@@ -263,7 +263,6 @@ namespace UnityEngine.StandIn
             {
                 if (mb.m_OnEnableCalled) { mb.m_OnEnableCalled = false; Send(mb, "OnDisable"); }
                 Coroutines.StopAll(mb);
-                Invokes.Cancel(mb, null);
                 if (mb.m_Awoken) Send(mb, "OnDestroy");
                 Behaviours.Remove(mb);
             }
@@ -398,27 +397,6 @@ namespace UnityEngine.StandIn
                     if (!typeof(Object).IsAssignableFrom(f.FieldType)) continue;
                     if (f.GetValue(comp) is Object v && map.TryGetValue(v, out Object mapped)) f.SetValue(comp, mapped);
                 }
-            }
-        }
-    }
-
-    internal static partial class Invokes
-    {
-        private sealed class Entry { public MonoBehaviour Target; public string Method; public float At; public float Repeat; }
-        private static readonly List<Entry> s_Entries = new List<Entry>();
-
-        internal static void Cancel(MonoBehaviour mb, string method)
-            => s_Entries.RemoveAll(e => ReferenceEquals(e.Target, mb) && (method == null || e.Method == method));
-
-        internal static void Run()
-        {
-            foreach (Entry e in s_Entries.ToArray())
-            {
-                if (e.Target.m_Destroyed) { s_Entries.Remove(e); continue; }
-                if (e.At > Time.time || !e.Target.isActiveAndEnabled) continue;
-                if (e.Repeat > 0f) e.At += e.Repeat; else s_Entries.Remove(e);
-                MethodInfo m = Lifecycle.FindMessage(e.Target.GetType(), e.Method, 0);
-                if (m != null) Lifecycle.Invoke(e.Target, m);
             }
         }
     }

@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine's physics queries: colliders as data (box, sphere, capsule and
-// mesh-by-bounds) and real ray / overlap / capsule queries against the enabled colliders on active
+// mesh-by-bounds) and real ray and capsule queries against the enabled colliders on active
 // objects in loaded scenes. No simulation runs; Rigidbody is data.
 using System;
 using System.Collections.Generic;
@@ -217,15 +217,13 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = -5;
 
-        private static readonly bool[,] s_IgnoreLayers = new bool[32, 32];
-
         public static bool queriesHitTriggers { get; set; } = true;
 
         public static void SyncTransforms() { }
 
         public static void RebuildBroadphaseRegions(Bounds worldBounds, int subdivisions) { }
 
-        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => s_IgnoreLayers[layer1, layer2];
+        public static bool GetIgnoreLayerCollision(int layer1, int layer2) => false; // no layer pair is ignored
 
         // ---- collider set ----
 

@@ -158,8 +158,6 @@ namespace UnityEngine
     {
         private bool m_AllowSceneActivation = true;
         internal bool m_IsDone;
-        internal float m_Progress;
-        private Action<AsyncOperation> m_Completed;
 
         public bool isDone => m_IsDone;
         public int priority { get; set; }
@@ -170,16 +168,7 @@ namespace UnityEngine
             set => m_AllowSceneActivation = value;
         }
 
-        internal void Complete()
-        {
-            m_IsDone = true;
-            m_Progress = 1f;
-            Action<AsyncOperation> handlers = m_Completed;
-            m_Completed = null;
-            if (handlers == null) return;
-            try { handlers(this); }
-            catch (Exception ex) { Debug.LogException(ex); }
-        }
+        internal void Complete() => m_IsDone = true;
     }
 }
 
@@ -303,7 +292,7 @@ namespace UnityEngine.StandIn
             Pending[] batch = s_Queue.ToArray();
             foreach (Pending p in batch)
             {
-                if (p.Unload == null && !p.Op.allowSceneActivation) { p.Op.m_Progress = 0.9f; continue; }
+                if (p.Unload == null && !p.Op.allowSceneActivation) continue;
                 s_Queue.Remove(p);
                 if (p.Unload != null)
                 {

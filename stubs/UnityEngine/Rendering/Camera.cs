@@ -1,5 +1,5 @@
 // Stand-in for the Unity engine (rendering half): Camera — its settings, the camera registry
-// (main / allCameras) and its command buffers as data. Render() draws nothing.
+// (main) and its command buffers as data. Render() draws nothing.
 using System;
 using System.Collections.Generic;
 using UnityEngine.Rendering;
