@@ -24,7 +24,6 @@ namespace UnityEngine
             else Console.Error.WriteLine("[Unity " + type + "] " + text);
         };
 
-        public static void Log(object message) => StandInSink(LogType.Log, message?.ToString() ?? "Null");
         public static void LogWarning(object message) => StandInSink(LogType.Warning, message?.ToString() ?? "Null");
         public static void LogError(object message) => StandInSink(LogType.Error, message?.ToString() ?? "Null");
         public static void LogException(Exception exception) => StandInSink(LogType.Exception, exception?.ToString() ?? "Null");

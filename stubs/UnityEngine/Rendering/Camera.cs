@@ -58,7 +58,6 @@ namespace UnityEngine
         }
 
         /// <summary>The camera being rendered: no camera renders in the stand-in, so always null.</summary>
-        public static Camera current => null;
 
         public int cullingMask { get; set; } = -1;
         public float depth { get; set; }

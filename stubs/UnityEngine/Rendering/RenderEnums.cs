@@ -40,7 +40,6 @@ namespace UnityEngine
 
     public enum RenderingPath { UsePlayerSettings = -1, Forward = 1, DeferredShading = 3 }
 
-    public enum CameraClearFlags { Skybox = 1, Color = 2, SolidColor = 2, Depth = 3, Nothing = 4 }
 
     public enum ColorSpace { Linear = 1 }
 
