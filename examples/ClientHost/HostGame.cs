@@ -1,16 +1,19 @@
-// The game's part of the client host: frames, the main menu, a raid on one map (its scenes, a game
-// world, a player with a camera, the game's audio, the raid-start calls the game makes), and the
-// way back to the menu. examples/ClientHost runs it; the client tests drive the same sequence.
+// The game's part of the client host: frames, the main menu, the game's asset loader, a raid on one
+// map (its scenes, a game world, its weather, a player with the game's camera and its effects, the
+// game's audio, the raid-start calls the game makes), and the way back to the menu. examples/ClientHost runs it; the client tests drive the same sequence.
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using ArenaMapPort.Shared;
+using Audio.SpatialSystem;
 using Comfort.Common;
 using EFT;
 using EFT.CameraControl;
 using EFT.Communications;
 using EFT.Game.Spawning;
 using EFT.UI;
+using EFT.Weather;
 using JsonType;
 using TMPro;
 using UnityEngine;
@@ -68,6 +71,9 @@ public sealed class HostGame
         Singleton<NotificationManager>.Create(new NotificationManager());
         // The player's saved game settings (language, graphics, PostFX).
         Singleton<EFT.Settings.SettingsManager>.Create(Settings);
+        // The game's asset loader over its bundles folder.
+        Singleton<Diz.Resources.ObjectsFactory>.Create(new Diz.Resources.ObjectsFactory
+            { EasyAssets = new Diz.Resources.EasyAssets(new EFT.AssetsManager.BundlesManager()) });
     }
 
     private static MessageWindow NewWindow(GameObject parent, string name)
@@ -114,6 +120,9 @@ public sealed class HostGame
         Game.Location = location;
         Game.SetSelectedDateTime(time);
         Game.InitWeather(new TimeAndWeatherSettings());
+        // The raid's weather nodes (now and half an hour on) go to the map's weather controller.
+        long now = Game.CurrentDateTime.Ticks;
+        WeatherController.Instance?.SetWeatherNodes(new[] { new WeatherClass { Time = now }, new WeatherClass { Time = now + TimeSpan.TicksPerHour / 2 } });
         Player = new GameObject("Player").AddComponent<Player>();
         Player.Init(Quaternion.identity, "Player", Profile);
         Player.IsYourPlayer = true;
@@ -121,8 +130,11 @@ public sealed class HostGame
         GamePlayerOwner.MyPlayer = Player;
         Camera = new GameObject("FPS Camera").AddComponent<Camera>();
         Camera.transform.SetParent(Player.transform, false);
+        AddCameraEffects(Camera.gameObject);
         CameraManager.Instance.SetCamera(Camera);
         StartAudio();
+        Task spatial = SpatialAudioSystem.CreateSpatialAudioSystem().Initialize(CancellationToken.None, null);
+        while (!spatial.IsCompleted) EngineLoop.RunFrame(Frame);
         SpawnPointsCollection.CreateFromScene();
         Bots = new BotsController();
         Bots.Init(null, new BotSpawner(), UnityEngine.Object.FindObjectsOfType<BotZone>());
@@ -130,6 +142,19 @@ public sealed class HostGame
         new ExfiltrationController().InitAllExfiltrationPoints(
             map.Exits.Select(e => new EFT.Interactive.BackendExitTriggerSettings { Name = e.Name }).ToArray());
         Game.Status = GameStatus.Started;
+        new EftBattleUIScreen.RaidBattleUIScreenController().ShowRaidStartInfo();
+    }
+
+    /// <summary>The screen effects the game's FPS camera carries, with their shaders' materials.</summary>
+    private static void AddCameraEffects(GameObject camera)
+    {
+        Shader prismShader = Shader.HostDeclare("Hidden/Prism", 2000, new[] { "FORWARD" });
+        PrismEffects prism = camera.AddComponent<PrismEffects>();
+        prism.m_Material = new Material(prismShader);
+        prism.m_Material2 = new Material(prismShader);
+        camera.AddComponent<BloomAndFlares>().hollywoodFlaresShader = Shader.HostDeclare("Hidden/HollywoodFlares", 2000, new[] { "FORWARD" });
+        camera.AddComponent<EFT.Settings.PostFx.GradingPostFX>();
+        camera.AddComponent<EffectsController>();
     }
 
     /// <summary>The game's audio for the raid: BetterAudio with the master mixer (the ambient parents

@@ -15,9 +15,12 @@ using UnityEngine;
 string mapKey = args.Where((a, i) => !a.StartsWith("--") && (i == 0 || !args[i - 1].StartsWith("--"))).FirstOrDefault("arena_equator");
 float raidSeconds = args.SkipWhile(a => a != "--seconds").Skip(1).Select(float.Parse).FirstOrDefault(5f);
 string language = args.SkipWhile(a => a != "--language").Skip(1).FirstOrDefault("en");
-ArenaMapDescriptor map = ArenaMapRegistry.All.FirstOrDefault(m => m.Key == mapKey)
-    ?? throw new ArgumentException("unknown map '" + mapKey + "'; known: "
-        + string.Join(", ", ArenaMapRegistry.All.Select(m => m.Key)));
+ArenaMapDescriptor map = ArenaMapRegistry.All.FirstOrDefault(m => m.Key == mapKey);
+if (map == null)
+{
+    Console.Error.WriteLine("[ClientHost] unknown map '" + mapKey + "'; known: " + string.Join(", ", ArenaMapRegistry.All.Select(m => m.Key)));
+    return 1;
+}
 
 Paths.SetRoot(AppContext.BaseDirectory);
 Chainloader.Start();
@@ -51,3 +54,4 @@ ShowNotices();
 host.EndRaid();
 ShowNotices();
 Console.WriteLine("[ClientHost] back in the menu after " + Time.frameCount + " frames");
+return 0;

@@ -273,16 +273,6 @@ public class AudioTests
         return dir;
     }
 
-    /// <summary>The game's raid-start calls on its spatial audio system.</summary>
-    private static SpatialAudioSystem InitializeSpatialAudio()
-    {
-        SpatialAudioSystem system = SpatialAudioSystem.CreateSpatialAudioSystem();
-        System.Threading.Tasks.Task init = system.Initialize(CancellationToken.None, null);
-        RunUntil(() => init.IsCompleted);
-        Assert.True(init.IsCompletedSuccessfully);
-        return system;
-    }
-
     [Fact]
     public void A2_NativeSpatialAudioBuildsThePackageGraphPlaysRoomTonesAndReleases()
     {
@@ -293,7 +283,7 @@ public class AudioTests
         {
             Raid(ArenaMapRegistry.Bay5, audio =>
             {
-                SpatialAudioSystem system = InitializeSpatialAudio();
+                SpatialAudioSystem system = SpatialAudioSystem.Instance;
                 Assert.True(Client.Logged(mark, "[Acoustics] arena_bay5: prepared rooms=2, portals=1, bake pairs=1, routes=1"));
                 Assert.True(Client.Logged(mark, "[Acoustics] arena_bay5: native initialized; valid rooms=2"));
                 Assert.True(SpatialAudioSystem.Initialized);
@@ -331,7 +321,7 @@ public class AudioTests
         {
             Raid(ArenaMapRegistry.Bay5, audio =>
             {
-                SpatialAudioSystem system = InitializeSpatialAudio();
+                SpatialAudioSystem system = SpatialAudioSystem.Instance;
                 Assert.Contains(Client.Since(mark), l => l.StartsWith("[Acoustics] Preparation rejected; using unoccluded fallback") && l.Contains(message));
                 Assert.True(Client.Logged(mark, "[RaidFix] skipped SpatialAudioSystem.Initialize"));
                 Assert.False(SpatialAudioSystem.Initialized);
@@ -389,16 +379,22 @@ public class AudioTests
     public void A4_PrecipitationPlaysTheBanksRainLayerWhileItRains()
     {
         _ = Host;
-        var bank = ScriptableObject.CreateInstance<Audio.AmbientSubsystem.Data.PrecipitationSoundStorageSO>();
+        // The game's rain bank bundle, in the host loader's folder: a clip for each season, intensity and environment.
+        var intensities = new[] { RainController.ERainIntensity.Light, RainController.ERainIntensity.Moderate, RainController.ERainIntensity.Heavy };
+        var environments = Enum.GetValues<Audio.ClientAudioSettings.EnvironmentType>();
+        var bank = new StringBuilder("UnityStandInBundle 1\n");
+        foreach (var intensity in intensities)
+            foreach (var environment in environments)
+                bank.Append($"asset AudioClip rain {intensity} {environment}\nfield samples 44100\nfield channels 1\nfield frequency 44100\n");
+        bank.Append("asset PrecipitationSoundStorageSO rain_bank\n");
         foreach (ESeasonStatus season in Enum.GetValues<ESeasonStatus>())
-            foreach (RainController.ERainIntensity intensity in new[] { RainController.ERainIntensity.Light, RainController.ERainIntensity.Moderate, RainController.ERainIntensity.Heavy })
-                foreach (Audio.ClientAudioSettings.EnvironmentType environment in Enum.GetValues<Audio.ClientAudioSettings.EnvironmentType>())
-                    bank.Entries.Add(new() { Season = season, Intensity = intensity, Environment = environment,
-                        Clip = AudioClip.Create($"rain {intensity} {environment}", 44100, 1, 44100, false) });
+            foreach (var intensity in intensities)
+                foreach (var environment in environments)
+                    bank.Append($"item Entries\nfield Season {season}\nfield Intensity {intensity}\nfield Environment {environment}\nfield Clip rain {intensity} {environment}\n");
         int mark = Client.Mark;
         try
         {
-            Raid(ArenaMapRegistry.Bowl, audio =>
+            WithGameBundle("assets/content/audio/data/soundcontainers/precipitationsoundstorageso.bundle", bank.ToString(), () => Raid(ArenaMapRegistry.Bowl, audio =>
             {
                 RainController.IntensityType = RainController.ERainIntensity.Heavy;
                 RainController.Intensity = 1f;
@@ -409,14 +405,13 @@ public class AudioTests
                 RainController.IntensityType = RainController.ERainIntensity.Undefined;
                 RunUntil(() => !UnityEngine.Object.FindObjectsOfType<AudioSource>().Any(s => s.isPlaying && s.clip?.name.StartsWith("rain") == true));
                 Assert.DoesNotContain(UnityEngine.Object.FindObjectsOfType<AudioSource>(), s => s.isPlaying && s.clip?.name.StartsWith("rain") == true);
-            });
+            }));
             Assert.True(Client.Logged(mark, "[RainAudio] arena_bowl: released four sources and ambient bus leases"));
         }
         finally
         {
             RainController.IntensityType = RainController.ERainIntensity.Undefined;
             RainController.Intensity = 0f;
-            UnityEngine.Object.DestroyImmediate(bank);
         }
     }
 
@@ -445,7 +440,6 @@ public class AudioTests
         {
             Raid(ArenaMapRegistry.Bay5, audio =>
             {
-                InitializeSpatialAudio();
                 // The crowd as ArenaSpectators hands it over: its fans' head positions.
                 var crowd = new GameObject("crowd").AddComponent<ArenaSpectators>();
                 crowd.MapKey = "arena_bay5";
@@ -665,7 +659,6 @@ public class AudioTests
         {
             Raid(ArenaMapRegistry.Equator, audio =>
             {
-                InitializeSpatialAudio();
                 RunUntil(() => Client.Logged(mark, "[RoomReverb] "));
                 if (message != null)
                 {
@@ -753,7 +746,6 @@ public class AudioTests
         {
             Raid(ArenaMapRegistry.Equator, audio =>
             {
-                InitializeSpatialAudio();
                 Listen(new Vector3(60f, 1f, 0f));
                 RunUntil(() => Client.Logged(mark, "[ShotAcoustics] arena_equator: room=1/"));
                 Assert.Contains(Client.Since(mark), l => l.StartsWith("[ShotAcoustics] arena_equator: room=1/") && l.Contains(" class=Metal dims=10.0x10.0x10.0 materials=Steel,Steel,Steel,Carpet,Steel,Steel") && l.Contains(" model=ShoeboxRoom"));

@@ -172,20 +172,12 @@ public class LightingCameraTests
         AccessTools.Method(effect.GetType(), "OnRenderImage").Invoke(effect, new object[] { source, new RenderTexture(64, 64, 0) });
     }
 
-    private static PrismEffects AddPrism(Camera camera)
-    {
-        var prism = camera.gameObject.AddComponent<PrismEffects>();
-        prism.m_Material = new Material(Shader.Find("Standard"));
-        prism.m_Material2 = new Material(Shader.Find("Standard"));
-        return prism;
-    }
-
     [Fact]
     public void L3_HdrTuningUploadsEquatorExposureAndFilmicToneThenRestoresTheFields()
     {
         With(Lighting<float>("ExposureCompensationEV"), 1f, () => Raid(Equator, () =>
         {
-            var prism = AddPrism(Client.Host.Camera);
+            var prism = Client.Host.Camera.GetComponent<PrismEffects>();
             prism.useExposure = true;
             prism.exposureMiddleGrey = 0.2f;
             prism.useTonemap = true;
@@ -210,8 +202,7 @@ public class LightingCameraTests
     {
         Raid(ArenaMapRegistry.Bay5, () =>
         {
-            var prism = AddPrism(Client.Host.Camera);
-            CameraManager.Instance.SetCamera(Client.Host.Camera);
+            var prism = Client.Host.Camera.GetComponent<PrismEffects>();
             Render(prism);
             Assert.Equal(new Vector4(-1f, 2.72f, .15f, 0f), prism.m_Material.GetVector("_ToneParams"));
         });
@@ -220,44 +211,35 @@ public class LightingCameraTests
     // ── L4 BloomTuning, AnamorphicFlareTuning (BeforePrism), MuzzleFlareMask ──
 
     [Fact]
-    public void L4_EquatorCameraBloomAndFlareTunedRelocatedOncePerFrameAndRestoredOffMap()
+    public void L4_EquatorCameraBloomAndFlareTunedRelocatedOncePerFrameAndReleasedOffMap()
     {
-        var go = new GameObject("Equator Cam");
-        UnityEngine.Object.DontDestroyOnLoad(go);
-        var camera = go.AddComponent<Camera>();
-        var prism = AddPrism(camera);
-        var flare = go.AddComponent<BloomAndFlares>();
-        flare.hollywoodFlaresShader = Shader.Find("Standard");
-        flare.hollywoodFlaresMaterial = new Material(flare.hollywoodFlaresShader);
-        float ownThreshold = prism.bloomThreshold, ownIntensity = flare.lensflareIntensity;
+        PrismEffects prism = null;
+        BloomAndFlares flare = null;
         var native = AccessTools.Method(typeof(BloomAndFlares), "OnRenderImage");
         Assert.Contains(Plugin.PluginGuid, Harmony.GetPatchInfo(native)!.Transpilers.Select(p => p.owner));
-        try
+        int mark = Client.Mark;
+        Raid(Equator, () =>
         {
-            Raid(Equator, () =>
-            {
-                int mark = Client.Mark;
-                CameraManager.Instance.SetCamera(camera);
-                Assert.Equal(2f, prism.bloomThreshold);
-                Assert.Equal(0.35f, prism.bloomIntensity);
-                Assert.Equal(0.4f, flare.lensflareIntensity);
-                Assert.Equal(HDRBloomMode.On, flare.hdr);
-                Render(prism); // the relocated pass runs before Prism
-                Assert.True(Client.Logged(mark, "[Flare] relocated flare pass"));
-                var sentinel = new Vector4(9, 9, 9, 9);
-                flare.hollywoodFlaresMaterial.SetVector("_Threshhold", sentinel);
-                Render(flare);
-                Render(prism);
-                Assert.Equal(sentinel, flare.hollywoodFlaresMaterial.GetVector("_Threshhold")); // once per frame
-                HostGame.RunFor(HostGame.Frame);
-                Render(flare); // a new frame without Prism: the native slot draws
-                Assert.NotEqual(sentinel, flare.hollywoodFlaresMaterial.GetVector("_Threshhold"));
-            });
-            CameraManager.Instance.SetCamera(camera); // off-map
-            Assert.Equal(ownThreshold, prism.bloomThreshold);
-            Assert.Equal(ownIntensity, flare.lensflareIntensity);
-        }
-        finally { UnityEngine.Object.Destroy(go); HostGame.RunFor(HostGame.Frame); }
+            prism = Client.Host.Camera.GetComponent<PrismEffects>();
+            flare = Client.Host.Camera.GetComponent<BloomAndFlares>();
+            Assert.Equal(2f, prism.bloomThreshold);
+            Assert.Equal(0.35f, prism.bloomIntensity);
+            Assert.Equal(0.4f, flare.lensflareIntensity);
+            Assert.Equal(HDRBloomMode.On, flare.hdr);
+            Render(prism); // the relocated pass runs before Prism
+            Assert.True(Client.Logged(mark, "[Flare] relocated flare pass"));
+            var sentinel = new Vector4(9, 9, 9, 9);
+            flare.hollywoodFlaresMaterial.SetVector("_Threshhold", sentinel);
+            Render(flare);
+            Render(prism);
+            Assert.Equal(sentinel, flare.hollywoodFlaresMaterial.GetVector("_Threshhold")); // once per frame
+            HostGame.RunFor(HostGame.Frame);
+            Render(flare); // a new frame without Prism: the native slot draws
+            Assert.NotEqual(sentinel, flare.hollywoodFlaresMaterial.GetVector("_Threshhold"));
+        });
+        // Off the map the tunings let go of the raid's camera.
+        Assert.True(Client.Logged(mark, "[Bloom] released 1 camera state(s)"));
+        Assert.True(Client.Logged(mark, "[Flare] released 1 camera state(s)"));
     }
 
     // ── L5 NativeDecalRepairs ──
@@ -410,9 +392,10 @@ public class LightingCameraTests
     [Fact]
     public void L8_EffectsControllerWithoutEffectsNoLongerThrowsOnPortedMap_OtherMapsUntouched()
     {
-        Raid(Equator, () =>
+        Raid(ArenaMapRegistry.Bay5, () =>
         {
-            var effects = new GameObject("Cam2").AddComponent<EffectsController>();
+            EffectsController effects = CameraManager.Instance.EffectsController;
+            Assert.Same(Client.Host.Camera.gameObject, effects.gameObject);
             Assert.NotNull(effects.GetComponent<EFT.PostEffects.FrostbiteEffect>());
             HitEffects(effects);
         });
@@ -515,6 +498,7 @@ public class LightingCameraTests
     [Fact]
     public void L10_DeveloperDiagnosticsLogSceneLoadsProbesAndHotkeys()
     {
+        using IDisposable donor = NightWeatherMaterialTests.UseDonor(out _);
         DeveloperMode(true);
         try
         {
@@ -533,7 +517,9 @@ public class LightingCameraTests
                 Press(KeyCode.F10);
             }, (Equator.ScriptsSceneName, _ => NewLight("Lamps/Lamp", LightType.Point, 2f).gameObject.AddComponent<CullingLightObject>()));
             Assert.True(Client.Logged(mark, "[Scene] loaded 'Arena_Equator_Scripts'"));
-            Assert.True(Client.Logged(mark, "[Diag]"));
+            // The whole block, through the donor rig's weather and the sampled materials.
+            Assert.Contains(Client.Since(mark), l => l.StartsWith("[Diag] ====") && l.Contains("  weather: fog=0.00") && l.Contains("-- sample materials --"));
+            Assert.False(Client.Logged(mark, "[Diag] probe threw"));
             Assert.True(Client.Logged(mark, "[DaytimeVisualsProbe]"));
             Assert.True(Client.Logged(mark, "[LightProbe]"));
             Assert.True(Client.Logged(mark, "[Inspector] inspection="));

@@ -222,10 +222,8 @@ public class MapsMenusTests
         finally { UnityEngine.Object.Destroy(screen.gameObject); }
     }
 
-    [Theory]
-    [InlineData("ShowRaidStartInfo")]
-    [InlineData("ComebackToMainMenu")]
-    public void M3_ArtIsHiddenOnRaidStartAndComeback(string reason)
+    [Fact]
+    public void M3_ArtIsHiddenOnComeback()
     {
         using var art = new StagedArt(Jpeg(32, 16));
         var screen = ShowDeployScreen(Bowl.Key);
@@ -233,13 +231,27 @@ public class MapsMenusTests
         try
         {
             Assert.Equal("ArenaMapPort_LoadingScreenArt", screen.transform.GetChild(0).name);
-            if (reason == "ShowRaidStartInfo") new EftBattleUIScreen.RaidBattleUIScreenController().ShowRaidStartInfo();
-            else Client.Host.App.ComebackToMainMenu();
+            Client.Host.App.ComebackToMainMenu();
             HostGame.RunFor(0.1f);
-            Assert.True(Client.Logged(mark, $"[LoadingScreen] hide ({reason})"));
+            Assert.True(Client.Logged(mark, "[LoadingScreen] hide (ComebackToMainMenu)"));
             Assert.Equal("Title", Assert.Single(Children(screen.transform)).name);
         }
         finally { UnityEngine.Object.Destroy(screen.gameObject); }
+    }
+
+    [Fact]
+    public void M3_OverlayShownAtTheScriptsLoadIsHiddenAtRaidStart()
+    {
+        using var art = new StagedArt(Jpeg(32, 16));
+        int mark = Client.Mark;
+        Client.Host.StartRaid(Bowl);
+        try
+        {
+            Assert.True(Client.Logged(mark, "[LoadingScreen] show arena_bowl (32x16, arena_bowl_1.jpg, overlay)"));
+            Assert.True(Client.Logged(mark, "[LoadingScreen] hide (ShowRaidStartInfo)"));
+            Assert.Null(GameObject.Find("ArenaMapPort_LoadingScreenArt"));
+        }
+        finally { Client.Host.EndRaid(); }
     }
 
     [Theory]
@@ -337,6 +349,29 @@ public class MapsMenusTests
             Assert.Same(rain, panel._weatherIcon.sprite);
         }
         finally { UnityEngine.Object.Destroy(panel.gameObject); }
+    }
+
+    [Fact]
+    public void M5_EquatorMidnightRaidTakesTheTestWeatherWhenTheNeonRainIsOff()
+    {
+        using IDisposable donor = NightWeatherMaterialTests.UseDonor(out _);
+        var rain = Client.Setting<bool>("Night neon (arena_equator)", "Rain");
+        var mode = Client.Setting<WeatherTestOverride.TestWeather>("Weather (test)", "Mode");
+        rain.Value = false;
+        mode.Value = WeatherTestOverride.TestWeather.Fog;
+        int mark = Client.Mark;
+        Client.Host.StartRaid(ArenaMapRegistry.Equator, EDateTime.PAST);
+        try
+        {
+            Assert.True(Client.Logged(mark, "[Weather] arena_equator: 2 weather nodes set to Fog (hour 0)"));
+            Assert.Equal(1f, EFT.Weather.WeatherController.Instance.WeatherCurve.Fog);
+        }
+        finally
+        {
+            Client.Host.EndRaid();
+            rain.Value = true;
+            mode.Value = WeatherTestOverride.TestWeather.Clear;
+        }
     }
 
     [Theory]

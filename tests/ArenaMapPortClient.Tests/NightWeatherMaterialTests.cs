@@ -64,17 +64,14 @@ public class NightWeatherMaterialTests
         _ = Client.Host;
         Shader.HostDeclare("Hidden/GlobalFog", 2000, new[] { "FORWARD" });
         Shader.HostDeclare("Sandbox/VolumetricLight", 3000, new[] { "FORWARD" });
-        // The game's object factory with the airdrop crate.
-        var crate = CratePrefab();
-        var factory = new Diz.Resources.ObjectsFactory { EasyAssets = new CrateAssets(crate) };
-        Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Create(factory);
         var postFx = (BepInEx.Configuration.ConfigEntry<bool>)Plugin.Instance.Settings["Night neon (arena_equator)", "PostFx"];
-        try
+        // The airdrop crate bundle in the game's bundles folder.
+        EFT.Settings.PostFx.GradingPostFX grading = null;
+        Client.WithGameBundle(ExfilSignals.CrateBundle, Client.CrateBundle, () =>
         {
             using (var raid = new Raid(ArenaMapRegistry.Equator, EDateTime.PAST, ("Arena_Equator_Lighting", AuthorChemlight)))
             {
-                var grading = raid.Camera.gameObject.AddComponent<EFT.Settings.PostFx.GradingPostFX>();
-                CameraManager.Instance.SetCamera(raid.Camera);
+                grading = raid.Camera.GetComponent<EFT.Settings.PostFx.GradingPostFX>();
                 HostGame.RunFor(0.5f);
                 Assert.True(EquatorNightNeon.IsActive);
                 var fixtures = ArenaMapRegistry.Equator.NeonFixtures;
@@ -99,35 +96,8 @@ public class NightWeatherMaterialTests
             }
             Assert.Null(Find("ArenaMapPort_NightNeon"));
             Assert.False(EquatorNightNeon.IsActive);
-        }
-        finally
-        {
-            postFx.Value = true;
-            Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Release(factory);
-            UnityEngine.Object.Destroy(crate);
-        }
-    }
-
-    /// <summary>The airdrop crate prefab as its bundle carries it: the flare's smoke particle system.</summary>
-    private static GameObject CratePrefab()
-    {
-        var crate = new GameObject("scontainer_crate");
-        UnityEngine.Object.DontDestroyOnLoad(crate);
-        var smoke = new GameObject("Flare_Smoke");
-        smoke.transform.SetParent(crate.transform, false);
-        smoke.AddComponent<ParticleSystem>();
-        smoke.GetComponent<ParticleSystemRenderer>().sharedMaterial = new Material(Shader.Find("Standard")) { name = "Flare_Smoke" };
-        crate.SetActive(false);
-        return crate;
-    }
-
-    /// <summary>The game's asset loader with the crate bundle loaded.</summary>
-    private sealed class CrateAssets(GameObject crate) : Diz.Resources.IEasyAssets
-    {
-        public Diz.Resources.BundleRetain Retain(string key) => new(null!, key, key == ExfilSignals.CrateBundle
-            ? Task.CompletedTask : Task.FromException(new InvalidOperationException("bundle '" + key + "' could not be loaded")));
-
-        public T GetAsset<T>(string key) where T : UnityEngine.Object => key == ExfilSignals.CrateBundle ? crate as T : null!;
+            Assert.Equal(EFT.Settings.PostFx.CC_Vintage.Filter.None, grading.Applied.ColorFilterType.Value);
+        });
     }
 
     private static void AuthorChemlight(Scene lighting)

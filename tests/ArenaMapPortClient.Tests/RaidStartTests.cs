@@ -267,19 +267,9 @@ public class RaidStartTests
     [Fact]
     public void R5_Exits_AuthoredAndRegistered_WithSmokeSignals()
     {
-        // The game's object factory with the airdrop crate bundle the smoke, light and hiss come from.
-        string dir = Path.Combine(Client.Root, "rg-game-bundles");
-        string crate = Path.Combine(dir, ExfilSignals.CrateBundle);
-        Directory.CreateDirectory(Path.GetDirectoryName(crate)!);
-        File.WriteAllText(crate, "UnityStandInBundle 1\nasset AudioClip flare_hiss\nasset Material flare_smoke_mat\n"
-            + "asset GameObject scontainer_crate\ncomponent ParticleSystem Flare/Flare_Smoke\n"
-            + "component ParticleSystemRenderer Flare/Flare_Smoke\nfield sharedMaterial flare_smoke_mat\n"
-            + "component AirdropSynchronizableObject .\nfield FlareSound.Clip flare_hiss\n");
-        var factory = new Diz.Resources.ObjectsFactory { EasyAssets = new Diz.Resources.EasyAssets(new EFT.AssetsManager.BundlesManager { BundlesDirectory = dir }) };
-        Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Create(factory);
+        // The airdrop crate bundle the smoke, light and hiss come from, in the game's bundles folder.
         int mark = Client.Mark;
-        try
-        {
+        WithGameBundle(ExfilSignals.CrateBundle, CrateBundle, () =>
             Raid(AirPit, Shoot, () => Node(Shoot, "R5/LocationScene").gameObject.AddComponent<LocationScene>(), () =>
             {
                 HostGame.RunFor(0.5f);
@@ -298,14 +288,7 @@ public class RaidStartTests
                     Assert.StartsWith("flare_smoke_mat", signal.GetComponent<ParticleSystemRenderer>().sharedMaterial.name);
                     Assert.True(Client.Logged(mark, $"[Exfil] smoke signal lit at '{exit.Name}'"), Log(mark));
                 }
-            });
-        }
-        finally
-        {
-            Comfort.Common.Singleton<Diz.Resources.ObjectsFactory>.Release(factory);
-            foreach (AssetBundle b in AssetBundle.GetAllLoadedAssetBundles().Where(b => b.Contains("scontainer_crate")).ToList()) b.Unload(true);
-            Directory.Delete(dir, true);
-        }
+            }));
     }
 
     // ---- R6 ----

@@ -69,6 +69,21 @@ public sealed class Client : ILogListener
         return entry;
     }
 
+    /// <summary>The airdrop crate's bundle: the flare's smoke, its material and hiss.</summary>
+    internal const string CrateBundle = "UnityStandInBundle 1\nasset AudioClip flare_hiss\nasset Material flare_smoke_mat\nfield shader Particles/Standard Unlit\n"
+        + "asset GameObject scontainer_crate\ncomponent ParticleSystem Flare/Flare_Smoke\n"
+        + "component ParticleSystemRenderer Flare/Flare_Smoke\nfield sharedMaterial flare_smoke_mat\n"
+        + "component AirdropSynchronizableObject .\nfield FlareSound.Clip flare_hiss\n";
+
+    /// <summary>Puts a bundle in the game's bundles folder, where the host's asset loader reads, for the body.</summary>
+    internal static void WithGameBundle(string key, string text, Action body)
+    {
+        string path = Path.Combine(new EFT.AssetsManager.BundlesManager().BundlesDirectory, key);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        File.WriteAllText(path, text);
+        try { body(); } finally { File.Delete(path); }
+    }
+
     /// <summary>The transform at a '/' path of a loaded scene, made where missing.</summary>
     internal static Transform Node(string scene, string path, Vector3? local = null, Vector3? euler = null)
     {

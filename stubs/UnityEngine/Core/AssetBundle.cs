@@ -6,10 +6,12 @@
 //   scene <scene path, e.g. Assets/Scenes/Arena_X_Scripts.unity>
 //   asset <type name, e.g. NavMeshData> <asset name>
 //   field <member> <value>          (sets a field/property of the asset above; see ParseValue; a dotted
-//                                    member reaches into a nested object; an Object member names an asset above)
+//                                    member reaches into a nested object; an Object member names an asset above,
+//                                    a Shader member a shader Shader.Find sees)
 //   asset GameObject <name>         (a prefab: kept out of every scene)
 //   component <type> <child path>   (the component on the prefab's child at that '/' path, made where missing;
 //                                    '.' is the prefab's root; the following field lines set it)
+//   item <list member>              (a new element of a list of the asset above; the following field lines set it)
 //
 // Other bytes (an engine-built bundle, random data) make a bundle with no assets and no scenes.
 using System;
@@ -100,7 +102,8 @@ namespace UnityEngine
             byte[] magic = Encoding.ASCII.GetBytes(ContainerMagic);
             if (bytes.Length < magic.Length || !bytes.Take(magic.Length).SequenceEqual(magic)) return;
             string text = Encoding.UTF8.GetString(bytes);
-            Object current = null;
+            Object owner = null;
+            object current = null;
             GameObject prefab = null;
             foreach (string raw in text.Split('\n'))
             {
@@ -117,9 +120,14 @@ namespace UnityEngine
                         break;
                     case "asset":
                         if (parts.Length < 3) throw new FormatException("asset needs a type and a name: " + line);
-                        current = parts[1] == nameof(GameObject) ? prefab = Prefab(parts[2].Trim()) : CreateAsset(parts[1]);
-                        current.name = parts[2].Trim();
-                        m_Assets.Add((current.name, current));
+                        current = owner = parts[1] == nameof(GameObject) ? prefab = Prefab(parts[2].Trim()) : CreateAsset(parts[1]);
+                        owner.name = parts[2].Trim();
+                        m_Assets.Add((owner.name, owner));
+                        break;
+                    case "item":
+                        var list = owner?.GetType().GetField(line.Substring(5).Trim())?.GetValue(owner) as System.Collections.IList
+                                   ?? throw new FormatException("item without a list on the asset above: " + line);
+                        list.Add(current = Activator.CreateInstance(list.GetType().GetGenericArguments()[0], true));
                         break;
                     case "component":
                         if (prefab == null || parts.Length < 3) throw new FormatException("component without a GameObject asset: " + line);
@@ -133,7 +141,7 @@ namespace UnityEngine
                         }
                         Type type = FindType(parts[1], t => typeof(Component).IsAssignableFrom(t))
                                     ?? throw new FormatException("unknown component type '" + parts[1] + "'");
-                        current = holder.GetComponent(type) ?? holder.AddComponent(type);
+                        current = owner = holder.GetComponent(type) ?? holder.AddComponent(type);
                         break;
                     case "field":
                         if (current == null || parts.Length < 3) throw new FormatException("field without asset: " + line);
@@ -184,9 +192,10 @@ namespace UnityEngine
             throw new FormatException("no member '" + member + "' on " + target.GetType().Name);
         }
 
-        /// <summary>An Object member names an asset listed above in this bundle.</summary>
+        /// <summary>An Object member names an asset listed above in this bundle; a Shader member names a shader.</summary>
         private object Value(Type type, string value)
-            => typeof(Object).IsAssignableFrom(type)
+            => type == typeof(Shader) ? Shader.Find(value.Trim())
+            : typeof(Object).IsAssignableFrom(type)
                 ? m_Assets.FirstOrDefault(a => a.name == value.Trim() && type.IsInstanceOfType(a.asset)).asset
                   ?? throw new FormatException("no " + type.Name + " asset '" + value.Trim() + "' above")
                 : ParseValue(type, value);
