@@ -40,7 +40,7 @@ internal static class EquatorNightNeon
     /// Takes the map key and hour as arguments instead of reading the current raid.
     /// </summary>
     internal static bool RainForSelection(string? mapKey, int? hour)
-        => ArenaMapPort.Shared.ArenaNeonPolicy.RequestsRain(
+        => !PlayerOptions.NaturalEquatorNight && ArenaMapPort.Shared.ArenaNeonPolicy.RequestsRain(
             _enabled?.Value == true, _rain?.Value == true, mapKey, hour);
 
     /// <summary>

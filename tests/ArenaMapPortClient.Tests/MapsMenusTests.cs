@@ -326,6 +326,7 @@ public class MapsMenusTests
         Assert.Equal(EDateTime.CURR, stock.RaidSettings.SelectedDateTime);
 
         var panel = ConditionsPanel(withToggles: true);
+        var natural = (BepInEx.Configuration.ConfigEntry<bool>)Plugin.Instance.Config["Appearance", "NaturalEquatorNight"];
         try
         {
             panel.Set(null!, Selected("arena_equator", EDateTime.CURR), false);
@@ -335,8 +336,11 @@ public class MapsMenusTests
             Assert.Same(clear, panel._weatherIcon.sprite);
             panel.SelectedDateTime = EDateTime.PAST; // the night start: the neon night rains
             Assert.Same(rain, panel._weatherIcon.sprite);
+            natural.Value = true; // the natural night has no neon: Weather (test)/Mode, Clear
+            panel.SelectedDateTime = EDateTime.PAST;
+            Assert.Same(clear, panel._weatherIcon.sprite);
         }
-        finally { UnityEngine.Object.Destroy(panel.gameObject); }
+        finally { natural.Value = false; UnityEngine.Object.Destroy(panel.gameObject); }
     }
 
     [Theory]
