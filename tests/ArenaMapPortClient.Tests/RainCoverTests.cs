@@ -105,7 +105,7 @@ public class RainCoverTests
         Author(main, "kiosk_mild", new Vector3(20f, 0.5f, -5f), new Vector3(1f, 0f, 1f), Material(Reflective, 0.5f, new Color(0.1f, 0.1f, 0.1f), 1f));
     }
 
-    internal static void StartRaid() => Client.Host.StartRaid(Map, EDateTime.CURR,
+    internal static void StartRaid(EDateTime when = EDateTime.CURR) => Client.Host.StartRaid(Map, when,
         (Map.ScriptsSceneName, _ => new GameObject("LevelSettings").AddComponent<LevelSettings>()), (ArenaEquatorLocation.MainSceneName, Fill));
 
     private static Material Material(Shader shader, float gloss, Color spec, float strength)
@@ -186,7 +186,7 @@ public class RainCoverTests
     {
         using IDisposable donor = WeatherDonorScene.Use();
         int mark = Client.Mark;
-        StartRaid();
+        StartRaid(EDateTime.PAST);
         try
         {
             Assert.True(WeatherRig.IsActiveForCurrentMap());
@@ -212,6 +212,9 @@ public class RainCoverTests
             Assert.Equal(1, cover.Captures);
             Assert.Same(revision, RainCoverRepairs.CompletedDepthRevision(Map));
             Assert.True(Client.Logged(mark, "[RainCover] map=arena_equator depth camera set up: mode=RoofDepthBlack cullingMask=0x100 orthographic=True size=30.0 near=1.00 far=19.0"));
+            // The raid's bootstrap rescan (the neon night's strips up by then) finds the same bounds.
+            HostGame.RunFor(10f);
+            Assert.Equal(rain, Singleton<LevelSettings>.Instance.RainBounds);
         }
         finally
         {
