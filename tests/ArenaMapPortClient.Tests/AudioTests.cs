@@ -227,7 +227,7 @@ public class AudioTests
         };
         JObject Curve() => new JObject { ["keys"] = new JArray(new JObject { ["time"] = 0, ["value"] = 1, ["inSlope"] = 0, ["outSlope"] = 0, ["inWeight"] = 0, ["outWeight"] = 0, ["weightedMode"] = 0 }) };
         JArray Values(float outdoor, float open, float closed) => new JArray(
-            new JObject { ["room_type"] = 4, ["value"] = outdoor }, new JObject { ["room_type"] = 1, ["value"] = open }, new JObject { ["room_type"] = 2, ["value"] = closed });
+            new JObject { ["room_type"] = 1, ["value"] = outdoor }, new JObject { ["room_type"] = 4, ["value"] = open }, new JObject { ["room_type"] = 8, ["value"] = closed });
         var handlers = new JObject();
         string[] handlerNames = { "effects_sends", "delay", "reverb", "effects_volumes" };
         for (int h = 0; h < 4; h++)
@@ -258,7 +258,7 @@ public class AudioTests
             ["areas"] = new JArray(
                 new JObject { ["id"] = 0, ["node_id"] = 1, ["collider_id"] = 0, ["validate_player_center_inside"] = false, ["enabled"] = true },
                 new JObject { ["id"] = 1, ["node_id"] = 2, ["collider_id"] = 1, ["validate_player_center_inside"] = false, ["enabled"] = true }),
-            ["rooms"] = new JArray(Room(0, 4, true, 0, null, 1), Room(1, 1, false, 60, "hall", 0)),
+            ["rooms"] = new JArray(Room(0, 1, true, 0, null, 1), Room(1, 4, false, 60, "hall", 0)),
             ["portals"] = new JArray(new JObject
             {
                 ["id"] = 0, ["node_id"] = 3, ["portal_id"] = 0, ["transmission"] = 1, ["depth"] = 0.2, ["portal_name"] = "Door", ["fit_to_geometry"] = false,
@@ -679,6 +679,9 @@ public class AudioTests
                 Listen(new Vector3(60f, 1f, 0f));
                 RunUntil(() => audio.Master.GetFloat("AmbientReverbVolume", out float v) && v == -3f);
                 Assert.True(audio.Master.GetFloat("DelayToReverbSendLevel", out float hall) && hall == -3f);
+                // The open room's category is indoor for the shots too.
+                RunUntil(() => Client.Logged(mark, "[ShotAcoustics] arena_equator: room=1/"));
+                Assert.True(Client.Logged(mark, "[ShotAcoustics] arena_equator: room=1/SurroundOpenRoom class=Shop "));
                 Assert.True(RoomReverb.IsActive("arena_equator"));
             });
             // The overrides go back to the snapshot's control with the raid.

@@ -507,6 +507,7 @@ public class NightWeatherMaterialTests
         source.SetTexture("_ParticleTex", new Texture3D(4, 4, 4, TextureFormat.RGBA32, false));
         MeshRenderer? renderer = null;
         int mark = Client.Mark;
+        Client.DeveloperMode(true); // the animation check starts with the dust of a developer's raid
         using (new Raid(bay5, EDateTime.CURR, (dust.Scene, _ =>
         {
             var go = new GameObject(dust.Path);
@@ -515,10 +516,13 @@ public class NightWeatherMaterialTests
             renderer.sharedMaterial = source;
         })))
         {
+            Client.DeveloperMode(false);
             HostGame.RunFor(0.1f);
             Assert.Equal("dust (ArenaMapPort dust)", renderer!.sharedMaterial.name);
             Assert.Equal(dust.TimeSpeed, renderer.GetComponent<LocalDustParticlesParent>().TimeSpeed);
             Assert.Equal(new Bounds(new Vector3(dust.CenterX, dust.CenterY, dust.CenterZ), new Vector3(dust.ExtentX, dust.ExtentY, dust.ExtentZ) * 2f), renderer.localBounds);
+            HostGame.RunFor(3f);
+            Assert.Contains(Client.Since(mark), l => l.StartsWith("[Dust] map=arena_bay5 animation") && l.Contains("advancing=True"));
         }
         Assert.True(Client.Logged(mark, "[Dust] map=arena_bay5 cleanup reason=scene unload ownedMaterials=1"));
     }

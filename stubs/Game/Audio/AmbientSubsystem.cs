@@ -18,9 +18,9 @@ namespace Audio.AmbientSubsystem
     {
         undefined = 0,
         None = 0,
-        SurroundOpenRoom = 1,
-        SurroundClosedRoom = 2,
-        OpenOutsideRoom = 4,
+        SurroundOpenRoom = 4,
+        SurroundClosedRoom = 8,
+        OpenOutsideRoom = 1,
     }
 
     public enum ESeasonStatus { Summer }

@@ -445,7 +445,7 @@ public partial class LocalDustParticlesParent : MonoBehaviour
     {
         _time += Time.deltaTime * TimeSpeed;
         var renderer = GetComponent<Renderer>();
-        if (renderer != null && renderer.sharedMaterial != null) renderer.sharedMaterial.SetFloat("_DustTime", _time);
+        if (renderer != null && renderer.sharedMaterial != null) renderer.sharedMaterial.SetFloat("_SelfTime", _time);
     }
 }
 
