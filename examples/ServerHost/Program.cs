@@ -3,8 +3,7 @@
 // classes from the stand-in services, runs their OnLoadAsync, and serves the static routes and
 // image routes over HTTP on the configured address (127.0.0.1 by default).
 //
-// Settings: hostsettings.json (ip, port, serverVersion), then the environment
-// (ARENAMAPPORT_IP, ARENAMAPPORT_PORT, ARENAMAPPORT_EXIT_AFTER), then the arguments
+// Settings: hostsettings.json (ip, port, serverVersion), then the arguments
 // (--ip A, --port N, --exit-after SECONDS, --mods DIR). Ctrl+C stops it.
 using System.Net;
 using System.Reflection;
@@ -88,7 +87,7 @@ public static class Program
     }
 }
 
-/// <summary>The host's settings, in rising precedence: file, environment, arguments.</summary>
+/// <summary>The host's settings, in rising precedence: file, arguments.</summary>
 public sealed record HostSettings(string Ip, int Port, string ServerVersion, string ModsDirectory, double? ExitAfterSeconds)
 {
     public static HostSettings Read(string baseDir, string[] args)
@@ -106,11 +105,6 @@ public sealed record HostSettings(string Ip, int Port, string ServerVersion, str
             if (doc.RootElement.TryGetProperty("port", out v)) port = v.GetInt32();
             if (doc.RootElement.TryGetProperty("serverVersion", out v)) version = v.GetString() ?? version;
         }
-
-        ip = Environment.GetEnvironmentVariable("ARENAMAPPORT_IP") is { Length: > 0 } envIp ? envIp : ip;
-        if (Environment.GetEnvironmentVariable("ARENAMAPPORT_PORT") is { Length: > 0 } envPort) port = int.Parse(envPort);
-        if (Environment.GetEnvironmentVariable("ARENAMAPPORT_EXIT_AFTER") is { Length: > 0 } envExit)
-            exitAfter = double.Parse(envExit, System.Globalization.CultureInfo.InvariantCulture);
 
         for (int i = 0; i < args.Length; i++)
         {

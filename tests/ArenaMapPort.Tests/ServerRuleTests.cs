@@ -82,19 +82,6 @@ public sealed class ServerRuleTests : ServerTestBase
     }
 
     [Fact]
-    public void CauseCodesRoundTripAndUnknownCodesAreRejected()
-    {
-        foreach (var cause in Enum.GetValues<ArenaInstallCause>())
-        {
-            Assert.True(ArenaStatusContract.TryParseCause(ArenaStatusContract.CauseCode(cause), out var parsed));
-            Assert.Equal(cause, parsed);
-        }
-        Assert.Equal("check_failed", ArenaStatusContract.CauseCode(ArenaInstallCause.CheckFailed));
-        Assert.False(ArenaStatusContract.TryParseCause("CheckFailed", out _));
-        Assert.False(ArenaStatusContract.TryParseCause(null, out _));
-    }
-
-    [Fact]
     public void RefusalWithoutACauseIsReportedAsManifestInvalid()
     {
         var refusal = new ArenaInstallationResult(false, null, "registry", null, null, 0, 0, "no reason", -3, null);

@@ -447,22 +447,6 @@ public class NightWeatherMaterialTests
     public void ShaderStandinPolicy_EachMapReadsOnlyItsOwnSwitch(string map, bool bay5, bool airPit, bool bowl, bool active)
         => Assert.Equal(active, ShaderStandinPolicy.FallbacksActive(map, bay5, airPit, bowl));
 
-    [Theory]
-    [InlineData(1f, 0.5f, 0.2f, 4f, 2f, 0.5f)]
-    [InlineData(0.2f, 0.2f, 0.2f, 1f, 1f, 1f)]
-    [InlineData(1f, 1f, 1f, 10f, 0f, 0f)]
-    [InlineData(1f, 1f, 1f, 10f, float.NaN, 1f)]
-    [InlineData(0f, 0f, 0f, 10f, 1f, 1f)]
-    public void SpecularCapPolicy_ScalesOnlyColorsAboveTheCap(float r, float g, float b, float strength, float cap, float scale)
-        => Assert.Equal(scale, SpecularCapPolicy.ColorScale(r, g, b, strength, cap), 4);
-
-    [Theory]
-    [InlineData("p0/Reflective/Bumped Specular SMap", true)]
-    [InlineData("p0/Cutout/Bumped Diffuse", false)]
-    [InlineData(null, false)]
-    public void SpecularCapPolicy_MatchesTheReflectiveFamily(string? shader, bool matches)
-        => Assert.Equal(matches, SpecularCapPolicy.MatchesShader(shader));
-
     // ── E8 ──
 
     [Fact]

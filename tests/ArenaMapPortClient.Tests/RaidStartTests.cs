@@ -137,7 +137,7 @@ public class RaidStartTests
             int mark = Client.Mark;
             SpawnGates.Release();
             HostGame.RunFor(0.2f);
-            Assert.True(Client.Logged(mark, "[GateSounds]"), Log(mark));
+            Assert.True(Client.Logged(mark, "[GateSounds] the gate sound package of arena_airpit is unusable"), Log(mark));
             HostGame.RunFor(2f);
             Assert.True(Quaternion.Angle(Quaternion.Euler(-90f, 90f, 0f), door.localRotation) < 0.5f, door.localEulerAngles.ToString());
             Assert.False(Node(Shoot, "PASSPORT_CONTROL_DOORS/RED/RedFog").gameObject.activeSelf);

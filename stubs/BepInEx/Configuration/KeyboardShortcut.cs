@@ -24,7 +24,7 @@ namespace BepInEx.Configuration
 
         public IEnumerable<KeyCode> Modifiers => _allKeys == null ? Enumerable.Empty<KeyCode>() : _allKeys.Skip(1);
 
-        /// <summary>"F10", "F9 + LeftControl"; the empty shortcut is "None".</summary>
+        /// <summary>"F10"; the empty shortcut is "None".</summary>
         public string Serialize() => _allKeys == null || _allKeys.Length == 0 ? KeyCode.None.ToString() : string.Join(" + ", _allKeys.Select(k => k.ToString()));
 
         public static KeyboardShortcut Deserialize(string str)

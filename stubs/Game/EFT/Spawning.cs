@@ -27,7 +27,6 @@ namespace EFT.Game.Spawning
 
     public partial class SpawnPoint : ISpawnPoint
     {
-        public string Id;
         public string Name { get; set; }
         public Vector3 Position { get; set; }
         public EPlayerSideMask Sides { get; set; } = EPlayerSideMask.All;

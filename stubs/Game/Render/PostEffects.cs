@@ -70,7 +70,6 @@ namespace UnityStandardAssets.ImageEffects
         public bool distanceFog = true;
         public bool useRadialDistance;
         public bool heightFog = true;
-        public float height = 1f;
         public float startDistance;
         public Shader fogShader;
         private Material fogMaterial;

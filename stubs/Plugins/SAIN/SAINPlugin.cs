@@ -91,22 +91,6 @@ namespace SAIN.Components
 
         private static bool TryMap(string id, out ELocation location)
         {
-            switch (id.ToLowerInvariant())
-            {
-                case "factory4_day": location = ELocation.Factory; return true;
-                case "factory4_night": location = ELocation.FactoryNight; return true;
-                case "bigmap": location = ELocation.Customs; return true;
-                case "sandbox":
-                case "sandbox_high": location = ELocation.GroundZero; return true;
-                case "rezervbase": location = ELocation.Reserve; return true;
-                case "tarkovstreets": location = ELocation.Streets; return true;
-                case "lighthouse": location = ELocation.Lighthouse; return true;
-                case "shoreline": location = ELocation.Shoreline; return true;
-                case "laboratory": location = ELocation.Labs; return true;
-                case "woods": location = ELocation.Woods; return true;
-                case "interchange": location = ELocation.Interchange; return true;
-                case "labyrinth": location = ELocation.Labyrinth; return true;
-            }
             // A location id spelled like one of the names (e.g. "Terminal") maps to it.
             return Enum.TryParse(id, true, out location) && location != ELocation.None;
         }

@@ -36,8 +36,6 @@ namespace UnityEngine
 
         public static AssetBundle LoadFromFile(string path) => LoadFromFile(path, 0u, 0ul);
 
-        public static AssetBundle LoadFromFile(string path, uint crc) => LoadFromFile(path, crc, 0ul);
-
         public static AssetBundle LoadFromFile(string path, uint crc, ulong offset)
         {
             byte[] bytes;
@@ -53,10 +51,6 @@ namespace UnityEngine
             if (offset > 0 && offset < (ulong)bytes.Length) bytes = bytes.Skip((int)offset).ToArray();
             return FromBytes(bytes, Path.GetFileName(path), Path.GetFullPath(path));
         }
-
-        public static AssetBundle LoadFromStream(Stream stream) => LoadFromStream(stream, 0u, 0u);
-
-        public static AssetBundle LoadFromStream(Stream stream, uint crc) => LoadFromStream(stream, crc, 0u);
 
         public static AssetBundle LoadFromStream(Stream stream, uint crc, uint managedReadBufferSize)
         {

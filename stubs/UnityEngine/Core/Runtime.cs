@@ -42,7 +42,6 @@ namespace UnityEngine
 
         public static float value => (float)s_Random.NextDouble();
         public static float Range(float minInclusive, float maxInclusive) => minInclusive + (float)s_Random.NextDouble() * (maxInclusive - minInclusive);
-        public static Quaternion rotation => Quaternion.Euler(Range(0f, 360f), Range(0f, 360f), Range(0f, 360f));
     }
 
     public static partial class Screen
@@ -104,7 +103,6 @@ namespace UnityEngine
         Pause = 19,
         N = 110, R = 114,
         F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286, F7 = 288, F8 = 289, F9 = 290, F10 = 291,
-        LeftControl = 306,
         Mouse3 = 326, Mouse4 = 327
     }
 

@@ -38,7 +38,6 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Handle;
         public string name => Data?.name;
-        public string path => Data?.path;
         public bool isLoaded => Data != null && Data.isLoaded;
 
         public bool IsValid() => Data != null && Data.valid;
@@ -160,7 +159,6 @@ namespace UnityEngine
         internal bool m_IsDone;
 
         public bool isDone => m_IsDone;
-        public int priority { get; set; }
 
         public bool allowSceneActivation
         {

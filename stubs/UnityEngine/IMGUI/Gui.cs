@@ -70,7 +70,6 @@ namespace UnityEngine
         public static Color color { get; set; } = Color.white;
         public static bool changed { get; set; }
         public static bool enabled { get; set; } = true;
-        public static int depth { get; set; }
 
         public static void Label(Rect position, string text, GUIStyle style) { }
 

@@ -30,7 +30,6 @@ namespace UnityEngine
         public float shadowNearPlane { get; set; } = 0.2f;
         public int shadowCustomResolution { get; set; } = -1;
         public LightRenderMode renderMode { get; set; } = LightRenderMode.Auto;
-        public Flare flare { get; set; }
         public LightBakingOutput bakingOutput { get; set; } = new LightBakingOutput { lightmapBakeType = LightmapBakeType.Realtime, isBaked = false, probeOcclusionLightIndex = -1, occlusionMaskChannel = -1 };
 
         public CommandBuffer[] GetCommandBuffers(LightEvent evt) => _buffers.TryGetValue(evt, out var list) ? list.ToArray() : Array.Empty<CommandBuffer>();
@@ -43,10 +42,5 @@ namespace UnityEngine
         public int occlusionMaskChannel;
         public LightmapBakeType lightmapBakeType;
         public bool isBaked;
-    }
-
-    /// <summary>A lens flare asset (data only).</summary>
-    public sealed partial class Flare : Object
-    {
     }
 }

@@ -119,8 +119,8 @@ namespace UnityEngine
             internal ParticleSystemCullingMode CullingMode = ParticleSystemCullingMode.Automatic;
         }
 
-        internal sealed partial class EmissionData : ModuleData { internal bool Enabled = true; internal MinMaxCurve RateOverTime = 10f; }
-        internal sealed partial class ShapeData : ModuleData { internal bool Enabled = true; internal ParticleSystemShapeType ShapeType = ParticleSystemShapeType.Cone; internal float Radius = 1f; internal Vector3 Scale = new Vector3(1f, 1f, 1f); }
+        internal sealed partial class EmissionData : ModuleData { internal MinMaxCurve RateOverTime = 10f; }
+        internal sealed partial class ShapeData : ModuleData { internal ParticleSystemShapeType ShapeType = ParticleSystemShapeType.Cone; internal float Radius = 1f; internal Vector3 Scale = new Vector3(1f, 1f, 1f); }
         internal sealed partial class VelocityData : ModuleData { internal bool Enabled; internal ParticleSystemSimulationSpace Space; internal MinMaxCurve X, Y, Z; }
         internal sealed partial class LimitVelocityData : ModuleData { internal bool Enabled; internal float Dampen; internal float LimitMultiplier = 1f; }
         internal sealed partial class ColorData : ModuleData { internal bool Enabled; internal MinMaxGradient Color = new Color(1f, 1f, 1f, 1f); }
@@ -159,7 +159,6 @@ namespace UnityEngine
         {
             private readonly ParticleSystem m_ParticleSystem;
             internal EmissionModule(ParticleSystem particleSystem) { m_ParticleSystem = particleSystem; }
-            public bool enabled { get => m_ParticleSystem.Emission.Enabled; set => m_ParticleSystem.Emission.Enabled = value; }
             public MinMaxCurve rateOverTime { get => m_ParticleSystem.Emission.RateOverTime; set => m_ParticleSystem.Emission.RateOverTime = value; }
         }
 
@@ -167,7 +166,6 @@ namespace UnityEngine
         {
             private readonly ParticleSystem m_ParticleSystem;
             internal ShapeModule(ParticleSystem particleSystem) { m_ParticleSystem = particleSystem; }
-            public bool enabled { get => m_ParticleSystem.Shape.Enabled; set => m_ParticleSystem.Shape.Enabled = value; }
             public ParticleSystemShapeType shapeType { get => m_ParticleSystem.Shape.ShapeType; set => m_ParticleSystem.Shape.ShapeType = value; }
             public float radius { get => m_ParticleSystem.Shape.Radius; set => m_ParticleSystem.Shape.Radius = value; }
             public Vector3 scale { get => m_ParticleSystem.Shape.Scale; set => m_ParticleSystem.Shape.Scale = value; }

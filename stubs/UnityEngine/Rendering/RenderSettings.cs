@@ -32,8 +32,6 @@ namespace UnityEngine
 
     public sealed partial class ReflectionProbe : Behaviour
     {
-        public Vector3 size { get; set; } = new Vector3(10f, 10f, 10f);
-        public Vector3 center { get; set; }
     }
 }
 

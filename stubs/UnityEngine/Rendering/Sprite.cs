@@ -11,17 +11,6 @@ namespace UnityEngine
         public float pixelsPerUnit { get; private set; }
         public Vector4 border { get; private set; }
 
-        public Bounds bounds
-        {
-            get
-            {
-                float ppu = pixelsPerUnit > 0f ? pixelsPerUnit : 100f;
-                var size = new Vector3(rect.width / ppu, rect.height / ppu, 0f);
-                var center = new Vector3((rect.width * 0.5f - pivot.x) / ppu, (rect.height * 0.5f - pivot.y) / ppu, 0f);
-                return new Bounds(center, size);
-            }
-        }
-
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => Create(texture, rect, pivot, 100f, 0, SpriteMeshType.Tight, new Vector4(0f, 0f, 0f, 0f));
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit) => Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, new Vector4(0f, 0f, 0f, 0f));

@@ -353,8 +353,6 @@ namespace UnityEngine
         public override int width { get => m_Width; set { if (value != m_Width) { m_Width = value; _pixels = null; _created = false; } } }
         public override int height { get => m_Height; set { if (value != m_Height) { m_Height = value; _pixels = null; _created = false; } } }
 
-        public override bool isReadable => false;
-
         public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default, RenderTextureReadWrite.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format) : this(width, height, depth, format, RenderTextureReadWrite.Default) { }
