@@ -1,6 +1,7 @@
 // The game's part of the client host: frames, the main menu, the game's asset loader, a raid on one
 // map (its scenes, a game world, its weather, a player with the game's camera and its effects, the
-// game's audio, the raid-start calls the game makes), and the way back to the menu. examples/ClientHost runs it; the client tests drive the same sequence.
+// game's audio, the raid-start calls the game makes), and the way back to the menu.
+// examples/ClientHost runs it; the client tests drive the same sequence.
 using System;
 using System.Linq;
 using System.Threading;
@@ -122,7 +123,8 @@ public sealed class HostGame
         Game.InitWeather(new TimeAndWeatherSettings());
         // The raid's weather nodes (now and half an hour on) go to the map's weather controller.
         long now = Game.CurrentDateTime.Ticks;
-        WeatherController.Instance?.SetWeatherNodes(new[] { new WeatherClass { Time = now }, new WeatherClass { Time = now + TimeSpan.TicksPerHour / 2 } });
+        WeatherController.Instance?.SetWeatherNodes(new[]
+            { new WeatherClass { Time = now }, new WeatherClass { Time = now + TimeSpan.TicksPerHour / 2 } });
         Player = new GameObject("Player").AddComponent<Player>();
         Player.Init(Quaternion.identity, "Player", Profile);
         Player.IsYourPlayer = true;
