@@ -759,7 +759,7 @@ namespace ArenaMapPort.Client
                 var idleDuration = _clips[0].duration * (3 + seed % 8);
                 var fan = new Fan { Position = nodes[0].position, IdleDuration = idleDuration,
                     Offset = (seed & 65535u) / 65536f * (idleDuration + _clips[1].duration),
-                    Targets = _clips.Select(c => c.tracks.Select(t => byPath[t.path_hash]).ToArray()).ToArray(),
+                    Targets = _clips.Select(c => c.tracks.Select(t => t.path_hash == 0 ? null : byPath[t.path_hash]).ToArray()).ToArray(),
                     Bounds = new Bounds(nodes[0].position + Vector3.up * 1.2f, new Vector3(4f, 6f, 4f)) };
                 _fans.Add(fan);
                 // Writes the full starting pose before the first LateUpdate.

@@ -546,7 +546,9 @@ public class RaidStartTests
         Shader.HostDeclare("Custom/ArenaSpectator", 2000, new[] { "FORWARD" }, ("_MainTex", UnityEngine.Rendering.ShaderPropertyType.Texture));
         float[] one = { 1f, 1f, 1f }, zero = { 0f, 0f, 0f }, unit = { 0f, 0f, 0f, 1f };
         float[] identity = { 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1 };
-        object Clip(string name, float lift) => new { name, duration = 1f, frames = 2, tracks = new[] { new { path_hash = 2u, kind = 1, values = new[] { 0f, 0f, 0f, 0f, lift, 0f } } } };
+        object Clip(string name, float lift) => new { name, duration = 1f, frames = 2, tracks = new[] { new { path_hash = 2u, kind = 1, values = new[] { 0f, 0f, 0f, 0f, lift, 0f } },
+            // A zero path hash marks a track that is not applied.
+            new { path_hash = 0u, kind = 1, values = new[] { 0f, 0f, 0f, 0f, 0f, 0f } } } };
         var package = new
         {
             schema = 4, source_count = 1, map = AirPit.Key, source_scene = design, texture_manifest_sha256 = Sha(manifest),
