@@ -169,10 +169,11 @@ namespace ArenaMapPort.Client
                         if (collider.gameObject.layer != low || !collider.enabled || collider.isTrigger
                             || collider.name.EndsWith(TwinSuffix)
                             || collider.name.StartsWith(AuthoredBorderRepairs.ObjectPrefix, System.StringComparison.Ordinal)) continue;
-                        // The search covers the parent and all its descendants, so a twin made
-                        // earlier in this pass for a sibling also counts. A collider with no
+                        // The search covers the parent and all its descendants, but twins made for
+                        // siblings do not count; the collider's own twin does. A collider with no
                         // parent searches only itself and its children.
-                        if (HasColliderOnLayer(collider.transform.parent != null ? collider.transform.parent : collider.transform, high))
+                        if (HasColliderOnLayer(collider.transform.parent != null ? collider.transform.parent : collider.transform, high)
+                            || collider.transform.Find(collider.name + TwinSuffix) != null)
                         { alreadyTwinned++; continue; }
                         if (!TryClone(collider, high))
                         { unsupported++; continue; }
@@ -191,7 +192,7 @@ namespace ArenaMapPort.Client
         private static bool HasColliderOnLayer(Transform scope, int layer)
         {
             foreach (var c in scope.GetComponentsInChildren<Collider>(false))
-                if (c.gameObject.layer == layer && c.enabled && !c.isTrigger) return true;
+                if (c.gameObject.layer == layer && c.enabled && !c.isTrigger && !c.name.EndsWith(TwinSuffix)) return true;
             return false;
         }
 

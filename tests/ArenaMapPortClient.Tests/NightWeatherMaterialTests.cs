@@ -537,7 +537,7 @@ public class NightWeatherMaterialTests
         // The game's collision layers.
         Layers.Set(18, "LowPolyCollider");
         Layers.Set(12, "HighPolyCollider");
-        BoxCollider? lone = null, paired = null, wire = null;
+        BoxCollider? lone = null, paired = null, wire = null, shelf = null;
         using (new Raid(ArenaMapRegistry.Bay5, EDateTime.CURR, (Geometry(ArenaMapRegistry.Bay5), _ =>
         {
             lone = new GameObject("e19_crate") { layer = 18 }.AddComponent<BoxCollider>();
@@ -546,6 +546,11 @@ public class NightWeatherMaterialTests
             paired = new GameObject("e19_prop_low") { layer = 18 }.AddComponent<BoxCollider>();
             paired.transform.SetParent(prop.transform, false);
             new GameObject("e19_prop_high") { layer = 12 }.AddComponent<BoxCollider>().transform.SetParent(prop.transform, false);
+            // Two movement-only colliders under one parent: each gets its own twin.
+            var rack = new GameObject("e19_rack");
+            new GameObject("e19_rack_frame") { layer = 18 }.AddComponent<BoxCollider>().transform.SetParent(rack.transform, false);
+            shelf = new GameObject("e19_rack_shelf") { layer = 18 }.AddComponent<BoxCollider>();
+            shelf.transform.SetParent(rack.transform, false);
             wire = new GameObject("bruno_helix_e19").AddComponent<BoxCollider>();
             wire.isTrigger = true;
         })))
@@ -554,6 +559,7 @@ public class NightWeatherMaterialTests
             Assert.Equal(12, twin.gameObject.layer);
             Assert.Equal(lone.size, twin.GetComponent<BoxCollider>().size);
             Assert.Null(paired!.transform.Find("e19_prop_low_BALLISTIC_twin"));
+            Assert.NotNull(shelf!.transform.Find("e19_rack_shelf_BALLISTIC_twin"));
             Assert.NotNull(wire!.GetComponent<ArenaBarbedWire>());
         }
     }
