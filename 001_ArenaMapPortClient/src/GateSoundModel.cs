@@ -292,7 +292,7 @@ namespace ArenaMapPort.Client
             var matched = new SortedSet<int>();
             foreach (var key in keys)
                 for (int i = 0; i < rows.Length; i++)
-                    if (RowApplies(rows[i], key)) { matched.Add(i); break; }
+                    if (RowApplies(rows[i], key)) matched.Add(i);
             return new List<int>(matched);
         }
 

@@ -353,8 +353,9 @@ public class AudioTests
             ["schema_version"] = 1, ["map_key"] = "arena_airpit",
             ["clips"] = new JArray(new JObject { ["id"] = "booth", ["file"] = "booth.wav", ["channels"] = 1, ["sampleRate"] = 22050,
                 ["frames"] = 4410, ["bytes"] = wav.Length, ["fit"] = new JObject { ["mode"] = "as_is" } }),
-            ["rows"] = new JArray(new JObject { ["barrier"] = "PASSPORT_CONTROL_DOORS", ["part"] = null, ["clip"] = "booth", ["origin"] = "booth door",
-                ["emitter"] = V(0, 1, 2), ["source_volume"] = 1, ["player_volume"] = 1, ["min_distance"] = 1, ["max_distance"] = 40, ["mixer_db"] = -15, ["pitch"] = 1 }),
+            // Two source sounds on the same part: both play.
+            ["rows"] = new JArray(new[] { "booth door", "booth latch" }.Select(origin => new JObject { ["barrier"] = "PASSPORT_CONTROL_DOORS", ["part"] = null, ["clip"] = "booth", ["origin"] = origin,
+                ["emitter"] = V(0, 1, 2), ["source_volume"] = 1, ["player_volume"] = 1, ["min_distance"] = 1, ["max_distance"] = 40, ["mixer_db"] = -15, ["pitch"] = 1 })),
         }.ToString());
         try
         {
@@ -363,7 +364,7 @@ public class AudioTests
                 int mark = Client.Mark;
                 SpawnGates.Release();
                 HostGame.RunFor(0.2f);
-                Assert.True(Client.Logged(mark, "[GateSounds] released 1 part(s): 1 sound row(s), 1 playing"), string.Join("\n", Client.Since(mark)));
+                Assert.True(Client.Logged(mark, "[GateSounds] released 1 part(s): 2 sound row(s), 2 playing"), string.Join("\n", Client.Since(mark)));
                 Assert.Contains(UnityEngine.Object.FindObjectsOfType<BetterSource>(), s => s.source1.isPlaying && s.source1.clip?.name == "ArenaMapPort gate booth");
             }, ("Arena_AirPit_ShootOut", _ =>
             {
