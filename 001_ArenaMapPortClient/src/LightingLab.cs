@@ -1376,7 +1376,27 @@ internal static class LightingLab
                 {
                     // For a cube texture, the element index passed to CopyTexture is the face
                     // index.
-                    Graphics.CopyTexture(texture, face, mip, pixel, 0, 0);
+                    if (texture is RenderTexture rtSource)
+                    {
+                        // A render texture has no CPU-side copy, so the face is read back through
+                        // ReadPixels from that face and mip bound as the active target.
+                        RenderTexture previousActive = RenderTexture.active;
+                        try
+                        {
+                            Graphics.SetRenderTarget(rtSource, mip, (CubemapFace)face);
+                            pixel.ReadPixels(new Rect(0f, 0f, 1f, 1f), 0, 0);
+                            pixel.Apply();
+                        }
+                        finally
+                        {
+                            RenderTexture.active = previousActive;
+                        }
+                    }
+                    else
+                    {
+                        Graphics.CopyTexture(texture, face, mip, pixel, 0, 0);
+                    }
+
                     Color color = pixel.GetPixel(0, 0);
                     faces.Append($" {(CubemapFace)face}={Fmt(color)}");
                 }

@@ -98,6 +98,10 @@ namespace UnityEngine
 
         public static void Blit(Texture source, RenderTexture dest, Material mat, int pass) => Blit(source, dest);
 
+        /// <summary>Makes rt the active target. A stand-in render texture keeps one level-0 image and no
+        /// faces, so every mip and face binds that image.</summary>
+        public static void SetRenderTarget(RenderTexture rt, int mipLevel, CubemapFace face) => RenderTexture.active = rt;
+
         /// <summary>Raw texel copy of one element/mip; sizes must match and the texel sizes be compatible.</summary>
         public static void CopyTexture(Texture src, int srcElement, int srcMip, Texture dst, int dstElement, int dstMip)
         {
