@@ -557,9 +557,9 @@ internal static class NoiseProbe
         // At 60 fps (16.7 ms) every frame reads. At 200 fps (5 ms) about every third frame reads.
         if (now - _lastRead >= ReadInterval) { Read(now); }
 
-        if (_gap.Update(now, AudioSettings.dspTime, out var gapSeconds))
+        if (_gap.Update(now, AudioSettings.dspTime, out var gapMs))
         {
-            EmitGap(_detector.ObserveGap(now, gapSeconds, "src=dsp"), now);
+            EmitGap(_detector.ObserveGap(now, gapMs, "src=dsp"), now);
         }
         TapGapTick(now);
         PendingTick(now);
