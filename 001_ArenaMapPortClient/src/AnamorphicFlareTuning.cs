@@ -75,11 +75,11 @@ namespace ArenaMapPort.Client
                 Prism = effect.GetComponent<PrismEffects>();
                 // Relocate is true only when PrismEffects comes before this BloomAndFlares in
                 // component order. With no PrismEffects, it stays false.
-                bool afterUltimate = false;
+                bool afterPrism = false;
                 foreach (MonoBehaviour c in effect.GetComponents<MonoBehaviour>())
                 {
-                    if (c == Prism) afterUltimate = true;
-                    if (c == effect) { Relocate = afterUltimate; return; }
+                    if (c == Prism) afterPrism = true;
+                    if (c == effect) { Relocate = afterPrism; return; }
                 }
             }
 
