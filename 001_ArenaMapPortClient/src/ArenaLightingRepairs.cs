@@ -252,7 +252,7 @@ internal static class ArenaLightingRepairs
     private static bool ApplyAmbient(MapState state, float colorMultiplier, float fogDensity)
     {
         var ls = Singleton<LevelSettings>.Instantiated ? Singleton<LevelSettings>.Instance : null;
-        bool donorActive = !WeatherRig.IsActiveForCurrentMap();
+        bool ownFogColor = !WeatherRig.IsActiveForCurrentMap();
         bool keepAuthoredAmbient = !WeatherRig.IsActiveForCurrentMap();
         if (ls != null)
         {
@@ -260,9 +260,9 @@ internal static class ArenaLightingRepairs
             // fog color is only ours when no donor rig is active.
             ls.fogMode = FogMode.ExponentialSquared;
             ls.fogDensity = fogDensity;
-            if (donorActive) ls.fogColor = FogColor;
+            if (ownFogColor) ls.fogColor = FogColor;
             ls.fog = fogDensity > 0f;
-            ApplyFog(fogDensity, donorActive);
+            ApplyFog(fogDensity, ownFogColor);
             // The authored colors are captured once per raid so every apply
             // scales from the same baseline.
             if (!state.LevelSettingsBaselineCaptured)
@@ -289,7 +289,7 @@ internal static class ArenaLightingRepairs
         RenderSettings.ambientSkyColor = g;
         RenderSettings.ambientEquatorColor = g;
         RenderSettings.ambientGroundColor = g;
-        ApplyFog(fogDensity, donorActive);
+        ApplyFog(fogDensity, ownFogColor);
         Plugin.Log.LogWarning("[Lighting] LevelSettings singleton not found at apply time — wrote RenderSettings ambient directly as a fallback (should not happen; the component is authored in AuthorScriptsScene.cs and was confirmed present in the shipped bundle — see docs/progress/fix-lighting-movement.md).");
         return false;
     }
