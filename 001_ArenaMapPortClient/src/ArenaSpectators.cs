@@ -697,7 +697,7 @@ namespace ArenaMapPort.Client
                     mesh.boneWeights = weights;
                     // Unity's indexer is [row, column], so the 16 floats are read row by row: a[4]
                     // is row 1, column 0.
-                    mesh.bindposes = row.bindposes.Select(a => { var m = new Matrix4x4(); for (var c = 0; c < 4; c++) for (var r = 0; r < 4; r++) m[c, r] = a[c * 4 + r]; return m; }).ToArray();
+                    mesh.bindposes = row.bindposes.Select(a => { var m = new Matrix4x4(); for (var r = 0; r < 4; r++) for (var c = 0; c < 4; c++) m[r, c] = a[r * 4 + c]; return m; }).ToArray();
                 }
                 mesh.RecalculateBounds();
                 meshes.Add(item.Key, mesh);
