@@ -838,7 +838,7 @@ namespace ArenaMapPort.Client
             // Idle loops its clip for the whole idle phase, while cheer plays once and is clamped
             // to its last frame. For example, a 2 s idle clip repeated 4 times gives an 8 s idle
             // phase; with a 3 s cheer the cycle is 11 s, and at cycle 9.1 the cheer is 1.1 s in.
-            var fitted = Mathf.Clamp01((clip == 1 ? local : Mathf.Repeat(local, current.duration)) / current.duration) * (current.frames - 1);
+            var frame = Mathf.Clamp01((clip == 1 ? local : Mathf.Repeat(local, current.duration)) / current.duration) * (current.frames - 1);
             // The crossfade covers the first FadeSeconds of each phase. Idle measures local from
             // the start of the whole idle phase, so repeats of the idle clip inside that phase are
             // not faded.
@@ -849,7 +849,7 @@ namespace ArenaMapPort.Client
                 var track = current.tracks[i]; var target = fan.Targets[clip][i];
                 // A zero path hash marks a track that is not applied.
                 if (track.path_hash == 0) continue;
-                var value = Sample(track, fitted, current.frames);
+                var value = Sample(track, frame, current.frames);
                 // The blend reads the other clip's track at the same index i, so both clips must
                 // list their tracks in the same order; it starts from that clip's last frame.
                 if (fade < 1f) value = Mix(Sample(previous.tracks[i], previous.frames - 1, previous.frames), value, fade, track.kind == 2);
