@@ -848,11 +848,11 @@ namespace ArenaMapPort.Client
                 // so the emitter starts at a coherent position.
                 var zoneType = typeof(SoundAmbientZoneCalculator);
                 FieldInfo lastPosition = zoneType.GetField("_lastPos", BindingFlags.Instance | BindingFlags.NonPublic);
-                FieldInfo firstPoint = zoneType.GetField("_isFirstCalculation", BindingFlags.Instance | BindingFlags.NonPublic);
+                FieldInfo firstCalculation = zoneType.GetField("_isFirstCalculation", BindingFlags.Instance | BindingFlags.NonPublic);
                 // The private last-position and first-calculation fields must exist with the
                 // expected types, and the calculator must not have calculated yet.
                 if (lastPosition == null || lastPosition.FieldType != typeof(Vector3)
-                    || firstPoint == null || firstPoint.FieldType != typeof(bool) || !(bool)firstPoint.GetValue(shoreline))
+                    || firstCalculation == null || firstCalculation.FieldType != typeof(bool) || !(bool)firstCalculation.GetValue(shoreline))
                     throw new InvalidOperationException("native shoreline initial-position contract unavailable");
                 Vector3 cachedRawOutput = shoreline.TargetPos;
                 // If the listener is out of range or the output equals the cached position,
