@@ -345,13 +345,13 @@ namespace ArenaMapPort.Client
                 // The owned root must still be inactive here, because TryStart activates it only
                 // after every group has been routed. An already active root fails the census just
                 // as a wrong count would.
-                bool shape = _root.activeSelf
+                bool censusMismatch = _root.activeSelf
                     || _players.Length != expected.Players
                     || _groups.Length != expected.Groups
                     || _controllers.Length != expected.Controllers
                     || expected.HasShoreline != (_water != null)
                     || _root.GetComponentsInChildren<UnityEngine.AudioSource>(true).Length != _players.Length;
-                if (shape)
+                if (censusMismatch)
                     throw new InvalidOperationException("native graph census mismatch");
 
                 // Every group must be enabled, active under the root and carry a player list.
