@@ -722,7 +722,7 @@ namespace ArenaMapPort.Client
                     return;
                 ApplyUserRange();
                 ApplyUserMix();
-                int active = 0;
+                int retargeted = 0;
                 foreach (BaseAmbientSoundPlayer player in _activePlayers)
                 {
                     if (player == null || !player.isActiveAndEnabled || player.Source == null)
@@ -735,13 +735,13 @@ namespace ArenaMapPort.Client
                         // Only playing sources with a fader are faded, over 0.5 s, to the player's
                         // base volume.
                         player.Fader.FadeTo(player.GetBaseVolume(), 0.5f);
-                        active++;
+                        retargeted++;
                     }
                 }
                 Plugin.Log.LogDebug(string.Format(
                     "[NativeAudio] live settings applied: gainDb={0:F1} offset={1:F3} range=x{2:F2}; re-targeted {3} playing source(s), max distance pushed on {4} map={5}",
                     _gainDb != null ? _gainDb.Value : 0f, _offset != null ? _offset.Value : 0f,
-                    _range != null ? _range.Value : 1f, active, _activePlayers.Length, _mapKey));
+                    _range != null ? _range.Value : 1f, retargeted, _activePlayers.Length, _mapKey));
             }
 
             // The user's Mix: each source's original volume is scaled by the gain in dB and raised
