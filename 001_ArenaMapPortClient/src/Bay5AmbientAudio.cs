@@ -825,8 +825,7 @@ namespace ArenaMapPort.Client
                 // Exactly one zone calculator is required, and the private origin field must exist
                 // with a Transform type. Otherwise start throws and the driver disposes.
                 SoundAmbientZoneCalculator[] zones = _root.GetComponentsInChildren<SoundAmbientZoneCalculator>(true);
-                var type = typeof(BaseSplineEmitterCalculator);
-                FieldInfo origin = type.GetField("_splineCachedTransform",
+                FieldInfo origin = typeof(BaseSplineEmitterCalculator).GetField("_splineCachedTransform",
                     BindingFlags.Instance | BindingFlags.NonPublic);
                 if (zones.Length != 1 || origin == null || origin.FieldType != typeof(Transform)
                     || zones[0]._spline == null || zones[0]._splineEmitter == null)
