@@ -394,11 +394,11 @@ namespace ArenaMapPort.Client
             foreach (ArenaDoorPose r in rows)
             {
                 if (r == null || string.IsNullOrEmpty(r.Barrier)) continue;
-                bool seen;
+                bool allSwitchSoFar;
                 // The first sighting fixes the order, and that row's IsSwitch alone sets the flag.
                 // After that, any non-switch row clears it for good.
-                if (!allSwitch.TryGetValue(r.Barrier, out seen)) { result.Add(r.Barrier); seen = true; }
-                allSwitch[r.Barrier] = seen && r.IsSwitch;
+                if (!allSwitch.TryGetValue(r.Barrier, out allSwitchSoFar)) { result.Add(r.Barrier); allSwitchSoFar = true; }
+                allSwitch[r.Barrier] = allSwitchSoFar && r.IsSwitch;
             }
             // The filter runs after the loop, so a later non-switch row can still disqualify a
             // barrier listed early.
