@@ -295,7 +295,7 @@ namespace ArenaMapPort.Client
             if (rows.Length == 1) return rows;
             // The squared 0.05 m is compared with the squared distance, so no square root is
             // needed.
-            const float tolerance = 0.05f * 0.05f;
+            const float tolerance = ArenaDoorPose.ClosedPositionTolerance * ArenaDoorPose.ClosedPositionTolerance;
             var near = new List<ArenaDoorPose>();
             foreach (ArenaDoorPose r in rows)
             {
