@@ -40,18 +40,18 @@ internal static class CompactConfiguration
         // Autosave stays off so the Bind calls below don't write the file piecemeal. Complete
         // turns it back on.
         config.SaveOnConfigSet = false;
-        var expert = Orphans(config);
+        var mainOrphans = Orphans(config);
         var path = DeveloperPath(config);
         var developer = new ConfigFile(path, false) { SaveOnConfigSet = false };
         var stored = Orphans(developer);
         var needsPublicOnlyMigration = false;
         // The archive is rewritten only when the main file still holds a developer-only entry.
         // Otherwise it stays untouched.
-        foreach (var value in expert) if (!IsPublic(value.Key)) { needsPublicOnlyMigration = true; break; }
+        foreach (var value in mainOrphans) if (!IsPublic(value.Key)) { needsPublicOnlyMigration = true; break; }
         if (needsPublicOnlyMigration)
         {
             // For the same key, the main file's value overwrites the archived one.
-            foreach (var value in expert) if (!IsPublic(value.Key)) stored[value.Key] = value.Value;
+            foreach (var value in mainOrphans) if (!IsPublic(value.Key)) stored[value.Key] = value.Value;
             // Keys are copied first because removing while enumerating the dictionary would throw.
             foreach (var key in new List<ConfigDefinition>(stored.Keys)) if (IsPublic(key)) stored.Remove(key);
             SaveArchive(path, stored);
@@ -63,12 +63,12 @@ internal static class CompactConfiguration
         {
             // Archived values become orphans of the main config so later Bind calls pick them up.
             // A value already in the main file wins.
-            foreach (var value in stored) if (!IsPublic(value.Key) && !expert.ContainsKey(value.Key)) expert.Add(value.Key, value.Value);
+            foreach (var value in stored) if (!IsPublic(value.Key) && !mainOrphans.ContainsKey(value.Key)) mainOrphans.Add(value.Key, value.Value);
             return config;
         }
         // Non-public orphans are stripped so the main file keeps only public keys when saved.
         // Callers then bind developer keys to the returned archive.
-        foreach (var key in new List<ConfigDefinition>(expert.Keys)) if (!IsPublic(key)) expert.Remove(key);
+        foreach (var key in new List<ConfigDefinition>(mainOrphans.Keys)) if (!IsPublic(key)) mainOrphans.Remove(key);
         return developer;
     }
 
