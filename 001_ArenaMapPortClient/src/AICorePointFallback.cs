@@ -72,7 +72,7 @@ namespace ArenaMapPort.Client
         // `ArenaMapRaid.IsLoaded()` gates all three patches.
         private static readonly Type[] HolderTypes =
         {
-            typeof(AIManualPointsHolder), // touched by BotGame.Create's EST grid (tan1 probe)
+            typeof(AIManualPointsHolder), // touched by BotGame.Create's EST grid
             typeof(AICorePointHolder),
             typeof(AIMinesPositionsHolder),
             typeof(AIDangerPlacesHolder),

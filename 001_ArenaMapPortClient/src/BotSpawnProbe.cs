@@ -12,7 +12,7 @@ using UnityEngine;
 namespace ArenaMapPort.Client
 {
     /// <summary>
-    /// bots-stage1 spawn diagnostics: a handful of lines on ported maps saying
+    /// Spawn diagnostics: a handful of lines on ported maps saying
     /// what EFT's bot system decided — waves firing, zones prepared, points
     /// selected (and how many it returned versus how many sat on the NavMesh)
     /// and whether a bot was actually created. Vanilla maps are never logged.
