@@ -279,11 +279,11 @@ namespace ArenaMapPort.Client
         /// </summary>
         static Transform Find(Scene scene, string path)
         {
-            var parts = path.IndexOf('/');
+            var slash = path.IndexOf('/');
             foreach (var root in scene.GetRootGameObjects())
             {
-                if (root.name != path.Substring(0, parts)) continue;
-                return root.transform.Find(path.Substring(parts + 1));
+                if (root.name != path.Substring(0, slash)) continue;
+                return root.transform.Find(path.Substring(slash + 1));
             }
             return null;
         }
