@@ -208,7 +208,7 @@ namespace ArenaMapPort.Client
                 return new ConfigDescription(
                     "Equator " + profile + " profile. " + old.Description,
                     old.AcceptableValues, old.Tags == null ? Array.Empty<object>() :
-                        (object[])((object[])old.Tags).Clone());
+                        (object[])old.Tags.Clone());
             }
             // Drops the section's last character, which must be the closing parenthesis. "Lighting
             // (key)" becomes "Lighting (key Day)" and "Lighting (key Night)".
