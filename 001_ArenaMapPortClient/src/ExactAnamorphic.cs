@@ -91,13 +91,13 @@ namespace ArenaMapPort.Client
             }
             // Push the effect before the seed blit and redirect the call to FilterSeed;
             // the blit's labels and exception blocks move to the inserted load.
-            var call = new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0);
+            var loadEffect = new CodeInstruction(System.Reflection.Emit.OpCodes.Ldarg_0);
             // A branch that targeted the call would skip the inserted load and leave the stack one
             // argument short, so its labels move to the load.
-            call.labels.AddRange(code[seedBlit].labels); call.blocks.AddRange(code[seedBlit].blocks);
+            loadEffect.labels.AddRange(code[seedBlit].labels); loadEffect.blocks.AddRange(code[seedBlit].blocks);
             code[seedBlit].labels.Clear(); code[seedBlit].blocks.Clear();
             code[seedBlit].operand = AccessTools.Method(typeof(MuzzleFlareMask), nameof(FilterSeed));
-            code.Insert(seedBlit, call);
+            code.Insert(seedBlit, loadEffect);
             _installed = true;
             Plugin.Log.LogDebug("[Flare] muzzle mask bound to native flare seed before stretching");
             return code;
@@ -115,8 +115,8 @@ namespace ArenaMapPort.Client
         private static void AfterShot(MuzzleManager __instance)
         {
             if (!Active || __instance == null || __instance.JetMaterial == null) return;
-            var player = Jets(__instance);
-            if (player == null || player.Length == 0) return;
+            var jets = Jets(__instance);
+            if (jets == null || jets.Length == 0) return;
             float now = Time.time;
             // The shot lasts as long as the longer of the move and light curves.
             float duration = __instance.ShotLength * Mathf.Max(Duration(__instance.MoveCurve), Duration(__instance.JetLightCurve));
@@ -232,20 +232,20 @@ namespace ArenaMapPort.Client
                         if (jet == null || !jet.gameObject.activeInHierarchy || jet.Chance <= 0f || jet.Particles == null) continue;
                         foreach (var particle in jet.Particles)
                         {
-                            float native = Mathf.Abs(particle.AxisShift) + particle.RandomShift.magnitude;
+                            float shifts = Mathf.Abs(particle.AxisShift) + particle.RandomShift.magnitude;
                             // Elapsed time over ShotLength puts the curve on the same time base
                             // used to compute Until.
                             float drift = Mathf.Abs(shot.Manager.MoveCurve.Evaluate((now - shot.Started) / shot.Manager.ShotLength));
                             // Size times sqrt 2 covers a square of half-side Size. Shifts, and the
                             // jet span scaled by current drift, widen it further.
-                            float radius = Mathf.Abs(particle.Size) * 1.41421356f + native +
+                            float radius = Mathf.Abs(particle.Size) * 1.41421356f + shifts +
                                            Mathf.Abs(jet.JetBounds.z - jet.JetBounds.y) * drift;
                             // Particles sit along the jet's local down axis.
                             Vector3 center = jet.transform.TransformPoint(Vector3.down * particle.Position);
-                            var growth = jet.transform.lossyScale;
+                            var scale = jet.transform.lossyScale;
                             // The largest absolute scale axis is used, so non-uniform scaling
                             // never shrinks the region.
-                            radius *= Mathf.Max(Mathf.Abs(growth.x), Mathf.Max(Mathf.Abs(growth.y), Mathf.Abs(growth.z)));
+                            radius *= Mathf.Max(Mathf.Abs(scale.x), Mathf.Max(Mathf.Abs(scale.y), Mathf.Abs(scale.z)));
                             DrawRegion(camera, center, radius, pad);
                         }
                     }
@@ -259,9 +259,9 @@ namespace ArenaMapPort.Client
                     // when it plays again.
                     if (container == null || container.RootParticleSystem == null || !container.RootParticleSystem.IsAlive(true))
                     { Particles.RemoveAt(i); continue; }
-                    var player = container.MuzzleParticleData;
-                    if (player == null) continue;
-                    foreach (var item in player)
+                    var particleData = container.MuzzleParticleData;
+                    if (particleData == null) continue;
+                    foreach (var item in particleData)
                     {
                         // Only systems with live particles are masked.
                         if (item.System == null || item.Renderer == null || item.System.particleCount == 0) continue;
@@ -292,16 +292,16 @@ namespace ArenaMapPort.Client
             // Summing the absolute projections of each axis gives the camera-space box that
             // encloses the rotated one. Example: extent (1,0,0) under a 45° yaw becomes about
             // (0.71, 0, 0.71).
-            Matrix4x4 world = camera.transform.worldToLocalMatrix;
+            Matrix4x4 worldToCamera = camera.transform.worldToLocalMatrix;
             var extent = bounds.extents;
-            var cameraExtent = world.MultiplyVector(new Vector3(extent.x, 0f, 0f));
-            var cameraUp = world.MultiplyVector(new Vector3(0f, extent.y, 0f));
-            var cameraForward = world.MultiplyVector(new Vector3(0f, 0f, extent.z));
+            var cameraRight = worldToCamera.MultiplyVector(new Vector3(extent.x, 0f, 0f));
+            var cameraUp = worldToCamera.MultiplyVector(new Vector3(0f, extent.y, 0f));
+            var cameraForward = worldToCamera.MultiplyVector(new Vector3(0f, 0f, extent.z));
             var local = new Vector3(
-                Mathf.Abs(cameraExtent.x) + Mathf.Abs(cameraUp.x) + Mathf.Abs(cameraForward.x),
-                Mathf.Abs(cameraExtent.y) + Mathf.Abs(cameraUp.y) + Mathf.Abs(cameraForward.y),
-                Mathf.Abs(cameraExtent.z) + Mathf.Abs(cameraUp.z) + Mathf.Abs(cameraForward.z));
-            DrawCameraBounds(camera, world.MultiplyPoint3x4(bounds.center), local, padding);
+                Mathf.Abs(cameraRight.x) + Mathf.Abs(cameraUp.x) + Mathf.Abs(cameraForward.x),
+                Mathf.Abs(cameraRight.y) + Mathf.Abs(cameraUp.y) + Mathf.Abs(cameraForward.y),
+                Mathf.Abs(cameraRight.z) + Mathf.Abs(cameraUp.z) + Mathf.Abs(cameraForward.z));
+            DrawCameraBounds(camera, worldToCamera.MultiplyPoint3x4(bounds.center), local, padding);
         }
 
         private static void DrawCameraBounds(Camera camera, Vector3 local, Vector3 extent, Vector2 padding)
@@ -469,7 +469,7 @@ namespace ArenaMapPort.Client
                     UnityEngine.Object.FindObjectOfType<StaticDeferredDecalRenderer>() != null)
                     throw new InvalidOperationException("Another native decal renderer already exists; refusing a second manager");
                 int sourceTotal = 0, activeTotal = 0;
-                var materialNames = new HashSet<Material>();
+                var activeMaterials = new HashSet<Material>();
                 foreach (string sceneName in Map.AllSceneNames)
                 {
                     var scene = SceneManager.GetSceneByName(sceneName);
@@ -488,7 +488,7 @@ namespace ArenaMapPort.Client
                                 !(material.GetTexture("_MainTex") is Texture2D))
                                 throw new InvalidOperationException("Unresolved original material on " + sceneName + "/" + decal.name);
                             activeTotal++;
-                            materialNames.Add(material);
+                            activeMaterials.Add(material);
                         }
                 }
                 // No decals at all, even inactive ones, is reported without throwing. Nothing was
@@ -502,7 +502,7 @@ namespace ArenaMapPort.Client
                 // Release the CPU copy of each readable compressed normal map once,
                 // before the atlas is built.
                 var normals = new HashSet<Texture2D>();
-                foreach (var material in materialNames)
+                foreach (var material in activeMaterials)
                 {
                     if (!material.HasProperty("_BumpMap")) continue;
                     var normal = material.GetTexture("_BumpMap") as Texture2D;
@@ -538,7 +538,7 @@ namespace ArenaMapPort.Client
                         throw new InvalidOperationException($"Native decal census {registered} differs from owned active set {activeTotal}");
                     Plugin.Log.LogDebug(
                         $"[NativeDecals] map={Map.Key} enabled: source={sourceTotal} active={activeTotal} " +
-                        $"registered={registered} materials={materialNames.Count} groups={groups.Length} " +
+                        $"registered={registered} materials={activeMaterials.Count} groups={groups.Length} " +
                         $"nativeEnabled={EFTHardSettings.Instance.STATIC_DEFERRED_DECALS_ENABLED} " +
                         $"camera={Camera.main?.actualRenderingPath} renderer={_owned.GetInstanceID()}");
                 }
