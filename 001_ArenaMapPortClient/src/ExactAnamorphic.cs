@@ -265,8 +265,7 @@ namespace ArenaMapPort.Client
                     {
                         // Only systems with live particles are masked.
                         if (item.System == null || item.Renderer == null || item.System.particleCount == 0) continue;
-                        Bounds bounds = item.Renderer.bounds;
-                        DrawBounds(camera, bounds, pad);
+                        DrawBounds(camera, item.Renderer.bounds, pad);
                     }
                 }
                 // Frames whose regions were all off-screen or behind the camera are not counted.
