@@ -120,7 +120,7 @@ namespace ArenaMapPort.Client
                 // Authored position is the intent; the NavMesh supplies the box floor when in reach.
                 var floor = authored;
                 // The default note, used when sampling finds no NavMesh position.
-                var note = $"authored position kept — nothing on the NavMesh within {6f:0} m, the box may be unreachable";
+                var note = $"authored position kept — nothing on the NavMesh within {ExfilNavMeshSampling.FallbackRadius:0} m, the box may be unreachable";
                 if (ExfilNavMeshSampling.TrySample<NavMeshHit>(
                         (float radius, out NavMeshHit result) => NavMesh.SamplePosition(authored, out result, radius, NavMesh.AllAreas),
                         out var hit, out var sampledRadius))
