@@ -100,7 +100,7 @@ namespace ArenaMapPort.Client
 
         private static async Task Harvest()
         {
-            var factory = (Singleton<ObjectsFactory>.Instance as ObjectsFactory) ?? throw new InvalidOperationException("ObjectsFactory singleton is not up yet");
+            var factory = Singleton<ObjectsFactory>.Instance ?? throw new InvalidOperationException("ObjectsFactory singleton is not up yet");
             IEasyAssets assets = factory.EasyAssets;
 
             // The load is awaited before the prefab is read, so GetAsset doesn't run on a bundle
