@@ -83,7 +83,7 @@ internal static class FootstepSurfaceProbe
     private static string Describe(BaseBallistic value)
     {
         if(value==null)return "<none>";
-        var material=value is BallisticCollider material0 ? ",material="+material0.TypeOfMaterial+",preset="+material0._presetId : "";
+        var material=value is BallisticCollider ballisticCollider ? ",material="+ballisticCollider.TypeOfMaterial+",preset="+ballisticCollider._presetId : "";
         return value.GetType().Name+"(surface="+value.SurfaceSound+material+",path="+Path(value.transform)+")";
     }
     /// <summary>
