@@ -39,7 +39,7 @@ internal sealed class FloorDetailSupport
     /// Stores the face in each 4-unit XZ cell its padded bounds touch. Faces spanning over 4096
     /// cells go to a list scanned on every query.
     /// </summary>
-    internal void Add(Face face){Count++;var a=Cell(Math.Min(face.A.X,Math.Min(face.B.X,face.C.X))-1e-5);var b=Cell(Math.Max(face.A.X,Math.Max(face.B.X,face.C.X))+1e-5);var c=Cell(Math.Min(face.A.Z,Math.Min(face.B.Z,face.C.Z))-1e-5);var d=Cell(Math.Max(face.A.Z,Math.Max(face.B.Z,face.C.Z))+1e-5);if((long)(b-a+1)*(long)(d-c+1)>4096){_largeFaces.Add(face);return;}for(var x=a;x<=b;x++)for(var z=c;z<=d;z++){if(!_cells.TryGetValue((x,z),out var values))_cells.Add((x,z),values=new List<Face>());values.Add(face);}}
+    internal void Add(Face face){Count++;var minX=Cell(Math.Min(face.A.X,Math.Min(face.B.X,face.C.X))-1e-5);var maxX=Cell(Math.Max(face.A.X,Math.Max(face.B.X,face.C.X))+1e-5);var minZ=Cell(Math.Min(face.A.Z,Math.Min(face.B.Z,face.C.Z))-1e-5);var maxZ=Cell(Math.Max(face.A.Z,Math.Max(face.B.Z,face.C.Z))+1e-5);if((long)(maxX-minX+1)*(long)(maxZ-minZ+1)>4096){_largeFaces.Add(face);return;}for(var x=minX;x<=maxX;x++)for(var z=minZ;z<=maxZ;z++){if(!_cells.TryGetValue((x,z),out var values))_cells.Add((x,z),values=new List<Face>());values.Add(face);}}
     /// <summary>
     /// The clamp keeps the int cast in range for huge coordinates.
     /// </summary>
