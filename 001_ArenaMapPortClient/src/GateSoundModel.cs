@@ -408,8 +408,8 @@ namespace ArenaMapPort.Client
             // The output drops the c1-c0 removed frames. With 1000 frames, c0 400, c1 600 and n 50
             // it holds 800 frames: 0..349 copied, 350..399 blended, and source 600..999 landing at
             // 400..799.
-            var o = new float[(frames - (c1 - c0)) * channels];
-            Array.Copy(body, 0, o, 0, (c0 - n) * channels);
+            var output = new float[(frames - (c1 - c0)) * channels];
+            Array.Copy(body, 0, output, 0, (c0 - n) * channels);
             for (int i = 0; i < n; i++)
             {
                 // At i = 0 the gain pair is (1, 0), and theta never reaches pi/2 because i stops
@@ -418,12 +418,12 @@ namespace ArenaMapPort.Client
                 double theta = (Math.PI / 2.0) * i / n;
                 float a = (float)Math.Cos(theta), b = (float)Math.Sin(theta);
                 for (int c = 0; c < channels; c++)
-                    o[(c0 - n + i) * channels + c] = body[(c0 - n + i) * channels + c] * a + body[(c1 - n + i) * channels + c] * b;
+                    output[(c0 - n + i) * channels + c] = body[(c0 - n + i) * channels + c] * a + body[(c1 - n + i) * channels + c] * b;
             }
             // The tail from c1 on shifts back by c1-c0 frames, so it starts right after the blend
             // that ends at c0.
-            Array.Copy(body, c1 * channels, o, c0 * channels, (frames - c1) * channels);
-            return o;
+            Array.Copy(body, c1 * channels, output, c0 * channels, (frames - c1) * channels);
+            return output;
         }
     }
 }
