@@ -57,7 +57,7 @@ namespace ArenaMapPort.Client
             _volume = file.Bind(ScaleSection, "GateSoundVolume", 1f,
                 new ConfigDescription("Loudness of the gate sounds: 1 = Arena's own level through its ArenaGates mixer group (-15 dB; "
                 + "an estimate for the gates whose AudioSource names the Environment group instead). "
-                + "Live (the next sound).", new AcceptableValueRange<float>(0f, 8f)));
+                + "Live (the next sound).", new AcceptableValueRange<float>(0f, GateSoundModel.MaxUserVolume)));
             _fit = file.Bind(ScaleSection, "GateSoundFit", true,
                 "Cut one stationary stretch out of a gate clip so that its end event (the thunk or bang that "
                 + "closes the motion) lands near the end of the shortened door motion (Spawns/SpawnGateDriveScale below 0.95); "
