@@ -432,7 +432,7 @@ namespace ArenaMapPort.Client
         private static void InstallAIStationaryControllerEnsure(Harmony harmony)
         {
             // Harmony supports multiple prefixes on the same target, so this co-patches
-            // BotsController.Init alongside the NavMeshInstallerPrefix (§F.2).
+            // BotsController.Init alongside the NavMeshInstallerPrefix.
             var target = AccessTools.Method(
                 typeof(BotsController), nameof(BotsController.Init), null, null);
             if (!Verify(target, typeof(BotsController), "Init"))
@@ -446,7 +446,7 @@ namespace ArenaMapPort.Client
 
         private static void InstallEyeBurnGuard(Harmony harmony)
         {
-            // fix-combat: OnHealthBurnEyes / OnClientPlayerEffectsPauseEvent. Guard on entry.
+            // OnHealthBurnEyes / OnClientPlayerEffectsPauseEvent. Guard on entry.
             var burn = AccessTools.Method(typeof(EffectsController), nameof(EffectsController.OnHealthBurnEyes), null, null);
             // The burn and pause targets are checked separately, so losing one does not disable
             // the other.
@@ -465,7 +465,7 @@ namespace ArenaMapPort.Client
             }
         }
 
-        // Stage-1 death-effects guard: prefix on EffectsController.OnHealthDied.
+        // Death-effects guard: prefix on EffectsController.OnHealthDied.
         private static void InstallDeathEffectsGuard(Harmony harmony)
         {
             var died = AccessTools.Method(typeof(EffectsController), nameof(EffectsController.OnHealthDied), null, null);
@@ -477,7 +477,7 @@ namespace ArenaMapPort.Client
             }
         }
 
-        // fix-combat F2: prefix on EffectsController.FlashAccumulator.AddEffect.
+        // Prefix on EffectsController.FlashAccumulator.AddEffect.
         private static void InstallFlashAccumulatorGuard(Harmony harmony)
         {
             // FlashAccumulator is a nested type of EffectsController, so the log names it with the
@@ -491,7 +491,7 @@ namespace ArenaMapPort.Client
             }
         }
 
-        // fix-combat: prefix on OnHealthApplyDamage, finalizer on OnPlayerDamaged.
+        // Prefix on OnHealthApplyDamage, finalizer on OnPlayerDamaged.
         private static void InstallCombatScreenEffectsGuard(Harmony harmony)
         {
             // Apply and damaged install independently. The finalizer on OnPlayerDamaged runs even
