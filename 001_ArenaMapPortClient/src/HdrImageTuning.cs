@@ -279,7 +279,7 @@ namespace ArenaMapPort.Client
                     // Only the exact earlier defaults count as untouched: Original, custom off,
                     // the RomB preset vector and a zero secondary vector. Any user edit keeps
                     // every value as it is.
-                    bool untouched = (int)values.Tone.Value == (int)ToneProfile.Original &&
+                    bool untouched = values.Tone.Value == ToneProfile.Original &&
                                      !values.CustomCurve.Value &&
                                      values.Curve.Value.Equals(new Vector3(-1f, 2.72f, .15f)) &&
                                      values.SecondaryCurve.Value.Equals(Vector3.zero);
@@ -441,7 +441,7 @@ namespace ArenaMapPort.Client
                     {
                         // Middle grey scales by 2^EV and is capped at 64. For example, 0.18
                         // becomes 0.36 at +1 and 0.01125 at -4.
-                        value.Grey = (float)Math.Min(64.0, (double)value.Grey * Math.Pow(2.0, (double)ev));
+                        value.Grey = (float)Math.Min(64.0, (double)value.Grey * Math.Pow(2.0, ev));
                     }
                     else invalid = true;
                 }
