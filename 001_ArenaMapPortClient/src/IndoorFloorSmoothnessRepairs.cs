@@ -432,7 +432,7 @@ internal static class IndoorFloorSmoothnessRepairs
                         { Reject(large: indoorContext, rejects, renderer, bounds, HasDecalShader(originalMats) ? "decal" : "shader"); continue; }
                         bool nameIndoor = indoorContext;
 
-                        // b) cover check on the roof depth photo — grid over the footprint's XZ
+                        // Cover check on the roof depth photo — grid over the footprint's XZ
                         floorLikeCount++;
                         int covered = CountCoveredSamples(map, scratch, bounds, roofDepth);
                         // Integer form of covered/25 >= coverPercent/100, which avoids float
@@ -682,7 +682,7 @@ internal static class IndoorFloorSmoothnessRepairs
         float x0 = b.min.x + insetX, x1 = b.max.x - insetX;
         float z0 = b.min.z + insetZ, z1 = b.max.z - insetZ;
         float topBand = b.min.y + band;
-        float topLimit = b.min.y + 60f; // b) a "cover" hit must be within 60 m ABOVE the floor
+        float topLimit = b.min.y + 60f; // a "cover" hit must be within 60 m ABOVE the floor
 
         int covered = 0;
         for (int i = 0; i < CoverGrid; i++)
