@@ -174,7 +174,7 @@ namespace ArenaMapPort.Client
         private static Region Classify(Point sourceA,Point sourceB,Point sourceC,Weights a,Weights b,Weights c,int depth,Func<Point,bool> covered,Budget budget)
         {
             // Exceeding either the node count or the depth aborts the whole split.
-            Budget accounting = budget; if(++accounting.Nodes>MaximumNodes||depth>MaximumDepth){ budget.Exceeded=true; return null; }
+            if(++budget.Nodes>MaximumNodes||depth>MaximumDepth){ budget.Exceeded=true; return null; }
             Point pa=Blend(sourceA,sourceB,sourceC,a), pb=Blend(sourceA,sourceB,sourceC,b), pc=Blend(sourceA,sourceB,sourceC,c);
             double sa=DistanceSquared(pa,pb), sb=DistanceSquared(pb,pc), sc=DistanceSquared(pc,pa);
             double longest=Math.Max(sa,Math.Max(sb,sc));
@@ -223,7 +223,7 @@ namespace ArenaMapPort.Client
         {
             // The sample is counted before the call. Past the limit it returns false and sets
             // Exceeded.
-            Budget accounting = budget; if(++accounting.Samples>MaximumSamples){ budget.Exceeded=true; return false; }
+            if(++budget.Samples>MaximumSamples){ budget.Exceeded=true; return false; }
             return covered(p);
         }
 
@@ -231,7 +231,7 @@ namespace ArenaMapPort.Client
         {
             if(budget.Exceeded) return;
             if(!region.Leaf) { Emit(region.Left,a,b,c,originalCount,keep,indoors,added,vertexIndices,budget); Emit(region.Right,a,b,c,originalCount,keep,indoors,added,vertexIndices,budget); return; }
-            Budget accounting = budget; if(++accounting.Fragments>MaximumFragments){ budget.Exceeded=true; return; }
+            if(++budget.Fragments>MaximumFragments){ budget.Exceeded=true; return; }
             var output=region.Covered?indoors:keep;
             output.Add(Index(a,b,c,region.A,originalCount,added,vertexIndices)); output.Add(Index(a,b,c,region.B,originalCount,added,vertexIndices)); output.Add(Index(a,b,c,region.C,originalCount,added,vertexIndices));
         }
