@@ -37,7 +37,7 @@ namespace ArenaMapPort.Client
 
         internal static void Install()
         {
-            SceneManager.sceneLoaded += (UnityEngine.Events.UnityAction<Scene, LoadSceneMode>)OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
         }
 
         /// <summary>
