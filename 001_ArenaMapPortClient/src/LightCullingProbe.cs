@@ -9,7 +9,7 @@ using UnityEngine;
 namespace ArenaMapPort.Client
 {
     /// <summary>
-    /// PLAN-TWO-MAPS item 7: the light-culling probe. On the developer hotkey, in an Arena map raid, it logs the
+    /// The light-culling probe. On the developer hotkey, in an Arena map raid, it logs the
     /// culling-light and camera post-processing state. It only reads and logs; it changes nothing.
     /// </summary>
     internal static partial class LightCullingProbe
