@@ -367,13 +367,13 @@ namespace ArenaMapPort.Client
             }
             // LevelSettings is re-read here rather than taken from the rig presence section, so it
             // reflects the live singleton at this point.
-            LevelSettings ls2 = Singleton<LevelSettings>.Instantiated ? Singleton<LevelSettings>.Instance : null;
-            if (ls2 != null)
+            LevelSettings levelSettings = Singleton<LevelSettings>.Instantiated ? Singleton<LevelSettings>.Instance : null;
+            if (levelSettings != null)
             {
-                sb.AppendLine($"  LevelSettingsOverride (live): ZeroLevel={ls2.ZeroLevel:0.00} " +
-                              $"HeightFalloff={ls2.HeightFalloff:0.000} MaxMapTextureMemory={ls2.MaxMapTextureMemory} " +
-                              $"RainBounds=center({ls2.RainBounds.center}) size({ls2.RainBounds.size}) " +
-                              $"NorthDirection={ls2._northDirection:0.0}");
+                sb.AppendLine($"  LevelSettingsOverride (live): ZeroLevel={levelSettings.ZeroLevel:0.00} " +
+                              $"HeightFalloff={levelSettings.HeightFalloff:0.000} MaxMapTextureMemory={levelSettings.MaxMapTextureMemory} " +
+                              $"RainBounds=center({levelSettings.RainBounds.center}) size({levelSettings.RainBounds.size}) " +
+                              $"NorthDirection={levelSettings._northDirection:0.0}");
             }
 
             // Camera prefab takeover: whether it is enabled, whether the harvest found a donor
@@ -382,7 +382,7 @@ namespace ArenaMapPort.Client
             bool takeoverEnabled = WeatherRig.UseDonorCameraPrefabForCurrentMap();
             sb.AppendLine($"  CameraPrefabTakeover: enabled={takeoverEnabled} " +
                           $"harvestedDonorCamera={(rigForCamera != null && rigForCamera.CameraPrefab != null)} " +
-                          $"live LevelSettings.CameraPrefab-set={(ls2 != null && ls2.CameraPrefab != null)} " +
+                          $"live LevelSettings.CameraPrefab-set={(levelSettings != null && levelSettings.CameraPrefab != null)} " +
                           "(expect all three true together for the donor path to actually be live; if enabled=true " +
                           "but the other two are false, the harvest had no donor camera and this raid silently fell " +
                           "back to Cam2)");
