@@ -886,11 +886,11 @@ internal static class LightingLab
                 {
                     scanned++;
                     Renderer renderer = renderers[r];
-                    string hierarchyName = renderer.gameObject.name;
+                    string objectName = renderer.gameObject.name;
                     // Only the renderer's own GameObject name is tested, never its parents' names.
-                    if (hierarchyName.IndexOf("floor", StringComparison.OrdinalIgnoreCase) < 0
-                        && hierarchyName.IndexOf("ground", StringComparison.OrdinalIgnoreCase) < 0
-                        && hierarchyName.IndexOf("asphalt", StringComparison.OrdinalIgnoreCase) < 0)
+                    if (objectName.IndexOf("floor", StringComparison.OrdinalIgnoreCase) < 0
+                        && objectName.IndexOf("ground", StringComparison.OrdinalIgnoreCase) < 0
+                        && objectName.IndexOf("asphalt", StringComparison.OrdinalIgnoreCase) < 0)
                     {
                         continue;
                     }
