@@ -1397,8 +1397,7 @@ internal static class LightingLab
                         Graphics.CopyTexture(texture, face, mip, pixel, 0, 0);
                     }
 
-                    Color color = pixel.GetPixel(0, 0);
-                    faces.Append($" {(CubemapFace)face}={Fmt(color)}");
+                    faces.Append($" {(CubemapFace)face}={Fmt(pixel.GetPixel(0, 0))}");
                 }
                 catch (Exception ex)
                 {
