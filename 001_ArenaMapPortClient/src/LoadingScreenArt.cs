@@ -102,12 +102,12 @@ namespace ArenaMapPort.Client
             else
             {
                 // The explicit parameter list selects this three-argument Show overload only.
-                MethodInfo show2 = AccessTools.Method(matchmaker, "Show",
+                MethodInfo show = AccessTools.Method(matchmaker, "Show",
                     new[] { typeof(IEftSession), typeof(RaidSettings), typeof(MatchmakerPlayersController) });
-                if (HarmonyPatches.Verify(show2, matchmaker, "Show(IEftSession, RaidSettings, MatchmakerPlayersController)"))
+                if (HarmonyPatches.Verify(show, matchmaker, "Show(IEftSession, RaidSettings, MatchmakerPlayersController)"))
                 {
-                    MethodInfo show2Postfix = AccessTools.Method(typeof(LoadingScreenArt), nameof(ShowPostfix));
-                    harmony.Patch(show2, postfix: new HarmonyMethod(show2Postfix));
+                    MethodInfo showPostfix = AccessTools.Method(typeof(LoadingScreenArt), nameof(ShowPostfix));
+                    harmony.Patch(show, postfix: new HarmonyMethod(showPostfix));
                 }
             }
             if (battleScreenController == null)
