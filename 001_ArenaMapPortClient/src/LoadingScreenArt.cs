@@ -70,8 +70,7 @@ namespace ArenaMapPort.Client
             {
                 // Falls back to the working directory when no directory can be derived from the
                 // assembly location.
-                string location = typeof(LoadingScreenArt).Assembly.Location;
-                return System.IO.Path.GetDirectoryName(location) ?? ".";
+                return System.IO.Path.GetDirectoryName(typeof(LoadingScreenArt).Assembly.Location) ?? ".";
             }
         }
 
