@@ -114,8 +114,8 @@ namespace ArenaMapPort.Client
     private double _selectionSince;
     private ModalJob _open;
     private Attempt _attempt;
-    private string _n1Key;
-    private bool _n1SawRaid;
+    private string _raidToastKey;
+    private bool _raidToastSawRaid;
     private bool _integrityCheck;
     private bool _menuPostfixInstalled = true;
     private readonly int[] _stepFaults = new int[StepCount];
@@ -244,7 +244,7 @@ namespace ArenaMapPort.Client
       {
         Wake();
         // A new attempt drops any pending raid toast.
-        _n1Key = null;
+        _raidToastKey = null;
         // Snapshots the failure sequence, so only failures recorded after this start are read when
         // the player comes back.
         _attempt = new Attempt { Key = mapKey, StartSequence = _failures.CurrentSequence,
@@ -275,7 +275,7 @@ namespace ArenaMapPort.Client
       Guard("comeback", delegate
       {
         // Cleared even when no attempt is open, so no raid toast survives a return to the menu.
-        _n1Key = null;
+        _raidToastKey = null;
         Attempt a = _attempt;
         if (a == null || a.State != AttemptState.Open) return;
         a.State = AttemptState.Failed;
@@ -321,15 +321,15 @@ namespace ArenaMapPort.Client
       {
         if (string.IsNullOrEmpty(mapKey)) return;
         Wake();
-        _n1Key = mapKey;
-        _n1SawRaid = false;
+        _raidToastKey = mapKey;
+        _raidToastSawRaid = false;
       });
     }
 
     // The raid is over; no raid toast is pending any more.
     internal void NoteRaidEnded()
     {
-      Guard("raid end", delegate { _n1Key = null; });
+      Guard("raid end", delegate { _raidToastKey = null; });
     }
 
     // --- tick (guarded: a throw must not escape to the caller) ---
@@ -412,7 +412,7 @@ namespace ArenaMapPort.Client
       if ((_open != null || HasActiveJob()) && !Stopped(StepJobs)) return true;
       if (_attempt != null && !Stopped(StepAttempt)) return true;
       if (_selectionPending && !Stopped(StepSelection)) return true;
-      if (_n1Key != null && !Stopped(StepRaid)) return true;
+      if (_raidToastKey != null && !Stopped(StepRaid)) return true;
       // Integrity keeps the scheduler awake only while the menu is current or damage is recorded.
       // Otherwise the flag waits for the next wake.
       return _integrityCheck && !Stopped(StepIntegrity) && (_tickMenu || _failures.HasIntegrity);
@@ -509,13 +509,13 @@ namespace ArenaMapPort.Client
 
     private void TickRaidToast()
     {
-      string key = _n1Key;
+      string key = _raidToastKey;
       if (key == null) return;
       // Before the raid has started, the key is kept. After the raid seen for this key is over, it
       // is dropped.
       if (!Pred(_inStartedRaid))
       {
-        if (_n1SawRaid) _n1Key = null;
+        if (_raidToastSawRaid) _raidToastKey = null;
         return;
       }
       string raid = null;
@@ -524,8 +524,8 @@ namespace ArenaMapPort.Client
       // A raid that fails before its map is settled may not have a
       // readable key yet; only a different map is a proven reset.
       if (string.IsNullOrEmpty(raid)) return;
-      if (!string.Equals(raid, key, StringComparison.Ordinal)) { _n1Key = null; return; }
-      _n1SawRaid = true;
+      if (!string.Equals(raid, key, StringComparison.Ordinal)) { _raidToastKey = null; return; }
+      _raidToastSawRaid = true;
       // The key stays set, so the toast is retried on later ticks of the same raid.
       if (_disabled || !Pred(_toastPossible)) return;
       MapLoadFailure failure = _failures.LastNavMeshCause(key);
@@ -533,7 +533,7 @@ namespace ArenaMapPort.Client
         failure == null ? NavMeshCause.Damaged : failure.NavMeshCause, SafeVersion());
       plan.LogSummary = DefaultSummary();
       // Cleared before showing, so each note yields at most one attempt at the toast.
-      _n1Key = null;
+      _raidToastKey = null;
       ShowToast(plan);
     }
 
