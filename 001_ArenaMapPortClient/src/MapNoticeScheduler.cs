@@ -453,20 +453,20 @@ namespace ArenaMapPort.Client
     // ticks, and a single gap counts at most MaxClockStep.
     private void AdvanceClocks(double now, bool menu)
     {
-      double dl = 0.0;
+      double menuDelta = 0.0;
       // Example: menu ticks at 10.000 and 10.016 add 0.016; a 40 s gap adds only 5; a clock that
       // went backwards adds 0.
       if (!double.IsNaN(_lastTickAt) && _lastMenuCurrent && menu)
-        dl = Math.Min(Math.Max(now - _lastTickAt, 0.0), MaxClockStep);
+        menuDelta = Math.Min(Math.Max(now - _lastTickAt, 0.0), MaxClockStep);
       // Needs a previous tick reading, so the first tick after waking never reports a rise.
       _menuRose = menu && !_lastMenuCurrent && !double.IsNaN(_lastTickAt);
       _lastTickAt = now;
       _lastMenuCurrent = menu;
-      _dtMenu = dl;
+      _dtMenu = menuDelta;
       // Menu-seconds count from the first show with a profile and are never reset. LocationsWait
       // and PendingToastAfter are therefore measured over the whole session, while Settled is
       // measured per show.
-      if (_anchored) _menuSeconds += dl;
+      if (_anchored) _menuSeconds += menuDelta;
     }
 
     // The menu became current again without a show event: attempt jobs
