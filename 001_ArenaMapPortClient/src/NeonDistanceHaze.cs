@@ -37,8 +37,8 @@ internal sealed class NeonDistanceHaze : IDisposable {
 
         MethodInfo original = FogType == null ? null : AccessTools.Method(FogType, "OnRenderImage",
             new[] { typeof(RenderTexture), typeof(RenderTexture) });
-        MethodInfo material = FogType == null ? null : AccessTools.Method(FogType, "CheckResources");
-        if (original == null || material == null || MaterialField == null) {
+        MethodInfo checkResources = FogType == null ? null : AccessTools.Method(FogType, "CheckResources");
+        if (original == null || checkResources == null || MaterialField == null) {
             Plugin.Log.LogWarning(Tag + " native GlobalFog API missing; distance haze unavailable");
             return;
         }
@@ -48,7 +48,7 @@ internal sealed class NeonDistanceHaze : IDisposable {
             prefix: new HarmonyMethod(typeof(NeonDistanceHaze), nameof(BeforeRender)),
             postfix: new HarmonyMethod(typeof(NeonDistanceHaze), nameof(AfterRender)),
             finalizer: new HarmonyMethod(typeof(NeonDistanceHaze), nameof(FinalizeRender)));
-        harmony.Patch(material, postfix: new HarmonyMethod(typeof(NeonDistanceHaze), nameof(CaptureMaterial)));
+        harmony.Patch(checkResources, postfix: new HarmonyMethod(typeof(NeonDistanceHaze), nameof(CaptureMaterial)));
         _available = true;
     }
 
