@@ -171,7 +171,7 @@ internal sealed class NeonNightAtmosphere : IDisposable
         // A private copy, so tinting never touches the native material. ReleaseSmoke destroys it.
         _smokeMaterial = new Material(ExfilSignals.Material) { name = "ArenaMapPort_NeonSmoke" };
         _smokeMaterial.SetColor("_LocalMinimalAmbientLight", new Color(0.025f, 0.028f, 0.033f, 1f));
-        var adaptiveSheet = ExfilSignals.Template.textureSheetAnimation;
+        var templateSheet = ExfilSignals.Template.textureSheetAnimation;
         int seed = 0;
         foreach (var fixture in ArenaMapRegistry.Equator.NeonFixtures)
         {
@@ -219,10 +219,10 @@ internal sealed class NeonNightAtmosphere : IDisposable
             var sheet = particle.textureSheetAnimation;
             // The atlas layout is copied from the native template so frames match the material's
             // texture sheet.
-            sheet.enabled = adaptiveSheet.enabled; sheet.mode = adaptiveSheet.mode;
-            sheet.numTilesX = adaptiveSheet.numTilesX; sheet.numTilesY = adaptiveSheet.numTilesY;
-            sheet.animation = adaptiveSheet.animation; sheet.frameOverTime = adaptiveSheet.frameOverTime;
-            sheet.startFrame = adaptiveSheet.startFrame; sheet.cycleCount = adaptiveSheet.cycleCount;
+            sheet.enabled = templateSheet.enabled; sheet.mode = templateSheet.mode;
+            sheet.numTilesX = templateSheet.numTilesX; sheet.numTilesY = templateSheet.numTilesY;
+            sheet.animation = templateSheet.animation; sheet.frameOverTime = templateSheet.frameOverTime;
+            sheet.startFrame = templateSheet.startFrame; sheet.cycleCount = templateSheet.cycleCount;
             var renderer = bankObject.GetComponent<ParticleSystemRenderer>();
             renderer.sharedMaterial = _smokeMaterial; renderer.maxParticleSize = 1f;
             renderer.shadowCastingMode = ShadowCastingMode.Off; renderer.receiveShadows = true;
@@ -231,7 +231,7 @@ internal sealed class NeonNightAtmosphere : IDisposable
             renderer.reflectionProbeUsage = UnityEngine.Rendering.ReflectionProbeUsage.Off;
         }
         Plugin.Log.LogDebug($"{Tag} created {_particles.Count} shallow smoke banks; shader={_smokeMaterial.shader.name}, " +
-            $"atlas={adaptiveSheet.numTilesX}x{adaptiveSheet.numTilesY}, maxParticles={_particles.Count * 32}");
+            $"atlas={templateSheet.numTilesX}x{templateSheet.numTilesY}, maxParticles={_particles.Count * 32}");
     }
 
     internal void Probe() => Plugin.Log.LogDebug($"{Tag} volumes={_volumes.Count} " +
