@@ -149,55 +149,55 @@ namespace ArenaMapPort.Client {
         internal static string EventText(NoiseEvent e, NoiseLabels labels) {
             string who = labels.Get(e.L1);
             string clip = labels.Get(e.L2);
-            string dist = NoiseText.Token(e);
+            string token = NoiseText.Token(e);
             switch (e.Kind) {
                 case NoiseEv.SpecStart:
-                    return dist + " " + who + "#" + e.A.ToString(NoiseText.Inv) + " " + F(e.V1, "0.0") + "m occ" + F(e.V2, "0.00") + " voices=" + e.B.ToString(NoiseText.Inv);
+                    return token + " " + who + "#" + e.A.ToString(NoiseText.Inv) + " " + F(e.V1, "0.0") + "m occ" + F(e.V2, "0.00") + " voices=" + e.B.ToString(NoiseText.Inv);
                 case NoiseEv.SpecStop:
-                    return dist + " " + who + "#" + e.A.ToString(NoiseText.Inv) + " reason=" + NoiseText.ReasonText((NoiseStopReason)e.B) +
+                    return token + " " + who + "#" + e.A.ToString(NoiseText.Inv) + " reason=" + NoiseText.ReasonText((NoiseStopReason)e.B) +
                         " played=" + F(e.V1, "0") + "ms left=" + F(e.V2, "0.00") + "s";
                 case NoiseEv.SpecOnset:
-                    return dist + " " + who + "#" + e.A.ToString(NoiseText.Inv) + " f" + e.B.ToString(NoiseText.Inv) + " vol=" + F(e.V1, "0.000") + " occ=" + F(e.V2, "0.00");
+                    return token + " " + who + "#" + e.A.ToString(NoiseText.Inv) + " f" + e.B.ToString(NoiseText.Inv) + " vol=" + F(e.V1, "0.000") + " occ=" + F(e.V2, "0.00");
                 case NoiseEv.AmbStart:
                     // A carries pitch in thousandths, so 1000 prints as 1.00.
-                    return dist + " " + who + " clip=" + clip + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.00") + " pitch=" + F(e.A / 1000f, "0.00");
+                    return token + " " + who + " clip=" + clip + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.00") + " pitch=" + F(e.A / 1000f, "0.00");
                 case NoiseEv.AmbRestart:
-                    return dist + " " + who + " clip=" + clip + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.00");
+                    return token + " " + who + " clip=" + clip + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.00");
                 case NoiseEv.AmbStop:
-                    return dist + " " + who;
+                    return token + " " + who;
                 case NoiseEv.Prop:
-                    return dist + " " + who + " " + clip + " " + F(e.V1, "0.0") + "m " +
+                    return token + " " + who + " " + clip + " " + F(e.V1, "0.0") + "m " +
                         (e.A == 1 ? "played" : e.A == 2 ? "muted" : "skipped");
                 case NoiseEv.Room:
-                    return dist + " " + e.A.ToString(NoiseText.Inv) + "/" + who;
+                    return token + " " + e.A.ToString(NoiseText.Inv) + "/" + who;
                 case NoiseEv.RoomReverb:
-                    return dist + " cat=" + e.A.ToString(NoiseText.Inv) + " changed=" + e.B.ToString(NoiseText.Inv);
+                    return token + " cat=" + e.A.ToString(NoiseText.Inv) + " changed=" + e.B.ToString(NoiseText.Inv);
                 case NoiseEv.RoomShot:
-                    return dist + " room=" + e.A.ToString(NoiseText.Inv) + " class=" + who + " changed=" + e.B.ToString(NoiseText.Inv);
+                    return token + " room=" + e.A.ToString(NoiseText.Inv) + " class=" + who + " changed=" + e.B.ToString(NoiseText.Inv);
                 case NoiseEv.Gate:
-                    return dist + " " + who + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.00");
+                    return token + " " + who + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.00");
                 case NoiseEv.Puddle:
-                    return dist + " " + who + " " + F(e.V1, "0.0") + "m";
+                    return token + " " + who + " " + F(e.V1, "0.0") + "m";
                 case NoiseEv.Bed:
-                    return dist + " " + who + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.000");
+                    return token + " " + who + " " + F(e.V1, "0.0") + "m vol=" + F(e.V2, "0.000");
                 case NoiseEv.Rain:
                 case NoiseEv.RainPlay:
                 case NoiseEv.Reset:
                 case NoiseEv.Life:
                 case NoiseEv.SelfTest:
-                    return dist + " " + who;
+                    return token + " " + who;
                 case NoiseEv.Config:
-                    return dist + " deviceChanged=" + e.A.ToString(NoiseText.Inv);
+                    return token + " deviceChanged=" + e.A.ToString(NoiseText.Inv);
                 case NoiseEv.Hitch:
-                    return dist + " " + F(e.V1, "0") + "ms";
+                    return token + " " + F(e.V1, "0") + "ms";
                 case NoiseEv.Gc:
-                    return dist + " gen" + e.A.ToString(NoiseText.Inv) + " +" + e.B.ToString(NoiseText.Inv);
+                    return token + " gen" + e.A.ToString(NoiseText.Inv) + " +" + e.B.ToString(NoiseText.Inv);
                 case NoiseEv.Mark:
-                    return dist + " #" + e.A.ToString(NoiseText.Inv);
+                    return token + " #" + e.A.ToString(NoiseText.Inv);
                 case NoiseEv.Burst:
-                    return dist + " #" + e.A.ToString(NoiseText.Inv) + " " + who + " over=" + F(e.V1, "+0.0;-0.0;+0.0") + "dB";
+                    return token + " #" + e.A.ToString(NoiseText.Inv) + " " + who + " over=" + F(e.V1, "+0.0;-0.0;+0.0") + "dB";
                 default:
-                    return dist;
+                    return token;
             }
         }
 
