@@ -788,10 +788,10 @@ internal static class NoiseProbe
     {
         var number = ++_markNumber;
         var clock = NoiseText.Clock(DateTime.Now);
-        var names = SpectatorAudio.Current;
+        var spectators = SpectatorAudio.Current;
         var lines = new List<string>(64);
-        lines.Add(NoiseReport.MarkHeader(number, clock, Time.frameCount, Where(names)));
-        lines.AddRange(BuildDump(now, names));
+        lines.Add(NoiseReport.MarkHeader(number, clock, Time.frameCount, Where(spectators)));
+        lines.AddRange(BuildDump(now, spectators));
 
         Note(NoiseEv.Mark, null, number);
         string captureLine = null;
