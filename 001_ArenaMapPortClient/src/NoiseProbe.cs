@@ -654,8 +654,8 @@ internal static class NoiseProbe
         }
 
         var causeHard = _ring.HasCause(hit.Time, 0.4, 0.05);
-        var spectators0 = SpectatorAudio.Current;
-        var spectatorAudible = spectators0 != null && spectators0.AnyAudible();
+        var spectatorAudio = SpectatorAudio.Current;
+        var spectatorAudible = spectatorAudio != null && spectatorAudio.AnyAudible();
         // a hit while the mod is audibly playing a spectator call is not unexplained
         var unexplained = !causeHard && !spectatorAudible;
         if (unexplained) { _detector.Minute.Orphan++; }
@@ -667,12 +667,12 @@ internal static class NoiseProbe
         // 0.3 s before this frame prints 0.3 s before the current clock.
         var localTime = NoiseText.Clock(DateTime.Now.AddSeconds(hit.Time - now));
         var context = NoiseReport.Context(_ring, _labels, hit.Time);
-        var spectators = spectators0 == null ? "" : spectators0.ProbeVoices();
+        var spectators = spectatorAudio == null ? "" : spectatorAudio.ProbeVoices();
         var tags = "spec=[" + spectators + "] " + context + " census=[" + Census(now) + "]";
         var line = NoiseReport.BurstLine(
             hit,
             localTime,
-            Where(spectators0) + " orphan=" + (unexplained ? 1 : 0)
+            Where(spectatorAudio) + " orphan=" + (unexplained ? 1 : 0)
             + " evOrphan=" + (causeHard ? 0 : 1),
             tags);
         Plugin.Log.LogDebug($"{Tag} " + line);
@@ -681,7 +681,7 @@ internal static class NoiseProbe
         if (_active == NoiseProbeMode.Capture && _pcm != null && unexplained
             && (hit.Kind == NoiseKind.Click || (hit.Kind == NoiseKind.Peak && hit.Level == NoiseLevel.Loud)))
         {
-            RequestCapture(now, automatic: true, text: line + "\n" + string.Join("\n", BuildDump(now, spectators0)), suffix: null);
+            RequestCapture(now, automatic: true, text: line + "\n" + string.Join("\n", BuildDump(now, spectatorAudio)), suffix: null);
         }
     }
 
