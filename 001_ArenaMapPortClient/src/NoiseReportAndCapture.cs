@@ -204,10 +204,10 @@ namespace ArenaMapPort.Client {
         internal static string MinuteLine(NoiseMinute m, string map, double now) {
             // The 1 ms floor avoids dividing by zero right after Start. Coverage is capped at
             // 100%.
-            double mapSec = Math.Max(0.001, now - m.Start);
+            double elapsedSeconds = Math.Max(0.001, now - m.Start);
             double bgMedian = m.BgMedianDb();
             return "minute map=" + map + " blocks=" + m.Blocks.ToString(NoiseText.Inv) +
-                " cover=" + F(Math.Min(100.0, m.Covered / mapSec * 100.0), "0") + "%" +
+                " cover=" + F(Math.Min(100.0, m.Covered / elapsedSeconds * 100.0), "0") + "%" +
                 " bursts peak=" + m.Bursts[(int)NoiseKind.Peak].ToString(NoiseText.Inv) +
                 " click=" + m.Bursts[(int)NoiseKind.Click].ToString(NoiseText.Inv) +
                 " dropout=" + m.Bursts[(int)NoiseKind.Dropout].ToString(NoiseText.Inv) +
