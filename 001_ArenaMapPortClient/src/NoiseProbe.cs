@@ -154,7 +154,7 @@ internal static class NoiseProbe
         _mode.SettingChanged += (_, _) =>
         {
             // The handler only flags the change. ApplyPending does the work on the main thread.
-            _modeOn = (NoiseProbeMode)_mode.Value != NoiseProbeMode.Off;
+            _modeOn = _mode.Value != NoiseProbeMode.Off;
             _dirty = true;                       // applied on the main thread via the driver
         };
         _selfTestRequest.SettingChanged += (_, _) => _dirty = true;
@@ -179,7 +179,7 @@ internal static class NoiseProbe
             _audioReset = true;
             _deviceChanged = changed;
         };
-        _modeOn = (NoiseProbeMode)_mode.Value != NoiseProbeMode.Off;
+        _modeOn = _mode.Value != NoiseProbeMode.Off;
         _dirty = true;
         Plugin.Instance.gameObject.AddComponent<Driver>();
     }
@@ -203,7 +203,7 @@ internal static class NoiseProbe
 
     static void ApplyPending()
     {
-        var on = (NoiseProbeMode)_mode.Value != NoiseProbeMode.Off;
+        var on = _mode.Value != NoiseProbeMode.Off;
         _modeOn = on;
         if (!on && Armed) { Disarm("mode off"); }
         if (_selfTestRequest.Value)
