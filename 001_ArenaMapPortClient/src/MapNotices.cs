@@ -643,7 +643,7 @@ namespace ArenaMapPort.Client
                 TextAlignmentOptions? now = ReadAlignment(window);
                 // The earlier alignment comes back only if the window still carries ours. If
                 // something else changed the alignment in the meantime, that change is left alone.
-                if (now.HasValue && (int)now.Value == (int)OurAlignment)
+                if (now.HasValue && now.Value == OurAlignment)
                 {
                     SetAlignment(window, before.Value);
                 }
