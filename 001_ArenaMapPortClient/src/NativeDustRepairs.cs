@@ -183,11 +183,10 @@ namespace ArenaMapPort.Client
 
             Vector4 after = entry.Owned.GetVector(TimeId);
             bool meshPreserved = entry.Filter != null && entry.Filter.sharedMesh == entry.Mesh;
-            string message = "[Dust] map=" + entry.Map.Key + " animation frames=" + (Time.frameCount - frame) + " " +
+            Plugin.Log.LogDebug("[Dust] map=" + entry.Map.Key + " animation frames=" + (Time.frameCount - frame) + " " +
                 "before=" + before.ToString("F5") + " after=" + after.ToString("F5") + " advancing=" +
                 ((after - before).sqrMagnitude > 0f) + " " +
-                "meshPreserved=" + meshPreserved + " visible=" + (entry.Renderer != null && entry.Renderer.isVisible);
-            Plugin.Log.LogDebug(message);
+                "meshPreserved=" + meshPreserved + " visible=" + (entry.Renderer != null && entry.Renderer.isVisible));
         }
 
         private static void OnSceneUnloaded(Scene scene)
