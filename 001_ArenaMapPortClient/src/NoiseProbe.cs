@@ -257,8 +257,7 @@ internal static class NoiseProbe
         {
             var obj = prop as SmallPhysicsObject;
             if (obj == null) { return; }
-            var t = obj.transform;
-            NoteAt(NoiseEv.Prop, t.position, obj.name, outcome, 0, 0f, obj.SoundType.ToString());
+            NoteAt(NoiseEv.Prop, obj.transform.position, obj.name, outcome, 0, 0f, obj.SoundType.ToString());
         }
         catch (Exception) { }
     }
