@@ -565,8 +565,7 @@ namespace ArenaMapPort.Client
                     // AmbientAudioProfiles reports it already leases that bus for this map.
                     if (state.IndoorBus == null && !AmbientAudioProfiles.LeasesBus(state.MapKey, AmbientBus.In) && MonoBehaviourSingleton<BetterAudio>.Instantiated)
                     {
-                        var master = MonoBehaviourSingleton<BetterAudio>.Instance.Master;
-                        state.IndoorBus = AmbientBusLease.Acquire(master, "AmbientInVolume");
+                        state.IndoorBus = AmbientBusLease.Acquire(MonoBehaviourSingleton<BetterAudio>.Instance.Master, "AmbientInVolume");
                     }
                     state.RoomTones = new RoomToneController();
                     Plugin.Log.LogDebug($"[Acoustics] {state.MapKey}: room-tone controller started after audio reset");
