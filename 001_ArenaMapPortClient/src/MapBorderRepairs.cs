@@ -182,8 +182,7 @@ namespace ArenaMapPort.Client
             {
                 // Includes inactive objects, so boundary pieces under disabled parents are still
                 // collected.
-                var all = r.GetComponentsInChildren<Transform>(true);
-                foreach (var t in all)
+                foreach (var t in r.GetComponentsInChildren<Transform>(true))
                 {
                     var go = t.gameObject;
                     var name = go.name;
