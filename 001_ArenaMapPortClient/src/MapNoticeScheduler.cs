@@ -353,7 +353,7 @@ namespace ArenaMapPort.Client
     {
       double now = _env.Now;
       if (now < _nextMenuPoll) return;
-      _nextMenuPoll = now + 1.0;
+      _nextMenuPoll = now + MenuPollInterval;
       bool current = Pred(_menuIsCurrent);
       if (current && !_pollMenuLast) MenuShown();
       _pollMenuLast = current;
