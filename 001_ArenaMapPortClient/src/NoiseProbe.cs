@@ -1142,7 +1142,7 @@ internal static class NoiseProbe
         }
         // Each entry counts the .wav and its .txt together, so the planned deletions are weighed
         // against the 64 MB limit as pairs.
-        var deleted = NoiseCapturePolicy.PlanDeletions(sizes, incoming, 64L * 1024 * 1024);
+        var deleted = NoiseCapturePolicy.PlanDeletions(sizes, incoming, NoiseCapturePolicy.TotalCapBytes);
         for (var i = 0; i < deleted; i++)
         {
             try
