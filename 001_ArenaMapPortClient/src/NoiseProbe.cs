@@ -1089,7 +1089,7 @@ internal static class NoiseProbe
             var rate = job.Ring.SampleRate;
             // The incoming size is 16-bit PCM plus a 44-byte header. At 48000 Hz stereo that is
             // 576000 × 2 × 2 + 44 = 2304044 bytes, about 2.2 MB.
-            TrimOld(dir, incoming: (long)job.Frames * channels * 2L + 44L);
+            TrimOld(dir, incoming: (long)job.Frames * channels * 2L + NoiseWav.HeaderBytes);
 
             // the audio thread is writing the same ring; a copy that was overwritten is refused
             var data = new short[job.Frames * channels];
@@ -1113,7 +1113,7 @@ internal static class NoiseProbe
             var txt = job.Text.Replace("\n", "\r\n");
             File.WriteAllText(Path.Combine(dir, job.Name + ".txt"), txt, new UTF8Encoding(false));
 
-            results.Enqueue("wav=" + wavPath + " " + ((double)frames / rate).ToString("0.0", NoiseText.Inv) + "s " + channels.ToString(NoiseText.Inv) + "ch " + (((long)frames * channels * 2L + 44L) / 1048576.0).ToString("0.0", NoiseText.Inv) + "MB");
+            results.Enqueue("wav=" + wavPath + " " + ((double)frames / rate).ToString("0.0", NoiseText.Inv) + "s " + channels.ToString(NoiseText.Inv) + "ch " + (((long)frames * channels * 2L + NoiseWav.HeaderBytes) / 1048576.0).ToString("0.0", NoiseText.Inv) + "MB");
         }
         catch (Exception e)
         {
