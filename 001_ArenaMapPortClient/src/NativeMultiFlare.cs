@@ -510,7 +510,7 @@ namespace ArenaMapPort.Client
                 // declared layout. Only one format code is accepted because the texture is always
                 // created as BC7.
                 Require(width > 0 && width <= 8192 && height > 0 && height <= 8192 && mipCount > 0 && mipCount <= 14 &&
-                        (int)t["format"] == 25 && (int)t["byte_count"] == bytes.Length, "unsupported texture layout");
+                        (int)t["format"] == (int)TextureFormat.BC7 && (int)t["byte_count"] == bytes.Length, "unsupported texture layout");
                 Texture2D texture = new Texture2D(width, height, TextureFormat.BC7, mipCount, (bool)t["linear"]);
                 _assets.Add(texture);
                 texture.name = "ArenaMapPort Flare " + (string)t["name"];
