@@ -57,7 +57,7 @@ namespace ArenaMapPort.Client
       internal string Key;
       internal long StartSequence;
       internal AttemptState State;
-      internal bool NativeErrorReported;             // EFT already says it ("T5")
+      internal bool NativeErrorReported;             // EFT already says it
     }
 
     private sealed class ModalJob
