@@ -154,7 +154,7 @@ internal static class NoiseProbe
         _mode.SettingChanged += (_, _) =>
         {
             // The handler only flags the change. ApplyPending does the work on the main thread.
-            _modeOn = (NoiseProbeMode)_mode.Value != NoiseProbeMode.Off;
+            _modeOn = _mode.Value != NoiseProbeMode.Off;
             _dirty = true;                       // applied on the main thread via the driver
         };
         _selfTestRequest.SettingChanged += (_, _) => _dirty = true;
@@ -179,7 +179,7 @@ internal static class NoiseProbe
             _audioReset = true;
             _deviceChanged = changed;
         };
-        _modeOn = (NoiseProbeMode)_mode.Value != NoiseProbeMode.Off;
+        _modeOn = _mode.Value != NoiseProbeMode.Off;
         _dirty = true;
         Plugin.Instance.gameObject.AddComponent<Driver>();
     }
@@ -203,7 +203,7 @@ internal static class NoiseProbe
 
     static void ApplyPending()
     {
-        var on = (NoiseProbeMode)_mode.Value != NoiseProbeMode.Off;
+        var on = _mode.Value != NoiseProbeMode.Off;
         _modeOn = on;
         if (!on && Armed) { Disarm("mode off"); }
         if (_selfTestRequest.Value)
@@ -257,8 +257,7 @@ internal static class NoiseProbe
         {
             var obj = prop as SmallPhysicsObject;
             if (obj == null) { return; }
-            var t = obj.transform;
-            NoteAt(NoiseEv.Prop, t.position, obj.name, outcome, 0, 0f, obj.SoundType.ToString());
+            NoteAt(NoiseEv.Prop, obj.transform.position, obj.name, outcome, 0, 0f, obj.SoundType.ToString());
         }
         catch (Exception) { }
     }
@@ -654,8 +653,8 @@ internal static class NoiseProbe
         }
 
         var causeHard = _ring.HasCause(hit.Time, 0.4, 0.05);
-        var spectators0 = SpectatorAudio.Current;
-        var spectatorAudible = spectators0 != null && spectators0.AnyAudible();
+        var spectatorAudio = SpectatorAudio.Current;
+        var spectatorAudible = spectatorAudio != null && spectatorAudio.AnyAudible();
         // a hit while the mod is audibly playing a spectator call is not unexplained
         var unexplained = !causeHard && !spectatorAudible;
         if (unexplained) { _detector.Minute.Orphan++; }
@@ -667,12 +666,12 @@ internal static class NoiseProbe
         // 0.3 s before this frame prints 0.3 s before the current clock.
         var localTime = NoiseText.Clock(DateTime.Now.AddSeconds(hit.Time - now));
         var context = NoiseReport.Context(_ring, _labels, hit.Time);
-        var spectators = spectators0 == null ? "" : spectators0.ProbeVoices();
+        var spectators = spectatorAudio == null ? "" : spectatorAudio.ProbeVoices();
         var tags = "spec=[" + spectators + "] " + context + " census=[" + Census(now) + "]";
         var line = NoiseReport.BurstLine(
             hit,
             localTime,
-            Where(spectators0) + " orphan=" + (unexplained ? 1 : 0)
+            Where(spectatorAudio) + " orphan=" + (unexplained ? 1 : 0)
             + " evOrphan=" + (causeHard ? 0 : 1),
             tags);
         Plugin.Log.LogDebug($"{Tag} " + line);
@@ -681,7 +680,7 @@ internal static class NoiseProbe
         if (_active == NoiseProbeMode.Capture && _pcm != null && unexplained
             && (hit.Kind == NoiseKind.Click || (hit.Kind == NoiseKind.Peak && hit.Level == NoiseLevel.Loud)))
         {
-            RequestCapture(now, automatic: true, text: line + "\n" + string.Join("\n", BuildDump(now, spectators0)), suffix: null);
+            RequestCapture(now, automatic: true, text: line + "\n" + string.Join("\n", BuildDump(now, spectatorAudio)), suffix: null);
         }
     }
 
@@ -788,10 +787,10 @@ internal static class NoiseProbe
     {
         var number = ++_markNumber;
         var clock = NoiseText.Clock(DateTime.Now);
-        var names = SpectatorAudio.Current;
+        var spectators = SpectatorAudio.Current;
         var lines = new List<string>(64);
-        lines.Add(NoiseReport.MarkHeader(number, clock, Time.frameCount, Where(names)));
-        lines.AddRange(BuildDump(now, names));
+        lines.Add(NoiseReport.MarkHeader(number, clock, Time.frameCount, Where(spectators)));
+        lines.AddRange(BuildDump(now, spectators));
 
         Note(NoiseEv.Mark, null, number);
         string captureLine = null;
@@ -1090,7 +1089,7 @@ internal static class NoiseProbe
             var rate = job.Ring.SampleRate;
             // The incoming size is 16-bit PCM plus a 44-byte header. At 48000 Hz stereo that is
             // 576000 × 2 × 2 + 44 = 2304044 bytes, about 2.2 MB.
-            TrimOld(dir, incoming: (long)job.Frames * channels * 2L + 44L);
+            TrimOld(dir, incoming: (long)job.Frames * channels * 2L + NoiseWav.HeaderBytes);
 
             // the audio thread is writing the same ring; a copy that was overwritten is refused
             var data = new short[job.Frames * channels];
@@ -1114,7 +1113,7 @@ internal static class NoiseProbe
             var txt = job.Text.Replace("\n", "\r\n");
             File.WriteAllText(Path.Combine(dir, job.Name + ".txt"), txt, new UTF8Encoding(false));
 
-            results.Enqueue("wav=" + wavPath + " " + ((double)frames / rate).ToString("0.0", NoiseText.Inv) + "s " + channels.ToString(NoiseText.Inv) + "ch " + (((long)frames * channels * 2L + 44L) / 1048576.0).ToString("0.0", NoiseText.Inv) + "MB");
+            results.Enqueue("wav=" + wavPath + " " + ((double)frames / rate).ToString("0.0", NoiseText.Inv) + "s " + channels.ToString(NoiseText.Inv) + "ch " + (((long)frames * channels * 2L + NoiseWav.HeaderBytes) / 1048576.0).ToString("0.0", NoiseText.Inv) + "MB");
         }
         catch (Exception e)
         {
@@ -1143,7 +1142,7 @@ internal static class NoiseProbe
         }
         // Each entry counts the .wav and its .txt together, so the planned deletions are weighed
         // against the 64 MB limit as pairs.
-        var deleted = NoiseCapturePolicy.PlanDeletions(sizes, incoming, 64L * 1024 * 1024);
+        var deleted = NoiseCapturePolicy.PlanDeletions(sizes, incoming, NoiseCapturePolicy.TotalCapBytes);
         for (var i = 0; i < deleted; i++)
         {
             try
