@@ -53,10 +53,10 @@ namespace ArenaMapPort.Client
             // A 3x3 grid at 0.6 spacing gives offsets -0.6, 0 and 0.6 on each axis, nine points.
             // Points outside the snapshot are not counted.
             for (int x = -1; x <= 1; x++) for (int z = -1; z <= 1; z++)
-                if (_depth.TrySampleInside(listener.x + x * 0.6f, listener.z + z * 0.6f, out var inside, out var d))
+                if (_depth.TrySampleInside(listener.x + x * 0.6f, listener.z + z * 0.6f, out var nothing, out var height))
                 {
                     total++;
-                    if (RainExposurePolicy.IsOverhead(inside, d, listener.y)) covered++;
+                    if (RainExposurePolicy.IsOverhead(nothing, height, listener.y)) covered++;
                 }
             CoveredSamples = covered;
             // The previous decision is passed to the policy along with the counts.
