@@ -326,7 +326,7 @@ namespace ArenaMapPort.Client
                     _cover.Dispose();
                 // Cover true selects the indoor layer, false the outdoor one, and null falls back
                 // to the room environment.
-                _environment = covered is { } exposed ? (exposed ? EnvironmentType.Indoor : EnvironmentType.Outdoor) : _roomEnvironment;
+                _environment = covered is { } isCovered ? (isCovered ? EnvironmentType.Indoor : EnvironmentType.Outdoor) : _roomEnvironment;
                 var season = Seasons.Controller.Status;
                 // Season settings are reloaded only when the season changes or after ClearPlayback
                 // resets _hasSeason.
@@ -385,7 +385,7 @@ namespace ArenaMapPort.Client
                 Plugin.Log.LogDebug(Tag + $" map={_mapKey} ready={_root != null} foreign={_foreign} failed={_failed} "
                     + $"rain={RainController.Intensity:F3}/{RainController.IntensityType} season={_season} "
                     + $"room={_room?.ID}/{_room?.Type} environment={_environment} playerEnvironment={GamePlayerOwner.MyPlayer?.Environment} "
-                    + $"rainCover={(_cover.Covered is { } exposed ? (exposed ? "covered" : "open") : "room-fallback")} coveredSamples={_cover.CoveredSamples}/9 depthCaptures={_cover.Captures} "
+                    + $"rainCover={(_cover.Covered is { } isCovered ? (isCovered ? "covered" : "open") : "room-fallback")} coveredSamples={_cover.CoveredSamples}/9 depthCaptures={_cover.Captures} "
                     + $"roomLevel={_roomLevel:F3} ranged={_room?.RoomAmbientData?.UseVolumeRange} "
                     + $"setting={Volumes[_mapKey].Value:F3} ambientInDb={Bus("AmbientInVolume")} ambientOutDb={Bus("AmbientOutVolume")} "
                     + $"ambientDb={Bus("AmbientVolume")} headphonesDb={Bus("HeadphonesMixerVolume")} "
