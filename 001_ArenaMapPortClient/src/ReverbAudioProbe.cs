@@ -183,7 +183,7 @@ namespace ArenaMapPort.Client
                         _route = _busUsed == ProbeBus.Gunshots ? Route.PlayAtPoint
                             : _busUsed == ProbeBus.GunshotsFirstPerson
                                 || _busUsed == ProbeBus.GunshotsThirdPerson ? Route.WeaponQueue : Route.Mixer;
-                        BetterAudio auto = MonoBehaviourSingleton<BetterAudio>.Instance;
+                        BetterAudio betterAudio = MonoBehaviourSingleton<BetterAudio>.Instance;
                         if (_route == Route.Mixer)
                         {
                             _object = new GameObject("ArenaMapPort Reverb Pulse");
@@ -193,11 +193,11 @@ namespace ArenaMapPort.Client
                             _source.spatialize = false; _source.volume = _volume.Value;
                             // Any bus not matched earlier in this chain, including MapAmbience and
                             // the gunshot values, falls to the map's imported effects group.
-                            _source.outputAudioMixerGroup = _bus.Value == ProbeBus.Ambient ? auto.CommonAmbientEffectsMixer
-                                : _bus.Value == ProbeBus.Gameplay ? auto.VeryStandartMixerGroup
-                                : _bus.Value == ProbeBus.IndoorRain ? auto.AmbientInMixer
+                            _source.outputAudioMixerGroup = _bus.Value == ProbeBus.Ambient ? betterAudio.CommonAmbientEffectsMixer
+                                : _bus.Value == ProbeBus.Gameplay ? betterAudio.VeryStandartMixerGroup
+                                : _bus.Value == ProbeBus.IndoorRain ? betterAudio.AmbientInMixer
                                 : _bus.Value == ProbeBus.LegacyIndoorRain
-                                    ? auto.FindMixerGroup("AmbientIn/PrecipitationAmbientIn")
+                                    ? betterAudio.FindMixerGroup("AmbientIn/PrecipitationAmbientIn")
                                     : Bay5AmbientAudio.CurrentEffectsMixer(owner.MapKey);
                             // Thrown here, this is caught below, which stops the run and logs the
                             // reason.
@@ -226,7 +226,7 @@ namespace ArenaMapPort.Client
                         AudioListener.GetOutputData(Samples, 0);
                         RoomReverb.Log();
                         Plugin.Log.LogDebug("[RoomReverb] pulse begin bus=" + _bus.Value
-                            + " group=" + (_route != Route.Mixer ? auto.GunshotMixerGroup?.name : _source.outputAudioMixerGroup?.name)
+                            + " group=" + (_route != Route.Mixer ? betterAudio.GunshotMixerGroup?.name : _source.outputAudioMixerGroup?.name)
                             + $" room={((ISpatialRoom)owner.System.ListenerCurrentRoom)?.ID} " + MetaState());
                     }
 
@@ -286,7 +286,7 @@ namespace ArenaMapPort.Client
             private void Play()
             {
                 if (_route == Route.Mixer) { _source.Play(); return; }
-                BetterAudio auto = MonoBehaviourSingleton<BetterAudio>.Instance;
+                BetterAudio betterAudio = MonoBehaviourSingleton<BetterAudio>.Instance;
                 Transform ear = Singleton<AudioListenerConsistencyManager>.Instance.transform;
                 bool first = _busUsed == ProbeBus.GunshotsFirstPerson;  // facing the source
                 // PlayAtPoint and third person sit GunshotDistance behind the listener; first
@@ -294,7 +294,7 @@ namespace ArenaMapPort.Client
                 Vector3 point = ear.position + (first ? ear.forward : -ear.forward) * GunshotDistance;
                 if (_route == Route.PlayAtPoint)
                 {
-                    _pulse = auto.PlayAtPoint(point, _clip, BetterAudio.AudioSourceGroupType.Gunshots,
+                    _pulse = betterAudio.PlayAtPoint(point, _clip, BetterAudio.AudioSourceGroupType.Gunshots,
                         200, _volume.Value, EOcclusionTest.None, null,
                         true, true, false, true);
                     // Out of range or no free Gunshots source shows up as null, and the run fails
@@ -303,12 +303,12 @@ namespace ArenaMapPort.Client
                         throw new InvalidOperationException("BetterAudio.PlayAtPoint returned no Gunshots source (none free, or out of range)");
                     return;
                 }
-                _queue = auto.BorrowWeaponAudioQueue(BetterAudio.AudioSourceGroupType.Gunshots);
+                _queue = betterAudio.BorrowWeaponAudioQueue(BetterAudio.AudioSourceGroupType.Gunshots);
                 if (_queue == null)
                     throw new InvalidOperationException("No free gunshot audio queue");
                 _queue.Pose(point);
                 _queue.SetRolloff(GunshotRolloff);
-                _queue.SetMixerGroup(auto.GunshotMixerGroup);
+                _queue.SetMixerGroup(betterAudio.GunshotMixerGroup);
                 _queue.EnableStereo(first);
                 // Queued at the current DSP time for the whole clip length, at the configured
                 // probe volume.
