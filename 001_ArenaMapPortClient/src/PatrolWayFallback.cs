@@ -100,17 +100,17 @@ namespace ArenaMapPort.Client
             Vector3 origin = zone.transform.position;
             if (anchors != null && anchors.CorePoints.Count > 0)
             {
-                var sorted = new List<AiAnchors.CorePoint>(anchors.CorePoints);
+                var corePoints = new List<AiAnchors.CorePoint>(anchors.CorePoints);
                 // Stable on ties, so equal distances keep the file's order.
                 var order = new List<int>();
-                for (int i = 0; i < sorted.Count; i++) order.Add(i);
+                for (int i = 0; i < corePoints.Count; i++) order.Add(i);
                 order.Sort((a, b) =>
                 {
-                    int c = (sorted[a].Position - origin).sqrMagnitude.CompareTo((sorted[b].Position - origin).sqrMagnitude);
+                    int c = (corePoints[a].Position - origin).sqrMagnitude.CompareTo((corePoints[b].Position - origin).sqrMagnitude);
                     return c != 0 ? c : a.CompareTo(b);
                 });
                 for (int i = 0; i < order.Count && hubs.Count < MaxHubs; i++)
-                    hubs.Add(new Hub { Position = sorted[order[i]].Position, CorePointId = sorted[order[i]].Id });
+                    hubs.Add(new Hub { Position = corePoints[order[i]].Position, CorePointId = corePoints[order[i]].Id });
                 return hubs;
             }
             if (zone.SpawnPointMarkers != null)
