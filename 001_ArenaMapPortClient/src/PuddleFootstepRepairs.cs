@@ -375,7 +375,7 @@ namespace ArenaMapPort.Client
                     if (!TryFootTriangle(feet, v0, v1, v2, out weights, out height))
                         continue;
                     Vector2 uv = entry.UV[a] * weights.x + entry.UV[b] * weights.y + entry.UV[c] * weights.z;
-                    float vertex = entry.Colors.Length == entry.Vertices.Length
+                    float vertexAlpha = entry.Colors.Length == entry.Vertices.Length
                         ? entry.Colors[a].a * weights.x + entry.Colors[b].a * weights.y + entry.Colors[c].a * weights.z
                         : 1f; // meshes without vertex colours count as full alpha
                     // Applies _MainTex tiling and offset as the shader does; Sample then wraps the
@@ -386,7 +386,7 @@ namespace ArenaMapPort.Client
                     // With USERAIN the global rain level applies; otherwise the material's own
                     // editor level is used.
                     float level = entry.Material.IsKeywordEnabled("USERAIN") ? Shader.GetGlobalFloat("_WaterLevel") : entry.Material.GetFloat("_EditorWaterLevel");
-                    float coverage = Coverage(red, vertex, level, entry.Material.GetFloat("_FadeStrength"));
+                    float coverage = Coverage(red, vertexAlpha, level, entry.Material.GetFloat("_FadeStrength"));
                     // The highest coverage over all triangles wins. The first hit is kept even at
                     // zero coverage, so Probe can report it.
                     if (best.Entry == null || coverage > best.Coverage)
