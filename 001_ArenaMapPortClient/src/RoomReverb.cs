@@ -102,12 +102,12 @@ internal static class RoomReverb
             var active = new HashSet<long>(state.Data["groups"][0]["room_ids"].Select(x => (long)x));
             foreach (var room in state.Data["rooms"].Where(r => active.Contains((long)r["id"])))
             {
-                var id = (int)room["type"];
+                var roomType = (int)room["type"];
                 var category = (bool)room["isolated"] ? (int)EAudioRoomTypeMask.SurroundClosedRoom : (bool)room["outdoor"] ? (int)EAudioRoomTypeMask.OpenOutsideRoom : (int)EAudioRoomTypeMask.SurroundOpenRoom;
                 // One room type may map to only one category. Rooms that share a type must agree
                 // on isolated/outdoor, and type None is never accepted.
-                NativeSpatialAudio.Require(id != (int)EAudioRoomTypeMask.None && (!_categories.TryGetValue(id, out var existing) || existing == category), "conflicting mixer room category");
-                _categories[id] = category;
+                NativeSpatialAudio.Require(roomType != (int)EAudioRoomTypeMask.None && (!_categories.TryGetValue(roomType, out var existing) || existing == category), "conflicting mixer room category");
+                _categories[roomType] = category;
             }
             foreach (var handlerName in new[] { "effects_sends", "delay", "reverb", "effects_volumes" })
                 foreach (var item in data["handlers"][handlerName]["parameters"])
@@ -117,9 +117,9 @@ internal static class RoomReverb
                 var table = new Dictionary<int, float>();
                 foreach (var value in item["values"])
                 {
-                    var id = (int)value["room_type"]; var linear = (float)value["value"];
-                    NativeSpatialAudio.Require(id is (int)EAudioRoomTypeMask.SurroundOpenRoom or (int)EAudioRoomTypeMask.SurroundClosedRoom or (int)EAudioRoomTypeMask.OpenOutsideRoom && !float.IsNaN(linear) && !float.IsInfinity(linear), "invalid mixer category/value");
-                    table.Add(id, linear);
+                    var roomType = (int)value["room_type"]; var linear = (float)value["value"];
+                    NativeSpatialAudio.Require(roomType is (int)EAudioRoomTypeMask.SurroundOpenRoom or (int)EAudioRoomTypeMask.SurroundClosedRoom or (int)EAudioRoomTypeMask.OpenOutsideRoom && !float.IsNaN(linear) && !float.IsInfinity(linear), "invalid mixer category/value");
+                    table.Add(roomType, linear);
                 }
                 // table.Add throws on a repeated room_type, so a count of three means each of the
                 // three categories appears exactly once.
