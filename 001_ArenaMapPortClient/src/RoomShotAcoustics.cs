@@ -242,12 +242,12 @@ namespace ArenaMapPort.Client
         static void Apply(NativeSpatialAudio.State state,
             ISpatialAudioRoom room, int tuningVersion, bool reassert)
         {
-            var bounds = room.Bounds.size;
+            var size = room.Bounds.size;
             RoomShotPreset preset;
             // Bounds map x to width, y to height and z to depth.
             var roomClass = RoomShotAcousticsModel.Resolve((int)room.Type,
                 room.IsOutdoor, room.IsIsolated,
-                bounds.x, bounds.y, bounds.z, ReadTuning(), out preset);
+                size.x, size.y, size.z, ReadTuning(), out preset);
             if (preset == null)
             {
                 // Outdoors: the saved model comes back and the room is disabled but kept.
