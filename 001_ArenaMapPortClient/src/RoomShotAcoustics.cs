@@ -633,10 +633,10 @@ namespace ArenaMapPort.Client
         }
         // The invented defaults, in one place: the settings bind them.
         internal static readonly RoomShotTuning Default = new RoomShotTuning(
-            new RoomShotClassTuning("Concrete", "Concrete", "CeramicTile", 0.4f),
-            new RoomShotClassTuning("GypsumBoard", "AcousticTile", "CeramicTile", 0.7f),
-            new RoomShotClassTuning("Steel", "Steel", "Carpet", 0.7f),
-            50f);
+            new RoomShotClassTuning("Concrete", "Concrete", "CeramicTile", RoomShotAcousticsModel.HallClutter),
+            new RoomShotClassTuning("GypsumBoard", "AcousticTile", "CeramicTile", RoomShotAcousticsModel.ShopClutter),
+            new RoomShotClassTuning("Steel", "Steel", "Carpet", RoomShotAcousticsModel.MetalClutter),
+            RoomShotAcousticsModel.DefaultMaxDimension);
     }
 
     internal static class RoomShotAcousticsModel
