@@ -111,16 +111,16 @@ namespace ArenaMapPort.Client
                 CultureInfo inv = CultureInfo.InvariantCulture;
                 // For the weapon queue, the first source still playing is reported; PlayAtPoint
                 // reports its own pulse.
-                BetterSource queueSource = _route != Route.PlayAtPoint ? _queue == null ? null :
+                BetterSource gunshotSource = _route != Route.PlayAtPoint ? _queue == null ? null :
                     Array.Find(_queue.AudioSources, s => s != null && s.source1 != null
                         && s.source1.isPlaying) : _pulse;
-                if (queueSource == null)
+                if (gunshotSource == null)
                     return $"bus={_busUsed} no playing gunshot source yet";
-                ReverbSuperSource reverb = queueSource as ReverbSuperSource;
-                return $"bus={_busUsed} source={queueSource.GetType().Name} spatialized={queueSource.EnableSpatialization} "
-                    + $"acoustics={queueSource.EnableReverb} reverbSendDb={queueSource.ReverbSendDB.ToString("0.0", inv)} "
+                ReverbSuperSource reverb = gunshotSource as ReverbSuperSource;
+                return $"bus={_busUsed} source={gunshotSource.GetType().Name} spatialized={gunshotSource.EnableSpatialization} "
+                    + $"acoustics={gunshotSource.EnableReverb} reverbSendDb={gunshotSource.ReverbSendDB.ToString("0.0", inv)} "
                     + "helperSources=" + (reverb == null ? "n/a" : (reverb._reverbSourceA.isPlaying || reverb._reverbSourceB.isPlaying).ToString())
-                    + " position=" + queueSource.Position.ToString("F2", inv);
+                    + " position=" + gunshotSource.Position.ToString("F2", inv);
             }
             catch (Exception e)
             {
