@@ -242,12 +242,12 @@ namespace ArenaMapPort.Client
         static void Apply(NativeSpatialAudio.State state,
             ISpatialAudioRoom room, int tuningVersion, bool reassert)
         {
-            var bounds = room.Bounds.size;
+            var size = room.Bounds.size;
             RoomShotPreset preset;
             // Bounds map x to width, y to height and z to depth.
             var roomClass = RoomShotAcousticsModel.Resolve((int)room.Type,
                 room.IsOutdoor, room.IsIsolated,
-                bounds.x, bounds.y, bounds.z, ReadTuning(), out preset);
+                size.x, size.y, size.z, ReadTuning(), out preset);
             if (preset == null)
             {
                 // Outdoors: the saved model comes back and the room is disabled but kept.
@@ -633,10 +633,10 @@ namespace ArenaMapPort.Client
         }
         // The invented defaults, in one place: the settings bind them.
         internal static readonly RoomShotTuning Default = new RoomShotTuning(
-            new RoomShotClassTuning("Concrete", "Concrete", "CeramicTile", 0.4f),
-            new RoomShotClassTuning("GypsumBoard", "AcousticTile", "CeramicTile", 0.7f),
-            new RoomShotClassTuning("Steel", "Steel", "Carpet", 0.7f),
-            50f);
+            new RoomShotClassTuning("Concrete", "Concrete", "CeramicTile", RoomShotAcousticsModel.HallClutter),
+            new RoomShotClassTuning("GypsumBoard", "AcousticTile", "CeramicTile", RoomShotAcousticsModel.ShopClutter),
+            new RoomShotClassTuning("Steel", "Steel", "Carpet", RoomShotAcousticsModel.MetalClutter),
+            RoomShotAcousticsModel.DefaultMaxDimension);
     }
 
     internal static class RoomShotAcousticsModel
