@@ -144,10 +144,8 @@ namespace ArenaMapPort.Client
                 ScoreMonitors.Hub = new ScoreMonitorHub(
                     () => _raidLoaded, () => _usable, () => _enabledFlag);
 
-                SceneManager.sceneLoaded +=
-                    (UnityEngine.Events.UnityAction<Scene, LoadSceneMode>)OnSceneLoaded;
-                SceneManager.sceneUnloaded +=
-                    (UnityEngine.Events.UnityAction<Scene>)OnSceneUnloaded;
+                SceneManager.sceneLoaded += OnSceneLoaded;
+                SceneManager.sceneUnloaded += OnSceneUnloaded;
             }
             catch (Exception e)
             {
