@@ -598,7 +598,7 @@ namespace ArenaMapPort.Client
             // on the prop.
             rt.localScale = new Vector3(0.00054f, 0.00054f, 0.00054f);
             rt.anchorMin = rt.anchorMax = rt.pivot = new Vector2(0.5f, 0.5f);
-            rt.sizeDelta = new Vector2(1930f, 1163f);
+            rt.sizeDelta = new Vector2(ScoreMonitorLayout.CanvasWidth, ScoreMonitorLayout.CanvasHeight);
 
             var canvas = visual.AddComponent<Canvas>();
             canvas.renderMode = RenderMode.WorldSpace;
@@ -673,9 +673,9 @@ namespace ArenaMapPort.Client
                     // Auto-sizing between 0.2 and 580 fits the text to its box; wrapping is off,
                     // so long text shrinks, then ellipsises or overflows.
                     text.enableAutoSizing = true;
-                    text.fontSizeMin = 0.2f;
-                    text.fontSizeMax = 580f;
-                    text.fontSize = 580f;
+                    text.fontSizeMin = ScoreMonitorLayout.TextMinSize;
+                    text.fontSizeMax = ScoreMonitorLayout.TextMaxSize;
+                    text.fontSize = ScoreMonitorLayout.TextMaxSize;
                     text.alignment = e.Align == ScoreMonitorAlign.Left
                         ? TextAlignmentOptions.Left
                         : e.Align == ScoreMonitorAlign.Right
