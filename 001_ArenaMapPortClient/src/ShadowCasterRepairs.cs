@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using ArenaMapPort.Shared;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.SceneManagement;
 
 namespace ArenaMapPort.Client
@@ -20,7 +19,7 @@ namespace ArenaMapPort.Client
         /// </summary>
         internal static void Install()
         {
-            SceneManager.sceneLoaded += (UnityAction<Scene, LoadSceneMode>)OnSceneLoaded;
+            SceneManager.sceneLoaded += OnSceneLoaded;
         }
 
         private static void OnSceneLoaded(Scene scene, LoadSceneMode mode)
