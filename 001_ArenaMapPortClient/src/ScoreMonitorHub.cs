@@ -219,9 +219,9 @@ internal sealed class ScoreMonitorHub
         {
             Claim = claim, Owner = owner, Demo = demo,
             ColorA = -1, ColorB = -1,
-            TeamSize = 5,
+            TeamSize = ScoreMonitorModel.DefaultTeamSize,
             AliveA = -1, AliveB = -1,                               // unknown: nothing shown
-            ClockMode = 0,                                          // off
+            ClockMode = MonitorClockMode.None,                      // off
         };
 
     // Shared tail of every value write: a write that changes nothing is a success, not a bump.
