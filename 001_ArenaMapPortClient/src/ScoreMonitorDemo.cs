@@ -83,14 +83,14 @@ internal static class ScoreMonitorDemo
         {
             // The clock value is on the same time base as demoStart. With demoStart 100 on the
             // second pass, origin is 170 and the value is 205.
-            case 1: return Match(t0, 5, -1, -1, 2, origin + DigitsSeconds + Match5Seconds);
-            case 2: return Match(t0, 16, HudCyan, HudRed, 3, origin + DigitsSeconds + Match5Seconds);
+            case 1: return Match(t0, 5, -1, -1, MonitorClockMode.CountDown, origin + DigitsSeconds + Match5Seconds);
+            case 2: return Match(t0, 16, HudCyan, HudRed, MonitorClockMode.CountUp, origin + DigitsSeconds + Match5Seconds);
             default: return new Step            // the result, timer at 0
             {
                 ColorA = HudCyan, ColorB = HudRed, TeamSize = 16,
                 ScoreA = FinalScore(Match16Seconds, kPerKillAlpha),
                 ScoreB = FinalScore(Match16Seconds, kPerKillBravo),
-                AliveA = 16, AliveB = 16, ClockMode = 1, ClockSeconds = 0f,
+                AliveA = 16, AliveB = 16, ClockMode = MonitorClockMode.Frozen, ClockSeconds = 0f,
             };
         }
     }
@@ -136,7 +136,7 @@ internal static class ScoreMonitorDemo
             ColorA = -1, ColorB = -1, TeamSize = 5,
             ScoreA = DigitScores[i], ScoreB = DigitScoresB[i],
             AliveA = DigitAliveA[i], AliveB = DigitAliveB[i],
-            ClockMode = 1, ClockSeconds = DigitClocks[i],
+            ClockMode = MonitorClockMode.Frozen, ClockSeconds = DigitClocks[i],
         };
     }
 }
