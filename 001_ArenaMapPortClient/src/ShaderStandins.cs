@@ -36,11 +36,11 @@ namespace ArenaMapPort.Client
             _fogSheetMode = cfgFile.Bind("MaterialFixes", "AirPitFogSheets", FogSheetMode.StandIn,
                 "AirPit only. StandIn = fog-sheet quads use the substitute shader (needs AirPitShaderStandins = true, otherwise they stay magenta). " +
                 "Hidden = their renderers are disabled at raid start, whatever AirPitShaderStandins says. Takes effect on the next raid, in both directions, without restarting EFT.");
-            _fogSheetOpacity = cfgFile.Bind("MaterialFixes", "AirPitFogSheetOpacity", 1f,
+            _fogSheetOpacity = cfgFile.Bind("MaterialFixes", "AirPitFogSheetOpacity", ShaderStandinPolicy.FogSheetOpacityDefault,
                 new ConfigDescription("AirPit only, AirPitFogSheets = StandIn. Multiplies the alpha of the generated fog-sheet texture " +
                     "(peak alpha = colour alpha x authored OpacityIntensity x 2 x this value). 0 = invisible, 4 = four times the default. Live. " +
                     "No effect when EFT's own copy of the fog-sheet shader is loaded (the usual case on 0.16.9.5: the log says 'resolved to EFT's own loaded shader' and the sheets render natively).",
-                    new AcceptableValueRange<float>(0f, 4f)));
+                    new AcceptableValueRange<float>(ShaderStandinPolicy.FogSheetOpacityMin, ShaderStandinPolicy.FogSheetOpacityMax)));
             // A change re-bakes the existing generated textures in place, so the slider works
             // mid-raid without another shader swap.
             _fogSheetOpacity.SettingChanged += (_, __) => RefreshFogTextures();
@@ -217,7 +217,7 @@ namespace ArenaMapPort.Client
             // BuildFogSheetPixels(64, ...) must return exactly that for LoadRawTextureData.
             // DontUnloadUnusedAsset keeps unused-asset unloading from freeing it, so it must be
             // destroyed explicitly.
-            var texture = new Texture2D(64, 64, TextureFormat.RGBA32, false, false)
+            var texture = new Texture2D(ShaderStandinPolicy.FogTextureSize, ShaderStandinPolicy.FogTextureSize, TextureFormat.RGBA32, false, false)
             {
                 name = "ArenaMapPort_FogSheet_" + material.name,
                 wrapMode = TextureWrapMode.Clamp,
@@ -232,7 +232,7 @@ namespace ArenaMapPort.Client
         private static void FillFogTexture(FogEntry entry, float userOpacity)
         {
             float peak = ShaderStandinPolicy.FogSheetPeakAlpha(entry.Color.a, entry.OpacityIntensity, userOpacity);
-            var pixels = ShaderStandinPolicy.BuildFogSheetPixels(64, entry.Color.r, entry.Color.g, entry.Color.b, peak);
+            var pixels = ShaderStandinPolicy.BuildFogSheetPixels(ShaderStandinPolicy.FogTextureSize, entry.Color.r, entry.Color.g, entry.Color.b, peak);
             entry.Texture.LoadRawTextureData(pixels);
             // makeNoLongerReadable is false so the CPU copy survives. Otherwise a later
             // LoadRawTextureData from RefreshFogTextures could not refill it.
