@@ -275,7 +275,7 @@ internal static class ShaderRebind
             Plugin.Log.LogDebug($"[RebindShaders] '{realName}' resolved to EFT's own loaded shader; the stand-in substitute is not used (map={map.Key})");
 
         // No shader of the exact name: a per-map fallback substitute, only while that map's switch is on.
-        ShaderStandins.Captured trigBackup = null;
+        ShaderStandins.Captured captured = null;
         if (found == null)
         {
             // A null config entry counts as off. Maps other than Bay5, AirPit and Bowl never get
@@ -286,7 +286,7 @@ internal static class ShaderRebind
                 if (found != null)
                 {
                     if (ShaderStandinPolicy.UsesExtendedStandins(map.Key))
-                        trigBackup = ShaderStandins.Capture(material, realName, map);
+                        captured = ShaderStandins.Capture(material, realName, map);
                     Plugin.Log.LogDebug($"[RebindShaders] '{realName}' has no SPT shader — using fallback '{fallbackName}' (tentative, unverified visual correctness, map={map.Key})");
                 }
             }
@@ -326,8 +326,8 @@ internal static class ShaderRebind
             material.shaderKeywords = entry.Keywords;
         }
 
-        if (trigBackup != null)
-            ShaderStandins.ApplyAfterSwap(material, trigBackup, realName, map);
+        if (captured != null)
+            ShaderStandins.ApplyAfterSwap(material, captured, realName, map);
 
         ApplyKnownValueFixes(material, realName, map);
 
