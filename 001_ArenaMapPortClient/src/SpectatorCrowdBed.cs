@@ -324,11 +324,11 @@ namespace ArenaMapPort.Client
                 _excitement.SetTarget(SpectatorCrowd.State.Excitement);
                 // Unscaled time, so a time-scale change neither freezes nor speeds the easing.
                 _excitement.Step(Time.unscaledDeltaTime);
-                float now = SpectatorCrowdBedModel.SourceVolume(VolumeNow, _excitement.Factor);
+                float volume = SpectatorCrowdBedModel.SourceVolume(VolumeNow, _excitement.Factor);
                 // The threshold spares touching every source on each tiny step of the easing.
-                if (Mathf.Abs(now - _appliedVolume) > 0.0005f)
+                if (Mathf.Abs(volume - _appliedVolume) > 0.0005f)
                 {
-                    ApplyVolume(now);
+                    ApplyVolume(volume);
                 }
                 if (Time.unscaledTime >= _nextWatch)
                 {
