@@ -57,9 +57,9 @@ namespace ArenaMapPort.Client
 
                 // Clearing the hour when an arena scripts scene unloads keeps a finished raid's
                 // hour from being reported during the next one.
-                SceneManager.sceneUnloaded += _ =>
+                SceneManager.sceneUnloaded += scene =>
                 {
-                    if (ArenaMapRaid.MapForScriptsScene(_.name) != null)
+                    if (ArenaMapRaid.MapForScriptsScene(scene.name) != null)
                         ActiveFixedHour = null;
                 };
                 if (TimeOfDayRepairs.SelectedDateTimeField == null)
