@@ -124,7 +124,7 @@ namespace ArenaMapPort.Client
 		ProbeView Ask(out string detail)
 		{
 			// A missing client, member signature or HttpClient means there is simply no answer.
-			object requestHandler;
+			object sptClient;
 			MethodInfo createRequest;
 			HttpClient http;
 			try
@@ -139,19 +139,19 @@ namespace ArenaMapPort.Client
 				// The handler's HttpClient is tried first as a static field, then as a static
 				// property. The same member name is then read as an instance property on the
 				// object found.
-				var handler = AccessTools.Field(handlerType, HttpClientMember);
-				requestHandler = handler != null
-					? handler.GetValue(null)
+				var clientField = AccessTools.Field(handlerType, HttpClientMember);
+				sptClient = clientField != null
+					? clientField.GetValue(null)
 					: AccessTools.Property(handlerType, HttpClientMember)?.GetValue(null);
-				if (requestHandler == null)
+				if (sptClient == null)
 				{
 					detail = Route() + " -> no SPT HTTP client (" + _handlerTypeName + "." + HttpClientMember + " is not available)";
 					return new ProbeView(ProbeState.Unavailable, null);
 				}
-				var clientType = requestHandler.GetType();
+				var clientType = sptClient.GetType();
 				// Only the exact (HttpMethod, string) overload is accepted.
 				createRequest = AccessTools.Method(clientType, CreateRequestMethod, new[] { typeof(HttpMethod), typeof(string) });
-				http = AccessTools.Property(clientType, HttpClientMember)?.GetValue(requestHandler) as HttpClient;
+				http = AccessTools.Property(clientType, HttpClientMember)?.GetValue(sptClient) as HttpClient;
 				if (createRequest == null || http == null)
 				{
 					detail = Route() + " -> no SPT HTTP client (" + clientType.Name + " lacks " + CreateRequestMethod + " or " + HttpClientMember + ")";
@@ -170,7 +170,7 @@ namespace ArenaMapPort.Client
 			var sw = System.Diagnostics.Stopwatch.StartNew();
 			try
 			{
-				using (var request = (HttpRequestMessage)createRequest.Invoke(requestHandler, new object[] { HttpMethod.Get, "/arenamapport/status" }))
+				using (var request = (HttpRequestMessage)createRequest.Invoke(sptClient, new object[] { HttpMethod.Get, "/arenamapport/status" }))
 				using (var cts = new CancellationTokenSource(_timeout))
 				using (var response = http.SendAsync(request, cts.Token).GetAwaiter().GetResult())
 				{
