@@ -57,7 +57,7 @@ namespace ArenaMapPort.Client
 
             internal static void CaptureAndApply(Material material, string shaderName, ArenaMapDescriptor map)
             {
-                if (shaderName != "Custom/Vert Paint Shader Solid" || material == null || !Settings.TryGetValue(map.Key, out ConfigEntry<float> value))
+                if (shaderName != "Custom/Vert Paint Shader Solid" || material == null || !Settings.TryGetValue(map.Key, out ConfigEntry<float> setting))
                 {
                     return;
                 }
@@ -67,13 +67,13 @@ namespace ArenaMapPort.Client
                 {
                     return;
                 }
-                if (!States.TryGetValue(map.Key, out Dictionary<Material, VertexGroundDiffuseRepairs.Entry> dictionary))
+                if (!States.TryGetValue(map.Key, out Dictionary<Material, VertexGroundDiffuseRepairs.Entry> materials))
                 {
-                    States.Add(map.Key, dictionary = new Dictionary<Material, VertexGroundDiffuseRepairs.Entry>());
+                    States.Add(map.Key, materials = new Dictionary<Material, VertexGroundDiffuseRepairs.Entry>());
                 }
                 // The first capture wins. Capturing again would record an already multiplied tint
                 // as the original.
-                if (dictionary.ContainsKey(material))
+                if (materials.ContainsKey(material))
                 {
                     return;
                 }
@@ -84,14 +84,14 @@ namespace ArenaMapPort.Client
                 string[] layerColors = VertexGroundDiffuseRepairs.LayerColors;
                 foreach (string propertyName in layerColors)
                 {
-                    int num = material.shader.FindPropertyIndex(propertyName);
-                    if (num >= 0 && material.shader.GetPropertyType(num) == ShaderPropertyType.Color)
+                    int index = material.shader.FindPropertyIndex(propertyName);
+                    if (index >= 0 && material.shader.GetPropertyType(index) == ShaderPropertyType.Color)
                     {
-                        int num2 = Shader.PropertyToID(propertyName);
-                        Color color = material.GetColor(num2);
+                        int id = Shader.PropertyToID(propertyName);
+                        Color color = material.GetColor(id);
                         entry.Tints.Add(new Tint
                         {
-                            Id = num2,
+                            Id = id,
                             Original = color,
                             Last = color
                         });
@@ -104,9 +104,9 @@ namespace ArenaMapPort.Client
                     Plugin.Log.LogWarning("[GroundDiffuse] map=" + map.Key + " material='" + material.name + "' missing typed layer colors; left unchanged.");
                     return;
                 }
-                dictionary.Add(material, entry);
-                Apply(entry, value.Value);
-                Plugin.Log.LogDebug("[GroundDiffuse] map=" + map.Key + " material='" + material.name + "' " + $"captured 3 layer tints, multiplier={value.Value:0.00}");
+                materials.Add(material, entry);
+                Apply(entry, setting.Value);
+                Plugin.Log.LogDebug("[GroundDiffuse] map=" + map.Key + " material='" + material.name + "' " + $"captured 3 layer tints, multiplier={setting.Value:0.00}");
             }
 
             /// <summary>
@@ -121,7 +121,7 @@ namespace ArenaMapPort.Client
                 {
                     return 0;
                 }
-                int num = 0;
+                int owned = 0;
                 foreach (Tint tint in entry.Tints)
                 {
                     // If the current colour differs from Last, something else changed it. That
@@ -138,44 +138,44 @@ namespace ArenaMapPort.Client
                             entry.Material.SetColor(tint.Id, color);
                         }
                         tint.Last = color;
-                        num++;
+                        owned++;
                     }
                 }
-                return num;
+                return owned;
             }
 
             private static void Reapply(ArenaMapDescriptor map)
             {
                 // A live change affects only the map currently loaded. For other maps the new
                 // value applies at their next capture.
-                if (!ArenaMapRaid.IsLoaded() || !object.ReferenceEquals(ArenaMapRaid.CurrentMap, map) || !States.TryGetValue(map.Key, out Dictionary<Material, VertexGroundDiffuseRepairs.Entry> dictionary))
+                if (!ArenaMapRaid.IsLoaded() || !object.ReferenceEquals(ArenaMapRaid.CurrentMap, map) || !States.TryGetValue(map.Key, out Dictionary<Material, VertexGroundDiffuseRepairs.Entry> materials))
                 {
                     return;
                 }
-                int num = 0;
-                float num2 = Settings[map.Key].Value;
-                foreach (Entry value in dictionary.Values)
+                int applied = 0;
+                float multiplier = Settings[map.Key].Value;
+                foreach (Entry entry in materials.Values)
                 {
-                    num += Apply(value, num2);
+                    applied += Apply(entry, multiplier);
                 }
                 IndoorFloorSmoothnessRepairs.ReclassifyIfLoaded(map);
-                Plugin.Log.LogDebug($"[GroundDiffuse] map={map.Key} multiplier={num2:0.00} " + $"applied live to {num} layer tint(s) in {dictionary.Count} material(s)");
+                Plugin.Log.LogDebug($"[GroundDiffuse] map={map.Key} multiplier={multiplier:0.00} " + $"applied live to {applied} layer tint(s) in {materials.Count} material(s)");
             }
 
             private static void OnSceneUnloaded(Scene scene)
             {
-                ArenaMapDescriptor arenaMapDescriptor = ArenaMapRaid.MapForScriptsScene(scene.name);
-                if (arenaMapDescriptor != null && States.TryGetValue(arenaMapDescriptor.Key, out Dictionary<Material, VertexGroundDiffuseRepairs.Entry> dictionary))
+                ArenaMapDescriptor map = ArenaMapRaid.MapForScriptsScene(scene.name);
+                if (map != null && States.TryGetValue(map.Key, out Dictionary<Material, VertexGroundDiffuseRepairs.Entry> materials))
                 {
-                    int num = 0;
-                    foreach (Entry value in dictionary.Values)
+                    int restored = 0;
+                    foreach (Entry entry in materials.Values)
                     {
                         // Restoring with multiplier 1 returns owned tints to their originals
                         // before the state is discarded.
-                        num += Apply(value, 1f);
+                        restored += Apply(entry, 1f);
                     }
-                    States.Remove(arenaMapDescriptor.Key);
-                    Plugin.Log.LogDebug($"[GroundDiffuse] map={arenaMapDescriptor.Key} released {dictionary.Count} material(s), " + $"restored {num} owned layer tint(s)");
+                    States.Remove(map.Key);
+                    Plugin.Log.LogDebug($"[GroundDiffuse] map={map.Key} released {materials.Count} material(s), " + $"restored {restored} owned layer tint(s)");
                 }
             }
 
