@@ -386,21 +386,21 @@ namespace ArenaMapPort.Client
 
         internal static string Describe(BedStand[] stands)
         {
-            var text = System.Globalization.CultureInfo.InvariantCulture; // a decimal point the log's number grammar reads
+            var invariant = System.Globalization.CultureInfo.InvariantCulture; // a decimal point the log's number grammar reads
             var sb = new StringBuilder();
-            sb.Append(stands.Length.ToString(text)).Append(stands.Length == 1 ? " stand (radius " : " stands (radii ");
+            sb.Append(stands.Length.ToString(invariant)).Append(stands.Length == 1 ? " stand (radius " : " stands (radii ");
             for (int i = 0; i < stands.Length; i++)
             {
-                sb.Append(i > 0 ? "/" : "").Append(stands[i].Radius.ToString("0.0", text));
+                sb.Append(i > 0 ? "/" : "").Append(stands[i].Radius.ToString("0.0", invariant));
             }
 
             sb.Append(" m, ").Append(stands.Length == 1 ? "centre " : "centres ");
             for (int i = 0; i < stands.Length; i++)
             {
                 sb.Append(i > 0 ? " " : "").Append('(')
-                  .Append(stands[i].X.ToString("0", text)).Append(',')
-                  .Append(stands[i].Y.ToString("0", text)).Append(',')
-                  .Append(stands[i].Z.ToString("0", text)).Append(')');
+                  .Append(stands[i].X.ToString("0", invariant)).Append(',')
+                  .Append(stands[i].Y.ToString("0", invariant)).Append(',')
+                  .Append(stands[i].Z.ToString("0", invariant)).Append(')');
             }
 
             return sb.Append(')').ToString();
