@@ -120,7 +120,7 @@ namespace ArenaMapPort.Client
 
             reach = ClampReach(reach);
             var x = xs.ToArray();
-            var yarr = ys.ToArray();
+            var y = ys.ToArray();
             var z = zs.ToArray();
 
             // Start at two stands (one for a single seat) and add one while the widest
@@ -130,7 +130,7 @@ namespace ArenaMapPort.Client
             for (; ; )
             {
                 int[] label = Cluster(x, z, k);
-                stands = Build(x, yarr, z, label);
+                stands = Build(x, y, z, label);
                 if (k >= MaxStands || k >= n || LargestRadius(stands) <= MaxStandRadius)
                 {
                     break;
@@ -277,12 +277,12 @@ namespace ArenaMapPort.Client
                     }
                 }
 
-                var sum = new double[k];
+                var sumx = new double[k];
                 var sumz = new double[k];
                 var size = new int[k];
                 for (int i = 0; i < n; i++)
                 {
-                    sum[label[i]] += x[i];
+                    sumx[label[i]] += x[i];
                     sumz[label[i]] += z[i];
                     size[label[i]]++;
                 }
@@ -293,7 +293,7 @@ namespace ArenaMapPort.Client
                     // pass.
                     if (size[c] > 0)
                     {
-                        cx[c] = sum[c] / size[c];
+                        cx[c] = sumx[c] / size[c];
                         cz[c] = sumz[c] / size[c];
                     }
                 }
@@ -327,13 +327,13 @@ namespace ArenaMapPort.Client
                 clusters = Math.Max(clusters, l + 1);
             }
 
-            var sum = new double[clusters];
+            var sumx = new double[clusters];
             var sumy = new double[clusters];
             var sumz = new double[clusters];
             var size = new int[clusters];
             for (int i = 0; i < label.Length; i++)
             {
-                sum[label[i]] += x[i];
+                sumx[label[i]] += x[i];
                 sumy[label[i]] += y[i];
                 sumz[label[i]] += z[i];
                 size[label[i]]++;
@@ -347,7 +347,7 @@ namespace ArenaMapPort.Client
                     continue; // a restart that lost a centroid into an emptier cluster
                 }
 
-                double cx = sum[c] / size[c];
+                double cx = sumx[c] / size[c];
                 double cz = sumz[c] / size[c];
                 // The radius is measured in the floor plane only; height is averaged but not part
                 // of it.
