@@ -81,8 +81,7 @@ namespace ArenaMapPort.Client
                 {
                     Material = material
                 };
-                string[] layerColors = VertexGroundDiffuseRepairs.LayerColors;
-                foreach (string propertyName in layerColors)
+                foreach (string propertyName in LayerColors)
                 {
                     int index = material.shader.FindPropertyIndex(propertyName);
                     if (index >= 0 && material.shader.GetPropertyType(index) == ShaderPropertyType.Color)
