@@ -250,7 +250,7 @@ namespace ArenaMapPort.Client
                 // Family is the name prefix before "_participating". For example,
                 // "arena_fan7_participating_03" gives "arena_fan7".
                 audio._families = m.clips.Select(c => c.name.Substring(0, c.name.IndexOf("_participating", StringComparison.Ordinal))).ToArray();
-                audio._voices = new Voice[2];
+                audio._voices = new Voice[SpectatorAudioSchedule.MaxConcurrent];
                 for (int i = 0; i < audio._voices.Length; i++) { var emitter = new GameObject("SpectatorVoiceEmitter_" + i); emitter.transform.SetParent(go.transform, false); audio._voices[i] = new Voice { Emitter = emitter }; }
                 audio.Rolloff = crowd.MapKey == "arena_bowl" ? 150 : 90;
                 // Tick count and crowd instance id are mixed so separate crowds do not rotate in
