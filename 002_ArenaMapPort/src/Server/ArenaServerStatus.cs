@@ -89,7 +89,7 @@ public static class ArenaServerStatus
         try
         {
             // A contract fault only: counts are deliberately NOT carried into the error
-            // snapshot (review NC3) - zero mismatches with a verification fault is
+            // snapshot - zero mismatches with a verification fault is
             // contradictory, and the error cause already says WHY nothing was checked.
             Write(new ArenaGateStatus("error", ArenaMapPort.Shared.ArenaStatusContract.CauseCode(ArenaInstallCause.CheckFailed), "none", null, 0, OverrideCode(overrideFile)), verified: false);
         }
@@ -102,8 +102,8 @@ public static class ArenaServerStatus
         {
             // A null or empty key is ignored and nothing is recorded.
             if (string.IsNullOrEmpty(key)) return;
-            // Fail closed: a state or cause a client cannot map must not reach the wire
-            // (review W9) - a bad caller degrades to the documented failure vocabulary.
+            // Fail closed: a state or cause a client cannot map must not reach the wire,
+            // so a bad caller degrades to the documented failure vocabulary.
             var entry = ArenaMapPort.Shared.ArenaStatusContract.IsOneOf(state, ArenaMapPort.Shared.ArenaStatusContract.MapStates)
                         && ArenaMapPort.Shared.ArenaStatusContract.IsOneOf(cause, ArenaMapPort.Shared.ArenaStatusContract.MapCauses)
                 ? new ArenaMapStatus(key, state, cause)
@@ -164,7 +164,7 @@ public static class ArenaServerStatus
         lock (Lock)
         {
             _gate = gate;
-            // A gate result invalidates every per-map entry (review F4.1): clearing
+            // A gate result invalidates every per-map entry: clearing
             // here means a later verified gate can never be paired with a stale
             // consumed/failed row from an earlier run.
             Maps.Clear();
