@@ -27,7 +27,7 @@ public static class FixedRaidTimeWeather
         isNight = false;
         if (timeVariant != DateTimeEnum.CURR && timeVariant != DateTimeEnum.PAST)
             return false;
-        // Gate on the generic capability, never the PMC key (ARENA-3 contract): a map
+        // Gate on the generic capability, never the PMC key: a map
         // that does NOT fix its times keeps the backend clock untouched.
         foreach (var descriptor in ArenaMapRegistry.All)
         {
