@@ -101,10 +101,10 @@ public static class ArenaNeonFlicker
         var cycle = 20 / Math.Min(frequency, 3);
         var local = elapsedSeconds - 4;
         // The modulo keeps the cast inside uint range however long the clock runs.
-        var period = (uint)(Math.Floor(local / cycle) % 4294967296.0);
+        var cycleIndex = (uint)(Math.Floor(local / cycle) % 4294967296.0);
         // Each seed and cycle index hashes to its own state, so the same pattern comes back for
         // the same elapsed time.
-        var state = Mix((uint)seed + period * 0x9e3779b9u);
+        var state = Mix((uint)seed + cycleIndex * 0x9e3779b9u);
         var start = (2 + 14 * Unit(state)) / Math.Min(frequency, 3);
         var phase = local % cycle - start;
         var length = 0.12 + 0.10 * Unit(Mix(state + 1));
