@@ -120,11 +120,11 @@ public static class ArenaMapRegistration
             // any error leaves the default banners and never blocks the map.
             try
             {
-                if (ArenaMapBanners.Resolve(map, bannersDir, msg => logger.Warning($"[ArenaMapPort] {msg}")) is { } b)
+                if (ArenaMapBanners.Resolve(map, bannersDir, msg => logger.Warning($"[ArenaMapPort] {msg}")) is { } resolved)
                 {
-                    baseData.Banners = new List<Banner> { b.Banner };
-                    inputs.AddImageRoute(b.RouteKey, b.FilePath);
-                    logger.Debug($"[ArenaMapPort] {map.Key}: location-select banner wired ({b.RouteKey} -> {b.FilePath})");
+                    baseData.Banners = new List<Banner> { resolved.Banner };
+                    inputs.AddImageRoute(resolved.RouteKey, resolved.FilePath);
+                    logger.Debug($"[ArenaMapPort] {map.Key}: location-select banner wired ({resolved.RouteKey} -> {resolved.FilePath})");
                 }
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
